@@ -1,0 +1,6 @@
+namespace Alnolin.DBSpecial.Vertraege;
+
+/// <summary>
+/// Ein Kommunikationsmedium.
+/// </summary>
+public readonly record struct Kommunikation(string Art, string Nummer);

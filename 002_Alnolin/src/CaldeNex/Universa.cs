@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+using NORDEREN.DB;
+using NORDEREN.DB.Extensions;
+using BJ.DataExchange;
+
+namespace CaldeNex
+{
+    /// <summary>
+    /// Prov Importer für die Universa
+    /// </summary>
+    public class Universa : ProvImporto
+    {
+        #region Konstruktor
+        public Universa(string Importdatei) : base(Importdatei, "Universa Import Prov-Daten", Encoding.GetEncoding(1252))
+        {
+            FelderMapping = new Dictionary<string, string>()
+                                {
+                                   {"VSNR"               , "PoliceNr"},
+                                   {"MK_PROVISIONSART" , "PROVART"},
+                                   {"PROV_BTR"     , "Netto"},
+                                   {"VN_NAME"       , "VN_Name"},
+                                   {"VN_VORNAME"     , "VN_Vorname"},
+                            };
+        }
+        #endregion
+        #region Hilfsmethoden
+
+        /// <summary>
+        /// Grouping is by contract only, so all amounts for a policy in one file collapse into a
+        /// single sum, whatever the commission type.
+        /// </summary>
+        protected override IEnumerable<MyGroupedData> GetGroupedData()
+        {
+            IEnumerable<MyGroupedData> ar = dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"] })
+                .Select(g => new MyGroupedData
+                {
+                    Rows = g.ToList(),
+                    Netto = g.Sum(z => z.Get<decimal>("Netto"))
+                });
+            return ar;
+        }
+        #endregion
+
+    }
+}

@@ -1,0 +1,37 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Text;
+using TextFieldParserCore;
+namespace csv_tfp.Standard
+{
+    public class Csv
+    {
+        public static DataTable ToDataTable(string FileName, string Delimiter = ",", Encoding encoding = null)
+        {
+            // A null encoding falls back to UTF-8.
+            encoding = encoding ?? Encoding.UTF8;
+
+            DataTable dataTable = new DataTable();
+            using (TextFieldParser parser = new TextFieldParser(FileName, encoding)
+            {
+                HasFieldsEnclosedInQuotes = true,
+                TextFieldType = FieldType.Delimited,
+                TrimWhiteSpace = true
+            })
+            {
+                parser.SetDelimiters(Delimiter);
+                // Distinct keeps the first occurrence of each header name, so headers and columns
+                // can misalign after a duplicate.
+                dataTable.Columns.AddRange(parser.ReadFields().ToList().Distinct().Select(colName => new DataColumn(colName) { AllowDBNull = true }).ToArray());
+
+                // Each data row is passed to Rows.Add as an object array, so a row with more
+                // fields than the table has columns throws, while shorter rows leave the remaining
+                // columns null.
+                while (!parser.EndOfData)
+                    dataTable.Rows.Add(parser.ReadFields().Select((s) => string.IsNullOrEmpty(s) ? null : s).ToArray());
+            }
+            return dataTable;
+        }
+    }
+}
