@@ -22,4 +22,5 @@ ip link set lo up 2>/dev/null || true
 
 export LANG=de_DE.UTF-8 LC_ALL=de_DE.UTF-8 MONO_IOMAP=all
 
-dotnet test tests/Tests.csproj --no-build -nologo
+# TEST_FILTER (a dotnet test --filter expression) runs a part of the tests
+dotnet test tests/Tests.csproj --no-build -nologo ${TEST_FILTER:+--filter "$TEST_FILTER"}
