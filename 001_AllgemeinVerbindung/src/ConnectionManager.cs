@@ -70,8 +70,8 @@ namespace Allgemein.Verbindung
                         if (ConStrSetting != null)
                         {
                             String message = "Die Verbindung " + ConStrSetting.Name + " des Providers " + ConStrSetting.ProviderName + " wurde gewählt.";
-                            if (ConStrSetting.CurrentConfiguration != null)
-                                message = "Die Verbindung " + ConStrSetting.Name + " des Providers " + ConStrSetting.ProviderName + " aus der Datei " + ConStrSetting.CurrentConfiguration.FilePath + " wurde gewählt.";
+                            if (ConStrSetting.ElementInformation.Source != null)
+                                message = "Die Verbindung " + ConStrSetting.Name + " des Providers " + ConStrSetting.ProviderName + " aus der Datei " + ConStrSetting.ElementInformation.Source + " wurde gewählt.";
                             tsConnectionManager.TraceEvent(TraceEventType.Verbose, 0, message);
                             // Only SqlException is translated below. An unregistered provider name
                             // or a non-SQL provider's open failure reaches the caller unchanged.
@@ -138,10 +138,14 @@ namespace Allgemein.Verbindung
                 if (sessioncon != null && sessioncon is DbConnection)
                     dbConn = sessioncon as DbConnection;
             }
-            if (! FallbackToLegacy) throw new ApplicationException("Es wurde keine Verbindung gefunden, eine gefundene Verbindung ist vom falschen Typ (keine DbConnection) oder es existiert keine Session (keine Web-Anwendung?). Aufruf von GetConnection2() mit FallbackToLegacy = true verwendet in den genannten Fällen die Methode von GetConnection().");
-            // Verbindung aus allen anderen Gründen mit herkömmlicher Methode holen
-            dbConn = GetConnection();
-            tsConnectionManager.TraceEvent(TraceEventType.Critical, 0, "Gefundene Connection ist geschlossen (und wird jetzt trotzdem zurückgegeben)!!");
+            if (dbConn == null)
+            {
+                if (! FallbackToLegacy) throw new ApplicationException("Es wurde keine Verbindung gefunden, eine gefundene Verbindung ist vom falschen Typ (keine DbConnection) oder es existiert keine Session (keine Web-Anwendung?). Aufruf von GetConnection2() mit FallbackToLegacy = true verwendet in den genannten Fällen die Methode von GetConnection().");
+                // Verbindung aus allen anderen Gründen mit herkömmlicher Methode holen
+                dbConn = GetConnection();
+            }
+            else if (dbConn.State == System.Data.ConnectionState.Closed)
+                tsConnectionManager.TraceEvent(TraceEventType.Critical, 0, "Gefundene Connection ist geschlossen (und wird jetzt trotzdem zurückgegeben)!!");
             return dbConn;
                 
         }

@@ -32,7 +32,8 @@ namespace csv_tfp
                                                     .Select(
                 IndexedUniqueItem =>
                            IndexedUniqueItem.UniqueItem).ToList();
-            return UniqueList;
+            // A new name can meet one already in the list (A,A,A2 would give A,A2,A2), so repeat until all differ.
+            return UniqueList.Distinct().Count() == UniqueList.Count ? UniqueList : UniqueList.Unique();
         }
     }
 }

@@ -21,15 +21,16 @@ namespace csv_tfp.Standard
             })
             {
                 parser.SetDelimiters(Delimiter);
-                // Distinct keeps the first occurrence of each header name, so headers and columns
-                // can misalign after a duplicate.
-                dataTable.Columns.AddRange(parser.ReadFields().ToList().Distinct().Select(colName => new DataColumn(colName) { AllowDBNull = true }).ToArray());
+                // Distinct keeps the first occurrence of each header name; the fields under a
+                // repeated name are left out of every row, so the data stays under its header.
+                List<string> header = parser.ReadFields().ToList();
+                dataTable.Columns.AddRange(header.Distinct().Select(colName => new DataColumn(colName) { AllowDBNull = true }).ToArray());
 
                 // Each data row is passed to Rows.Add as an object array, so a row with more
                 // fields than the table has columns throws, while shorter rows leave the remaining
                 // columns null.
                 while (!parser.EndOfData)
-                    dataTable.Rows.Add(parser.ReadFields().Select((s) => string.IsNullOrEmpty(s) ? null : s).ToArray());
+                    dataTable.Rows.Add(parser.ReadFields().Where((s, i) => i >= header.Count || header.IndexOf(header[i]) == i).Select((s) => string.IsNullOrEmpty(s) ? null : s).ToArray());
             }
             return dataTable;
         }
