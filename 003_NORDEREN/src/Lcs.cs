@@ -21,7 +21,11 @@ public class Lcs
     /// text of the first character of the edge being walked. remainingSuffixCount counts suffixes
     /// not yet inserted explicitly.
     /// </summary>
-    private int activeEdge = -1, activeLength = 0, remainingSuffixCount = 0, leafEnd = -1, rootEnd, splitEnd;
+    private int activeEdge = -1, activeLength = 0, remainingSuffixCount = 0, rootEnd, splitEnd;
+    /// <summary>
+    /// One box shared by every leaf, so all leaves grow with each phase (the C original's int *end).
+    /// </summary>
+    private int[] leafEnd;
     private int size = -1;
     public int size1 = 0;
 
@@ -31,14 +35,18 @@ public class Lcs
         internal SuffixTreeNode[] children = new SuffixTreeNode[MAX_CHAR];
         internal SuffixTreeNode suffixLink;
         internal int start;
-        internal int end;
+        private int[] endBox;
+        /// <summary>
+        /// Setting it gives the node its own box, so a cut leaf no longer moves with the others.
+        /// </summary>
+        internal int end { get => endBox[0]; set => endBox = new[] { value }; }
         internal int suffixIndex;
 
-        public SuffixTreeNode(int start, int end, SuffixTreeNode root)
+        public SuffixTreeNode(int start, int[] end, SuffixTreeNode root)
         {
             Array.Clear(children, 0, children.Length);
             this.start = start;
-            this.end = end;
+            this.endBox = end;
             // Every node starts with its suffix link on root, so following an unset link restarts
             // from root.
             this.suffixLink = root;
@@ -73,7 +81,7 @@ public class Lcs
 
     void extendSuffixTree(int pos)
     {
-        leafEnd = pos;
+        leafEnd[0] = pos;
         remainingSuffixCount++;
         lastNewNode = null;
 
@@ -118,7 +126,7 @@ public class Lcs
                 splitEnd = next.start + activeLength - 1;
 
                 SuffixTreeNode split =
-                    new SuffixTreeNode(next.start, splitEnd, root);
+                    new SuffixTreeNode(next.start, new[] { splitEnd }, root);
                 activeNode.children[text[activeEdge]] = split;
 
                 split.children[text[pos]] =
@@ -127,19 +135,21 @@ public class Lcs
                 split.children[text[next.start]] = next;
 
                 if (lastNewNode != null)
-                    lastNewNode = split;
-
-                remainingSuffixCount--;
-                // At root the next shorter suffix starts one character later. Example: pos 7 with
-                // 2 suffixes remaining gives activeEdge 6.
-                if (activeNode == root && activeLength > 0)
-                {
-                    activeLength--;
-                    activeEdge = pos - remainingSuffixCount + 1;
-                }
-                else if (activeNode != root)
-                    activeNode = activeNode.suffixLink;
+                    lastNewNode.suffixLink = split;
+                lastNewNode = split;
             }
+
+            // A new leaf, on its own or below a split, inserts one suffix explicitly.
+            remainingSuffixCount--;
+            // At root the next shorter suffix starts one character later. Example: pos 7 with
+            // 2 suffixes remaining gives activeEdge 6.
+            if (activeNode == root && activeLength > 0)
+            {
+                activeLength--;
+                activeEdge = pos - remainingSuffixCount + 1;
+            }
+            else if (activeNode != root)
+                activeNode = activeNode.suffixLink;
         }
     }
 
@@ -147,9 +157,9 @@ public class Lcs
     {
         int k;
         for (k = i; k <= j && (text[k] != '#'); k++)
-            Console.WriteLine("{0}", text[k]);
+            Console.Write(text[k]);
         if (k <= j)
-            Console.WriteLine("#");
+            Console.Write("#");
     }
 
     void setSuffixIndexByDFS(SuffixTreeNode n, int labelHeight)
@@ -165,7 +175,7 @@ public class Lcs
             if (n.children[i] != null)
             {
                 if (leaf == 1 && n.start != -1)
-                    Console.WriteLine(" [{0:d}]\n", n.suffixIndex);
+                    Console.WriteLine(" [{0}]", n.suffixIndex);
                 leaf = 0;
                 setSuffixIndexByDFS(n.children[i], labelHeight + edgeLength(n.children[i]));
             }
@@ -178,7 +188,7 @@ public class Lcs
                     n.end = k;
             // The suffix index is where the leaf's path starts: size 10 and label height 4 give 6.
             n.suffixIndex = size - labelHeight;
-            Console.WriteLine(" [{0:d}]\n", n.suffixIndex);
+            Console.WriteLine(" [{0}]", n.suffixIndex);
         }
     }
 
@@ -186,7 +196,8 @@ public class Lcs
     {
         size = text.Length;
         rootEnd = -1;
-        root = new SuffixTreeNode(-1, rootEnd, null);
+        leafEnd = new[] { -1 };
+        root = new SuffixTreeNode(-1, new[] { rootEnd }, null);
         activeNode = root;
         // The whole array is inserted, so size always equals text.Length.
         for (int i = 0; i < size; i++)
@@ -235,19 +246,19 @@ public class Lcs
         return n.suffixIndex;
     }
 
-    public void getLongestCommonSubstring()
+    /// <returns>The longest common substring, "" when there is none</returns>
+    public string getLongestCommonSubstring()
     {
         int maxHeight = 0;
         int substringStartIndex = 0;
         doTraversal(root, 0, ref maxHeight, ref substringStartIndex);
-        int k;
-        for (k = 0; k < maxHeight; k++)
-            Console.WriteLine("%c", text[k + substringStartIndex]);
+        string common = new string(text, substringStartIndex, maxHeight);
+        Console.Write(common);
 
-        if (k == 0)
+        if (maxHeight == 0)
             Console.WriteLine("No common substring");
         else
-            Console.WriteLine(", of length: %d", maxHeight);
-        Console.WriteLine("\n");
+            Console.WriteLine(", of length: {0}", maxHeight);
+        return common;
     }
 }

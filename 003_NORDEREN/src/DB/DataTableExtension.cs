@@ -101,11 +101,11 @@ namespace NORDEREN.DB {
 		/// <typeparam name="T">Welcher Datentyp soll der Schlüssel werden</typeparam>
 		/// <typeparam name="U">Welcher Datentyp soll der Wert werden</typeparam>
 		/// <param name="dt">Beliebige DataTable</param>
-		/// <param name="col1">Die erste Spalte die kopiert werden soll</param>
-		/// <param name="col2">Die zweite Spalte die kopiert werden soll</param>
+		/// <param name="c0">Die erste Spalte die kopiert werden soll</param>
+		/// <param name="c1">Die zweite Spalte die kopiert werden soll</param>
 		/// <returns>Alle Werte aus der Spalte ind eine typisierte Liste.</returns>
-		public static Dictionary<T, U> AsDictionary<T, U>(this DataTable dt, int col1, int col2) =>
-			AsDictionary<T, U>(dt, dt.Columns[col1], dt.Columns[col2], false);
+		public static Dictionary<T, U> AsDictionary<T, U>(this DataTable dt, int c0, int c1) =>
+			AsDictionary<T, U>(dt, dt.Columns[c0], dt.Columns[c1], false);
 		/// <summary>
 		/// Konvertiert zwei <see cref="DataColumn"/> aus der Datatable in in eine typisierte <see cref="Dictionary{TKey, TValue}"/> Liste
 		/// </summary>
@@ -158,9 +158,10 @@ namespace NORDEREN.DB {
 
 		/// <summary>
 		/// Timeout is in seconds, as SqlBulkCopy.BulkCopyTimeout expects, and 0 means no limit.
-		/// Only a SqlConnection is handled.
+		/// Only a SqlConnection is handled. CheckConstraints makes the server check the target's
+		/// constraints while copying.
 		/// </summary>
-		public static async Task BulkInsertAsync(this DataTable dt, DbConnection Connection, string TableName, DbTransaction t, int Timeout, Dictionary<string, string> Mapping = null, bool MappingUmdrehen = false) {
+		public static async Task BulkInsertAsync(this DataTable dt, DbConnection Connection, string TableName, DbTransaction t, int Timeout = 60, Dictionary<string, string> Mapping = null, bool MappingUmdrehen = false, bool CheckConstraints = false) {
 
 			// A null or empty mapping maps every column to the destination column of the same
 			// name. An empty dictionary from the caller is filled in place and keeps those entries
@@ -180,7 +181,7 @@ namespace NORDEREN.DB {
 				if (t != null && !(t is SqlTransaction))
 					throw new ArgumentException("Transaktion muss zum gleichen DataProvider gehören, wie die Connection, du Hirni (in diesem Fall SqlTransaction)!", nameof(t));
 
-				using (SqlBulkCopy bc = new SqlBulkCopy((SqlConnection)Connection, SqlBulkCopyOptions.Default, (SqlTransaction)t)) {
+				using (SqlBulkCopy bc = new SqlBulkCopy((SqlConnection)Connection, CheckConstraints ? SqlBulkCopyOptions.CheckConstraints : SqlBulkCopyOptions.Default, (SqlTransaction)t)) {
 					bc.BulkCopyTimeout = Timeout;
 					// ColumnMappings.Add takes (source, destination). By default keys are
 					// DataTable columns and values are server columns; MappingUmdrehen swaps the

@@ -117,8 +117,8 @@ namespace NORDEREN.DB
             }
         }
         /// <summary>
-        /// Only the scalar call differs from Execute. The parameters are not passed through
-        /// ModNullParams.
+        /// Only the scalar call differs from Execute: ExecuteScalarEx passes the parameters
+        /// through ModNullParams.
         /// </summary>
         public static object ExecuteEx(this DbConnection Connection, string strSQL, params object[] Parameter)
         {
@@ -195,6 +195,7 @@ namespace NORDEREN.DB
         /// </summary>
         /// <param name="Parameter">Werte, die an das SQL-Statement übergeben werden</param>
         public static DataTable Fill(this DbConnection Connection, string strSQL, DbTransaction trans, params object[] Parameter) => Connection.Fill(strSQL, trans, 60, Parameter);
+        public static DataTable Fill(this DbConnection Connection, DbTransaction trans, string strSQL, params object[] Parameter) => Connection.Fill(strSQL, trans, 60, Parameter);
         public static async Task<DataTable> FillAsync(this DbConnection Connection,string strSQL, DbTransaction trans, int TimeOut, params object[] Parameter) => await Connection.FillAsync(false, strSQL, trans, TimeOut, Parameter);
         /// <summary>
         /// führt ein SQL-Statement für das aktuelle DbConnection-Objekt aus. Gibt eine DataTable zurück
@@ -419,7 +420,7 @@ namespace NORDEREN.DB
             Connection.Inject(Transaction, dt, TableName);
         }
 
-        public static void Inject<T>(this DbConnection Connection, IEnumerable<T> Daten, string TableName, string ColumnName) => Connection.Inject(null, Daten, TableName, ColumnName);
+        public static void Inject<T>(this DbConnection Connection, IEnumerable<T> Daten, string TableName, string ColumnName = "ID") => Connection.Inject(null, Daten, TableName, ColumnName);
         /// <summary>
         /// ruft per DbConnection.GetSchema die Namen aller Tabellen ab
         /// </summary>

@@ -25,6 +25,8 @@ namespace NORDEREN.DB
 
             DbConnectionExtension.Inject(ConnectionC, transactionC, dt, tableName, (DbConnectionExtension.InjectOption)useExisting);
         }
+        public static void Inject(this IDbConnection connection, DataTable dataTable, string tableName, InjectOption Option = InjectOption.FailIfExists) =>
+            Inject(connection, null, dataTable, tableName, Option);
     }
 
     public static class IDbConnectionBridgeExtensions
@@ -34,20 +36,7 @@ namespace NORDEREN.DB
             var cmd = connection.CreateCommand();
             cmd.CommandText = commandText;
 
-            if (parameters != null)
-            {
-                // An odd count would leave a name without a value.
-                if (parameters.Length % 2 != 0)
-                    throw new ArgumentException("Parameterliste muss aus Name/Wert-Paaren bestehen.");
-
-                for (int i = 0; i < parameters.Length; i += 2)
-                {
-                    IDbDataParameter pX = cmd.CreateParameter();
-                    pX.ParameterName = (string)parameters[i];
-                    pX.Value = parameters[i + 1] ?? DBNull.Value;
-                    cmd.Parameters.Add(pX);
-                }
-            }
+            cmd.AddParameters(parameters);
 
             return cmd;
         }

@@ -5,8 +5,8 @@ namespace NORDEREN.Collections {
     /// Thrown by the collection helpers when a requested node is absent.
     /// </summary>
     [Serializable]
-    public class NodeNotFoundException : Exception {
-        public NodeNotFoundException(string message) : base(message) {
+    public class NotFoundException : Exception {
+        public NotFoundException(string message) : base(message) {
         }
     }
 }
