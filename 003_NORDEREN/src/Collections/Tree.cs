@@ -178,9 +178,7 @@ namespace NORDEREN.Collections {
         #region IEnumerator Members
 
         object System.Collections.IEnumerator.Current {
-            // Only the generic Current works; non-generic enumeration such as foreach over
-            // IEnumerable throws here.
-            get { throw new Exception("The method or operation is not implemented."); }
+            get { return ((IEnumerator<T>)this).Current; }
         }
 
         bool System.Collections.IEnumerator.MoveNext() {

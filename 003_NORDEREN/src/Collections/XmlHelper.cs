@@ -262,7 +262,8 @@ namespace NORDEREN.Collections {
                 XElement xElement = new XElement(xmlDocument.Name.LocalName);
                 xElement.Value = xmlDocument.Value;
 
-                foreach (XAttribute attribute in xmlDocument.Attributes())
+                // Namespace declarations stay behind; copied onto the bare name they would clash.
+                foreach (XAttribute attribute in xmlDocument.Attributes().Where(a => !a.IsNamespaceDeclaration))
                     xElement.Add(attribute);
 
                 return xElement;

@@ -281,34 +281,28 @@ namespace NORDEREN.DB {
 			// lowercased before comparing.
 			if (AllowedColumns != null)
 				AllowedColumns = AllowedColumns.Select(s => s.ToLowerInvariant()).ToArray();
+			var Spalten = dt.Columns.Cast<DataColumn>()
+				.Where(c => AllowedColumns == null || AllowedColumns.Contains(c.ColumnName.ToLowerInvariant())).ToList();
 			// A null Header writes the column names; an empty string writes no header line; any
 			// other text is written as given.
-			if (Header == null) {
-				for (int j = 0; j < dt.Columns.Count - 1; j++)
-					if (AllowedColumns == null || AllowedColumns.Contains(dt.Columns[j].ColumnName.ToLowerInvariant()))
-						Writer.Write(dt.Columns[j].ColumnName + ";");
-				Writer.WriteLine(dt.Columns[dt.Columns.Count - 1].ColumnName);
-			} else if (!string.IsNullOrEmpty(Header))
+			if (Header == null)
+				Writer.WriteLine(string.Join(";", Spalten.Select(c => c.ColumnName)));
+			else if (!string.IsNullOrEmpty(Header))
 				Writer.WriteLine(Header);
 			for (int i = 0; i < dt.Rows.Count; i++) {
 				if (AllowRow == null || AllowRow(dt.Rows[i])) {
-					for (int j = 0; j < dt.Columns.Count; j++)
-						if (AllowedColumns == null || AllowedColumns.Contains(dt.Columns[j].ColumnName.ToLowerInvariant())) {
-							string Val = "";
-							// A DBNull cell prints as an empty string, because DBNull.ToString
-							// returns "".
-							if (dt.Rows[i][j] != null)
-								Val = dt.Rows[i][j].ToString();
-							// Only string columns are wrapped, and embedded double quotes are
-							// doubled, e.g. a"b becomes "a""b". Numbers and dates are written bare
-							// with the current culture.
-							if (dt.Columns[j].DataType == typeof(string))
-								Val = Textmarker + Val.Replace("\"", "\"\"") + Textmarker;
-							if (j < dt.Columns.Count - 1)
-								Val += ";";
-							Writer.Write(Val);
-						}
-					Writer.WriteLine();
+					DataRow row = dt.Rows[i];
+					Writer.WriteLine(string.Join(";", Spalten.Select(c => {
+						// A DBNull cell prints as an empty string, because DBNull.ToString
+						// returns "".
+						string Val = row[c]?.ToString() ?? "";
+						// Only string columns are wrapped, and embedded double quotes are
+						// doubled, e.g. a"b becomes "a""b". Numbers and dates are written bare
+						// with the current culture.
+						if (c.DataType == typeof(string))
+							Val = Textmarker + Val.Replace("\"", "\"\"") + Textmarker;
+						return Val;
+					})));
 				}
 			}
 			Writer.Flush();

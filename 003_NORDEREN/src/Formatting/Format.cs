@@ -76,7 +76,9 @@ namespace NORDEREN.Formatting
             {
                 string s = Data.ToString();
                 DateTime dt;
-                if (DateTime.TryParse(s, out dt)) return dt.ToString(Format);
+                // A plain number such as "3.5" or "1,5" is no date, although DateTime.TryParse
+                // takes it for one under de-DE.
+                if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^\s*[-+]?\d+([.,]\d+)?\s*$") && DateTime.TryParse(s, out dt)) return dt.ToString(Format);
                 decimal d;
                 // The decimal check uses the current culture, but the value is converted by
                 // Str2Dbl.
@@ -88,11 +90,12 @@ namespace NORDEREN.Formatting
         /// <summary>
         /// Drops every char that is not a digit, '.' or ','; the last separator left becomes the
         /// decimal point and the others are removed, e.g. "1.234,56" gives 1234.56 and "1,234"
-        /// gives 1.234. Signs are dropped too, and an empty result gives 0.
+        /// gives 1.234. A leading '-' makes it negative, and an empty result gives 0.
         /// </summary>
         public static double Str2Dbl(string str)
         {
             if (str == null) throw new ArgumentNullException("str");
+            bool negativ = str.TrimStart().StartsWith("-");
             // Zeichen kommen einige übrig, die NumberDecimal nicht zurechtkommt.
             for (int i = str.Length - 1; i >= 0; i--) if (!char.IsDigit(str[i]) && str[i] != '.' && str[i] != ',') str = str.Remove(i, 1);
             // 2 Punkte. Einer ist aber ungültig. Einer ist der Tausender
@@ -114,7 +117,7 @@ namespace NORDEREN.Formatting
             // Trennung wird auf "." gesetzt. Damit ist die String-Formatierung invariant.
             double erg = double.NaN;
             double.TryParse(s2, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out erg);
-            return erg;
+            return negativ ? -erg : erg;
         }
         #region Formate aus Datei
         private readonly string FormatDatei;
@@ -283,9 +286,9 @@ namespace NORDEREN.Formatting
                 {
                     if (IstAnrede(part[i]) || IstTitelTeil(part[i]))
                         break;
-                    // Tokens are collected right to left, so more than one first name comes out in
-                    // reverse order.
-                    dat.Vorname += " " + part[i--];
+                    // Tokens are collected right to left, so each goes in front of those already
+                    // taken: "Hans Peter" stays in that order.
+                    dat.Vorname = part[i--] + " " + dat.Vorname;
                 }
                 while (i >= 0 && IstTitelTeil(part[i]))
                     dat.Titel += " " + part[i--];

@@ -108,11 +108,12 @@ namespace NORDEREN.Reflection {
                 // several such items keep only the last.
                 result[target.GetType().Name] = target.ToString();
             } else {
-                foreach (PropertyInfo property in target.GetType().GetProperties()) {
+                // Instance properties only: a static one such as DateTime.Now would lead on forever.
+                foreach (PropertyInfo property in target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)) {
                     object value = property.GetValue(target);
-                    // Null, primitive, string and enum values are stored as leaves. Everything
-                    // else, including DateTime and decimal (not primitive), is descended into.
-                    if (value == null || value.GetType().IsPrimitive || value is string || value.GetType().IsEnum) result[property.Name] = value; else collectData(value, result, visited);
+                    // Null, primitive, string, enum, decimal and DateTime values are stored as
+                    // leaves. Everything else is descended into.
+                    if (value == null || value.GetType().IsPrimitive || value is string || value.GetType().IsEnum || value is decimal || value is DateTime) result[property.Name] = value; else collectData(value, result, visited);
                 }
             }
         }

@@ -126,12 +126,16 @@ namespace NORDEREN.Text
             if (string.IsNullOrEmpty(EncodedString)) return EncodedString;
             string[] toks = TransferEncoding.Tokenize(EncodedString);
             StringBuilder sb = new StringBuilder(EncodedString.Length);
-            bool wasEncoded = false;
+            bool wasEncoded = false, lastEncoded = false;
             for (int i = 0; i < toks.Length; ++i)
             {
                 bool tokwasEncoded;
                 string decodedSegment = DecodeSingleToken(toks[i], CharacterEncoding, TestForEncoding
                     , out  tokwasEncoded);
+                // The space between two encoded words belongs to neither (RFC 2047); every other
+                // space stays.
+                if (i > 0 && !(lastEncoded && tokwasEncoded)) sb.Append(' ');
+                lastEncoded = tokwasEncoded;
                 wasEncoded |= tokwasEncoded;
                 sb.Append(decodedSegment);
             }
@@ -149,10 +153,18 @@ namespace NORDEREN.Text
             if (TestForEncoding)
             {
                 Encoding tenc = ExtractEncoding(EncodedToken);
+                // Only an encoded word "=?charset?Q?...?=" or "=?charset?B?...?=" is decoded, the
+                // way its specifier says; any other word is plain text, even one like "Test" that
+                // reads as Base64.
+                string art = ExtractTransferEncodingSpecifier(EncodedToken);
+                if (art == null) return EncodedToken;
                 EncodedToken = TransferEncoding.RemoveEncodingSpec(EncodedToken);
-                // A caller-given encoding wins over the charset named in the token; the spec is
-                // stripped before Create so validity checks see only the payload.
+                // A caller-given encoding wins over the charset named in the token.
                 enc = CharacterEncoding ?? tenc;
+                TokenWasEncoded = true;
+                // In a Q word "_" stands for a space.
+                return art.ToUpperInvariant() == "B" ? new Base64(EncodedToken, enc).Decode()
+                    : new QuotedPrintable(EncodedToken.Replace('_', ' '), enc).Decode();
             }
             TransferEncoding trc = TransferEncoding.Create(EncodedToken, enc);
             if (trc == null) return EncodedToken;
@@ -202,16 +214,6 @@ namespace NORDEREN.Text
 
     public class QuotedPrintable : TransferEncoding
     {
-        private byte MaxCharLen
-        {
-            get
-            {
-                // Number of "=XX" groups collected before decoding: one for single-byte encodings,
-                // two otherwise, so "=C3=A4" is decoded as one two-byte sequence.
-                return (byte)(TargetEncoding.IsSingleByte ? 1 : 2);
-            }
-        }
-
         public static string Decode(string EncodedString, Encoding Zeichensatz)
         {
             if (string.IsNullOrEmpty(EncodedString)) return EncodedString;
@@ -248,7 +250,9 @@ namespace NORDEREN.Text
 
         /// <summary>
         /// States: 1 plain text, 2 after '=', 3 after the first hex digit, 4 group complete, 5
-        /// expecting the next '='. Any broken sequence is copied out literally.
+        /// expecting the next '='. A run of complete groups is decoded as one byte sequence, so
+        /// characters of any length ("=E2=82=AC") and mixed runs ("=3D=C3=A4") come out whole.
+        /// Any broken sequence is copied out literally.
         /// </summary>
         private string DecodeQuotedPrintable(string input)
         {
@@ -302,14 +306,7 @@ namespace NORDEREN.Text
                             AddEverything();
                         continue;
                     case 4:
-                        if (currentEncodedChar.Length == MaxCharLen * 3)
-                        {
-                            ret += DecodeChar(currentEncodedChar);
-                            currentEncodedChar = "";
-                            zustand = 1;
-                        }
-                        else
-                            zustand = 5;
+                        zustand = 5;
                         continue;
                     case 5:
                         break;
@@ -321,11 +318,15 @@ namespace NORDEREN.Text
                     zustand = 2;
                 }
                 else
-                    AddEverything();
+                {
+                    ret += DecodeChar(currentEncodedChar);
+                    currentEncodedChar = "";
+                    zustand = 1;
+                }
 
             }
-            // A complete group left at the end is decoded; a partial one is appended raw.
-            return ret + (zustand == 4 ? DecodeChar(currentEncodedChar) : currentEncodedChar);
+            // Complete groups left at the end are decoded; a partial one is appended raw.
+            return ret + (zustand >= 4 ? DecodeChar(currentEncodedChar) : currentEncodedChar);
         }
 
         private string DecodeChar(string B)

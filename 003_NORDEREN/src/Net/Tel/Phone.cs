@@ -10,8 +10,8 @@ namespace NORDEREN.Net.Tel {
         public static string ToE164(string input, string defaultCountryCode = "49") {
             if(string.IsNullOrWhiteSpace(input)) return null;
 
-            // 1. Alles außer Ziffern und führendem + entfernen
-            var cleaned = Regex.Replace(input, @"[^\d+]", "");
+            // 1. Alles außer Ziffern und führendem + entfernen; die Verkehrsausscheidungsziffer "(0)" nach der Ländervorwahl fällt weg
+            var cleaned = Regex.Replace(input.Replace("(0)", ""), @"[^\d+]", "");
 
             // 2. Wenn ein + nicht vorne steht, entfernen
             cleaned = Regex.Replace(cleaned, @"(?<=.)\+", "");

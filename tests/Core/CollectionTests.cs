@@ -1,0 +1,63 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using NORDEREN.Collections;
+using Xunit;
+
+namespace Tests.Core
+{
+    public class CollectionTests
+    {
+        [Fact]
+        public void IDictionary_Helfer()
+        {
+            IDictionary d = new Hashtable { { "Name", "alt" }, { "Ort", null } };
+            d.OverwriteNoCase("NAME", "neu");
+            d.Noverwrite("Name", null);
+            d.Coalesce("Ort", "Kiel");
+            d.Coalesce("Name", "nicht");
+            d.Overwrite("PLZ", 24103);
+            Assert.Equal("neu", d["Name"]);
+            Assert.Equal("Kiel", d["Ort"]);
+            Assert.Equal(24103m, d.Get<decimal>("PLZ"));
+            Assert.Equal(7, d.Get("Fehlt", 7));
+            Assert.Equal("a=1&b=2", new SortedList { { "a", 1 }, { "b", 2 } }.Concatenate());
+            var map = new Symmap<string, int>(new Dictionary<string, int> { { "eins", 1 }, { "zwei", 2 } });
+            Assert.Equal(2, map["zwei"]);
+            Assert.Equal("eins", map[1]);
+        }
+
+        [Fact]
+        public void IEnumerable_Helfer()
+        {
+            Assert.Equal("1,2,3", new[] { 1m, 2m, 3m }.Concatenate(","));
+            Assert.Equal("1,2;", new List<int> { 1, 2 }.Concatenate((i, letztes) => i + (letztes ? ";" : ",")));
+            Assert.Equal("x", "a,b,x,y".Split(',').ToDictionary2()["a"]);
+        }
+
+        public class Knoten : ITreeable<Knoten>, IEmpty, IComparable<Knoten>
+        {
+            public int ID, Eltern;
+            public string Text;
+            public bool IsParentOf(Knoten k) => k.Eltern == ID;
+            public bool IsEmpty() => string.IsNullOrEmpty(Text);
+            public int CompareTo(Knoten k) => ID.CompareTo(k.ID);
+        }
+
+        [Fact]
+        public void Baum_aufbauen_und_leere_Aeste_entfernen()
+        {
+            var wurzeln = Tree<Knoten>.Emerge(new List<Knoten> {
+                new Knoten { ID = 1, Text = "Wurzel" }, new Knoten { ID = 3, Eltern = 1, Text = "b" },
+                new Knoten { ID = 2, Eltern = 1 }, new Knoten { ID = 4, Eltern = 2 } });
+            var baum = Assert.Single(wurzeln);
+            Assert.False(baum.Strip());
+            Assert.Equal(new[] { 3, 1 }, baum.Select(k => k.ID));
+            Assert.Equal(new[] { 3, 1 }, ((IEnumerable)baum).Cast<Knoten>().Select(k => k.ID));
+            Assert.Throws<CollectionException>(() => Tree<Leer>.Emerge(new List<Leer> { new Leer() }));
+        }
+
+        public class Leer : IComparable<Leer> { public int CompareTo(Leer l) => 0; }
+    }
+}

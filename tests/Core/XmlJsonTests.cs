@@ -1,0 +1,51 @@
+using System.Collections.Specialized;
+using System.Xml;
+using Newtonsoft.Json.Linq;
+using NORDEREN.Collections;
+using NORDEREN.DB;
+using NORDEREN.Sys;
+using Xunit;
+
+namespace Tests.Core
+{
+    public class XmlJsonTests
+    {
+        [Fact]
+        public void XmlHelper_setzt_und_liest_Werte()
+        {
+            var doc = new XmlDocument();
+            doc.LoadXml("<Antrag><Beitrag>-12,50</Beitrag><Satz wert=\"\">3.5</Satz></Antrag>");
+            var h = new XmlHelper { XML = doc };
+            h.AddValue("/Antrag/Satz/@wert", "x");
+            h.AddValue("/Antrag/Beitrag", "-12,50");
+            Assert.Equal("x", h.GetValue("/Antrag/Satz/@wert").Value);
+            Assert.Equal(-12.5m, h.GetDecimal("/Antrag/Beitrag"));
+            Assert.Throws<NotFoundException>(() => h.AddValue("/Antrag/Fehlt/x", "1"));
+            var ld = new ListDictionary();
+            h.AddLD("/Antrag/Satz", ld, "Satz", "0.00");
+            Assert.Equal("3,50", ld["Satz"]);
+            Assert.Equal("<a>\r\n  <b>1</b>\r\n</a>".Replace("\r\n", System.Environment.NewLine), "<a><b>1</b></a>".PrettyPrint(true));
+            Assert.Equal("<Envelope>\r\n  <Wert>5</Wert>\r\n</Envelope>".Replace("\r\n", System.Environment.NewLine),
+                XmlHelper.RemoveAllNamespaces("<s:Envelope xmlns:s=\"urn:s\"><Wert xmlns=\"urn:w\">5</Wert></s:Envelope>"));
+        }
+
+        [Fact]
+        public void DataSet_aus_Xml_und_Wert_ueber_Pfad()
+        {
+            DataSetEx ds = "<Daten><Kunde><Name>Anna</Name><Adresse><Ort>Kiel</Ort></Adresse></Kunde></Daten>";
+            Assert.Equal("Anna", ds.Tables["Kunde"].Rows[0]["Name"]);
+            DataSetInsertHelper.AddValue(ds, "Kunde.Adresse.Ort", "Lübeck");
+            Assert.Equal("Lübeck", ds.Tables["Adresse"].Rows[0]["Ort"]);
+        }
+
+        [Fact]
+        public void Json_schreiben_und_ohne_Gross_Kleinschreibung_suchen()
+        {
+            Assert.Equal("{\"Name\":\"Anna\",\"Betrag\":1.5}", JsonHelper.Serialize(new { Name = "Anna", Betrag = 1.5m }));
+            var jo = JObject.Parse("{\"Kunde\":{\"Name\":\"Müller\",\"Orte\":[\"Kiel\"]}}");
+            Assert.Equal("Müller", (string)jo.SelectTokenNoCase("KUNDE.name"));
+            Assert.Equal("Kiel", (string)jo.SelectTokenNoCase("kunde.orte[0]"));
+            Assert.Null(jo.SelectTokenNoCase("kunde.fehlt"));
+        }
+    }
+}
