@@ -162,7 +162,7 @@ namespace SqlServerStandIn
                         try { Exec(s.Then, tx); }
                         catch (Signal g) when (g.Kind != "RETURN") { if (g.Kind == "BREAK") break; }
                     break;
-                case "ROUTINE": foreach (var q in tx.Routine(s.T)) Query(q, false); break;
+                case "ROUTINE": foreach (var q in new Tx(this, null, true).Routine(s.T)) Query(q, false); break;
                 default: Simple(s.T, tx); break;
             }
         }

@@ -151,7 +151,7 @@ namespace SqlServerStandIn
                 case "SET": return kind == "UPDATE" && !hasSet ? (hasSet = true) : kind == "MERGE";
                 case "INSERT": case "UPDATE": case "DELETE":
                     if (kind == "WITH" && !hasSel) return hasSel = true;
-                    return kind == "MERGE" || prev == "ON" || prev == "FOR";
+                    return kind == "MERGE" || prev == "FOR" || prev == "ON" && (kind == "CREATE" || kind == "ALTER");
                 case "WITH": return next != null && next.K == K.Group;
                 case "IF": return prev == "TABLE" || prev == "PROCEDURE" || prev == "PROC" || prev == "VIEW" || prev == "FUNCTION" || prev == "INDEX";
                 case "DROP": case "ALTER": return kind == "ALTER";
