@@ -45,7 +45,7 @@ skip-log-bin
 innodb_strict_mode=0
 innodb_buffer_pool_size=64M
 character-set-server=utf8mb4
-collation-server=utf8mb4_unicode_ci
+collation-server=utf8mb4_general_ci
 max_allowed_packet=256M
 EOF
 mariadb-install-db --defaults-file="$DBDIR/my.cnf" --user=root --auth-root-authentication-method=normal >"$DBDIR/install.log" 2>&1 \

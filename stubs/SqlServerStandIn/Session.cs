@@ -80,7 +80,7 @@ namespace SqlServerStandIn
                     inbox.Add((type, status, cur.ToArray())); cur.SetLength(0); first = true;
                 }
             }
-            catch (Exception) { inbox.Add((0, 0, null)); }
+            catch (Exception) { if (busy) KillQuery(); inbox.Add((0, 0, null)); }
         }
 
         void ReadFull(byte[] b, int n)
@@ -264,7 +264,7 @@ namespace SqlServerStandIn
                             break;
                         case 12: var p = prepared[Convert.ToInt32(ps[0].v)]; Batch(p.stmt, Params(ps.Skip(1), p.decl)); break;
                         case 15: prepared.Remove(Convert.ToInt32(ps[0].v)); break;
-                        case 0: Hints.Clear(); Query(Call(name, ps.Select(x => (x.n, TSql.Lit(x.v))).ToList()), false); break;
+                        case 0: Hints.Clear(); Query(Call(name.Substring(name.LastIndexOf('.') + 1).Trim('[', ']'), ps.Select(x => (x.n, TSql.Lit(x.v))).ToList()), false); break;
                         default: throw new NotSupportedException("RPC " + proc);
                     }
                 }
@@ -418,7 +418,9 @@ namespace SqlServerStandIn
             for (int i = 0; i < r.FieldCount; i++)
             {
                 var sr = schema.Rows[i]; var ft = r.GetFieldType(i); string name = r.GetName(i);
-                var c = new Col { Name = name.Contains("(") ? "" : name, Ident = sr["IsAutoIncrement"] is true, T = 0x26 };
+                // SQL Server leaves expressions, variables and literals unnamed
+                bool unnamed = name.Contains("(") || name.StartsWith("@") || name == "NULL" || decimal.TryParse(name, NumberStyles.Any, CultureInfo.InvariantCulture, out _);
+                var c = new Col { Name = unnamed ? "" : name, Ident = sr["IsAutoIncrement"] is true, T = 0x26 };
                 int size = sr["ColumnSize"] is DBNull ? -1 : Convert.ToInt32(sr["ColumnSize"]);
                 bool computed = sr["BaseColumnName"] is DBNull || (string)sr["BaseColumnName"] == "";
                 Func<object, object> conv = null;
