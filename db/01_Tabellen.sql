@@ -43,7 +43,7 @@ GO
 -- Customers and persons
 CREATE TABLE Kunden (ID numeric(18,0) PRIMARY KEY, Nummer varchar(50) NULL, Strasse varchar(200) NULL, Hausnummer varchar(20) NULL, Postleitzahl varchar(10) NULL,
   Ort varchar(100) NULL, Erstkontakt datetime NULL, Typ int NULL, Mitarbeiter numeric(18,0) NULL, Mitarbeiter2 numeric(18,0) NULL, Geburtsdatum date NULL,
-  Beruf varchar(100) NULL, SGIgnorieren bit NOT NULL DEFAULT 0);
+  Beruf varchar(100) NULL, SGIgnorieren bit NOT NULL DEFAULT 0, Person numeric(18,0) NULL);
 CREATE TABLE Person (ID numeric(18,0) PRIMARY KEY, Name varchar(100) NULL, Vorname varchar(100) NULL, PersonArt int NULL, Kunden numeric(18,0) NULL,
   Geburtsdatum datetime NULL, Beruf varchar(100) NULL);
 CREATE TABLE KundenPersonen (KundenID numeric(18,0) NOT NULL, PersonID numeric(18,0) NOT NULL);

@@ -363,7 +363,14 @@ namespace SqlServerStandIn
             for (int i = 0; i < L.Count; i++)
             {
                 var t = L[i]; string s;
-                if (t.K == K.Word && i + 1 < L.Count && L[i + 1].K == K.Group)
+                if (t.Is("WITH") && i + 1 < L.Count && L[i + 1].K == K.Group && L[i + 1].Kids.All(x => x.Is(",") || x.Is("NOLOCK") || x.Is("ROWLOCK") || x.Is("UPDLOCK") || x.Is("HOLDLOCK")))
+                { i++; continue; } // table hints
+                else if (t.Is("IN") && i + 1 < L.Count && L[i + 1].K == K.Group && L[i + 1].Kids.Count > 2 && L[i + 1].Kids[0].Is("SELECT") && L[i + 1].Kids[1].Is("TOP"))
+                {   // MariaDB takes no LIMIT in IN (…): TOP 1 as a scalar subquery (which may be correlated), others as a derived table
+                    var g = L[++i].Kids;
+                    s = g[2].S == "1" && (i < 2 || !L[i - 2].Is("NOT")) ? "= (" + R(g) + ")" : "IN (SELECT * FROM (" + R(g) + ") AS top_in)";
+                }
+                else if (t.K == K.Word && i + 1 < L.Count && L[i + 1].K == K.Group)
                 {
                     var args = TSql.Split(L[i + 1].Kids);
                     if ((t.Is("LEAD") || t.Is("LAG")) && args.Count == 3 && i + 3 < L.Count && L[i + 2].Is("OVER"))
