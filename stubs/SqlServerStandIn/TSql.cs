@@ -320,7 +320,7 @@ namespace SqlServerStandIn
                 case "SMALLMONEY": return "DECIMAL(10,4)";
                 case "FLOAT": return "DOUBLE";
                 case "REAL": return "FLOAT";
-                case "DATETIME": case "DATETIME2": case "SMALLDATETIME": return "DATETIME(3)";
+                case "DATETIME": case "DATETIME2": case "SMALLDATETIME": case "DATETIMEOFFSET": return "DATETIME(3)";
                 case "TIME": return "TIME(3)";
                 case "CHAR": case "NCHAR": return "CHAR(" + (n ?? "1") + ")";
                 case "VARCHAR": case "NVARCHAR": return max || int.Parse(n ?? "1") > 2000 ? "LONGTEXT" : "VARCHAR(" + (n ?? "1") + ")";
