@@ -42,6 +42,15 @@ namespace Tests
         [Fact]
         public void GetConnection2_gibt_die_Verbindung_der_Session_zurueck()
         {
+            // A request makes Mono switch this AppDomain to its web config for good, so the request
+            // runs in a domain of its own.
+            var domain = AppDomain.CreateDomain("Sitzung", null, AppDomain.CurrentDomain.SetupInformation);
+            try { domain.DoCallBack(SessionVerbindung); }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        static void SessionVerbindung()
+        {
             // Reads the trace settings before the request exists: Mono's web config cannot map
             // the paths of a request made outside a hosted application.
             Assert.NotNull(System.Diagnostics.Trace.Listeners);
