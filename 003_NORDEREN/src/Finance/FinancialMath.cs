@@ -116,12 +116,12 @@ namespace NORDEREN.Finance
             // Maximum total contributions over the term. With dynamics, this is the geometric sum
             // of the increasing premiums.
             decimal Maxkosten = Beitrag * LZ / ZInt;
-            if (Dynamik != decimal.Zero) Maxkosten = DInt * Beitrag * (pow(Dynamik / 100 + 1, ZInt * LZ / DInt) - 1) / (Dynamik / 100);
+            if (Dynamik != decimal.Zero) Maxkosten = (decimal)DInt / ZInt * Beitrag * (pow(Dynamik / 100 + 1, LZ / DInt) - 1) / (Dynamik / 100);
             int j = 1, k = 1;
-            decimal Of = Beitrag, Kapital = Beitrag, Kt, Pm, Pn, Kv, Kn;
+            decimal Of = Beitrag, Kapital, Kt, Pm, Pn, Kv, Kn;
             // Half of the first payment goes to costs.
             Kv = Kt = Of / 2;
-            Kn = Of - Kv;
+            Kapital = Kn = Of - Kv;
             Pm = 1.0M + (Rendite / 100);
             // Converts the yearly rate into a factor for one payment interval of ZInt months.
             Pn = pow(Pm, (decimal)ZInt / 12.0M);
@@ -129,8 +129,9 @@ namespace NORDEREN.Finance
             while ((j * ZInt) < LZ)
             {
                 j++;
-                // k is the number of completed premium increases by payment j.
-                k = (int)Math.Floor(((decimal)j) * ((decimal)ZInt) / DInt);
+                // k is the number of premium increases completed when payment j falls due, (j - 1) * ZInt
+                // months after the first.
+                k = (int)Math.Floor(((decimal)(j - 1)) * ((decimal)ZInt) / DInt);
                 Of = Beitrag * pow(1 + Dynamik / 100, k);
                 // Until costs reach 4 % of Maxkosten, half of each payment goes to costs. After
                 // that, only Kostenanteil % does.

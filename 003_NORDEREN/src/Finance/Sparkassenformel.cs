@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 #pragma warning disable CS3001 
 #pragma warning disable CS3002 
@@ -56,7 +58,7 @@ namespace NORDEREN.Finance
 			// Beide gleich - null Zinssatz
 			if (_Endkapital == _Anfangskapital) _Zinssatz = 0.0;
 			// Laufzeit gleich null, Zinssatz +∞ oder -∞
-			else if (_Laufzeit == 0.0) _Zinssatz = Double.PositiveInfinity * Math.Sign(_Anfangskapital - _Endkapital);
+			else if (_Laufzeit == 0.0) _Zinssatz = Double.PositiveInfinity * Math.Sign(_Endkapital - _Anfangskapital);
 			// Newtonsches Verfahren für nichttriviale Probleme
 			else
 			{
@@ -124,11 +126,12 @@ namespace NORDEREN.Finance
 		}
 
 		/// <summary>
-		/// Only the requested target is recomputed. All other fields are treated as inputs.
+		/// Only the requested target is recomputed, and only when it is not one of the last four
+		/// properties set. All other fields are treated as inputs.
 		/// </summary>
 		protected virtual void Calculate(BerechnungsZiel Modus)
 		{
-			if (!dirty) return;
+			if (!dirty || Vorgaben.Skip(Vorgaben.Count - 4).Contains(Modus)) return;
 			switch (Modus)
 			{
 				case BerechnungsZiel.Anfangskapital: CalculateAnfangskapital(); break;
@@ -145,14 +148,14 @@ namespace NORDEREN.Finance
 			get { Calculate(BerechnungsZiel.Anfangskapital); return _Anfangskapital; }
 			// Setters mark the object dirty only on an actual change, so repeated reads reuse the
 			// result.
-			set { if (_Anfangskapital != value) { _Anfangskapital = value; dirty = true; } }
+			set { Vorgabe(BerechnungsZiel.Anfangskapital); if (_Anfangskapital != value) { _Anfangskapital = value; dirty = true; } }
 		}
 		decimal _Anfangskapital = 0M;
 
 		public decimal Rate
 		{
 			get { Calculate(BerechnungsZiel.Rate); return _Rate; }
-			set { if (_Rate != value) { _Rate = value; dirty = true; } }
+			set { Vorgabe(BerechnungsZiel.Rate); if (_Rate != value) { _Rate = value; dirty = true; } }
 		}
 		decimal _Rate = 0M;
 	
@@ -164,7 +167,7 @@ namespace NORDEREN.Finance
 		public double Zinssatz
 		{
 			get { Calculate(BerechnungsZiel.Zinssatz); return _Zinssatz; }
-			set { if (_Zinssatz != value) { _Zinssatz = value;  dirty = true; } }
+			set { Vorgabe(BerechnungsZiel.Zinssatz); if (_Zinssatz != value) { _Zinssatz = value;  dirty = true; } }
 		}
 		/// <summary>
 		/// Hilfsvariable, schöner zu lesen als dauernd 1.0+_Zinssatz/100
@@ -182,7 +185,7 @@ namespace NORDEREN.Finance
 		public decimal Endkapital
 		{
 			get { Calculate(BerechnungsZiel.Endkapital); return _Endkapital; }
-			set { if (_Endkapital != value) { _Endkapital = value; dirty = true; } }
+			set { Vorgabe(BerechnungsZiel.Endkapital); if (_Endkapital != value) { _Endkapital = value; dirty = true; } }
 		}
 
 		double _Laufzeit=0.0;
@@ -192,13 +195,18 @@ namespace NORDEREN.Finance
 		public double Laufzeit
 		{
 			get { Calculate(BerechnungsZiel.Laufzeit); return _Laufzeit; }
-			set { if (_Laufzeit != value) { _Laufzeit = value; dirty = true; } }
+			set { Vorgabe(BerechnungsZiel.Laufzeit); if (_Laufzeit != value) { _Laufzeit = value; dirty = true; } }
 		}
 		#endregion
 		/// <summary>
 		/// Die Formel berechnet nach dirty-Pattern
 		/// </summary>
 		protected bool dirty = false;
+		/// <summary>
+		/// The properties set, the one set last at the end
+		/// </summary>
+		readonly List<BerechnungsZiel> Vorgaben = new List<BerechnungsZiel>();
+		void Vorgabe(BerechnungsZiel Ziel) { Vorgaben.Remove(Ziel); Vorgaben.Add(Ziel); }
 		protected enum BerechnungsZiel { Anfangskapital, Rate, Zinssatz, Endkapital, Laufzeit };
 
 		public Sparkassenformel()

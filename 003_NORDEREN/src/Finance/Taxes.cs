@@ -38,9 +38,9 @@ namespace NORDEREN.Finance
         /// <returns>Einkommensteuer in €</returns>
         public static double EkSt(int Jahr, double Betrag, bool Gemeinsam)
         {
-            // Years after the current calendar year have no table and are extrapolated from past
+            // Years after the current calendar year that have no table are extrapolated from past
             // years instead.
-            if (Jahr > DateTime.Now.Year) return EkStFuture(Jahr, Betrag, Gemeinsam);
+            if (Jahr > DateTime.Now.Year && !Jahre.ContainsKey(Jahr)) return EkStFuture(Jahr, Betrag, Gemeinsam);
             else if (Jahr < -2500000)
                 return 0.0;
             // Snaps the year to the nearest year present in Jahre, so 1990 is computed with the
@@ -112,8 +112,9 @@ namespace NORDEREN.Finance
 			double SXX = X.Sum(x=>x*x);
 			double rn = n;
 			// Least-squares slope over (year, tax) pairs. ch is the intercept, and the result is
-			// the fitted line at Jahr. The forecast is not floored to whole euros.
-			double om = (rn * SXY - SX * SY) / (rn * SXX - SX * SX);
+			// the fitted line at Jahr; a single past year gives slope 0. The forecast is not floored
+			// to whole euros.
+			double om = n > 1 ? (rn * SXY - SX * SY) / (rn * SXX - SX * SX) : 0;
 			double ch = (SY - om * SX)/rn;
 			double res = om * Jahr + ch;
 			return res;
@@ -164,21 +165,21 @@ namespace NORDEREN.Finance
         								new List<Zone>(){
         								    new Zone(){ sup=  8004, Formel="0"}, 
         									new Zone(){ sup=13469, Formel="(912.17 * ((Betrag - 8004) / 10000) + 1400) * ((Betrag - 8004) / 10000)"}, 
-        									new Zone(){ sup=52551, Formel="(228.74 * ((Betrag - 13469) / 10000) + 2397) * ((Betrag - 13469) / 10000) + 1038"}, 
-        									new Zone(){ sup=250400, Formel="0.42 * Betrag - 8172"}, 
+        									new Zone(){ sup=52881, Formel="(228.74 * ((Betrag - 13469) / 10000) + 2397) * ((Betrag - 13469) / 10000) + 1038"}, 
+        									new Zone(){ sup=250730, Formel="0.42 * Betrag - 8172"}, 
         									new Zone(){ sup=UInt32.MaxValue, Formel="0.45 * Betrag - 15694"}} }, { 2011, 
         									new List<Zone>(){
         									    new Zone(){ sup=  8004, Formel="0"}, 
         										new Zone(){ sup=13469, Formel="(912.17 * ((Betrag - 8004) / 10000) + 1400) * ((Betrag - 8004) / 10000)"}, 
-        										new Zone(){ sup=52551, Formel="(228.74 * ((Betrag - 13469) / 10000) + 2397) * ((Betrag - 13469) / 10000) + 1038"}, 
-        										new Zone(){ sup=250730, Formel="0.42 * Betrag - 8196"}, 
-        										new Zone(){ sup=UInt32.MaxValue, Formel="0.45 * Betrag - 15718"}} }, { 2012, 
+        										new Zone(){ sup=52881, Formel="(228.74 * ((Betrag - 13469) / 10000) + 2397) * ((Betrag - 13469) / 10000) + 1038"}, 
+        										new Zone(){ sup=250730, Formel="0.42 * Betrag - 8172"}, 
+        										new Zone(){ sup=UInt32.MaxValue, Formel="0.45 * Betrag - 15694"}} }, { 2012, 
         										new List<Zone>(){
         										    new Zone(){ sup=  8004, Formel="0"}, 
         											new Zone(){ sup=13469, Formel="(912.17 * ((Betrag - 8004) / 10000) + 1400) * ((Betrag - 8004) / 10000)"}, 
-        											new Zone(){ sup=52551, Formel="(228.74 * ((Betrag - 13469) / 10000) + 2397) * ((Betrag - 13469) / 10000) + 1038"}, 
-        											new Zone(){ sup=250730, Formel="0.42 * Betrag - 8196"}, 
-        											new Zone(){ sup=UInt32.MaxValue, Formel="0.45 * Betrag - 15718"}} }, { 2013, 
+        											new Zone(){ sup=52881, Formel="(228.74 * ((Betrag - 13469) / 10000) + 2397) * ((Betrag - 13469) / 10000) + 1038"}, 
+        											new Zone(){ sup=250730, Formel="0.42 * Betrag - 8172"}, 
+        											new Zone(){ sup=UInt32.MaxValue, Formel="0.45 * Betrag - 15694"}} }, { 2013, 
         											new List<Zone>(){
         											    new Zone(){ sup=  8130, Formel="0"}, 
         												new Zone(){ sup=13469, Formel="(933.70 * ((Betrag - 8130) / 10000) + 1400) * ((Betrag - 8130) / 10000)"}, 

@@ -93,9 +93,9 @@ namespace NORDEREN.Mathematik
             PolyFit.Regression reg = new PolyFit.Regression();
             reg.Degree = MaxGrad;
             for (int i = 0; i < s.Koordinaten.Count; i++) reg.XYAdd(s.Koordinaten[i].X, s.Koordinaten[i].Y);
-            // The array has Degree entries, so coefficients 0 to Degree-1 are taken.
-            double[] koeff = new double[reg.Degree];
-            for (int i = 0; i < reg.Degree; i++)
+            // The array has Degree + 1 entries, for the coefficients of x^0 to x^Degree.
+            double[] koeff = new double[reg.Degree + 1];
+            for (int i = 0; i <= reg.Degree; i++)
             {
                 double k = reg.get_Coeff(i);
                 if (Math.Abs(k) > 1E-12) koeff[i] = k;
@@ -202,7 +202,7 @@ namespace NORDEREN.Mathematik
                     Diffs.Insert(~idx, c);
                     Misses++;
                 }
-                else Hits++;
+                else { Hits++; c.erg = Diffs[idx].erg; }
                 Diff1 = c.erg;
                 c = new Diff();
                 c.idx0 = idx0;
@@ -214,7 +214,7 @@ namespace NORDEREN.Mathematik
                     Diffs.Insert(~idx, c);
                     Misses++;
                 }
-                else Hits++;
+                else { Hits++; c.erg = Diffs[idx].erg; }
                 Diff2 = c.erg;
                 return (Diff1 - Diff2) / (Koordinaten[idx1].X - Koordinaten[idx0].X);
             }
