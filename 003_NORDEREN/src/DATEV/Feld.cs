@@ -40,6 +40,8 @@ namespace NORDEREN.DATEV
         { if (v == null) if(Typ==DatevTyp.Text) return "\"\""; else return ""; 
           // For example, Betrag with 12.5 gives "12,50" under a German culture, and Datum with 3
           // July gives "0307".
+          // Text is quoted like the empty text above, with inner quotes doubled: Meier; "GmbH" gives "Meier; ""GmbH""".
+          if (Typ == DatevTyp.Text) return "\"" + v.ToString().Replace("\"", "\"\"") + "\"";
           return string.Format("{0:" + TypFormate[Typ] + "}", v); 
         }
 
