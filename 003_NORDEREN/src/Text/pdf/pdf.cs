@@ -465,7 +465,7 @@ namespace NORDEREN.Text.pdf
                                 return m.ToArray();
                             }
                         }
-                        while (args[i].Length == 0);
+                        while (args[i] == null || args[i].Length == 0);
                         if (i < args.Length)
                         {
                             reader = new PdfReader(args[i]);
@@ -517,7 +517,7 @@ namespace NORDEREN.Text.pdf
                         Chunk c = p.Chunks[0];
                         if (c != null)
                         {
-                            c.Font.Color = BaseColor.RED;
+                            c.Font.Color = BaseColor.Red;
                         }
                         pdfDoc.Add(p);
                     }
@@ -639,8 +639,8 @@ namespace NORDEREN.Text.pdf
 
         private static (float x, float y) CalcPaginationsPosition(Rectangle rectangle, PaginationsPositionen paginationsPosition, System.Drawing.Rectangle padding = default)
         {
-            // System.Drawing.Rectangle(20, 20, 20, 20) has Left = Top = 20 but Right = Bottom =
-            // 40, because Right is X + Width and Bottom is Y + Height.
+            // The padding's X, Y, Width and Height are the distances from the left, top, right
+            // and bottom edges.
             if (padding == default)
                 padding = new System.Drawing.Rectangle(20, 20, 20, 20);
 
@@ -651,17 +651,17 @@ namespace NORDEREN.Text.pdf
 
             // Oben wins over Unten, and Links over Mitte over Rechts. A missing vertical or
             // horizontal flag leaves that coordinate at 0. With the default padding on A4 (595 x
-            // 842): Unten|Rechts gives (555, 40), Oben|Mitte gives (317.5, 822).
+            // 842): Unten|Rechts gives (575, 20), Oben|Mitte gives (297.5, 822).
             if (paginationsPosition.HasFlag(PaginationsPositionen.Oben))
                 y = t - padding.Top;
             else if (paginationsPosition.HasFlag(PaginationsPositionen.Unten))
-                y = padding.Bottom;
+                y = padding.Height;
             if (paginationsPosition.HasFlag(PaginationsPositionen.Links))
                 x = padding.Left;
             else if (paginationsPosition.HasFlag(PaginationsPositionen.Mitte))
-                x = (r / 2) + padding.Right - padding.Left;
+                x = (r / 2) + padding.Width - padding.Left;
             else if (paginationsPosition.HasFlag(PaginationsPositionen.Rechts))
-                x = r - padding.Right;
+                x = r - padding.Width;
 
             return (x, y);
         }
@@ -697,13 +697,13 @@ namespace NORDEREN.Text.pdf
                     for (int i2 = 1; i2 <= reader.NumberOfPages; ++i2)
                     {
                         var dict = reader.GetPageN(i2);
-                        var resources = (PdfDictionary)dict.Get(PdfName.RESOURCES);
+                        var resources = (PdfDictionary)dict.Get(PdfName.Resources);
                         var noFontsOrImages = true;
                         // A page without a resources dictionary counts as having no fonts or
                         // images and is dropped.
                         if (resources != null)
                         {
-                            noFontsOrImages = (resources.Get(PdfName.FONT) == null && resources.Get(PdfName.XOBJECT) == null);
+                            noFontsOrImages = (resources.Get(PdfName.Font) == null && resources.Get(PdfName.Xobject) == null);
                         }
 
                         Console.WriteLine(i2 + " noFontsOrImages " + noFontsOrImages);
