@@ -11,14 +11,16 @@ namespace Tests
     /// <summary>Makes small test PDFs with the library and reads their text back.</summary>
     static class PdfHilfe
     {
-        /// <summary>One A4 page per text; a page text of null leaves the page blank.</summary>
+        /// <summary>One page (A4 unless given) per text; a page text of null leaves the page blank.</summary>
         public static byte[] Dokument(params string[] seiten) => Dokument(null, seiten);
 
-        public static byte[] Dokument(Action<PdfWriter> vorbereiten, params string[] seiten)
+        public static byte[] Dokument(Action<PdfWriter> vorbereiten, params string[] seiten) => Dokument(PageSize.A4, vorbereiten, seiten);
+
+        public static byte[] Dokument(Rectangle format, Action<PdfWriter> vorbereiten, params string[] seiten)
         {
             using (var m = new MemoryStream())
             {
-                var doc = new Document(PageSize.A4);
+                var doc = new Document(format);
                 var w = PdfWriter.GetInstance(doc, m);
                 vorbereiten?.Invoke(w);
                 doc.Open();

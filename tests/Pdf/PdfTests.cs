@@ -25,23 +25,25 @@ namespace Tests
             var positionen = Path.GetTempFileName();
             File.WriteAllLines(positionen, new[] {
                 "-- Kommentar",
-                "Name;1;100;700",
-                "\"Datum: \"Datum;1;100;680;200;12;;;Date",
-                "Betrag;1;300;660;-100;12;Helvetica;;Currency",
-                "Linie;1;50;650",
+                "Name;1;100;500",
+                "\"Datum: \"Datum;1;100;480;200;12;;;Date",
+                "Betrag;1;250;460;-100;12;Helvetica;;Currency",
+                "Linie;1;50;450",
                 "TABELLE Posten;1;100;30;25;20",
                 "Text;1;100;0;1000;10;;true",
                 "ENDE TABELLE",
-                "\"Seite zwei\";2;100;700",
+                "\"Seite zwei\";2;100;500",
             });
             var posten = new DataTable();
             posten.Columns.Add("Text");
             foreach (var t in new[] { "P1", "P2", "P3", "P4" }) posten.Rows.Add(t);
             var data = new ListDictionary { { "Name", "Anna Muster" }, { "Datum", new DateTime(2024, 2, 1) }, { "Betrag", 1234.56m }, { "Posten", posten } };
 
-            var ergebnis = new Pdf(Dokument("Vorlage"), positionen, data).printout();
+            var ergebnis = new Pdf(Dokument(PageSize.A5, null, "Vorlage"), positionen, data).printout();
 
-            Assert.Equal(2, new PdfReader(ergebnis).NumberOfPages);
+            var r = new PdfReader(ergebnis);
+            Assert.Equal(2, r.NumberOfPages);
+            Assert.Equal((420f, 595f, 420f, 595f), (r.GetPageSize(1).Width, r.GetPageSize(1).Height, r.GetPageSize(2).Width, r.GetPageSize(2).Height));
             var s1 = Text(ergebnis, 1);
             foreach (var t in new[] { "Vorlage|", "Anna Muster|", "Datum: 01.02.2024|", "1.234,56 €|", "P1|", "P2|", "P3|" })
                 Assert.Contains(t, s1);

@@ -74,13 +74,13 @@ namespace NORDEREN.Text.pdf
                     using (Document doc = new Document(Landscape ? PageSize.A4.Rotate() : PageSize.A4))
                     {
                         PdfWriter writer = PdfWriter.GetInstance(doc, memoryStream);
-                        doc.Open();
-                        PdfContentByte cb = writer.DirectContent;
-                        doc.NewPage();
                         // Only page 1 of the template is used. The output page takes that page's
                         // size and rotation, so the Landscape choice only affects the document's
                         // initial size.
                         doc.SetPageSize(pr.GetPageSizeWithRotation(1));
+                        doc.Open();
+                        PdfContentByte cb = writer.DirectContent;
+                        doc.NewPage();
                         cb.AddTemplate(writer.GetImportedPage(pr, 1), 0, 0);
 
                         // pdfseite draws the data over the imported template page. It must run
