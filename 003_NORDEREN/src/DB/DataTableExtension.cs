@@ -101,11 +101,11 @@ namespace NORDEREN.DB {
 		/// <typeparam name="T">Welcher Datentyp soll der Schlüssel werden</typeparam>
 		/// <typeparam name="U">Welcher Datentyp soll der Wert werden</typeparam>
 		/// <param name="dt">Beliebige DataTable</param>
-		/// <param name="col1">Die erste Spalte die kopiert werden soll</param>
-		/// <param name="col2">Die zweite Spalte die kopiert werden soll</param>
+		/// <param name="c0">Die erste Spalte die kopiert werden soll</param>
+		/// <param name="c1">Die zweite Spalte die kopiert werden soll</param>
 		/// <returns>Alle Werte aus der Spalte ind eine typisierte Liste.</returns>
-		public static Dictionary<T, U> AsDictionary<T, U>(this DataTable dt, int col1, int col2) =>
-			AsDictionary<T, U>(dt, dt.Columns[col1], dt.Columns[col2], false);
+		public static Dictionary<T, U> AsDictionary<T, U>(this DataTable dt, int c0, int c1) =>
+			AsDictionary<T, U>(dt, dt.Columns[c0], dt.Columns[c1], false);
 		/// <summary>
 		/// Konvertiert zwei <see cref="DataColumn"/> aus der Datatable in in eine typisierte <see cref="Dictionary{TKey, TValue}"/> Liste
 		/// </summary>
@@ -158,9 +158,10 @@ namespace NORDEREN.DB {
 
 		/// <summary>
 		/// Timeout is in seconds, as SqlBulkCopy.BulkCopyTimeout expects, and 0 means no limit.
-		/// Only a SqlConnection is handled.
+		/// Only a SqlConnection is handled. CheckConstraints makes the server check the target's
+		/// constraints while copying.
 		/// </summary>
-		public static async Task BulkInsertAsync(this DataTable dt, DbConnection Connection, string TableName, DbTransaction t, int Timeout, Dictionary<string, string> Mapping = null, bool MappingUmdrehen = false) {
+		public static async Task BulkInsertAsync(this DataTable dt, DbConnection Connection, string TableName, DbTransaction t, int Timeout = 60, Dictionary<string, string> Mapping = null, bool MappingUmdrehen = false, bool CheckConstraints = false) {
 
 			// A null or empty mapping maps every column to the destination column of the same
 			// name. An empty dictionary from the caller is filled in place and keeps those entries
@@ -180,7 +181,7 @@ namespace NORDEREN.DB {
 				if (t != null && !(t is SqlTransaction))
 					throw new ArgumentException("Transaktion muss zum gleichen DataProvider gehören, wie die Connection, du Hirni (in diesem Fall SqlTransaction)!", nameof(t));
 
-				using (SqlBulkCopy bc = new SqlBulkCopy((SqlConnection)Connection, SqlBulkCopyOptions.Default, (SqlTransaction)t)) {
+				using (SqlBulkCopy bc = new SqlBulkCopy((SqlConnection)Connection, CheckConstraints ? SqlBulkCopyOptions.CheckConstraints : SqlBulkCopyOptions.Default, (SqlTransaction)t)) {
 					bc.BulkCopyTimeout = Timeout;
 					// ColumnMappings.Add takes (source, destination). By default keys are
 					// DataTable columns and values are server columns; MappingUmdrehen swaps the
@@ -280,34 +281,28 @@ namespace NORDEREN.DB {
 			// lowercased before comparing.
 			if (AllowedColumns != null)
 				AllowedColumns = AllowedColumns.Select(s => s.ToLowerInvariant()).ToArray();
+			var Spalten = dt.Columns.Cast<DataColumn>()
+				.Where(c => AllowedColumns == null || AllowedColumns.Contains(c.ColumnName.ToLowerInvariant())).ToList();
 			// A null Header writes the column names; an empty string writes no header line; any
 			// other text is written as given.
-			if (Header == null) {
-				for (int j = 0; j < dt.Columns.Count - 1; j++)
-					if (AllowedColumns == null || AllowedColumns.Contains(dt.Columns[j].ColumnName.ToLowerInvariant()))
-						Writer.Write(dt.Columns[j].ColumnName + ";");
-				Writer.WriteLine(dt.Columns[dt.Columns.Count - 1].ColumnName);
-			} else if (!string.IsNullOrEmpty(Header))
+			if (Header == null)
+				Writer.WriteLine(string.Join(";", Spalten.Select(c => c.ColumnName)));
+			else if (!string.IsNullOrEmpty(Header))
 				Writer.WriteLine(Header);
 			for (int i = 0; i < dt.Rows.Count; i++) {
 				if (AllowRow == null || AllowRow(dt.Rows[i])) {
-					for (int j = 0; j < dt.Columns.Count; j++)
-						if (AllowedColumns == null || AllowedColumns.Contains(dt.Columns[j].ColumnName.ToLowerInvariant())) {
-							string Val = "";
-							// A DBNull cell prints as an empty string, because DBNull.ToString
-							// returns "".
-							if (dt.Rows[i][j] != null)
-								Val = dt.Rows[i][j].ToString();
-							// Only string columns are wrapped, and embedded double quotes are
-							// doubled, e.g. a"b becomes "a""b". Numbers and dates are written bare
-							// with the current culture.
-							if (dt.Columns[j].DataType == typeof(string))
-								Val = Textmarker + Val.Replace("\"", "\"\"") + Textmarker;
-							if (j < dt.Columns.Count - 1)
-								Val += ";";
-							Writer.Write(Val);
-						}
-					Writer.WriteLine();
+					DataRow row = dt.Rows[i];
+					Writer.WriteLine(string.Join(";", Spalten.Select(c => {
+						// A DBNull cell prints as an empty string, because DBNull.ToString
+						// returns "".
+						string Val = row[c]?.ToString() ?? "";
+						// Only string columns are wrapped, and embedded double quotes are
+						// doubled, e.g. a"b becomes "a""b". Numbers and dates are written bare
+						// with the current culture.
+						if (c.DataType == typeof(string))
+							Val = Textmarker + Val.Replace("\"", "\"\"") + Textmarker;
+						return Val;
+					})));
 				}
 			}
 			Writer.Flush();
