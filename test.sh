@@ -5,6 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 APT_PACKAGES="mono-complete locales mariadb-server"
+APT_PACKAGES="mono-complete locales libtidy5deb1"
 
 if [ "${1:-}" != "--inner" ]; then
     missing=""
