@@ -777,6 +777,7 @@ namespace DMS
     [Flags]
     public enum Dokumenttyp
     {
+           Unknown = 0,
            Personalausweis = 0x1,
            Datenschutzerklaerung = 0x2,
            Maklervollmacht = 0x4,

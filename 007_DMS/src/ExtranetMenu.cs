@@ -2,10 +2,8 @@ using System;
 using System.Data.Common;
 using System.Data;
 
-using BJ;
 using NORDEREN.Collections;
 using NORDEREN.DB;
-using Converters;
 using Allgemein.Verbindung;
 
 

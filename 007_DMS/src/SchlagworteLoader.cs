@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data;
 using System.Linq;
-using BJ;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 using Allgemein.Verbindung;
