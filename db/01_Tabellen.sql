@@ -130,6 +130,10 @@ CREATE TABLE DMS_Schlagwort (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Schlagw
 CREATE TABLE DMS_SecCom (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, EMail nvarchar(200) NULL, GUID uniqueidentifier NOT NULL, Key_MFA varbinary(max) NULL,
   Salt nvarchar(200) NULL, TTL datetime NULL);
 CREATE TABLE ExtranetMenue (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Extranet numeric(18,0) NULL, Menue numeric(18,0) NULL);
+-- the relations the DMS itself makes: keywords, extranet menus, secure delivery
+INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('Schlagwort', 'Schlagwort', 'DMS_Schlagwort', 0);
+INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('DOKMENUE', 'Extranet-Menü', 'ExtranetMenue', 0);
+INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('DMS_SecCom', 'Sichere Kommunikation', 'DMS_SecCom', 0);
 GO
 -- Logging (NORDEREN DBLogger)
 CREATE TABLE TRLog (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Task int NOT NULL, Zeit datetime NULL, Text nvarchar(max) NULL, AuthUser nvarchar(200) NULL,

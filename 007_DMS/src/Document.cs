@@ -186,6 +186,7 @@ namespace DMS
 
                     using (var con = Allgemein.Verbindung.ConnectionManager.GetConnection())
                         content = con.Retrieve<byte[]>(stm, "@ID", DocumentID);
+                    Documents.Decompress(this);
                 }
                 return content;
             }
@@ -196,7 +197,7 @@ namespace DMS
         {
             get;
             set;
-        }
+        } = Guid.NewGuid();
 
 
         /// <summary>

@@ -140,12 +140,12 @@ namespace DMS
                             case Categories.Month:
                                    // Subtracting (day of month - 1) days gives the first day of
                                    // the month. For example, the 15th minus 14 days is the 1st.
-                                   sql = string.Format("SELECT CAST(DATEADD(d, -DATEPART(DAY, Updatedatum)+1, Updatedatum) as Date) As Datum, COUNT(ID) As Number, SUM(Size) As Size, AVG(Size) As Avg FROM DMS_DokumentV {0}GROUP BY CAST(DATEADD(d, -DATEPART(DAY, Updatedatum)+1, Updatedatum) as Date) ORDER BY 1", where);
+                                   sql = string.Format("SELECT CAST(DATEADD(d, -DATEPART(DAY, Updatedatum)+1, Updatedatum) as Date) As Datum, COUNT(ID) As Number, SUM(Size) As Size, AVG(Size) As Avg FROM DMS_DokumentV {0} GROUP BY CAST(DATEADD(d, -DATEPART(DAY, Updatedatum)+1, Updatedatum) as Date) ORDER BY 1", where);
                                    break;
                             case Categories.DayOfYear:
                                    return getDocumentsByX("DayOfYear", Value);
                             case Categories.Day:
-                                   sql = string.Format("SELECT CAST(Updatedatum as Date) As Datum, COUNT(ID) As Number, SUM(Size) As Size, AVG(Size) As Avg FROM DMS_DokumentV {0}GROUP BY CAST(Updatedatum as Date) ORDER BY 1", where);
+                                   sql = string.Format("SELECT CAST(Updatedatum as Date) As Datum, COUNT(ID) As Number, SUM(Size) As Size, AVG(Size) As Avg FROM DMS_DokumentV {0} GROUP BY CAST(Updatedatum as Date) ORDER BY 1", where);
                                    break;
                             case Categories.Week:
                                    return getDocumentsByX("Week", Value);
@@ -372,12 +372,17 @@ namespace DMS
                             if (IncludeContent)
                             {
                                    doc.Content = (byte[])row["Content"];
-                                   if ("ZIP" == doc.Komprimierungstyp)
-                                          Extract(doc, new GZipStream(new MemoryStream(doc.Content), CompressionMode.Decompress));
-                                   if ("DFL" == doc.Komprimierungstyp)
-                                          Extract(doc, new DeflateStream(new MemoryStream(doc.Content), CompressionMode.Decompress));
+                                   Decompress(doc);
                             }
                      }
+              }
+
+              internal static void Decompress(Document doc)
+              {
+                     if ("ZIP" == doc.Komprimierungstyp)
+                            Extract(doc, new GZipStream(new MemoryStream(doc.Content), CompressionMode.Decompress));
+                     if ("DFL" == doc.Komprimierungstyp)
+                            Extract(doc, new DeflateStream(new MemoryStream(doc.Content), CompressionMode.Decompress));
               }
 
               /// <summary>
@@ -411,7 +416,7 @@ namespace DMS
                             if (!string.IsNullOrWhiteSpace(kv.Key) && kv.Value != null && kv.Value.Count > 0)
                             {
                                    var name = "@Rel" + (args.Count / 2);
-                                   where += " AND (Relation=" + name + " AND Pointer IN (" + kv.Value.Concatenate(",") + "))";
+                                   where += " OR (Relation=" + name + " AND Pointer IN (" + kv.Value.Concatenate(",") + "))";
                                    args.Add(name);
                                    args.Add(kv.Key);
                             }
@@ -422,7 +427,7 @@ namespace DMS
                             return new List<decimal>();
                      else
                      {
-                            where = "SELECT Dokument, Relation FROM DMS_Relation WHERE 1=1" + where;
+                            where = "SELECT Dokument, Relation FROM DMS_Relation WHERE 1=0" + where;
                             using(var con = GetConnectionS())
                             {
                                    // The result holds one ID per relation row, so duplicates are
@@ -617,14 +622,13 @@ namespace DMS
                                    // save.
                                    if (doc.CanSave != null && !doc.CanSave(ID))
                                           return;
-                                   // Compression runs after the hash lookup, so Hash must describe
-                                   // the content before compression.
-                                   DoCompression(doc);
+                                   // Hash describes the content before compression; the compressed
+                                   // bytes go only into the database.
                                    using (var cmd = con.CreateCommand())
                                    {
                                           cmd.AddParameters(
                                                  "@Bezeichnung", doc.Documentname,
-                                                 "@Content", doc.Content,
+                                                 "@Content", DoCompression(doc),
                                                  "@Kommentar", doc.Comment,
                                                  "@Username", doc.Username,
                                                  "@Hash", doc.Hash,
@@ -644,7 +648,7 @@ namespace DMS
                                           }
                                           else
                                           {
-                                                 cmd.CommandText = "UPDATE DMS_Dokument SET Updatedatum=Getdate(), Content=@Content,  Username=@Username, Hash=@Hash, Mimetyp=@Mimetyp, HatLogo=@L, HatAdresse = @A, HatKopf=@K, Signiert=@Signiert, Komprimierungstyp=@Komprimierungstyp, Kennzeichen=@Kz WHERE ID = @DokID";
+                                                 cmd.CommandText = "UPDATE DMS_Dokument SET Updatedatum=Getdate(), Bezeichnung=@Bezeichnung, Kommentar=@Kommentar, Content=@Content,  Username=@Username, Hash=@Hash, Mimetyp=@Mimetyp, HatLogo=@L, HatAdresse = @A, HatKopf=@K, Signiert=@Signiert, Komprimierungstyp=@Komprimierungstyp, Kennzeichen=@Kz WHERE ID = @DokID";
                                                  cmd.AddParameters("@DokID", ID);
                                                  cmd.ExecuteNonQueryEx();
                                           }
@@ -665,7 +669,7 @@ namespace DMS
                                    doc.Details[loader].AddRange(loader.Load(doc));
               }
 
-              private static void DoCompression(Document doc)
+              private static byte[] DoCompression(Document doc)
               {
                      // The compression stream must be closed before ToArray, so the final block is
                      // flushed into mem.
@@ -687,9 +691,10 @@ namespace DMS
                             {
                                    strm.Write(doc.Content, 0, doc.Content.Length);
                                    strm.Close();
-                                   doc.Content = mem.ToArray();
+                                   return mem.ToArray();
                             }
                      }
+                     return doc.Content;
               }
 
               public enum Categories
@@ -738,6 +743,7 @@ namespace DMS
                      {
                             document.Content = (byte[])con.Execute(sql, "@ID", document.DocumentID);
                      }
+                     Decompress(document);
               }
 
               /// <summary>

@@ -143,7 +143,7 @@ namespace DMS
         /// </summary>
         public override void Link(decimal DocumentID)
         {
-            string stm = "INSERT INTO DMS_Relation (Dokument, Relation, Pointer, Bezeichnung, Beschreibung) SELECT @DID, 'DOKMENUE', ID, @Bezeichnung, @B FROM ExtranetMenue WHERE Extranet=@Extranet AND Menue=@Menue";
+            string stm = "INSERT INTO DMS_Relation (Dokument, Relation, Pointer, Bezeichnung, Beschreibung) SELECT @DID, 'DOKMENUE', ID, @Bezeichnung, @B FROM ExtranetMenue WHERE Extranet=@Extranet AND Menue=@Menue; SELECT @@IDENTITY";
 
             using (var c = GetConnection())
                 ID = (decimal)c.ExecuteEx(stm, "@Extranet", Extranet, "@Menue", Menu, "@DID", DocumentID, "@Bezeichnung", Bezeichnung, "@B", Beschreibung);

@@ -98,7 +98,7 @@ namespace DMS
         public override void Link(decimal DocumentID)
         {
             string stm = "INSERT INTO DMS_Relation (Dokument, Relation, Pointer, Bezeichnung, Beschreibung, Autor, GelesenAm, Dokumenttyp) " +
-                "SELECT @DID, 'Schlagwort', ID, @Bezeichnung, @B, @A, @G, @T FROM DMS_Schlagwort WHERE Schlagwort=@Schlagwort";
+                "SELECT @DID, 'Schlagwort', ID, @Bezeichnung, @B, @A, @G, @T FROM DMS_Schlagwort WHERE Schlagwort=@Schlagwort; SELECT @@IDENTITY";
 
             using (var c = GetConnection())
                 ID = (decimal)c.ExecuteEx(stm, "@Schlagwort", Text, "@DID", DocumentID, "@Bezeichnung", Bezeichnung, "@B", Beschreibung, "@A", Autor, "@G", GelesenAm, "@T", Typ);

@@ -85,6 +85,8 @@ namespace DMS
             {
                 var sw = new Schlagwort();
                 sw.LoadRow(dr);
+                sw.Text = dr.Get<string>("Schlagwort");
+                sw.Pointer = dr.fd("Pointer");
                 ret.Add(sw);
             }
 

@@ -58,7 +58,7 @@ namespace DMS {
 			}
 			MailMessage msg = new MailMessage(fromAddr, toAddr);
 			if (!string.IsNullOrEmpty(bcc)) msg.Bcc.Add(bcc);
-			string link = "https://www.docs-portal.example/SecCom.aspx?k=" + g.ToString();
+			string link = "https://www.docs-portal.example/SecCom.aspx?k=" + SecCom.ToString();
 			msg.Subject = "Sichere Dokumente für Sie";
 			msg.Body = string.Format("{0} hat unter {1} {2} Dokumente für Sie hinterlegt. Um Sie anzusehen, ", fromName, link, AlleDocIDs.Length) 
 				+ "benötigen Sie das Passwort, das Sie per SMS erhalten haben. Die Dokumente werden über eine gesicherte Verbindung übertragen und können durch Dritte nicht eingesehen werden.";

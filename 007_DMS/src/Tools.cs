@@ -23,8 +23,10 @@ namespace DMS {
 				var d = new Document(id, l);
 				// A link is added only when no existing menu detail already matches both target
 				// extranet and target menu, so repeated copies do not duplicate links.
-				if (!d.Details[l].Any(x => ((ExtranetMenu)x).Extranet == ZielExtranet && ((ExtranetMenu)x).Menu == ZielMenue))
+				if (!d.Details[l].Any(x => ((ExtranetMenu)x).Extranet == ZielExtranet && ((ExtranetMenu)x).Menu == ZielMenue)) {
 					d.AddDetailRef(new ExtranetMenu(ZielExtranet, ZielMenue));
+					d.Save();
+				}
 			}
 		}
 	}

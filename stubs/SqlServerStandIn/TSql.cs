@@ -429,7 +429,9 @@ namespace SqlServerStandIn
             string unit = a.Count > 0 && a[0].Count == 1 ? a[0][0].S.ToUpperInvariant() : "";
             switch (name.U)
             {
-                case "ISNULL": return "IFNULL(" + A(0) + ", " + A(1) + ")";
+                case "ISNULL": // typed as its first argument: a date text for a date column stays a date
+                    bool datum = a[1].Count == 1 && a[1][0].K == K.Str && GermanDate.IsMatch(a[1][0].S) && !IsStr(a[0]);
+                    return "IFNULL(" + A(0) + ", " + (datum ? "CAST(" + A(1) + " AS DATETIME(3))" : A(1)) + ")";
                 case "GETDATE": case "SYSDATETIME": return "NOW(3)";
                 case "GETUTCDATE": return "UTC_TIMESTAMP(3)";
                 case "LEN": return "CHAR_LENGTH(RTRIM(" + A(0) + "))";
