@@ -16,12 +16,12 @@ namespace NORDEREN.IF
               throw new InvalidOperationException("text ist zu lang. Max. Länge ist 4.000 Zeichen bzw., wenn konfiguriert 20.000 Zeichen!");
           string Url = null;
           if (!Datum.HasValue)
-              Url = "https://gateway.sms77.io/api/sms?u=" + u + "&p=" + p + "&to=" + SmsNr + "&text=" + HttpUtility.UrlEncode(text);
+              Url = Gateway + "?u=" + HttpUtility.UrlEncode(u) + "&p=" + HttpUtility.UrlEncode(p) + "&to=" + HttpUtility.UrlEncode(SmsNr) + "&text=" + HttpUtility.UrlEncode(text);
           else
           { long uts = ((DateTimeOffset)Datum.Value.ToUniversalTime()).ToUnixTimeSeconds();
             // The delay parameter takes Unix seconds in UTC, so a local time of 12:00 in UTC+2 is
             // sent as the seconds for 10:00 UTC.
-            Url = $"https://gateway.sms77.io/api/sms?u={u}&p={p}&to={SmsNr}&text={HttpUtility.UrlEncode(text)}&delay={uts}";
+            Url = $"{Gateway}?u={HttpUtility.UrlEncode(u)}&p={HttpUtility.UrlEncode(p)}&to={HttpUtility.UrlEncode(SmsNr)}&text={HttpUtility.UrlEncode(text)}&delay={uts}";
           }
           // This sets the protocol for the whole process, not just this request, so it also
           // affects other connections made afterwards.
@@ -38,6 +38,11 @@ namespace NORDEREN.IF
           // A code missing from SMSFehler throws KeyNotFoundException instead of this message.
           throw new InvalidOperationException($"Fehler Nummer {SendeFehler}: {SMSFehler[SendeFehler]}");
         }
+
+        /// <summary>
+        /// Adresse des Gateways: appSettings "SMS77.Gateway", sonst https://gateway.sms77.io/api/sms
+        /// </summary>
+        static string Gateway => System.Configuration.ConfigurationManager.AppSettings["SMS77.Gateway"] ?? "https://gateway.sms77.io/api/sms";
 
         static Dictionary<int, string> SMSFehler =
             new Dictionary<int, string>

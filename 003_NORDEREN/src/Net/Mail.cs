@@ -13,9 +13,9 @@ namespace NORDEREN.Net
     /// </summary>
     public class HostMail {
         /// <summary>
-        /// Domainname/IP des Mailservers
+        /// Domainname/IP des Mailservers; null: Host aus system.net/mailSettings/smtp/network der Konfiguration
         /// </summary>
-        private string MailServer { get; set; } = "mail.firma.example";
+        private string MailServer { get; set; } = null;
         /// <summary>
         /// Credentials, um sich am Mailserver anzumelden
         /// </summary>
@@ -60,9 +60,10 @@ namespace NORDEREN.Net
     /// </summary>
     public static class Mail {
         /// <summary>
-        /// Der zu benutzende Mailserver
+        /// Der zu benutzende Mailserver; null: Host aus system.net/mailSettings/smtp/network der Konfiguration,
+        /// aus der SmtpClient auch den Port liest
         /// </summary>
-        public static string MailServer = "mail.firma.example";
+        public static string MailServer = null;
         /// <summary>
         /// Credentials, um sich am Mailserver anzumelden
         /// </summary>
@@ -103,26 +104,25 @@ namespace NORDEREN.Net
         public static void sendMail(string to, string from, string subject, string body, params string[] Attachments)
         {
             Dictionary<string, Stream> attach = null;
-            if (Attachments != null) {
-                attach = new Dictionary<string, Stream>(Attachments.Length);
-                foreach(string Attachment in Attachments)
-                    if (!string.IsNullOrEmpty(Attachment)) {
-                        // Repeated base names get a counter before the extension: three paths
-                        // ending in "Report.pdf" become "Report.pdf", "Report2.pdf",
-                        // "Report3.pdf". The extension is kept because of the spam filter problem
-                        // named above.
-                        string fn = System.IO.Path.GetFileNameWithoutExtension(Attachment);
-                        string ext = System.IO.Path.GetExtension(Attachment);
-                        // Counting is by prefix, so any key starting with the base name counts,
-                        // e.g. "Report2.pdf" while naming a third "Report.pdf".
-                        int count = attach.Keys.Where(k => k.StartsWith(fn)).Count() + 1;
-                        string newKeyName = count == 1 ? fn + ext : string.Format("{0}{1}{2}", fn, count, ext);
-                        attach.Add(newKeyName, new System.IO.FileStream(Attachment, System.IO.FileMode.Open));
-                    }
-            }
-            // The finally closes the opened file streams whether sending succeeds or throws. Close
-            // errors are swallowed so they cannot replace the send exception.
+            // The finally closes the opened file streams whether opening, sending or anything else
+            // throws. Close errors are swallowed so they cannot replace the send exception.
             try {
+                if (Attachments != null) {
+                    attach = new Dictionary<string, Stream>(Attachments.Length);
+                    foreach(string Attachment in Attachments)
+                        if (!string.IsNullOrEmpty(Attachment)) {
+                            // Repeated base names get a counter before the extension: three paths
+                            // ending in "Report.pdf" become "Report.pdf", "Report2.pdf",
+                            // "Report3.pdf". The extension is kept because of the spam filter problem
+                            // named above.
+                            string fn = System.IO.Path.GetFileNameWithoutExtension(Attachment);
+                            string ext = System.IO.Path.GetExtension(Attachment);
+                            int count = 1;
+                            string newKeyName = fn + ext;
+                            while (attach.ContainsKey(newKeyName)) newKeyName = string.Format("{0}{1}{2}", fn, ++count, ext);
+                            attach.Add(newKeyName, new System.IO.FileStream(Attachment, System.IO.FileMode.Open, System.IO.FileAccess.Read));
+                        }
+                }
                 sendMail(to, from, subject, body, attach);
             } finally {
                 if (attach != null) {
@@ -153,14 +153,17 @@ namespace NORDEREN.Net
 
             if (Attachments != null) {
                 foreach (string attach in Attachments) {
-                    // Attachments here are opened by path inside Attachment and not closed by this
-                    // method.
+                    // Attachments here are opened by path inside Attachment and closed after sending.
                     System.Net.Mail.Attachment a = new System.Net.Mail.Attachment(attach);
                     mail.Attachments.Add(a);
                 }
             }
 
-            sendMail(mail);
+            try {
+                sendMail(mail);
+            } finally {
+                foreach (System.Net.Mail.Attachment a in mail.Attachments) a.Dispose();
+            }
         }
         /// <summary>
         /// Default-Mailadresse für BCC
@@ -291,17 +294,20 @@ namespace NORDEREN.Net
             SmtpClient mailClient = new SmtpClient(MailServer);
             if(Credentials != null) mailClient.Credentials = Credentials;
             // Nothing goes over the network; SmtpClient writes the message as an .eml file into
-            // the application's base directory.
+            // a directory of its own for this call, which is deleted afterwards.
             mailClient.DeliveryMethod = System.Net.Mail.SmtpDeliveryMethod.SpecifiedPickupDirectory;
-            mailClient.PickupDirectoryLocation = AppDomain.CurrentDomain.BaseDirectory;
+            string pickup = Path.Combine(Path.GetTempPath(), "msg2eml_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(pickup);
+            mailClient.PickupDirectoryLocation = pickup;
+            try {
+                mailClient.Send(eml);
 
-            mailClient.Send(eml);
-
-            // The written file is picked as the newest file by write time in that directory. It is
-            // not deleted here.
-            var lastFile = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).GetFiles().OrderByDescending(f => f.LastWriteTime).First();
-            byte[] EML = File.ReadAllBytes(lastFile.FullName);
-            return EML;
+                var lastFile = new DirectoryInfo(pickup).GetFiles().OrderByDescending(f => f.LastWriteTime).First();
+                byte[] EML = File.ReadAllBytes(lastFile.FullName);
+                return EML;
+            } finally {
+                Directory.Delete(pickup, true);
+            }
         }
     }
 }
