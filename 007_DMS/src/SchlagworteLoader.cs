@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data.Common;
 using System.Data;
 using System.Linq;
-using BJ;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 using Allgemein.Verbindung;
@@ -86,6 +85,8 @@ namespace DMS
             {
                 var sw = new Schlagwort();
                 sw.LoadRow(dr);
+                sw.Text = dr.Get<string>("Schlagwort");
+                sw.Pointer = dr.fd("Pointer");
                 ret.Add(sw);
             }
 
