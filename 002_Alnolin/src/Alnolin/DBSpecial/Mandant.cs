@@ -4,9 +4,8 @@ using System.Data;
 using System.Linq;
 using NORDEREN.DB;
 using Alnolin.DBSpecial;
-using MELDERIA.Helper;
 
-namespace Alnolin.DBSpecial
+namespace Alnolin.DBSpecial.Helper
 {
     [Serializable]
     public class Mandant
@@ -148,7 +147,7 @@ namespace Alnolin.DBSpecial
 
         private void Load()
         {
-            using (var cn = Alnolin.DBSpecial.ConnectionManager.GetConnection())
+            using (var cn = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
             {
                 var tbl = cn.Fill(MandantSelectSql + " WHERE ID = @ID", "@ID", ID);
 
@@ -166,7 +165,7 @@ namespace Alnolin.DBSpecial
         private Dictionary<string, string> GetMandantenEinstellungen()
         {
             var sql = "SELECT ea.Art, me.Wert FROM MandantenEinstellungen AS me JOIN EinstellungenArten AS ea ON ea.ID = me.Art WHERE me.Mandanten = @Mandant";
-            using (var cn = Alnolin.DBSpecial.ConnectionManager.GetConnection())
+            using (var cn = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
             {
                 var tbl = cn.Fill(sql, "@Mandant", ID);
                 return tbl.AsDictionary<string, string>();

@@ -16,7 +16,8 @@ namespace Alnolin.DBSpecial.Helper
 		DokLesen = 8,
 		DokAendern = 16,
 		DokLoeschen = 32,
-		DokAnlegen = 64
+		DokAnlegen = 64,
+		LoeschenFremd = 128
 	}
 	
 }

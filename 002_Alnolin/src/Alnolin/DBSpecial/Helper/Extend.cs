@@ -1,56 +1,14 @@
-using Allgemein.Annotations.Validierung.VKVS;
 using Allgemein.Verbindung;
-using Allgemein.Vertrag.Annotations;
 using NORDEREN.DB;
-using NORDEREN.DB.Attributes;
-using NORDEREN.DB.Builders;
-using NORDEREN.DB.Interfaces;
-using NORDEREN.DB.Reflections;
-using Alnolin.Allgemein.Annotations.Validierung;
-using Alnolin.Allgemein.Errors;
-using Alnolin.Allgemein.Helper;
-using Alnolin.Allgemein.Tarif.Interfaces;
-using Alnolin.Allgemein.TarifArt.Interfaces;
-using Alnolin.Allgemein.TarifTyp.Interfaces;
-using Alnolin.Allgemein.Vertrag.Annotations;
-using Alnolin.Allgemein.Vertrag.Interfaces;
-using Alnolin.Allgemein.VertragsArt.Interfaces;
-using Alnolin.Allgemein.VertraegeDB.Helper;
-using Alnolin.Asspro.Annotations.Ergaenzungen;
-using Alnolin.DBSpecial.DoubleMandatoHelper;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Transactions;
-using System.Windows.Interop;
 using System.Xml.Serialization;
 using System.Xml.XPath;
-using Alnolin.Allgemein.IdNummern.TarifNummer;
 using Farbkennung = System.String;
-using Alnolin.Allgemein.IdNummern;
-using Alnolin.Allgemein.IdNummern.KundenNummer;
 using System.Linq.Expressions;
-using Alnolin.BJ.DB.Helper;
-
-namespace Alnolin.DBSpecial.Helper
-{
-    /// <summary>
-    /// Helper, um die Rückgaben der Keyvaluepair zu erweitern (.NET Framework 4.8).
-    /// </summary>
-    public static class KeyValuePairDeconstructBridge
-    {
-        /// <summary>
-        /// Lets a KeyValuePair be split into key and value with tuple syntax, for example var (k,
-        /// v) = pair; the framework 4.8 type has no Deconstruct of its own.
-        /// </summary>
-        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
-        {
-            key = pair.Key;
-            value = pair.Value;
-        }
-    }
-}
 
 namespace Alnolin.DBSpecial.Helper
 {

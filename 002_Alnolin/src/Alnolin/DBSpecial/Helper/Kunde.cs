@@ -384,6 +384,11 @@ namespace Alnolin.DBSpecial.Helper
             DB = 1,
             Dok = 2,
             Signiert = 3,
+            OK = Dok,
+            Beide = Signiert,
+            Erstellt = DB,
+            Angehaengt = Dok,
+            Unterschrieben = Signiert,
         }
 
 

@@ -199,7 +199,7 @@ namespace Alnolin.DBSpecial.Helper
 
             // One connection for the whole search. The temp table #tmpKundenSucheIDs exists only
             // on this connection.
-            using (System.Data.Common.DbConnection connection = Alnolin.DBSpecial.ConnectionManager.GetConnection())
+            using (System.Data.Common.DbConnection connection = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
             {
                 decimal[] ids = ErmittleKandidatenIds(connection, suche);
 

@@ -1,5 +1,3 @@
-using Alnolin.Allgemein.Annotations.Validierung;
-using Alnolin.Allgemein.Helper;
 using System.ComponentModel.DataAnnotations;
 using System.Xml.Serialization;
 

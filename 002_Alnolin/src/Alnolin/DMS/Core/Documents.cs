@@ -61,7 +61,7 @@ public static class Documents
         if (detailID > 0) commandtxt += " AND Pointer=@Pointer";
 
         // The @Pointer parameter is always passed, even when the text does not reference it.
-        using (var con = Helper.ConnectionManager.GetConnection())
+        using (var con = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
         using (var cmd = con.CreateCommand(commandtxt, "@Rel", relation, "@Ab", ab, "@Pointer", detailID))
         using (var adapter = con.CreateDataAdapter(cmd))
         {
@@ -102,7 +102,7 @@ public static class Documents
         // of each decimal must therefore be a form the database accepts as a number.
         string commandtxt = "SELECT Dokument FROM DMS_Relation WHERE Relation=@Rel AND Erstellt > @Ab AND Pointer IN (" + detailIDs.Concatenate(",") + ")";
 
-        using (var con = Helper.ConnectionManager.GetConnection())
+        using (var con = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
         using (var cmd = con.CreateCommand(commandtxt, "@Rel", relation, "@Ab", ab))
         using (var adapter = con.CreateDataAdapter(cmd))
         {
