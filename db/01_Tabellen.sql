@@ -25,7 +25,7 @@ GO
 -- Employees
 CREATE TABLE Mitarbeiter (ID numeric(18,0) PRIMARY KEY, Name varchar(100) NULL, Vorname varchar(100) NULL, Titel varchar(50) NULL, Nummer varchar(50) NULL,
   Eintrittsdatum datetime NULL, Austrittsdatum datetime NULL, IdentifikationsID varchar(50) NULL, Status varchar(20) NULL, Taetigkeit varchar(50) NULL,
-  Ansprechkenner char(1) NULL);
+  Ansprechkenner char(1) NULL, Postleitzahl varchar(10) NULL);
 CREATE TABLE MAKommunikation (Mitarbeiter numeric(18,0) NOT NULL, Art varchar(50) NULL, Nummer varchar(200) NULL);
 CREATE TABLE Mitarbeitermandant (Mitarbeiter numeric(18,0) NOT NULL, Mandant numeric(18,0) NOT NULL, Eintritt datetime NULL, Austritt datetime NULL, Abrechnung smallint NULL);
 CREATE TABLE Mitarbeiterstrukt (Mitarbeiter numeric(18,0) NOT NULL, Vorgesetzter numeric(18,0) NOT NULL, Mandant numeric(18,0) NULL,
@@ -38,6 +38,8 @@ CREATE TABLE Zufuehrer (ZufuehrerID numeric(18,0) NOT NULL, Mitarbeiter numeric(
   Beginn datetime NULL, Ende datetime NULL);
 CREATE TABLE Direktvertraege (Gesellschaften numeric(18,0) NOT NULL, Mitarbeiter numeric(18,0) NOT NULL, Beginn datetime NULL, Ende datetime NULL,
   SP smallint NULL, Spartengruppe varchar(50) NULL, Mitarbeiternummer varchar(50) NULL);
+-- Coordinates of a postcode (the employee proximity search, AgentaSuche)
+CREATE TABLE Postleitzahlen (Postleitzahl varchar(10) PRIMARY KEY, Breitengrad float NOT NULL, Laengengrad float NOT NULL);
 CREATE TABLE VornamenStatistik (Vorname varchar(100) NOT NULL, maennlich int NOT NULL DEFAULT 0, weiblich int NOT NULL DEFAULT 0);
 GO
 -- Customers and persons

@@ -396,7 +396,7 @@ namespace Alnolin.DBSpecial.Helper
                 if (kvp.Item3 > tageGps)
                     result[kvp.Item1] = kundenGps[kvp.Item2];
                 else
-                    result[kvp.Item1] = kundenGps[kvp.Item2] |= Berechtigungen.LoeschenFremd;
+                    result[kvp.Item1] = kundenGps[kvp.Item2] | Berechtigungen.LoeschenFremd;
             }
 
             return result;

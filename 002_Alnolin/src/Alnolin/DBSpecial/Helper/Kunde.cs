@@ -140,10 +140,9 @@ namespace Alnolin.DBSpecial.Helper
 
 
         /// <summary>
-        /// Ort is not part of this text; blank parts leave inner double spaces, only the ends are
-        /// trimmed.
+        /// Blank parts leave inner double spaces, only the ends are trimmed.
         /// </summary>
-        public string Adresse { get { return (Strasse + " " + Nr + " " + PLZ).Trim(); } }
+        public string Adresse { get { return (Strasse + " " + Nr + " " + PLZ + " " + Ort).Trim(); } }
 
 
         #endregion
@@ -308,10 +307,8 @@ namespace Alnolin.DBSpecial.Helper
                     while (r.Read())
                     {
                         var kid = r.GetDecimal(0);
-                        // Appointment and consultation IDs are read as Int32 and stored as
-                        // decimal, matching the decimal Pointer values in the signature sets.
-                        var tid = r.GetInt32(1);
-                        var bid = r.GetInt32(2);
+                        var tid = r.GetDecimal(1);
+                        var bid = r.GetDecimal(2);
                         if (!_term.TryGetValue(kid, out var list)) { list = new List<decimal>(); _term[kid] = list; }
                         list.Add(tid);
                         if (!_ber.TryGetValue(kid, out var listb)) { listb = new List<decimal>(); _ber[kid] = listb; }
@@ -343,9 +340,7 @@ namespace Alnolin.DBSpecial.Helper
                     _ber.TryGetValue(kid, out var berList);
 
                     if ((gpList == null || gpList.Count == 0) && (termList == null || termList.Count == 0)) return GPStatus.Fehlt;
-                    // The relation name passed for records differs in spelling from
-                    // 'Gespraechsprotokoll' used for the signature query.
-                    if (!HasDoc("Gesprächsprotokoll", gpList) && !HasDoc("BER_Termin", termList) && !HasDoc("BER_Beratung", berList)) return GPStatus.DB;
+                    if (!HasDoc("Gespraechsprotokoll", gpList) && !HasDoc("BER_Termin", termList) && !HasDoc("BER_Beratung", berList)) return GPStatus.DB;
                     if (!IsSigned(gpList, _signGP) && !IsSigned(termList, _signTERM) && !IsSigned(berList, _signBER)) return GPStatus.Dok;
                     return GPStatus.Signiert;
                 }

@@ -110,7 +110,7 @@ namespace Alnolin.DBSpecial.Helper
                 beraIDs = connection.ExecuteList<decimal>($@"SELECT t.Beratung FROM BER_Termin t JOIN #tmpTerminIDs tmp ON tmp.ID = t.ID");
             }
 
-            if (!hasDocs("Gesprächsprotokoll", protocolIDs) &&
+            if (!hasDocs("Gespraechsprotokoll", protocolIDs) &&
                 !hasDocs("BER_Termin", terminIDs) &&
                 !hasDocs("BER_Beratung", beraIDs))
                 return Kunde.GPStatus.DB;

@@ -71,6 +71,12 @@ namespace Alnolin.DBSpecial.Helper
             public HashSet<string> Antragsnummern { get; }
             public HashSet<string> Policennummern { get; }
 
+            /// <summary>
+            /// One candidate per person of the customer; the copy shares the customer's phone,
+            /// e-mail and contract sets.
+            /// </summary>
+            public Kandidat FuerPerson() => (Kandidat)MemberwiseClone();
+
             public bool HatKundennummer(SuchKunde suche) =>
                 HatTreffer(suche.Kundennummern, Kundennummer);
 
@@ -308,13 +314,15 @@ namespace Alnolin.DBSpecial.Helper
             // Must happen before the three Fill calls below, which join against this temp table.
             connection.Inject(ids, "#tmpKundenSucheIDs", "ID");
             Dictionary<decimal, Kandidat> kandidaten = ids.ToDictionary(id => id, id => new Kandidat(id));
+            List<Kandidat> personen = new List<Kandidat>();
 
             foreach (DataRow zeile in connection.Fill(PersonSuchdatenSql).Rows)
             {
                 decimal id = RowId(zeile);
                 // IDs come only from the temp table filled with ids, so the indexer finds every
-                // row's candidate.
-                Kandidat kandidat = kandidaten[id];
+                // row's candidate. Each person row is scored on its own.
+                Kandidat kandidat = kandidaten[id].FuerPerson();
+                personen.Add(kandidat);
 
                 kandidat.Kundennummer = zeile.Field<string>("Kundennummer") ?? string.Empty;
                 kandidat.Name = zeile.Field<string>("Name") ?? string.Empty;
@@ -348,10 +356,12 @@ namespace Alnolin.DBSpecial.Helper
                 AddIfValue(kandidat.Policennummern, zeile.Field<string>("Policenummer"));
             }
 
-            foreach (Kandidat kandidat in kandidaten.Values)
+            // Customers without a row keep their customer-level candidate.
+            personen.AddRange(kandidaten.Values.Where(k => !personen.Any(p => p.ID == k.ID)));
+            foreach (Kandidat kandidat in personen)
                 kandidat.Bereinige();
 
-            return kandidaten.Values.ToList();
+            return personen;
         }
 
         private static List<(decimal ID, int Punkte)> BewerteKandidaten(SuchKunde suche, List<Kandidat> kandidaten)
@@ -373,8 +383,12 @@ namespace Alnolin.DBSpecial.Helper
                     kandidat.HatAntrag(suche),
                     kandidat.HatPolice(suche));
 
-                if (punkte > 0)
+                // A customer keeps the score of its best-matching person.
+                int bisher = treffer.FindIndex(t => t.ID == kandidat.ID);
+                if (punkte > 0 && bisher < 0)
                     treffer.Add((kandidat.ID, punkte));
+                else if (bisher >= 0 && punkte > treffer[bisher].Punkte)
+                    treffer[bisher] = (kandidat.ID, punkte);
             }
 
             // Ties in score are ordered by ID, so the result order is stable between runs.

@@ -52,6 +52,8 @@ public static class Documents
         // An empty list is returned when no row matches; callers such as AnzDokumente count it
         // directly.
         List<decimal> ret = new();
+        // datetime starts in 1753, so an earlier "ab" (the default DateTime.MinValue) filters nothing.
+        if (ab < System.Data.SqlTypes.SqlDateTime.MinValue.Value) ab = System.Data.SqlTypes.SqlDateTime.MinValue.Value;
 
         // The date filter is strict: with the default DateTime.MinValue every row dated after it
         // qualifies, and a row created exactly at "ab" is not returned.
@@ -97,6 +99,7 @@ public static class Documents
         // A null or empty ID array yields an empty list without opening a connection, since "IN
         // ()" would not be valid SQL.
         if (detailIDs == null || detailIDs.Length == 0) return ret;
+        if (ab < System.Data.SqlTypes.SqlDateTime.MinValue.Value) ab = System.Data.SqlTypes.SqlDateTime.MinValue.Value;
 
         // The IDs are joined into the SQL text rather than passed as parameters; the rendered text
         // of each decimal must therefore be a form the database accepts as a number.
