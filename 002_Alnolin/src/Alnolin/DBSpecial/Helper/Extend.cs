@@ -1,14 +1,7 @@
-using Allgemein.Verbindung;
 using NORDEREN.DB;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
-using System.Data.SqlClient;
-using System.Transactions;
-using System.Xml.Serialization;
-using System.Xml.XPath;
-using Farbkennung = System.String;
-using System.Linq.Expressions;
 
 namespace Alnolin.DBSpecial.Helper
 {

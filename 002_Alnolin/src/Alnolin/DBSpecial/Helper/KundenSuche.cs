@@ -38,7 +38,7 @@ namespace Alnolin.DBSpecial.Helper
         private const int PunktePolice = 93;
 
         /// <summary>
-        /// Match data of one customer, built from several queries. Bereinige must run before any
+        /// Match data of one person of a customer, built from several queries. Bereinige must run before any
         /// Hat* call, because the search side is compared after the same normalisation.
         /// </summary>
         private sealed class Kandidat

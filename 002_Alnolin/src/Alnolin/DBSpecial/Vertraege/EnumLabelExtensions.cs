@@ -49,7 +49,7 @@ public static class EnumLabelExtensions
         {
             string text =>
                 Enum.GetValues(typeof(T)).Cast<T>()
-                    .Where(item => Label(item).Equals(text, StringComparison.OrdinalIgnoreCase))
+                    .Where(item => Label(item).Equals(text, StringComparison.OrdinalIgnoreCase) || item.ToString().Equals(text, StringComparison.OrdinalIgnoreCase))
                     .DefaultIfEmpty(unknown)
                     .First(),
 

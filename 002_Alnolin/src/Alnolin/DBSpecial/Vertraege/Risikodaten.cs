@@ -1,6 +1,3 @@
-using System.ComponentModel.DataAnnotations;
-using System.Xml.Serialization;
-
 namespace Alnolin.DBSpecial.Vertraege
 {
     /// <summary>
