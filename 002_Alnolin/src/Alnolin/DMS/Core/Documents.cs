@@ -52,6 +52,8 @@ public static class Documents
         // An empty list is returned when no row matches; callers such as AnzDokumente count it
         // directly.
         List<decimal> ret = new();
+        // datetime starts in 1753, so an earlier "ab" (the default DateTime.MinValue) filters nothing.
+        if (ab < System.Data.SqlTypes.SqlDateTime.MinValue.Value) ab = System.Data.SqlTypes.SqlDateTime.MinValue.Value;
 
         // The date filter is strict: with the default DateTime.MinValue every row dated after it
         // qualifies, and a row created exactly at "ab" is not returned.
@@ -61,7 +63,7 @@ public static class Documents
         if (detailID > 0) commandtxt += " AND Pointer=@Pointer";
 
         // The @Pointer parameter is always passed, even when the text does not reference it.
-        using (var con = Helper.ConnectionManager.GetConnection())
+        using (var con = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
         using (var cmd = con.CreateCommand(commandtxt, "@Rel", relation, "@Ab", ab, "@Pointer", detailID))
         using (var adapter = con.CreateDataAdapter(cmd))
         {
@@ -97,12 +99,13 @@ public static class Documents
         // A null or empty ID array yields an empty list without opening a connection, since "IN
         // ()" would not be valid SQL.
         if (detailIDs == null || detailIDs.Length == 0) return ret;
+        if (ab < System.Data.SqlTypes.SqlDateTime.MinValue.Value) ab = System.Data.SqlTypes.SqlDateTime.MinValue.Value;
 
         // The IDs are joined into the SQL text rather than passed as parameters; the rendered text
         // of each decimal must therefore be a form the database accepts as a number.
         string commandtxt = "SELECT Dokument FROM DMS_Relation WHERE Relation=@Rel AND Erstellt > @Ab AND Pointer IN (" + detailIDs.Concatenate(",") + ")";
 
-        using (var con = Helper.ConnectionManager.GetConnection())
+        using (var con = Alnolin.DBSpecial.Helper.ConnectionManager.GetConnection())
         using (var cmd = con.CreateCommand(commandtxt, "@Rel", relation, "@Ab", ab))
         using (var adapter = con.CreateDataAdapter(cmd))
         {
