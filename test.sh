@@ -4,8 +4,7 @@
 # the machine allows one, so that their fixed ports on 127.0.0.1 never meet another run's.
 set -euo pipefail
 cd "$(dirname "$0")"
-APT_PACKAGES="mono-complete locales mariadb-server"
-APT_PACKAGES="mono-complete locales libtidy5deb1"
+APT_PACKAGES="mono-complete locales mariadb-server libtidy5deb1"
 
 if [ "${1:-}" != "--inner" ]; then
     missing=""

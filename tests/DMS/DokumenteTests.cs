@@ -94,8 +94,8 @@ namespace Tests.Dms
             {
                 c.Execute("INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('Kunde-R', 'Kunde', 'Kunden', 1), ('Vertrag-R', 'Vertrag', 'Vertraege', 2)");
                 c.Execute("INSERT INTO DMS_RelAss (Relation, Parent, ChildSql) VALUES ('Vertrag-R', 'Kunde-R', 'SELECT ID FROM Vertraege WHERE Kunden=@ParentID')");
-                c.Execute("INSERT INTO Kunden (ID, Nummer) VALUES (970101, 'K-970101')");
-                c.Execute("INSERT INTO Vertraege (ID, Kunden) VALUES (970201, 970101)");
+                c.Execute("INSERT INTO Kunden (ID, Nummer) VALUES (980101, 'K-980101')");
+                c.Execute("INSERT INTO Vertraege (ID, Kunden) VALUES (980201, 980101)");
             }
             var defs = RelDef.LoadAll(0);
             var kunde = defs.Single(r => r.Relation == "Kunde-R");
@@ -103,21 +103,21 @@ namespace Tests.Dms
             Assert.Equal("Kunden", kunde.Tabelle);
 
             var kundenDoc = Neu("dms-relation", kunde.Loader);
-            kundenDoc.AddDetailRef(new DetailBase(970101, "Kunde-R", "Kunden"));
+            kundenDoc.AddDetailRef(new DetailBase(980101, "Kunde-R", "Kunden"));
             kundenDoc.Save();
             var vertragsDoc = Neu("dms-relation", vertrag.Loader);
-            vertragsDoc.AddDetailRef(new DetailBase(970201, "Vertrag-R", "Vertraege"));
+            vertragsDoc.AddDetailRef(new DetailBase(980201, "Vertrag-R", "Vertraege"));
             vertragsDoc.Save();
 
             var geladen = new Document(kundenDoc.DocumentID, new DetailsLoader("Kunden", "Kunde-R"));
             var detail = (DetailBase)geladen.Details.Values.Single().Single();
-            Assert.Equal(970101m, detail.Pointer);
+            Assert.Equal(980101m, detail.Pointer);
             Assert.True(detail.Exists());
 
-            var details = kunde.LoadDetails(970101);
+            var details = kunde.LoadDetails(980101);
             Assert.Equal(kundenDoc.DocumentID, DetailBase.LoadDocument(details[kunde].Single().ID, false).DocumentID);
             var assoziiert = details.Single(kv => kv.Key.Relation == "Vertrag-R").Value.Single();
-            Assert.Equal(970201m, assoziiert.Pointer);
+            Assert.Equal(980201m, assoziiert.Pointer);
             Assert.Equal("Vertraege", assoziiert.Tabelle);
         }
 
