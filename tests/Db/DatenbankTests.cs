@@ -1,169 +1,112 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
 using Allgemein.Verbindung;
+using NORDEREN.DB;
 using Xunit;
 
 namespace Tests.Db
 {
-    /// <summary>The database jobs through ConnectionManager and SqlClient, against the schema in db/ (test.sh starts the server).</summary>
+    /// <summary>003's DB helpers (NORDEREN.DB) on the connection ConnectionManager opens from the config.</summary>
     public class DatenbankTests
     {
-        static SqlCommand Befehl(DbConnection c, string sql, params object[] werte)
-        {
-            var cmd = (SqlCommand)c.CreateCommand();
-            cmd.CommandText = sql;
-            for (int i = 0; i < werte.Length; i += 2) cmd.Parameters.AddWithValue((string)werte[i], werte[i + 1] ?? DBNull.Value);
-            return cmd;
-        }
-
         [Fact]
-        public void GetConnection_oeffnet_die_konfigurierte_SqlConnection()
-        {
-            using (var c = ConnectionManager.GetConnection())
-            {
-                Assert.IsType<SqlConnection>(c);
-                Assert.Equal(ConnectionState.Open, c.State);
-                Assert.Equal(0, (int)Befehl(c, "SELECT COUNT(*) FROM Tabellen WHERE Name = @n", "@n", "gibt es nicht").ExecuteScalar());
-            }
-        }
-
-        [Fact]
-        public void Parameter_und_Temp_Tabelle_ueber_mehrere_Befehle()
+        public void Execute_Fill_und_ExecuteList_mit_Name_Wert_Parametern()
         {
             var datum = new DateTime(2024, 2, 29, 13, 14, 15, 123);
             using (var c = ConnectionManager.GetConnection())
             {
-                Befehl(c, "CREATE TABLE #tmpWerte (ID numeric(18,0), Name nvarchar(50), Betrag decimal(10,2), Datum datetime, Ok bit, Daten varbinary(max))").ExecuteNonQuery();
-                Assert.Equal(1, Befehl(c, "INSERT INTO #tmpWerte VALUES (@id, @name, @betrag, @datum, @ok, @daten)",
-                    "@id", 7m, "@name", "Müller's", "@betrag", 1234.5m, "@datum", datum, "@ok", true, "@daten", new byte[] { 1, 2, 0, 255 }).ExecuteNonQuery());
-                var t = new DataTable();
-                new SqlDataAdapter(Befehl(c, "SELECT TOP 1 * FROM #tmpWerte WHERE Name LIKE '%' + @teil + '%'", "@teil", "ler'")).Fill(t);
-                var r = Assert.Single(t.Rows.Cast<DataRow>());
-                Assert.Equal(7m, (decimal)r["ID"]);
-                Assert.Equal("Müller's", (string)r["Name"]);
-                Assert.Equal(1234.50m, (decimal)r["Betrag"]);
-                Assert.Equal(datum, (DateTime)r["Datum"]);
-                Assert.True((bool)r["Ok"]);
+                Assert.IsType<SqlConnection>(c);
+                c.ExecuteNonQuery("CREATE TABLE #tmpWerte (ID numeric(18,0) IDENTITY(1,1), Name nvarchar(50), Betrag decimal(10,2) NULL, Datum datetime, Ok bit, Daten varbinary(max))");
+                // the ID after an insert comes back as decimal
+                var id = Assert.IsType<decimal>(c.Execute("INSERT INTO #tmpWerte (Name, Betrag, Datum, Ok, Daten) VALUES (@name, @betrag, @datum, @ok, @daten); SELECT @@IDENTITY",
+                    "@name", "Müller's", "@betrag", 1234.5m, "@datum", datum, "@ok", true, "@daten", new byte[] { 1, 2, 0, 255 }));
+                Assert.Equal(1, c.ExecuteNonQuery("INSERT INTO #tmpWerte (Name, Betrag, Datum, Ok) VALUES (@name, @betrag, @datum, 0)", "@name", "Schmidt", "@betrag", null, "@datum", datum));
+
+                var r = Assert.Single(c.Fill("SELECT TOP 1 * FROM #tmpWerte WHERE Name LIKE '%' + @teil + '%'", "@teil", "ler'").Rows.Cast<DataRow>());
+                Assert.Equal(("Müller's", 1234.50m, datum, true), ((string)r["Name"], (decimal)r["Betrag"], (DateTime)r["Datum"], (bool)r["Ok"]));
                 Assert.Equal(new byte[] { 1, 2, 0, 255 }, (byte[])r["Daten"]);
+
+                Assert.Equal(new List<decimal> { id, id + 1 }, c.ExecuteList<decimal>("SELECT ID FROM #tmpWerte WHERE Datum = @d ORDER BY ID", "@d", datum));
+                // Retrieve: a NULL value and no row at all give the default that the caller names
+                Assert.Equal(20m, c.Retrieve("SELECT Betrag FROM #tmpWerte WHERE ID = @id", 20m, "@id", id + 1));
+                Assert.Equal(20m, c.Retrieve("SELECT Betrag FROM #tmpWerte WHERE ID = @id", 20m, "@id", 0m));
             }
         }
 
         [Fact]
-        public void BulkCopy_schreibt_alle_Zeilen_in_die_Temp_Tabelle()
+        public void Inject_einer_DataTable_Append_ExecuteDictionary_und_SingleID()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("VID", typeof(decimal));
+            dt.Columns.Add("Name", typeof(string));
+            dt.Columns.Add("Betrag", typeof(decimal));
+            dt.Rows.Add(990001m, "eins", 1.5m);
+            dt.Rows.Add(990002m, null, 0.125m);
+            using (var c = ConnectionManager.GetConnection())
+            {
+                c.Inject(dt, "#tmpListe");
+                Assert.Equal(new Dictionary<decimal, decimal> { { 990001m, 1.5m }, { 990002m, 0.125m } },
+                    c.ExecuteDictionary<decimal, decimal>("SELECT VID, Betrag FROM #tmpListe WHERE Name IS NULL OR Name = @n", "@n", "eins"));
+                // Append creates nothing and adds the rows to the table there is (DataManager's IDs)
+                dt.Rows[0]["VID"] = 990003m;
+                DbConnectionExtension.Inject(c, null, dt, "#tmpListe", DbConnectionExtension.InjectOption.Append);
+                Assert.Equal(4, c.Execute("SELECT COUNT(*) FROM #tmpListe"));
+                // the one candidate that exists, found by the key column that is named
+                Assert.Equal(990003m, c.SingleID("#tmpListe", new List<decimal> { 990003m, 990009m }, 0m, "VID"));
+                Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal> { 990002m }, 0m, "VID"));
+            }
+        }
+
+        [Fact]
+        public void BulkInsert_mit_Mapping_und_der_Fehler_ohne_AggregateException()
         {
             var quelle = new DataTable();
-            quelle.Columns.Add("ID", typeof(decimal));
-            quelle.Columns.Add("Name", typeof(string));
-            quelle.Columns.Add("Datum", typeof(DateTime));
-            for (int i = 0; i < 1200; i++) quelle.Rows.Add(i, i % 3 == 0 ? null : "Zeile " + i, new DateTime(2020, 1, 1).AddDays(i));
+            quelle.Columns.Add("Nr", typeof(decimal));
+            quelle.Columns.Add("Text", typeof(string));
+            for (int i = 0; i < 1200; i++) quelle.Rows.Add(990000m + i, i % 3 == 0 ? null : "Zeile " + i);
             using (var c = ConnectionManager.GetConnection())
             {
-                Befehl(c, "CREATE TABLE #tmpBulk (Nr int IDENTITY(1,1) PRIMARY KEY, ID numeric(18,0), Name varchar(100), Datum datetime)").ExecuteNonQuery();
-                using (var bulk = new SqlBulkCopy((SqlConnection)c) { DestinationTableName = "#tmpBulk" })
+                c.ExecuteNonQuery("CREATE TABLE #tmpBulk (Lfd int IDENTITY(1,1) PRIMARY KEY, ID numeric(18,0), Name varchar(100))");
+                quelle.BulkInsert(c, "#tmpBulk", new Dictionary<string, string> { { "Nr", "ID" }, { "Text", "Name" } });
+                Assert.Equal(1200, c.Execute("SELECT COUNT(*) FROM #tmpBulk"));
+                Assert.Equal(400, c.Execute("SELECT COUNT(*) FROM #tmpBulk WHERE Name IS NULL"));
+                Assert.Equal("Zeile 1199", c.Execute("SELECT Name FROM #tmpBulk WHERE ID = @id", "@id", 991199m));
+
+                // the sync form hands on the copy's own exception, not an AggregateException
+                Assert.Throws<SqlException>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht"));
+            }
+        }
+
+        [Fact]
+        public void Guard_rollt_bei_Fehler_alles_zurueck_und_die_Verbindung_bleibt_nutzbar()
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("ID", typeof(decimal));
+            dt.Columns.Add("Nummer", typeof(string));
+            dt.Rows.Add(990002m, "990002");
+            const string zaehlen = "SELECT COUNT(*) FROM Gesellschaften WHERE ID BETWEEN 990001 AND 990002";
+            using (var c = ConnectionManager.GetConnection())
+            {
+                // the shape of Freigabe.Speichern and the managers' BulkInsertAsync in the transaction
+                var ex = c.Guard(t =>
                 {
-                    foreach (DataColumn s in quelle.Columns) bulk.ColumnMappings.Add(s.ColumnName, s.ColumnName);
-                    bulk.WriteToServer(quelle);
-                }
-                Assert.Equal(1200, (int)Befehl(c, "SELECT COUNT(*) FROM #tmpBulk").ExecuteScalar());
-                Assert.Equal(400, (int)Befehl(c, "SELECT COUNT(*) FROM #tmpBulk WHERE Name IS NULL").ExecuteScalar());
-                Assert.Equal("Zeile 1199", Befehl(c, "SELECT Name FROM #tmpBulk WHERE ID = 1199 AND Datum = @d", "@d", new DateTime(2023, 4, 14)).ExecuteScalar());
-            }
-        }
+                    c.ExecuteNonQuery("INSERT INTO Gesellschaften (ID, Nummer) VALUES (@ID, @Nr)", t, "@ID", 990001m, "@Nr", "990001");
+                    dt.BulkInsertAsync(c, "Gesellschaften", t, 240).Wait();
+                    Assert.Equal(2, c.Execute(zaehlen, t));
+                    c.ExecuteNonQuery("SELECT Spalte FROM GibtEsNicht", t);
+                });
+                Assert.Equal(208, Assert.IsType<SqlException>(ex).Number);
+                Assert.Equal(0, c.Execute(zaehlen));
 
-        [Fact]
-        public void Zurueckgerollte_Transaktion_hinterlaesst_nichts()
-        {
-            string name = "Test_" + Guid.NewGuid().ToString("N");
-            using (var c = ConnectionManager.GetConnection())
-            {
-                using (var t = c.BeginTransaction(IsolationLevel.Serializable))
-                {
-                    var cmd = Befehl(c, "INSERT INTO Tabellen (Name, MaxID) VALUES (@n, 5)", "@n", name);
-                    cmd.Transaction = (SqlTransaction)t;
-                    cmd.ExecuteNonQuery();
-                    var zaehlen = Befehl(c, "SELECT COUNT(*) FROM Tabellen WHERE Name = @n", "@n", name);
-                    zaehlen.Transaction = (SqlTransaction)t;
-                    Assert.Equal(1, (int)zaehlen.ExecuteScalar());
-                    t.Rollback();
-                }
-                Assert.Equal(0, (int)Befehl(c, "SELECT COUNT(*) FROM Tabellen WHERE Name = @n", "@n", name).ExecuteScalar());
-            }
-        }
-
-        [Fact]
-        public void ID_nach_dem_Insert_ist_decimal()
-        {
-            using (var c = ConnectionManager.GetConnection())
-            {
-                var id = (decimal)Befehl(c, "INSERT INTO DMS_Schlagwort (Schlagwort) VALUES (LEFT(@s, 50)); SELECT @@IDENTITY", "@s", "Schlagwort " + Guid.NewGuid()).ExecuteScalar();
-                Assert.True(id > 0);
-                Assert.Equal(id, (decimal)Befehl(c, "SELECT ID FROM DMS_Schlagwort WHERE ID = @id", "@id", id).ExecuteScalar());
-                Befehl(c, "DELETE DMS_Schlagwort WHERE ID = @id", "@id", id).ExecuteNonQuery();
-            }
-        }
-
-        [Fact]
-        public void Falsche_Anweisung_wirft_SqlException_und_die_Verbindung_bleibt_nutzbar()
-        {
-            using (var c = ConnectionManager.GetConnection())
-            {
-                var ex = Assert.Throws<SqlException>(() => Befehl(c, "SELECT Spalte FROM GibtEsNicht").ExecuteScalar());
-                Assert.Equal(208, ex.Number);
-                Assert.Throws<SqlException>(() => Befehl(c, "SELEKT 1").ExecuteNonQuery());
+                // a wrong statement outside a transaction: the same connection goes on
+                Assert.Throws<SqlException>(() => c.Fill("SELEKT 1"));
                 Assert.Equal(ConnectionState.Open, c.State);
-                Assert.Equal(2, (int)Befehl(c, "SELECT 1 + 1").ExecuteScalar());
-            }
-        }
-
-        [Fact]
-        public void GetNewID_zaehlt_den_Zaehler_der_Tabelle_hoch()
-        {
-            string name = "Test_" + Guid.NewGuid().ToString("N");
-            using (var c = ConnectionManager.GetConnection())
-            {
-                Befehl(c, "INSERT INTO Tabellen (Name, MaxID) VALUES (@n, 41)", "@n", name).ExecuteNonQuery();
-                var cmd = Befehl(c, "GetNewID", "@Tabellenname", name);
-                cmd.CommandType = CommandType.StoredProcedure;
-                Assert.Equal(42m, (decimal)cmd.ExecuteScalar());
-                Assert.Equal(43m, (decimal)cmd.ExecuteScalar());
-                cmd.Parameters[0].Value = "gibt es nicht";
-                Assert.Null(cmd.ExecuteScalar());
-                Befehl(c, "DELETE FROM Tabellen WHERE Name = @n", "@n", name).ExecuteNonQuery();
-            }
-        }
-
-        [Fact]
-        public void Statusskript_mit_Variablen_Schleife_und_Prozedur_setzt_die_Status()
-        {
-            // the shape of Vertrag.StatusSetzen: DECLARE, WHILE EXISTS, SELECT TOP 1 @x = ..., EXEC NeuerStatus
-            var vid = 900000000m + new Random().Next(1000000);
-            using (var c = ConnectionManager.GetConnection())
-            {
-                Befehl(c, "CREATE TABLE #tmpNeueStatus (VertragsID decimal(18,0), Status varchar(100), AbDatum datetime, Bemerkung varchar(max), Username varchar(100))").ExecuteNonQuery();
-                Befehl(c, "INSERT INTO #tmpNeueStatus VALUES (@v, 'Antrag', '01.02.2024', NULL, 'test'); INSERT INTO #tmpNeueStatus VALUES (@v, 'Vertrag', '01.03.2024', 'ok', 'test')", "@v", vid).ExecuteNonQuery();
-                Befehl(c, @"DECLARE @VertragsID As decimal(18,0)
-DECLARE @AbDatum    As DateTime
-DECLARE @Status     As varchar(100)
-DECLARE @Bemerkung  As varchar(max)
-DECLARE @Username   As varchar(100)
-WHILE EXISTS(SELECT 1 FROM #tmpNeueStatus)
-BEGIN
-   SELECT TOP 1 @VertragsID = VertragsID, @AbDatum = AbDatum, @Status = Status, @Bemerkung = Bemerkung, @Username = Username FROM #tmpNeueStatus ORDER BY AbDatum
-
-	EXEC NeuerStatus @VertragsID, @Status, @AbDatum, @Username, @Bemerkung
-
-   DELETE FROM #tmpNeueStatus WHERE VertragsID=@VertragsID AND AbDatum=@AbDatum AND Status=@Status AND (Bemerkung=@Bemerkung OR (Bemerkung IS NULL AND @Bemerkung IS NULL)) AND Username=@Username
-END; DROP TABLE #tmpNeueStatus;").ExecuteNonQuery();
-                var t = new DataTable();
-                new SqlDataAdapter(Befehl(c, "SELECT Status, Datum, GueltigBis FROM Vertragsstatus WHERE Vertraege = @v ORDER BY Datum", "@v", vid)).Fill(t);
-                Assert.Equal(2, t.Rows.Count);
-                Assert.Equal(new DateTime(2024, 3, 1), (DateTime)t.Rows[0]["GueltigBis"]);
-                Assert.Equal("Vertrag", t.Rows[1]["Status"]);
-                Assert.Equal(new DateTime(9999, 12, 31), (DateTime)t.Rows[1]["GueltigBis"]);
-                Befehl(c, "DELETE FROM Vertragsstatus WHERE Vertraege = @v", "@v", vid).ExecuteNonQuery();
+                Assert.Null(c.Guard(t => c.ExecuteNonQuery("INSERT INTO Gesellschaften (ID, Nummer) VALUES (@ID, @Nr)", t, "@ID", 990001m, "@Nr", null)));
+                Assert.Equal(1, c.Execute(zaehlen));
+                c.ExecuteNonQuery("DELETE FROM Gesellschaften WHERE ID = @ID", "@ID", 990001m);
             }
         }
     }

@@ -34,9 +34,8 @@ namespace NORDEREN.DB
         public static T SingleID<T>(this DbConnection Connection, string tableName, List<T> PossibleIDs, T Standard = default(T), string keyName = "ID") where T : struct
         {
             // The IDs are joined into the IN list as literal text. An empty list yields "IN ()",
-            // which SQL Server rejects. The selected column is always ID, whatever keyName says,
-            // so keyName only chooses which result column is read.
-            string sql = $"SELECT ID FROM {tableName} WHERE ID IN ({PossibleIDs.Concatenate(",")})";
+            // which SQL Server rejects.
+            string sql = $"SELECT {keyName} FROM {tableName} WHERE {keyName} IN ({PossibleIDs.Concatenate(",")})";
             DataTable t = Fill(Connection, sql);
             // Zero matches and several matches both fall back to Standard. For example, IDs 3,5
             // where both exist return Standard, not either ID.
