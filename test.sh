@@ -4,7 +4,7 @@
 # the machine allows one, so that their fixed ports on 127.0.0.1 never meet another run's.
 set -euo pipefail
 cd "$(dirname "$0")"
-APT_PACKAGES="mono-complete locales"
+APT_PACKAGES="mono-complete locales xvfb xauth"
 
 if [ "${1:-}" != "--inner" ]; then
     missing=""
@@ -22,5 +22,6 @@ ip link set lo up 2>/dev/null || true
 
 export LANG=de_DE.UTF-8 LC_ALL=de_DE.UTF-8 MONO_IOMAP=all
 
-# TEST_FILTER (a dotnet test --filter expression) runs a part of the tests
-dotnet test tests/Tests.csproj --no-build -nologo ${TEST_FILTER:+--filter "$TEST_FILTER"}
+# TEST_FILTER (a dotnet test --filter expression) runs a part of the tests;
+# the WinForms tests draw on a virtual display (xvfb-run picks a free one)
+xvfb-run -a dotnet test tests/Tests.csproj --no-build -nologo ${TEST_FILTER:+--filter "$TEST_FILTER"}

@@ -128,6 +128,8 @@ namespace NORDEREN.GUI
         {
             foreach (int rowIndex in dirtyRows)
             {
+                // Mono's GridView updates only the row at EditIndex
+                EditIndex = rowIndex;
                 UpdateRow(rowIndex, false);
             }
             dirtyRows.Clear();

@@ -26,8 +26,7 @@ namespace NORDEREN.GUI
             }
         }
         /// <summary>
-        /// Each string is "text;url" with an optional target; the ";" appended makes a two-part
-        /// string parse with an empty target.
+        /// Each string is "text;url" with an optional target: "text;url;target".
         /// </summary>
         public static void AddHyperlinks(this TableRow tr, params String[] Hyperlinks)
         {
@@ -35,7 +34,7 @@ namespace NORDEREN.GUI
             // error.
             HyperLinkEx[] hls = new HyperLinkEx[Hyperlinks.Length];
             for (int i = 0; i < Hyperlinks.Length; i++)
-                hls[i] = Hyperlinks[i] + ";";
+                hls[i] = Hyperlinks[i];
             tr.AddHyperlinks(hls);
         }
         public static void AddHyperlinks(this TableRow tr, params HyperLink[] Hyperlinks)
