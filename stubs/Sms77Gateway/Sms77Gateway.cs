@@ -16,14 +16,13 @@ namespace Stubs
         public sealed class Sms { public string An, Text, Delay; }
 
         readonly HttpListener listener = new HttpListener();
-        readonly string user, apiKey;
+        /// <summary>the accounts: user → API key</summary>
+        public Dictionary<string, string> Konten { get; } = new Dictionary<string, string>();
         public List<Sms> Gesendet { get; } = new List<Sms>();
 
         /// <param name="url">the gateway address from the client's setting, e.g. http://127.0.0.1:8077/api/sms</param>
-        public Sms77Gateway(string url, string user, string apiKey)
+        public Sms77Gateway(string url)
         {
-            this.user = user;
-            this.apiKey = apiKey;
             listener.Prefixes.Add(url.TrimEnd('/') + "/");
             listener.Start();
             Task.Run(() => {
@@ -41,7 +40,7 @@ namespace Stubs
         string Antwort(System.Collections.Specialized.NameValueCollection q)
         {
             if (string.IsNullOrEmpty(q["p"])) return "300";
-            if (q["u"] != user || q["p"] != apiKey) return "900";
+            lock (Konten) if (!Konten.TryGetValue(q["u"] ?? "", out string key) || q["p"] != key) return "900";
             if (string.IsNullOrEmpty(q["to"])) return "301";
             if (string.IsNullOrEmpty(q["text"])) return "305";
             // German mobile numbers only: 015x, 016x, 017x, national or with +49/0049

@@ -6,11 +6,18 @@ using Xunit;
 
 namespace Tests.Net
 {
-    public class SmsTests : IDisposable
+    /// <summary>Der Gateway-Ersatz aus stubs/Sms77Gateway unter der Adresse aus appSettings SMS77.Gateway, einer für alle Tests.</summary>
+    public static class SmsGateway
     {
-        readonly Stubs.Sms77Gateway gateway = new Stubs.Sms77Gateway(ConfigurationManager.AppSettings["SMS77.Gateway"], "makler@firma.example", "k3y+/=&");
+        static readonly Lazy<Stubs.Sms77Gateway> gateway = new Lazy<Stubs.Sms77Gateway>(() => new Stubs.Sms77Gateway(ConfigurationManager.AppSettings["SMS77.Gateway"]));
+        public static Stubs.Sms77Gateway Instanz => gateway.Value;
+    }
 
-        public void Dispose() { gateway.Dispose(); }
+    public class SmsTests
+    {
+        readonly Stubs.Sms77Gateway gateway = SmsGateway.Instanz;
+
+        public SmsTests() { lock (gateway.Konten) gateway.Konten["makler@firma.example"] = "k3y+/=&"; }
 
         [Fact]
         public void sendSMS_schickt_Nummer_und_Text_an_das_Gateway()
@@ -20,7 +27,7 @@ namespace Tests.Net
             Assert.True(SMS77.sendSMS("01712345678", "später", "makler@firma.example", "k3y+/=&", termin));
 
             Assert.Equal(new[] { "+49 171 2345678|Passwort: a&b=c ü|", "01712345678|später|1893585600" },
-                gateway.Gesendet.Select(s => s.An + "|" + s.Text + "|" + s.Delay));
+                gateway.Gesendet.Where(s => s.Text == "Passwort: a&b=c ü" || s.Text == "später").Select(s => s.An + "|" + s.Text + "|" + s.Delay));
         }
 
         [Fact]
@@ -33,7 +40,7 @@ namespace Tests.Net
             Assert.Throws<InvalidOperationException>(() => SMS77.sendSMS("keine Nummer", "x", "makler@firma.example", "k3y+/=&"));
             Assert.Throws<InvalidOperationException>(() => SMS77.sendSMS("01712345678", new string('x', 4001), "makler@firma.example", "k3y+/=&"));
             Assert.True(SMS77.sendSMS("01712345678", new string('x', 4001), "makler@firma.example", "k3y+/=&", AllowLongText: true));
-            Assert.Single(gateway.Gesendet);
+            Assert.Equal(new[] { 4001 }, gateway.Gesendet.Where(s => s.Text.Trim('x') == "").Select(s => s.Text.Length));
         }
     }
 }
