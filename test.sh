@@ -4,7 +4,7 @@
 # the machine allows one, so that their fixed ports on 127.0.0.1 never meet another run's.
 set -euo pipefail
 cd "$(dirname "$0")"
-APT_PACKAGES="mono-complete locales mariadb-server libtidy5deb1"
+APT_PACKAGES="mono-complete locales mariadb-server libtidy5deb1 xvfb xauth"
 
 if [ "${1:-}" != "--inner" ]; then
     missing=""
@@ -59,6 +59,7 @@ for _ in $(seq 60); do grep -q listening "$DBDIR/standin.log" && break; sleep 0.
 # the schema (db/*.sql, T-SQL) is loaded through the stand-in
 mono "$STANDIN" --load "Data Source=127.0.0.1,14330;Initial Catalog=Alnolin;User ID=alnolin;Password=alnolin" db/*.sql
 
-# TEST_FILTER (a dotnet test --filter expression) runs a part of the tests
-dotnet test tests/Tests.csproj --no-build -nologo ${TEST_FILTER:+--filter "$TEST_FILTER"} \
+# TEST_FILTER (a dotnet test --filter expression) runs a part of the tests;
+# the WinForms tests draw on a virtual display (xvfb-run picks a free one)
+xvfb-run -a dotnet test tests/Tests.csproj --no-build -nologo ${TEST_FILTER:+--filter "$TEST_FILTER"} \
     || { echo "--- stand-in log"; tail -40 "$DBDIR/standin.log"; exit 1; }
