@@ -275,13 +275,13 @@ namespace Erkennung.Base
             q2.Skaliere(currentWeights);
             if (normiere)
             {
+                currentWeights.Normiere();
                 // With normalisation, a comparison whose remaining weight falls below the minimum
                 // counts as no match before any matching is done.
                 if (!currentWeights.Erkennbar)
                 {
                     return ZONK;
                 }
-                currentWeights.Normiere();
             }
 
             // Only q1 decides which comparison runs. The argument order therefore matters when the

@@ -4,9 +4,14 @@ using Erkennung.Base;
 
 namespace Erkennung.Gesellschaften
 {
+#if GESELLSCHAFT_2
+    // Out of the build: Gesellschaft.cs holds the same members in their fuller form (cleaning
+    // constructor, Skaliere, null-safe ErkenneI); this part adds AgenturnummernMatch.
     [GewichtsvektorAttribut(typeof(Gesellschaftsgewichte))]
+#endif
     public partial class Gesellschaft : Erkennung.Base.Query
     {
+#if GESELLSCHAFT_2
         /// <summary>
         /// Standardkonstruktor.
         /// </summary>
@@ -57,6 +62,7 @@ namespace Erkennung.Gesellschaften
         /// Homogenisierung und Bereinigung.
         /// </summary>
         public override void Skaliere(IGewichte g) { }
+#endif
         protected static float AgenturnummernMatch(string[] ist, string[] is2)
         {
             // No own agency numbers gives 0.0, but a null list on the other side throws; the check

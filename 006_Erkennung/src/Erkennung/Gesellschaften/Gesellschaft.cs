@@ -9,8 +9,9 @@ namespace Erkennung.Gesellschaften
 {
     [DebuggerDisplay("{ToString()}")]
     [XmlInclude(typeof(LGesellschaft))]
+    [XmlInclude(typeof(SGesellschaft))]
     [GewichtsvektorAttribut(typeof(Gesellschaftsgewichte))]
-    public abstract class Gesellschaft : Query
+    public abstract partial class Gesellschaft : Query
     {
 
         /// <summary>

@@ -23,8 +23,8 @@ namespace Erkennung.Gesellschaften
             : base(Name, Bafin, Agenturnummern)
         {
             // Both names go through the default cleaning, so anything outside ASCII letters and
-            // digits is dropped, and an input with nothing left becomes null. Name itself is
-            // stored uncleaned by the base constructor.
+            // digits is dropped, and an input with nothing left becomes null, as with Name in the
+            // base constructor.
             this.Kurzname = Erkennung.Base.Query.Bereinigen(Kurzname);
             this.Suchname = Erkennung.Base.Query.Bereinigen(Suchname);
             this.ID = Id;
@@ -77,8 +77,7 @@ namespace Erkennung.Gesellschaften
 
         /// <summary>
         /// The base result is kept, and only a name score below 1.0 is replaced by the best
-        /// edit-distance score over all name variants. The replacement can also be lower than the
-        /// LCS score.
+        /// edit-distance score over all name variants.
         /// </summary>
         protected override Erkennung.Base.Gewichtsvektor ErkenneI(Erkennung.Base.Query q)
         {
@@ -92,9 +91,7 @@ namespace Erkennung.Gesellschaften
         {
             Gesellschaft qg = (Gesellschaft)q;
 
-            // Null variants stay in the array; MatchByDld gives null against null 1.0 and null
-            // against text 0.0, so a company missing both short and search name still scores 1.0
-            // on those pairs when the other side lacks them too.
+            // Null variants are skipped: MatchByDld gives null against null 1.0.
             string[] meinKriterium = new[] { this.Name, this.Kurzname, this.Suchname };
 
             // A plain Gesellschaft only offers its Name, so the comparison is three by one instead
@@ -110,7 +107,7 @@ namespace Erkennung.Gesellschaften
             {
                 foreach (var dk in dasKriterium)
                 {
-                    maxmatch = Math.Max(maxmatch, Erkennung.Base.Query.MatchByDld(mk, dk));
+                    maxmatch = Math.Max(maxmatch, (mk == null || dk == null) ? ZONK : Erkennung.Base.Query.MatchByDld(mk, dk));
                 }
             }
 

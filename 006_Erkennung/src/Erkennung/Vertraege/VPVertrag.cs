@@ -7,6 +7,7 @@ namespace Erkennung.Vertraege
     /// <summary>
     /// A contract that also has an insured person (VP) as an extra compared field.
     /// </summary>
+    [GewichtsvektorAttribut(typeof(VpVertragsgewichte))]
     public class VpVertrag : Vertrag
 
 
@@ -67,9 +68,7 @@ namespace Erkennung.Vertraege
 
 
         /// <summary>
-        /// A plain Vertrag on the other side falls back to the base explanation. Unlike the base
-        /// version, this one never calls Normiere, so "Gewichtete Summe der normierten Erkennungen"
-        /// uses unnormalised weights.
+        /// A plain Vertrag on the other side falls back to the base explanation.
         /// </summary>
         public override string Erklaere(IQuery other)
         {
@@ -86,6 +85,8 @@ namespace Erkennung.Vertraege
             s.AppendLine("Gewichte skaliert mit this: " + s11.ToString());
             va.Skaliere(s11);
             s.AppendLine("Gewichte skaliert mit QBE:  " + s11.ToString());
+            s11.Normiere();
+            s.AppendLine("Gewichte normiert:          " + s11.ToString());
             if (!s11.Erkennbar)
             {
                 // The 0.35 in the text repeats MinimalesRestgewicht from the constructor and has

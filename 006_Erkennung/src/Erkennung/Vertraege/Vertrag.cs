@@ -257,14 +257,14 @@ namespace Erkennung.Vertraege
             text.AppendLine($"Gewichte skaliert mit this: {with11}");
             qq.Skaliere(with11);
             text.AppendLine($"Gewichte skaliert mit QBE:  {with11}");
-            // Stops here with 0 when too little weight is left after scaling, before normalising.
+            with11.Normiere();
+            text.AppendLine($"Gewichte normiert:          {with11}");
+            // Stops here with 0 when too little weight is left after scaling and normalising.
             if (!with11.Erkennbar)
             {
                 text.AppendLine($"{with11.Restgewicht} ist kleiner als das minimale Restgewicht => Ergebnis 0.");
                 return text.ToString();
             }
-            with11.Normiere();
-            text.AppendLine($"Gewichte normiert:          {with11}");
 
             var with12 = new Vertragsgewichte()
             {
