@@ -1,7 +1,9 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace SimilaritySearch
 {
+    [DataContract]
     public class Result : IComparable<Result>
     {
         public Result(IItem found, double dist)
@@ -10,8 +12,10 @@ namespace SimilaritySearch
             Dist = dist;
         }
 
-        public IItem Found { get; }
-        public double Dist { get; }
+        [DataMember]
+        public IItem Found { get; private set; }
+        [DataMember]
+        public double Dist { get; private set; }
         /// <summary>
         /// Ascending order by distance means the closest hit comes first; null sorts before every
         /// result.

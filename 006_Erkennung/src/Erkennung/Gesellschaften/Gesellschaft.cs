@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Erkennung.Base;
 
@@ -10,10 +11,15 @@ namespace Erkennung.Gesellschaften
     [DebuggerDisplay("{ToString()}")]
     [XmlInclude(typeof(LGesellschaft))]
     [XmlInclude(typeof(SGesellschaft))]
+    [KnownType(typeof(LGesellschaft))]
     [GewichtsvektorAttribut(typeof(Gesellschaftsgewichte))]
     public abstract partial class Gesellschaft : Query
     {
 
+        /// <summary>
+        /// For the serializers, which set the properties as they were sent.
+        /// </summary>
+        protected Gesellschaft() { }
         /// <summary>
         /// Name, Bafin and every agency number are cleaned. Agency numbers empty after cleaning are
         /// removed, so an array can end up empty but not null unless null was passed.

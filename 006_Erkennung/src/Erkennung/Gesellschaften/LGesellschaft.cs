@@ -10,6 +10,7 @@ namespace Erkennung.Gesellschaften
     /// </summary>
     public class LGesellschaft : Gesellschaft
     {
+        public LGesellschaft() { }
         /// <summary>
         /// Full constructor with agency numbers.
         /// </summary>

@@ -8,6 +8,7 @@ namespace Erkennung.Gesellschaften
     /// </summary>
     public class SGesellschaft : Gesellschaft
     {
+        public SGesellschaft() { }
         public SGesellschaft(string Name, string Bafin, string[] Agenturnummern) : base(Name, Bafin, Agenturnummern)
         {
         }

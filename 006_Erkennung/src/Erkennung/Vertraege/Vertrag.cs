@@ -13,6 +13,7 @@ namespace Erkennung.Vertraege
     /// (0.68+0.05+0.06+0.03+0.04+0.13+0.01), with a minimum residual weight of 0.35.
     /// </summary>
     [GewichtsvektorAttribut(typeof(Vertragsgewichte))]
+    [System.Runtime.Serialization.KnownType(typeof(VpVertrag))]
     public class Vertrag : Query
     {
         #region Felder
