@@ -115,6 +115,9 @@ CREATE TABLE Prozente (Prozent numeric(18,4) NULL, BPProzent numeric(18,4) NULL,
 CREATE TABLE Provisionssammelfreigaben (ID int IDENTITY(1,1) PRIMARY KEY, Mandanten numeric(18,0) NULL, Titel varchar(200) NULL, Abfrage varchar(max) NULL,
   Art tinyint NOT NULL DEFAULT 0, Provisionsart varchar(10) NULL);
 CREATE TABLE ProvImport (ID int IDENTITY(1,1) PRIMARY KEY, ImportTyp varchar(100) NOT NULL, Mandanten numeric(18,0) NULL, Konfiguration ntext NULL);
+-- rules of the policy-number conversion per insurer (Vorverarbeitung.Konverter): regular expression and replacement, in their order
+CREATE TABLE Konvertierung (ID int IDENTITY(1,1) PRIMARY KEY, Bereich varchar(50) NOT NULL, Bafin varchar(20) NOT NULL, Mandanten numeric(18,0) NULL,
+  Sparte varchar(20) NULL, Umwandlung varchar(10) NOT NULL, Reihenfolge int NOT NULL DEFAULT 0, Muster varchar(200) NOT NULL, Ersetzung varchar(200) NULL);
 GO
 -- Documents (DMS)
 CREATE TABLE DMS_Dokument (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Bezeichnung nvarchar(500) NULL, Content varbinary(max) NULL, Username nvarchar(100) NULL,

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using NORDEREN.DB;
-using NORDEREN.DB.Extensions;
 using NORDEREN.Sys;
 
 namespace CaldeNex

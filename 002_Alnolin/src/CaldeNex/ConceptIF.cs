@@ -1,4 +1,3 @@
-using BJ.Datenbank;
 using NORDEREN.DB;
 using NORDEREN.Sys;
 

@@ -3,9 +3,7 @@ using System.Data;
 using System;
 using System.Text;
 using NORDEREN.DB;
-using NORDEREN.DB.Extensions;
 using NORDEREN.Sys;
-using BJ.DataExchange;
 
 namespace CaldeNex
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using NORDEREN.DB;
-using static VorverarbeitungS.Einstellungen;
 
 namespace CaldeNex
 {

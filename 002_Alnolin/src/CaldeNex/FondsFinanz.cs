@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Xml.Linq;
 using NORDEREN.DB;
-using static VorverarbeitungS.Einstellungen;
 
 namespace CaldeNex
 {

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text;
 using NORDEREN.DB;
-using NORDEREN.DB.Extensions;
 
 namespace CaldeNex
 {

@@ -5,8 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using Connection_Manager;
-using VorverarbeitungS;
 
 
 namespace CaldeNex

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using NORDEREN.DB;
-using static VorverarbeitungS.Einstellungen;
 
 namespace CaldeNex
 {

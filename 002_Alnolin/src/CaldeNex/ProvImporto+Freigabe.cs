@@ -7,7 +7,6 @@ using System.Data;
 using System.Data.Common;
 using System.Globalization;
 using System.Linq;
-using BJ;
 using NORDEREN.DB;
 using NORDEREN.Mathematik;
 using NORDEREN.Sys;

@@ -13,7 +13,6 @@ using System.Runtime.Serialization;
 using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using BJ;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 using NORDEREN.Formatting;

@@ -3,8 +3,6 @@ using System.Data;
 using System.IO;
 using System.Text;
 using NORDEREN.DB;
-using NORDEREN.DB.Extensions;
-using BJ.DataExchange;
 
 namespace CaldeNex
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data;
 using System.Data.Common;
-using BJ;
 using NORDEREN.Sys;
 using NORDEREN.Collections;
 using NORDEREN.DB;

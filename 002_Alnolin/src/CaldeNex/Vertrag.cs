@@ -1,5 +1,4 @@
 using Alnolin.DBSpecial.Helper;
-using BJ;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 using System;

@@ -1,4 +1,3 @@
-using BJ;
 using System;
 using System.Data;
 

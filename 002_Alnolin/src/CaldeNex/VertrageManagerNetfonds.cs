@@ -1,4 +1,3 @@
-using BJ;
 using NORDEREN.DB;
 using NORDEREN.Sys;
 using Alnolin.DBSpecial.Helper;

@@ -5,8 +5,6 @@ using System.IO;
 using System;
 using System.Text;
 using NORDEREN.DB;
-using NORDEREN.DB.Extensions;
-using BJ.DataExchange;
 
 namespace CaldeNex
 {

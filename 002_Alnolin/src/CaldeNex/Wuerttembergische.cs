@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using NORDEREN.DB;
-using static VorverarbeitungS.Einstellungen;
 
 namespace CaldeNex
 {
