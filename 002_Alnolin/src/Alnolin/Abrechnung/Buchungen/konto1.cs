@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using BJ;
 
 namespace Alnolin.Abrechnung.Buchungen
 {

@@ -1,7 +1,5 @@
 using NORDEREN.DB;
-using BJ.Output.Adapter.CSV;
 using Alnolin.Abrechnung.Buchungen;
-using Alnolin.Abrechnung.Support.Text;
 using Alnolin.DBSpecial.Helper;
 using System;
 using System.Collections.Generic;
@@ -9,10 +7,8 @@ using System.Linq;
 using NORDEREN.Collections;
 using System.Data;
 using System.Data.Common;
-using VorverarbeitungS.UltraVoll.Get.Mandant;
 using NORDEREN.Sys;
 using System.Threading.Tasks;
-using BJ.Jobs;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 

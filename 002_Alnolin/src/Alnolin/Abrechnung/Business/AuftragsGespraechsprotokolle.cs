@@ -1,4 +1,3 @@
-using BJ;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 using Alnolin.DBSpecial.Helper;

@@ -32,6 +32,10 @@ namespace Alnolin.Abrechnung.Business
 		/// <summary>
 		/// P = Planziel
 		/// </summary>
-		P ='P'
+		P ='P',
+		/// <summary>
+		/// Pauschalprovision, gespeichert als P
+		/// </summary>
+		Pauschale = P
 	}
 }

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Alnolin.DBSpecial.Helper;
 using NORDEREN.Sys;
-using BJ.Xsl;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 

@@ -7,13 +7,9 @@ using System.Linq;
 using Alnolin.Abrechnung.Business;
 using Alnolin.DBSpecial.Helper;
 using NORDEREN.Sys;
-using BJ.Xsl;
 using BJ.Chronos;
 using NORDEREN.Mathematik;
-using BJ.Data.Xml;
 using NORDEREN.Text;
-using BJ.Erfassung.Datenerfassung;
-using BJ.Configuration;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 

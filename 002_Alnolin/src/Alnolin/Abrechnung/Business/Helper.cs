@@ -1,4 +1,3 @@
-using BJ;
 using NORDEREN.DB;
 using NORDEREN.Collections;
 using NORDEREN.Mathematik;

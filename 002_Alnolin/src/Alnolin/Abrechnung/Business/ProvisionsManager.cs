@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using Alnolin.Abrechnung.Business;
 using NORDEREN.Sys;
-using BJ.Xsl;
 
 namespace Alnolin.Abrechnung.Business
 {

@@ -5,14 +5,9 @@ using System.Data.Common;
 using System.Linq;
 using Alnolin.DBSpecial.Helper;
 using NORDEREN.Sys;
-using BJ.Xsl;
 using BJ.Chronos;
 using NORDEREN.Mathematik;
-using BJ.Data.Xml;
 using NORDEREN.Text;
-using BJ.Erfassung.Texterkennung;
-using BJ.Erfassung.Datenerfassung;
-using BJ.Configuration;
 using NORDEREN.Collections;
 using NORDEREN.DB;
 

@@ -5,6 +5,7 @@ using NORDEREN.Collections;
 using NORDEREN.DB;
 using BJ.Chronos;
 using NORDEREN.Sys;
+using Alnolin.DBSpecial.Helper;
 
 namespace Alnolin.Abrechnung.Business {
 	/// <summary>

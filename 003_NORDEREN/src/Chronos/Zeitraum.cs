@@ -1,0 +1,34 @@
+namespace BJ.Chronos {
+    using System;
+
+    /// <summary>
+    /// Zeitraum von Beginn bis Ende; inklusive zählt der Endtag ganz mit, sonst endet er vor Ende.
+    /// </summary>
+    public class Zeitraum {
+        public readonly DateTime Beginn;
+        public readonly DateTime Ende;
+        public readonly bool Inklusive;
+
+        public Zeitraum(DateTime beginn, DateTime ende, bool inklusive) {
+            Beginn = beginn;
+            Ende = ende;
+            Inklusive = inklusive;
+        }
+
+        public bool Contains(DateTime datum) {
+            return datum >= Beginn && (Inklusive ? datum.Date <= Ende.Date : datum < Ende);
+        }
+
+        /// <summary>Die Schnittmenge beider Zeiträume (leer, wenn sie sich nicht überschneiden).</summary>
+        public Zeitraum Intersect(Zeitraum andere) {
+            DateTime beginn = Beginn > andere.Beginn ? Beginn : andere.Beginn;
+            if (Ende < andere.Ende || Ende == andere.Ende && !Inklusive)
+                return new Zeitraum(beginn, Ende, Inklusive);
+            return new Zeitraum(beginn, andere.Ende, andere.Inklusive);
+        }
+
+        public bool Empty {
+            get { return Inklusive ? Beginn.Date > Ende.Date : Beginn >= Ende; }
+        }
+    }
+}
