@@ -4,6 +4,10 @@
 
 -- ID counters (GetNewID, AgentaHelper.NewId/NewNummer/UpdateTabellen)
 CREATE TABLE Tabellen (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Name varchar(100) NOT NULL UNIQUE, MaxID numeric(18,0) NOT NULL DEFAULT 0, MaxNummer varchar(50) NULL);
+-- the counters of the commission tables (releases, payouts, incoming commission)
+INSERT INTO Tabellen (Name, MaxID) VALUES ('Provisionseingang', 0);
+INSERT INTO Tabellen (Name, MaxID) VALUES ('Provision', 0);
+INSERT INTO Tabellen (Name, MaxID) VALUES ('GEProvision', 0);
 GO
 -- Tenants, users and permissions
 CREATE TABLE Mandanten (ID numeric(18,0) PRIMARY KEY, Name varchar(200) NULL, Nummer varchar(50) NULL, Art varchar(50) NULL,
@@ -85,8 +89,8 @@ CREATE TABLE Vertraegetermine (ID numeric(18,0) PRIMARY KEY, Vertraege numeric(1
 CREATE TABLE Betreuungsgrund (Grund varchar(100) PRIMARY KEY, Gruppe varchar(50) NULL);
 CREATE TABLE Nacharbeiten (ID numeric(18,0) PRIMARY KEY, Vertraege numeric(18,0) NOT NULL, Grund varchar(100) NULL, Datum datetime NULL,
   Erledigtdatum datetime NULL, ErledigTermin datetime NULL, NurInfo bit NULL);
--- formula constants per contract: one column per constant
-CREATE TABLE VertragsKonstanten (VertragsID numeric(18,0) PRIMARY KEY);
+-- formula constants per contract: one column per constant (the commission formulas name them, e.g. Beitrag)
+CREATE TABLE VertragsKonstanten (VertragsID numeric(18,0) PRIMARY KEY, Beitrag numeric(18,2) NULL);
 GO
 -- Commissions
 CREATE TABLE Provisionseingang (ID numeric(18,0) PRIMARY KEY, Vertraege numeric(18,0) NOT NULL, Art varchar(10) NULL, StornierteID numeric(18,0) NULL,
@@ -94,13 +98,14 @@ CREATE TABLE Provisionseingang (ID numeric(18,0) PRIMARY KEY, Vertraege numeric(
   Faelligkeit datetime NULL, Freigabedatum datetime NULL, Abrechdatum datetime NULL, Stornoprozente numeric(18,4) NULL, Username varchar(100) NULL,
   Abrechnungsnummer numeric(18,0) NULL, Mandanten numeric(18,0) NULL, Einheiten numeric(18,2) NULL, Auftrag int NULL, Wiederinkraft bit NULL,
   Updatedatum datetime NOT NULL DEFAULT GETDATE());
-CREATE TABLE Provision (ID numeric(18,0) PRIMARY KEY, Vertrag numeric(18,0) NOT NULL, Abrechdatum datetime NULL, Mitarbeiter numeric(18,0) NULL,
+-- Provision and GEProvision spell their columns as the settlement's bulk copies map them (SqlBulkCopy matches names case-sensitively)
+CREATE TABLE Provision (id numeric(18,0) PRIMARY KEY, Vertrag numeric(18,0) NOT NULL, AbrechDatum datetime NULL, Mitarbeiter numeric(18,0) NULL,
   Brutto numeric(18,2) NULL, Stornores numeric(18,2) NULL, Netto numeric(18,2) NULL, Einheiten numeric(18,2) NULL, Art char(1) NULL,
-  Provisionsart varchar(10) NULL, Abrechnungsart varchar(10) NULL, Mandanten numeric(18,0) NULL, Geldeingangmandant numeric(18,0) NULL,
+  provisionsart varchar(10) NULL, abrechnungsart varchar(10) NULL, Mandanten numeric(18,0) NULL, GeldeingangMandant numeric(18,0) NULL,
   Provisionseingang numeric(18,0) NULL, Username varchar(100) NULL, Quelle numeric(18,0) NULL, Rolle int NULL, Umsatzsteuer numeric(18,2) NULL,
   Updatedatum datetime NOT NULL DEFAULT GETDATE());
-CREATE TABLE GEProvision (ID numeric(18,0) PRIMARY KEY, Vertrag numeric(18,0) NOT NULL, Gesellschaften numeric(18,0) NULL, Abrechdatum datetime NULL,
-  Art varchar(10) NULL, Betrag numeric(18,2) NULL, Username varchar(100) NULL, Mandanten numeric(18,0) NULL, Geldeingangmandant numeric(18,0) NULL,
+CREATE TABLE GEProvision (ID numeric(18,0) PRIMARY KEY, Vertrag numeric(18,0) NOT NULL, Gesellschaften numeric(18,0) NULL, AbrechDatum datetime NULL,
+  Art varchar(10) NULL, Betrag numeric(18,2) NULL, Username varchar(100) NULL, Mandanten numeric(18,0) NULL, GeldeingangMandant numeric(18,0) NULL,
   Provisionseingang numeric(18,0) NULL, Umsatzsteuer numeric(18,2) NULL, Updatedatum datetime NOT NULL DEFAULT GETDATE());
 CREATE TABLE Provisionsabrechnung (ID int IDENTITY(1,1) PRIMARY KEY, Nummer numeric(18,0) NOT NULL, Datum datetime NULL, Updatedatum datetime NULL,
   Username varchar(100) NULL, Mandanten numeric(18,0) NOT NULL, Status varchar(20) NULL);

@@ -34,7 +34,7 @@ namespace SqlServerStandIn
         int packetSize = 4096, nextHandle = 1; byte packetId; long tranId;
         volatile bool busy; bool rpc, fmtOnly;
         (string table, List<string> cols) bulk;
-        HashSet<string> strCols;
+        HashSet<string> strCols, shortCols;
         public readonly Dictionary<string, byte> Hints = new Dictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
 
         public Session(Socket s, string mariaDb) { sock = s; ns = new NetworkStream(s); myCs = mariaDb; w = new BinaryWriter(o, Encoding.Unicode); }
@@ -410,6 +410,18 @@ namespace SqlServerStandIn
             return strCols.Contains(name);
         }
 
+        /// <summary>Whether a column name is a smallint column in every table that has it (ISNULL keeps that type on SQL Server).</summary>
+        public bool IsSmallintColumn(string name)
+        {
+            if (shortCols == null)
+            {
+                shortCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                using (var c = new MySqlCommand("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() GROUP BY COLUMN_NAME HAVING SUM(DATA_TYPE <> 'smallint') = 0", my))
+                using (var r = c.ExecuteReader()) while (r.Read()) shortCols.Add(r.GetString(0));
+            }
+            return shortCols.Contains(name);
+        }
+
         /// <summary>Reads a result set and picks the SQL Server type that the client expects for each column.</summary>
         Rs Read(MySqlDataReader r)
         {
@@ -425,7 +437,7 @@ namespace SqlServerStandIn
                 bool computed = sr["BaseColumnName"] is DBNull || (string)sr["BaseColumnName"] == "";
                 Func<object, object> conv = null;
                 var vals = rs.Rows.Select(x => x[i]).Where(x => !(x is DBNull));
-                if (Hints.TryGetValue(name, out var h)) { c.Len = 1; conv = v => Convert.ToByte(v); }
+                if (Hints.TryGetValue(name, out var h)) { c.Len = h == 0x34 ? 2 : 1; conv = h == 0x34 ? v => Convert.ToInt16(v) : (Func<object, object>)(v => Convert.ToByte(v)); }
                 else if (ft == typeof(bool)) { c.T = 0x68; c.Len = 1; }
                 else if (ft == typeof(byte)) c.Len = 1;
                 else if (ft == typeof(sbyte) || ft == typeof(short)) { c.Len = 2; conv = v => Convert.ToInt16(v); }

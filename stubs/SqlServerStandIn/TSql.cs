@@ -436,8 +436,10 @@ namespace SqlServerStandIn
             string unit = a.Count > 0 && a[0].Count == 1 ? a[0][0].S.ToUpperInvariant() : "";
             switch (name.U)
             {
-                case "ISNULL": // typed as its first argument: a date text for a date column stays a date
+                case "ISNULL": // typed as its first argument: a date text for a date column stays a date, a smallint column stays smallint
                     bool datum = a[1].Count == 1 && a[1][0].K == K.Str && GermanDate.IsMatch(a[1][0].S) && !IsStr(a[0]);
+                    var spalte = a[0][a[0].Count - 1];
+                    if (a[0].Count <= 3 && spalte.Name && S != null && S.IsSmallintColumn(spalte.S)) S.Hints[spalte.S] = 0x34;
                     return "IFNULL(" + A(0) + ", " + (datum ? "CAST(" + A(1) + " AS DATETIME(3))" : A(1)) + ")";
                 case "GETDATE": case "SYSDATETIME": return "NOW(3)";
                 case "GETUTCDATE": return "UTC_TIMESTAMP(3)";

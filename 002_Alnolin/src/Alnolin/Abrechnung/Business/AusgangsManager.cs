@@ -72,12 +72,11 @@ namespace Alnolin.Abrechnung.Business
     async Task Save<T>(DbConnection Connection, DbTransaction Transaction, List<Ausgang> Provisionen, Dictionary<string, string> Mapping) where T : Ausgang
     {
       Debug.WriteLine($"Ausgang Save Start ({Provisionen.Count} {typeof(T).Name})");
-      string strSql = $"SELECT MAX(id)+1 FROM Provision";
+      string strSql = $"SELECT IsNull(MAX(id), 0)+1 FROM Provision";
       using (var cmd = Connection.CreateCommand())
       {
         cmd.CommandText = strSql;
         cmd.Transaction = Transaction;
-        // With an empty Provision table MAX(id)+1 is NULL, and this cast fails.
         var PID = (decimal)await cmd.ExecuteScalarAsync();
         for (var i = 0; i < Provisionen.Count; i++) Provisionen[i].ID = PID + i;
         strSql = "UPDATE Tabellen SET MaxID = @maxid WHERE Name='Provision'";
@@ -92,9 +91,10 @@ namespace Alnolin.Abrechnung.Business
             c.Expression = "Convert(Beteiligungsart, 'System.Char')";
           }
 
-          PrepareDezimalwerte(dt, Connection, Transaction, "Provision", Mapping);
+          // The mapping runs from column to property, the other way round to EingangsManager's.
+          PrepareDezimalwerte(dt, Connection, Transaction, "Provision", Mapping, umgekehrt: true);
           await dt.BulkInsertAsync(Connection, "Provision", Transaction,
-            Mapping: Mapping, CheckConstraints: true);
+            Mapping: Mapping, MappingUmdrehen: true, CheckConstraints: true);
 
           Debug.WriteLine($"Ausgang Save Ende");
         }

@@ -32,12 +32,11 @@ namespace Alnolin.Abrechnung.Business
         {
             Debug.WriteLine("Eingang Save Start");
             Provisionen.RemoveAll(p => !ErfolgreicheFreigabeIDs.Contains(p.FreigabeID));
-            string strSql = "SELECT MAX(id)+1 FROM GEProvision";
+            string strSql = "SELECT IsNull(MAX(id), 0)+1 FROM GEProvision";
             using (DbCommand cmd = Connection.CreateCommand(strSql))
             {
                 cmd.Transaction = (DbTransaction)Transaction;
                 object o = await cmd.ExecuteScalarAsync();
-                // On an empty table MAX(id)+1 is NULL and this cast fails.
                 decimal GEID = (decimal)o;
                 for (int i = 0; i < Provisionen.Count; i++)
                     Provisionen[i].ID = GEID + i;
@@ -81,7 +80,7 @@ namespace Alnolin.Abrechnung.Business
             using (DbConnection con = ConnectionManager.GetConnection())
             {
                 con.Inject(dtFreigaben, "#tmpStornos");
-                string strSql = "SELECT p.ID, p.Gesellschaften As GesellschaftenID, p.Art As Verteilungsart, p.Betrag, p.Mandanten As MandantenID, p.Geldeingangmandant As GeldeingangsmandantenID, p.Abrechdatum As Abrechnungsdatum, Vertrag As VertragsID, Provisionseingang As FreigabeID FROM GEProvision p INNER JOIN #tmpStornos t ON p.Vertrag=t.VertragsID AND (p.Provisionseingang=t.StornoID OR p.Provisionseingang IS NULL) ORDER BY ID";
+                string strSql = "SELECT p.ID, p.Gesellschaften As GesellschaftenID, p.Art As Verteilungsart, p.Betrag, p.Umsatzsteuer, p.Mandanten As MandantenID, p.Geldeingangmandant As GeldeingangsmandantenID, p.Abrechdatum As Abrechnungsdatum, Vertrag As VertragsID, Provisionseingang As FreigabeID FROM GEProvision p INNER JOIN #tmpStornos t ON p.Vertrag=t.VertragsID AND (p.Provisionseingang=t.StornoID OR p.Provisionseingang IS NULL) ORDER BY ID";
                 Stornos = con.Fill(strSql).ToObjects<Eingang>();
             }
         }

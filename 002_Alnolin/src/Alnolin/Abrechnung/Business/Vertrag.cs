@@ -685,7 +685,7 @@ BEGIN
 
    DELETE FROM " +
                 StatusTableName +
-                @" WHERE VertragsID=@VertragsID AND AbDatum=@AbDatum AND Status=@Status AND (Bemerkung=@Bemerkung OR (Bemerkung IS NULL AND @Bemerkung IS NULL)) AND Username=@Username
+                @" WHERE VertragsID=@VertragsID AND (AbDatum=@AbDatum OR (AbDatum IS NULL AND @AbDatum IS NULL)) AND Status=@Status AND (Bemerkung=@Bemerkung OR (Bemerkung IS NULL AND @Bemerkung IS NULL)) AND (Username=@Username OR (Username IS NULL AND @Username IS NULL))
 END; DROP TABLE " + StatusTableName + @";";
       // The temp table is dropped at the end of the script, so a further call on the same
       // connection creates it again through Inject.

@@ -1,0 +1,75 @@
+using System;
+using System.Linq;
+using Allgemein.Verbindung;
+using NORDEREN.DB;
+using Alnolin.Abrechnung.Business;
+using Xunit;
+using static Tests.Abrechnung.Abrechnungsdaten;
+
+namespace Tests.Abrechnung
+{
+    public class AbrechnungTests
+    {
+        static int Anzahl(string tabelle, string spalte, decimal id)
+            => Convert.ToInt32(Wert($"SELECT COUNT(*) FROM {tabelle} WHERE {spalte}=@ID", "@ID", id));
+
+        [Fact]
+        public void MandantAbrechnen_bucht_Teams_Override_und_Eingang_und_laesst_sich_stornieren()
+        {
+            NeuerVertrag(800101);
+            NeueFreigabe(800201, 800101, 801);
+            var datum = DateTime.Today;
+            using (var c = ConnectionManager.GetConnection())
+            {
+                var probe = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 801, datum);
+                Assert.Empty(probe.Fehler);
+                var a = probe.Ausgaenge.ToDictionary(b => b.MitarbeiterID);
+                Assert.Equal((30m, 27m, Beteiligungsarten.E), (a[AV1].Bruttoprovision, a[AV1].Nettoprovision, a[AV1].Beteiligungsart));
+                Assert.Equal((20m, 18m, Beteiligungsarten.T), (a[Leiter].Bruttoprovision, a[Leiter].Nettoprovision, a[Leiter].Beteiligungsart));
+                Assert.Equal((10m, Beteiligungsarten.O), (a[Hauptkonto].Bruttoprovision, a[Hauptkonto].Beteiligungsart));
+                Assert.Equal(60m, probe.Eingaenge.Single().Betrag);
+                Assert.Equal(0, Anzahl("Provision", "Provisionseingang", 800201));
+
+                Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 801, datum, true);
+                Assert.Equal(3, Anzahl("Provision", "Provisionseingang", 800201));
+                Assert.Equal(60m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800201"));
+                Assert.Equal(27m, Wert("SELECT Netto FROM Provision WHERE Provisionseingang=800201 AND Art='E'"));
+                Assert.Equal(datum, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800201"));
+                Assert.Equal("Beendet", Wert("SELECT Status FROM Provisionsabrechnung WHERE Mandanten=@M AND Nummer=801", "@M", Mandant));
+                Assert.Equal("Vertrag", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800101 AND GueltigBis > @D", "@D", datum));
+
+                Assert.Empty(Alnolin.Abrechnung.Business.Abrechnung.AbrechnungStornieren(c, Mandant, 801, datum));
+                Assert.Equal(0, Anzahl("Provision", "Provisionseingang", 800201) + Anzahl("GEProvision", "Provisionseingang", 800201));
+                Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800201"));
+                Assert.Equal("Antrag", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800101 AND GueltigBis > @D", "@D", datum));
+                Assert.Equal(0, Convert.ToInt32(Wert("SELECT COUNT(*) FROM Provisionsabrechnung WHERE Mandanten=@M AND Nummer=801", "@M", Mandant)));
+            }
+        }
+
+        [Fact]
+        public void Umsatzsteuer_auf_Buchungen_und_ihren_Stornos()
+        {
+            NeuerVertrag(800102, produkt: Produkt2);
+            NeueFreigabe(800202, 800102, 802);
+            NeueFreigabe(800203, 800102, 803, "SVN", 800202);
+            var datum = DateTime.Today;
+            using (var c = ConnectionManager.GetConnection())
+            {
+                string ust(string tabelle, decimal freigabe, string wo = "1=1") => string.Join(" ", c.Fill($"SELECT Umsatzsteuer FROM {tabelle} " +
+                    $"WHERE Provisionseingang=@F AND {wo} ORDER BY Umsatzsteuer", "@F", freigabe).Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+                Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 802, datum, true);
+                Assert.Equal("11,40", ust("GEProvision", 800202));
+                // the team leader is a small business: no VAT on his share
+                Assert.Equal("0,00 1,90 5,70", ust("Provision", 800202));
+
+                // the cancellation by a run without user name books the old amounts back, VAT included
+                var storno = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, null, Mandant, 803, datum, true);
+                Assert.Empty(storno.Fehler);
+                Assert.Equal(-60m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800203"));
+                Assert.Equal("-11,40", ust("GEProvision", 800203));
+                Assert.Equal("-5,70", ust("Provision", 800203, "Mitarbeiter=" + AV1));
+                Assert.Equal("Storniert", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800102 AND GueltigBis > @D", "@D", datum));
+            }
+        }
+    }
+}
