@@ -160,8 +160,8 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            // Without PROVART in the key, rows of different commission types for the same policy
-            // and due date are summed together. Example: 20,00 and 5,00 give 25,00.
+            // The file has no commission type; rows for the same policy and due date are summed.
+            // Example: 20,00 and 5,00 give 25,00.
             var GroupedData = from r in dtImport.AsEnumerable()
                 group r by new
                 {
@@ -256,8 +256,8 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            // The key is policy and due date only. Prov_Art is mapped but not grouped on, so
-            // commission types are added together.
+            // The key is policy and due date only; PrepareProv keeps the mapped Prov_Art types
+            // apart.
             var GroupedData = from r in dtImport.AsEnumerable()
                 group r by new
                 {

@@ -43,8 +43,8 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            // The due date is not part of the key, so bookings of one contract and type across
-            // several due dates sum into one amount.
+            // The due date is not part of the key; PrepareProv keeps bookings of several due dates
+            // apart.
             var g = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
             return g;
         }

@@ -31,8 +31,8 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            // Groups only by contract number, so every booking of a contract is summed into one
-            // amount regardless of type or name.
+            // Groups only by contract number, so every booking of a contract and commission type is
+            // summed into one amount regardless of name.
             var g = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
             return g;
         }

@@ -900,7 +900,9 @@ namespace CaldeNex
             List<Action<DataTable>> alnolinNormalisierungen = IndividuellAlnolinNormalize?.Select(v => _IndividuellAlnolinNormalize[v]).ToList();
             this.m.LoadVertraege(ExtranetMandantenID, alnolinNormalisierungen);
             this.ErkenneVertragUndProvisionsart();
-            this.dtImport = this.Grouping(GetGroupedData);
+            // Innerhalb einer Gruppe werden Provisionsarten und Fälligkeiten nicht vermischt
+            this.dtImport = this.Grouping(() => this.GetGroupedData().SelectMany(g => g.Rows.GroupBy(r => new { A = r["PROVART"], F = r.Table.Columns.Contains("Faelligkeit") ? r["Faelligkeit"] : null })
+                .Select(t => new MyGroupedData { Rows = t.ToList(), Netto = t.Sum(z => z.Get<decimal>("Netto")) })));
 
             // Einträge nicht importieren die kleiner 0,01€ sind (Absolutbetrag)
             for (int i = this.dtImport.Rows.Count - 1; i >= 0; i--)
@@ -1347,7 +1349,8 @@ namespace CaldeNex
             // Datenbank
             using (DbConnection con = ConnectionManager.GetConnection())
             {
-                iLW = Convert.ToInt32(con.ExecuteEx(sqlMin));
+                object min = con.ExecuteEx(sqlMin);
+                iLW = min is DBNull ? -1 : Convert.ToInt32(min);
             }
             iLW = iLW > -1 ? 1 : iLW * -1;
 
@@ -1490,7 +1493,7 @@ namespace CaldeNex
             {
                 try
                 {
-                    Freigabe f = this.CreateFreigabe(rd.Vertrag, Convert.ToInt32(this.Protokollname), rd.RowData.Get<DateTime>("Faelligkeit", new DateTime(1900, 1, 1)), rd.RowData.Get<decimal>("Netto"), rd.RowData.Get<decimal?>("Wertungssumme"), rd.RowData.Get<string>("PROVART"), decimal.MinValue, null, rd.RowData);
+                    Freigabe f = this.CreateFreigabe(rd.Vertrag, Convert.ToInt32(this.Protokollname), rd.RowData.Get<DateTime>("Faelligkeit", new DateTime(1900, 1, 1)), rd.RowData.Get<decimal>("Netto"), rd.RowData.Get("Wertungssumme", (decimal?)null), rd.RowData.Get<string>("PROVART"), decimal.MinValue, null, rd.RowData);
                     if (f != null)
                     {
                         FreigabenCollectionConcurrentBag.Add(f);
@@ -1518,11 +1521,11 @@ namespace CaldeNex
                     Freigabe f;
                     if (selected == null)
                     {
-                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), DateTime.Parse(s["Faelligkeit"].ToString()), decimal.Parse(s["Netto"].ToString()), s.Get<decimal?>("Wertungssumme"), s["StornoArt"].ToString(), id, null, s);
+                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), DateTime.Parse(s["Faelligkeit"].ToString()), decimal.Parse(s["Netto"].ToString()), s.Get("Wertungssumme", (decimal?)null), s["StornoArt"].ToString(), id, null, s);
                     }
                     else
                     {
-                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), DateTime.Parse(s["Faelligkeit"].ToString()), decimal.Parse(s["Netto"].ToString()), s.Get<decimal?>("Wertungssumme"), s["StornoArt"].ToString(), (decimal)selected["ID"], selected["Provisionsart"].ToString(), s);
+                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), DateTime.Parse(s["Faelligkeit"].ToString()), decimal.Parse(s["Netto"].ToString()), s.Get("Wertungssumme", (decimal?)null), s["StornoArt"].ToString(), (decimal)selected["ID"], selected["Provisionsart"].ToString(), s);
                     }
 
                     if (f != null)
@@ -1623,10 +1626,10 @@ namespace CaldeNex
 
             Config.Add("Vertragsstatus bei der Erkennung berücksichtigen: " + VertraegeManager.BeschreibungVertragsstatusVerhalten[this.ImportVertragsstatus]);
 
-            Config.Add("Führende Nullen aus der VsNr der CSV-Datei entfernen: " + (this.IndividuellNormalize.Contains("RemoveLeadingZerosVsNr") ? "Ja" : "Nein"));
-            Config.Add("Alles links vom ersten Minus (inkl. Minus) aus der VsNr entfernen: " + (this.IndividuellNormalize.Contains("LTrimFirstMinusVsNr") ? "Ja" : "Nein"));
-            Config.Add("Grundsätzlich auf zwei Nachkommastellen abrunden: " + (this.IndividuellNormalize.Contains("RoundDown") ? "Ja" : "Nein"));
-            Config.Add("Führende Nullen aus der VsNr von Alnolin entfernen: " + (this.IndividuellAlnolinNormalize.Contains("RemoveLeadingZerosVsNr") ? "Ja" : "Nein"));
+            Config.Add("Führende Nullen aus der VsNr der CSV-Datei entfernen: " + (this.IndividuellNormalize?.Contains("RemoveLeadingZerosVsNr") == true ? "Ja" : "Nein"));
+            Config.Add("Alles links vom ersten Minus (inkl. Minus) aus der VsNr entfernen: " + (this.IndividuellNormalize?.Contains("LTrimFirstMinusVsNr") == true ? "Ja" : "Nein"));
+            Config.Add("Grundsätzlich auf zwei Nachkommastellen abrunden: " + (this.IndividuellNormalize?.Contains("RoundDown") == true ? "Ja" : "Nein"));
+            Config.Add("Führende Nullen aus der VsNr von Alnolin entfernen: " + (this.IndividuellAlnolinNormalize?.Contains("RemoveLeadingZerosVsNr") == true ? "Ja" : "Nein"));
 
             MappingProvArten mpa = new MappingProvArten(this.GetImportKlassenName(), this.ExtranetMandantenID);
             if (mpa.Mapping.Count > 0)

@@ -27,8 +27,8 @@ namespace CaldeNex
         #region Hilfsmethoden
 
         /// <summary>
-        /// Grouping is by contract only, so all amounts for a policy in one file collapse into a
-        /// single sum, whatever the commission type.
+        /// Grouping is by contract only, so all amounts for a policy and commission type in one file
+        /// collapse into a single sum.
         /// </summary>
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {

@@ -77,8 +77,8 @@ namespace CaldeNex
 
     /// <summary>
     /// Only contracts whose raw policy number equals an imported DepotNr and whose product shares
-    /// the WKN or ISIN are loaded. Unlike the base class, numbers are not filtered first, and
-    /// VertraegeLookup is not filled.
+    /// the WKN or ISIN are loaded; their numbers are then filtered as in the base class. VertraegeLookup
+    /// is not filled.
     /// </summary>
     public override void LoadVertraege(Decimal mandantenID, List<Action<DataTable>> normalisierungen)
     {
@@ -114,6 +114,9 @@ namespace CaldeNex
         dt = con.Fill(sql);
       }
 
+      foreach (DataRow dr in dt.Rows)
+        dr["PoliceNr"] = dr["PoliceNr"].ToString().Filter(AllowedChars);
+
       normalisierungen?.ForEach(n => n(dt));
     }
 
@@ -139,7 +142,6 @@ namespace CaldeNex
         _ => ""
       };
 
-      // This filtered number is compared against unfiltered PoliceNr values in dt.
       string Policenummer = f.Policenummer.Filter(AllowedChars);
       f.Erkennung = 0;
 

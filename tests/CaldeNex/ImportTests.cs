@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using CaldeNex;
+using NORDEREN.DB;
+using Xunit;
+using static Tests.CaldeNex.Bestand;
+
+namespace Tests.CaldeNex
+{
+    /// <summary>Commission statements imported end to end: file, preparation, contract match, Provisionseingang rows and protocol.</summary>
+    public class ImportTests
+    {
+        [Fact]
+        public void Semikolon_Datei_wird_je_Vertrag_Art_und_Faelligkeit_freigegeben()
+        {
+            var v = Vertrag(710000, "PN-7100/1", "Kaiser", "Karl");
+            var datei = Datei("Faelligkeit;Policenummer;PROVART;Netto;Name;Vorname;Beginn\r\n" +
+                              "01.03.2020;PN 7100 1;;12,50;Kaiser;Karl;01.01.2020\r\n" +
+                              "01.03.2020;PN 7100 1;;7,50;Kaiser;Karl;01.01.2020\r\n" +
+                              "01.03.2022;PN 7100 1;;30,00;Kaiser;Karl;01.01.2020\r\n" +
+                              "01.03.2020;UNBEKANNT-1;;5,00;Niemand;Nina;01.01.2020\r\n");
+            var imp = Importieren(Einstellen(new ProfIT(datei), datei));
+
+            var rows = Eingaenge(v).Rows.Cast<DataRow>().Select(r => (r.Get("Art"), r.fd("Istbetrag"), r.ft("Faelligkeit"))).OrderBy(t => t.Item1).ToList();
+            Assert.Equal(new[] { ("EAP", 20m, new DateTime(2020, 3, 1)), ("SP", 30m, new DateTime(2022, 3, 1)) }, rows);
+            Assert.Equal(1, imp.GetAnzahlFehler());
+            Assert.Equal(50m, imp.SumEingang);
+            Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(datei) + "/Protokoll"), f => f.EndsWith("_Fehlerlog.csv"));
+        }
+
+        /// <summary>A record of the AXA statement: 39 fields, the given ones filled.</summary>
+        static string AxaSatz(string art, string police, string provart, string netto, string buchungsart, string stornoRes, string sparte = "KV")
+        {
+            var f = new string[39];
+            (f[0], f[8], f[9], f[10], f[14], f[17], f[18], f[22], f[23], f[27], f[28], f[33]) = (art, "15.03.2020", "01.03.2020", police, sparte, provart, "10000,00", netto, buchungsart, stornoRes, "H", "Axt, Anna");
+            return string.Join(";", f) + "\r\n";
+        }
+
+        [Fact]
+        public void Satzartdatei_bekommt_Kopfzeile_Vorzeichen_Stornoreserve_und_umgewandelte_Policennummer()
+        {
+            var v = Vertrag(720000, "720001", "Axt", "Anna");
+            var datei = Datei("VORSATZ AXA 2020\r\n" +
+                              AxaSatz("P", "AXA00720001", "AP", "100,00", "H", "0,00") +
+                              AxaSatz("P", "AXA00720001", "AP", "10,00", "S", "5,00") +
+                              AxaSatz("P", "AXA00720001", "AP", "40,00", "H", "0,00", "********") +
+                              AxaSatz("S", "AXA00720001", "AP", "999,00", "H", "0,00"));
+            var imp = Importieren(Einstellen(new AXA(datei), datei));
+
+            var r = Eingaenge(v).Rows.Cast<DataRow>().Single();
+            Assert.Equal(("EAP", 95m, new DateTime(2020, 3, 1), "AXA Import Prov-Daten", 77m), (r.Get("Art"), r.fd("Istbetrag"), r.ft("Faelligkeit"), r.Get("Username"), r.fd("Abrechnungsnummer")));
+            Assert.Equal(0, imp.GetAnzahlFehler());
+        }
+
+        [Fact]
+        public void Fondsabrechnung_erkennt_Depot_nur_mit_passendem_Fonds()
+        {
+            var v = Vertrag(730000, "DEP-730000", "Fuchs", "Frida", Fonds);
+            var datei = Datei("Kontonummer;WKN;ISIN;Courtageart;Courtagesumme;Datum;Produkt;Kundenname;Anlagesumme;Berater\r\n" +
+                              "DEP-730000;847402;DE0008474024;Bestand;12,00;01.04.2020;Fonds A;Fuchs, Frida;1000;x\r\n" +
+                              "DEP-730000;;DE0008474024;Bestand;3,00;01.04.2020;Fonds A;Fuchs, Frida;1000;x\r\n" +
+                              "DEP-730000;111111;DE0001111111;Bestand;4,00;01.04.2020;Fonds B;Fuchs, Frida;1000;x\r\n");
+            var imp = Importieren(Einstellen(new Apella(datei), datei));
+
+            var rows = Eingaenge(v).Rows.Cast<DataRow>().Select(r => (r.Get("Art"), r.fd("Istbetrag"))).OrderBy(t => t.Item2).ToList();
+            Assert.Equal(new[] { ("EAP", 3m), ("EAP", 12m) }, rows);
+            Assert.Equal(1, imp.GetAnzahlFehler());
+        }
+
+        [Fact]
+        public void Netfonds_findet_Vertraege_ueber_Depot_Name_und_Fonds_oder_Depotpraefix()
+        {
+            var depot = Vertrag(740000, "NF740000", "Nagel", "Nora", Fonds);
+            var name = Vertrag(740010, "ANDERE-1", "Nolte", "Nils", Fonds);
+            var praefix = Vertrag(740020, "NF740020-01", "Noack", "Nele", Fonds);
+            using (var c = Allgemein.Verbindung.ConnectionManager.GetConnection())
+                c.ExecuteNonQuery("UPDATE Vertraege SET Gesellschaften = 17227 WHERE ID = @ID", "@ID", depot);
+            var kopf = "Depotnummer;Kunde Nachname;Kunde Vorname;WKN;Transaktionsdatum;Provisionsart;Bewertungsbasis;Provision(Netto) (Euro);Fondsname;ISIN;Eigen/Overhead\r\n";
+            var datei = Datei(kopf + "NF740000;Nagel;Nora;847402;01.05.2020;Abschlussprovision;1.000,00;10,00;Fonds A;DE0008474024;Eigen\r\n" +
+                              "NF740010;Nolte;Nils;847402;01.05.2020;Abschlussprovision;1.000,00;20,00;Fonds A;DE0008474024;Eigen\r\n" +
+                              "NF740020;Noack;Nele;847402;01.05.2020;Abschlussprovision;1.000,00;30,00;Fonds A;DE0008474024;Eigen\r\n" +
+                              "NF749999;Niemand;Nina;847402;01.05.2020;Abschlussprovision;1.000,00;40,00;Fonds A;DE0008474024;Eigen\r\n");
+            var imp = Importieren(Einstellen(new Netfonds(datei), datei));
+
+            Assert.Equal(new[] { 10m, 20m, 30m }, new[] { depot, name, praefix }.Select(id => Eingaenge(id).Rows.Cast<DataRow>().Single().fd("Istbetrag")));
+            Assert.Equal(1, imp.GetAnzahlFehler());
+        }
+
+        [Fact]
+        public void Storno_wird_mit_der_gewaehlten_abgerechneten_Freigabe_verknuepft()
+        {
+            var v = Vertrag(750000, "ST-750000", "Storch", "Stefan");
+            Tests.DBSpecial.Zeilen.Neu("Provisionseingang", "ID", 750009m, "Vertraege", v, "Art", "EAP", "Istbetrag", 200m, "Abrechdatum", new DateTime(2020, 2, 1), "Freigabedatum", new DateTime(2020, 1, 15), "Mandanten", Mandant);
+            var datei = Datei("Faelligkeit;Policenummer;PROVART;Netto;Name;Vorname;Beginn\r\n01.06.2020;ST-750000;;-50,00;Storch;Stefan;01.01.2020\r\n");
+            var imp = Einstellen(new ProfIT(datei), datei);
+            imp.PrepareProv();
+
+            var storno = imp.Stornos.Tables["Storno"].Rows.Cast<DataRow>().Single();
+            Assert.Equal(750009m, storno.GetChildRows("Storno_Freigaben").Single()["ID"]);
+            imp.SetRelation((int)storno["import_id"], 750009m, "SVN");
+            imp.Start(ProvImporto.Verarbeitung.Provimport);
+
+            var r = Eingaenge(v).Rows.Cast<DataRow>().Single(z => z.Get("Art") == "SVN");
+            Assert.Equal((750009m, -50m, 25m), (r.fd("StornierteID"), r.fd("Istbetrag"), r.fd("Stornoprozente")));
+            Assert.Equal(-50m, imp.SumStorno);
+        }
+
+        [Fact]
+        public void Provisionsartenzuordnung_wird_gespeichert_geladen_und_beim_Import_genutzt()
+        {
+            var v = Vertrag(760000, "VE-760000", "Vogel", "Vera");
+            var zuordnung = new Dictionary<string, List<string>> { ["SP"] = new List<string> { "Folgecourtage", "" } };
+            new MappingProvArten("Vema", Mandant, zuordnung) { Description = "erste" }.Save();
+            new MappingProvArten("Vema", Mandant, zuordnung) { Description = "zweite" }.Save();
+
+            var geladen = new MappingProvArten("Vema", Mandant);
+            Assert.Equal(("zweite", "SP", "folgecourtage"), (geladen.Description, geladen.TransferToOberflaeche().Single().ProvAlnolin, geladen.TransferToOberflaeche().Single().ProvGesellschaft));
+            var datei = Datei("Fälligkeit;Vertragsnummer;Provisionsart;Courtage;VN Nachname;VN Vorname\r\n01.03.2020;VE-760000;FOLGECOURTAGE;9,00;Vogel;Vera\r\n");
+            Importieren(Einstellen(new Vema(datei), datei));
+
+            Assert.Equal("SP", Eingaenge(v).Rows.Cast<DataRow>().Single().Get("Art"));
+        }
+
+        [Fact]
+        public void Gruppe_trennt_zugeordnete_Provisionsarten()
+        {
+            var v = Vertrag(770000, "AM-770000", "Amsel", "Arno");
+            new MappingProvArten("Ammerlaender", Mandant, new Dictionary<string, List<string>> { ["EAP"] = new List<string> { "AP" }, ["SP"] = new List<string> { "BP" } }).Save();
+            var datei = Datei("POLICEN_NR;GESCHAEFTSVORFALL;VON;BETRAG\r\nAM-770000;AP;01.03.2020;10,00\r\nAM-770000;BP;01.03.2020;5,00\r\nAM-770000;AP;01.03.2020;2,00\r\n");
+            Importieren(Einstellen(new Ammerlaender(datei), datei));
+
+            Assert.Equal(new[] { ("EAP", 12m), ("SP", 5m) }, Eingaenge(v).Rows.Cast<DataRow>().Select(r => (r.Get("Art"), r.fd("Istbetrag"))).OrderBy(t => t.Item1));
+        }
+    }
+}
