@@ -22,6 +22,7 @@ namespace Tests.CaldeNex
             Neu("Mandanten", "ID", Mandant, "Name", "CaldeNex-Mandant", "Nummer", "CX1", "Art", "Vertrieb", "MaxProvProEH", 20m);
             NeuerMitarbeiter(Mitarbeiter);
             Neu("Gesellschaften", "ID", Gesellschaft, "Name", "CX-Versicherung", "BaFinNummer", "5515");
+            Neu("Gesellschaften", "ID", Gesellschaft + 1, "Name", "CX-Leben", "BaFinNummer", "6949");
             Neu("Sparten", "Nummer", "CX", "Gruppe", "CXGruppe");
             Neu("Produkte", "ID", Produkt, "Gesellschaften", Gesellschaft, "Nummer", "CXP", "Sparte", "CX");
             Neu("Produkte", "ID", Fonds, "Gesellschaften", Gesellschaft, "Nummer", "CXF", "Sparte", "CX", "WKN", "847402", "ISIN", "DE0008474024");

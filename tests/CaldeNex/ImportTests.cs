@@ -134,5 +134,30 @@ namespace Tests.CaldeNex
 
             Assert.Equal(new[] { ("EAP", 12m), ("SP", 5m) }, Eingaenge(v).Rows.Cast<DataRow>().Select(r => (r.Get("Art"), r.fd("Istbetrag"))).OrderBy(t => t.Item1));
         }
+
+        [Fact]
+        public void Vertragsabgleich_findet_den_Vertrag_ueber_den_Erkennungsserver_auch_ohne_Beginn()
+        {
+            var v = Vertrag(780000, "NB-7800019", "Rabe", "Rita");
+            using (var c = Allgemein.Verbindung.ConnectionManager.GetConnection())
+                c.ExecuteNonQuery("UPDATE Vertraege SET Gesellschaften = @G WHERE ID = @ID", "@G", Gesellschaft + 1, "@ID", v);
+            // Allianz statements carry no contract start
+            var datei = Datei("Ordnungsnummer;Fälligkeit;Name Versicherungsnehmer;Betrag;Art;Provisionsbasissumme;Haftzeit bis\r\nNB-7800091;01.03.2020;Rabe, Rita;10,00;AP;1000;\r\n");
+            var imp = Einstellen(new Allianz(datei), datei);
+            imp.AdresseErkennung = "http://127.0.0.1:18092/";
+            imp.SearchDist = 0.3;
+            var server = ErkennungServer.Program.Starte(18092);
+            try
+            {
+                imp.PrepareVertrag();
+                imp.Start(ProvImporto.Verarbeitung.Vertragsabgleich);
+            }
+            finally { server.Stop(); }
+
+            var ergebnis = new DataSet();
+            ergebnis.ReadXml(Directory.GetFiles(Path.GetDirectoryName(datei), "700001__*.xml").Single());
+            var zeile = ergebnis.Tables["Ergebnis"].Rows.Cast<DataRow>().Single();
+            Assert.Equal(("NB-7800091", v), (zeile["PoliceNr"], ((Vertrag)zeile["Vertrag"]).ID));
+        }
     }
 }

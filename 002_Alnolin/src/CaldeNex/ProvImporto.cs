@@ -1321,7 +1321,7 @@ namespace CaldeNex
 
         protected virtual IEnumerable<MyGroupedData> GetGroupedDataVertrag()
         {
-            IEnumerable<MyGroupedData> grouped = this.dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Beginn = r["Beginn"] })
+            IEnumerable<MyGroupedData> grouped = this.dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], Beginn = r.Table.Columns.Contains("Beginn") ? r["Beginn"] : null })
                 .Select(g => new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
             return grouped;
         }
