@@ -28,7 +28,9 @@ namespace Tests.CaldeNex
             Assert.Equal(new[] { ("EAP", 20m, new DateTime(2020, 3, 1)), ("SP", 30m, new DateTime(2022, 3, 1)) }, rows);
             Assert.Equal(1, imp.GetAnzahlFehler());
             Assert.Equal(50m, imp.SumEingang);
-            Assert.Contains(Directory.GetFiles(Path.GetDirectoryName(datei) + "/Protokoll"), f => f.EndsWith("_Fehlerlog.csv"));
+            var protokoll = Directory.GetFiles(Path.GetDirectoryName(datei) + "/Protokoll");
+            Assert.Contains(protokoll, f => f.EndsWith("_Fehlerlog.csv"));
+            Assert.Contains("Junger Vertrag (bis 12 Monate): EAP", File.ReadAllText(protokoll.Single(f => f.EndsWith("_Config.txt"))));
         }
 
         /// <summary>A record of the AXA statement: 39 fields, the given ones filled.</summary>

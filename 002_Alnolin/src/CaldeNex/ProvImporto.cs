@@ -1621,8 +1621,8 @@ namespace CaldeNex
                 Config.Add("Provisionsangaben überschreiben: Immer");
             }
 
-            Config.Add("Junger Vertrag (bis 12 Monate): " + this.ProvGroesser);
-            Config.Add("Alter Vertrag: " + this.ProvKleinerGleich);
+            Config.Add("Junger Vertrag (bis 12 Monate): " + this.ProvKleinerGleich);
+            Config.Add("Alter Vertrag: " + this.ProvGroesser);
 
             Config.Add("Vertragsstatus bei der Erkennung berücksichtigen: " + VertraegeManager.BeschreibungVertragsstatusVerhalten[this.ImportVertragsstatus]);
 
