@@ -437,7 +437,7 @@ namespace SqlServerStandIn
             switch (name.U)
             {
                 case "ISNULL": // typed as its first argument: a date text for a date column stays a date, a smallint column stays smallint
-                    bool datum = a[1].Count == 1 && a[1][0].K == K.Str && GermanDate.IsMatch(a[1][0].S) && !IsStr(a[0]);
+                    bool datum = a[1].Count == 1 && a[1][0].K == K.Str && (GermanDate.IsMatch(a[1][0].S) || Regex.IsMatch(a[1][0].S, @"^\d{8}$")) && !IsStr(a[0]);
                     var spalte = a[0][a[0].Count - 1];
                     if (a[0].Count <= 3 && spalte.Name && S != null && S.IsSmallintColumn(spalte.S)) S.Hints[spalte.S] = 0x34;
                     return "IFNULL(" + A(0) + ", " + (datum ? "CAST(" + A(1) + " AS DATETIME(3))" : A(1)) + ")";

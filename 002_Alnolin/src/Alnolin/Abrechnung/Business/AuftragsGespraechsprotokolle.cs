@@ -37,7 +37,7 @@ namespace Alnolin.Abrechnung.Business
 
     internal static string Sql(decimal[] ids) => $@"
 WITH Protokolle AS (
-  SELECT Kunden AS Kunde, ID AS Pointer, 'Gesprächsprotokoll' AS Dokumentrelation, 'Gespraechsprotokoll' AS Signaturrelation
+  SELECT Kunden AS Kunde, ID AS Pointer, 'Gespraechsprotokoll' AS Dokumentrelation, 'Gespraechsprotokoll' AS Signaturrelation
   FROM Gespraechsprotokoll WHERE Kunden IN ({ids.Concatenate(",")}) AND DATEDIFF(m, Datum, GETDATE()) <= @Alter
   UNION ALL
   SELECT b.Kunde, t.ID, 'BER_Termin', 'BER_Termin'
@@ -253,7 +253,12 @@ SELECT Kunde, CASE WHEN MAX(Dokument)=0 THEN 1 WHEN MAX(Signiert)=1 THEN 3 ELSE 
         string Betreuer = (string)row["Betreuer"];
         string Sparte = (string)row["Sparte"];
         decimal Jahresbeitrag = row.Get<decimal>("Jahresbeitrag");
-        all.VertragsProbleme[vid].Meldungen.ForEach(m =>
+        if (!all.VertragsProbleme.TryGetValue(vid, out var info))
+        {
+          AddMeldung(Meldungen, ANr, NICHT_GEPRUEFT, 0, GNr, PNr, FDL, Status.Fehler, Gesell, Betreuer, Jahresbeitrag, Sparte);
+          continue;
+        }
+        info.Meldungen.ForEach(m =>
           AddMeldung(Meldungen, ANr, m.Text, 0, GNr, PNr, FDL, Status.Fehler, Gesell, Betreuer, Jahresbeitrag, Sparte));
       }
     }

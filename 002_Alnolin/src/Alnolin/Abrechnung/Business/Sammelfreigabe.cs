@@ -265,6 +265,8 @@ namespace Alnolin.Abrechnung.Business
             daten.Abrechnungsnummern = rows.ToDictionary(id => id, id => NaechsteAbrechnungsnummer(connection, id));
         }
 
+        private protected const string NICHT_GEPRUEFT = "Vertrag konnte nicht geprüft werden";
+
         internal sealed class Auftragsdaten
         {
             internal DataTable Auswahl;
@@ -567,9 +569,13 @@ namespace Alnolin.Abrechnung.Business
                     continue;
                 }
 
-                // This assumes the check results contain every contract ID that passed the
-                // uniqueness filter. With an empty check dictionary, this indexer throws.
-                Vertrag.ProvInfos allErgEntry = stoergruende[VertragsID];
+                // A contract the check left out (see ProvInfosAll.TechnischeFehler) is not released.
+                if (!stoergruende.TryGetValue(VertragsID, out Vertrag.ProvInfos allErgEntry))
+                {
+                    AddMeldung(Meldungen, Antragsnummer, NICHT_GEPRUEFT,
+                        0, GNr, PNr, FDL, Status.Fehler, Gesell, Betreuer, Jahresbeitrag, Sparte);
+                    continue;
+                }
                 allErgEntry.Meldungen.ForEach(m => AddMeldung(Meldungen, Antragsnummer, m.Text,
                        0, GNr, PNr, FDL, Status.Fehler, Gesell, Betreuer, Jahresbeitrag, Sparte));
 

@@ -181,7 +181,8 @@ INNER JOIN Mandanten m ON m.ID=v.Mandanten " +
 
     internal static decimal[] GetBavVertraege(params decimal[] VIDs)
     {
-      // The IDs are written into the SQL as numbers; an empty array gives "IN ()" and fails.
+      // The IDs are written into the SQL as numbers, so an empty array is answered without a query.
+      if (VIDs.Length == 0) return VIDs;
       var sql =
         $"SELECT l.LV_PoliceRef FROM versLV l WHERE l.LV_PoliceRef IN ({VIDs.Concatenate(",")}) AND l.LV_Foerderungsart='bav'";
       using (var cnn = ConnectionManager.GetConnection()) {
@@ -1036,12 +1037,12 @@ WHERE v.ID IN (SELECT ID FROM #VertragsIDs)";
 
           if (this[CheckType.Vorlauf])
           {
-            // The condition "vorlaufzeit * 12 + YEAR(Beginndatum) < 3000" keeps DATEADD away from
-            // very large lead times that would push the date past the SQL Server date range.
+            // The condition "vorlaufzeit / 12 + YEAR(Beginndatum) < 3000" keeps DATEADD away from
+            // very large lead times (in months) that would push the date past the SQL Server date range.
             var sql = @"SELECT DISTINCT v.ID, DATEADD(month, f.vorlaufzeit, v.Beginndatum) As Vorlaufende
 FROM Vertraege v
 INNER JOIN Provisionsformel f ON f.Produkte = v.Produkte
-WHERE NOT f.vorlaufzeit IS NULL AND f.vorlaufzeit * 12 + YEAR(v.Beginndatum) < 3000 AND GETDATE() BETWEEN f.beginn AND f.Ende AND v.Mandanten=f.Mandanten AND f.Provisionsart=@ProvArt AND v.ID IN (SELECT ID FROM #VertragsIDs)";
+WHERE NOT f.vorlaufzeit IS NULL AND f.vorlaufzeit / 12 + YEAR(v.Beginndatum) < 3000 AND GETDATE() BETWEEN f.beginn AND f.Ende AND v.Mandanten=f.Mandanten AND f.Provisionsart=@ProvArt AND v.ID IN (SELECT ID FROM #VertragsIDs)";
             VorlaufEnde = con.ExecuteDictionary<decimal, DateTime>(sql, "@ProvArt", Provisionsart);
           }
 
