@@ -17,10 +17,9 @@ namespace Alnolin.Abrechnung.Buchungen
         }
 
         /// <summary>
-        /// Greedy pattern: it spans from the first '{' to the last '}' in the template, so the
-        /// whole span is read as one placeholder.
+        /// One placeholder "{Name}" or "{Name#Stellen}"; a template may hold several.
         /// </summary>
-        static readonly Regex re = new Regex(@"\{(.*)\}", RegexOptions.Compiled);
+        static readonly Regex re = new Regex(@"\{(.*?)\}", RegexOptions.Compiled);
 
         [XmlText]
         public string Vorlage { get; set; }
@@ -52,11 +51,11 @@ namespace Alnolin.Abrechnung.Buchungen
                             var sPad = e[1];
                             int pad;
                             if (int.TryParse(sPad, out pad))
-                                sKonto = re.Replace(sKonto, Ersatzliste[sErsatzUrsprung].Pad(pad, '0', true));
+                                sKonto = sKonto.Replace(mx.Value, Ersatzliste[sErsatzUrsprung].Pad(pad, '0', true));
                         }
                         else
                         {
-                            sKonto = re.Replace(sKonto, Ersatzliste[sErsatzUrsprung]);
+                            sKonto = sKonto.Replace(mx.Value, Ersatzliste[sErsatzUrsprung]);
                         }
                     }
                 }
