@@ -3,6 +3,7 @@ using System.Linq;
 using Allgemein.Verbindung;
 using NORDEREN.DB;
 using Alnolin.Abrechnung.Business;
+using Tests.DBSpecial;
 using Xunit;
 using static Tests.Abrechnung.Abrechnungsdaten;
 
@@ -28,6 +29,7 @@ namespace Tests.Abrechnung
                 Assert.Equal((20m, 18m, Beteiligungsarten.T), (a[Leiter].Bruttoprovision, a[Leiter].Nettoprovision, a[Leiter].Beteiligungsart));
                 Assert.Equal((10m, Beteiligungsarten.O), (a[Hauptkonto].Bruttoprovision, a[Hauptkonto].Beteiligungsart));
                 Assert.Equal(60m, probe.Eingaenge.Single().Betrag);
+                Assert.Contains("Der Eingang wird nun verteilt", probe.GetMeldungen());
                 Assert.Equal(0, Anzahl("Provision", "Provisionseingang", 800201));
 
                 Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 801, datum, true);
@@ -43,6 +45,24 @@ namespace Tests.Abrechnung
                 Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800201"));
                 Assert.Equal("Antrag", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800101 AND GueltigBis > @D", "@D", datum));
                 Assert.Equal(0, Convert.ToInt32(Wert("SELECT COUNT(*) FROM Provisionsabrechnung WHERE Mandanten=@M AND Nummer=801", "@M", Mandant)));
+            }
+        }
+
+        [Fact]
+        public void MandantAbrechnen_speichert_nur_fehlerfreie_Freigaben_und_laeuft_nicht_doppelt()
+        {
+            NeuerVertrag(800103);
+            NeueFreigabe(800204, 800103, 804);
+            NeueFreigabe(800205, 800103, 804, "XYZ");
+            using (var c = ConnectionManager.GetConnection())
+            {
+                var lauf = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 804, DateTime.Today, true);
+                Assert.Equal(800205m, lauf.Fehler.Keys.Single().ID);
+                Assert.Equal(3, Anzahl("Provision", "Provisionseingang", 800204));
+                Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800205"));
+
+                Zeilen.Neu("Provisionsabrechnung", "Nummer", 805m, "Datum", DateTime.Today, "Mandanten", Mandant, "Status", "Aktiv");
+                Assert.Throws<ApplicationException>(() => Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 805, DateTime.Today, true));
             }
         }
 

@@ -5,9 +5,9 @@ namespace BJ.Chronos {
     /// Zeitraum von Beginn bis Ende; inklusive zählt der Endtag ganz mit, sonst endet er vor Ende.
     /// </summary>
     public class Zeitraum {
-        public readonly DateTime Beginn;
-        public readonly DateTime Ende;
-        public readonly bool Inklusive;
+        private readonly DateTime Beginn;
+        private readonly DateTime Ende;
+        private readonly bool Inklusive;
 
         public Zeitraum(DateTime beginn, DateTime ende, bool inklusive) {
             Beginn = beginn;

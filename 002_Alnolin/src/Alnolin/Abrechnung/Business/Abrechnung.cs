@@ -110,7 +110,7 @@ namespace Alnolin.Abrechnung.Business
 
                 b += ", " + freigabe.Provisionsart;
 
-                var abrechnung = vertrag.Abrechnen(freigabe, null, FUsername);
+                var abrechnung = vertrag.Abrechnen(freigabe, res, FUsername);
 
                 res.Add(abrechnung);
 
