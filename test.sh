@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Installs what is missing, builds everything and runs all tests (the README's test command).
+# Installs what is missing, builds everything and runs all tests (the README's test command);
+# with --example it runs the example program (example/) against the same servers instead.
 # The servers the tests need and the tests themselves run in a private network namespace where
 # the machine allows one, so that their fixed ports on 127.0.0.1 never meet another run's.
 set -euo pipefail
@@ -16,8 +17,8 @@ if [ "${1:-}" != "--inner" ]; then
         sed -i 's/^# *de_DE.UTF-8 UTF-8/de_DE.UTF-8 UTF-8/' /etc/locale.gen && locale-gen >/dev/null || true
     fi
     dotnet build Alnolin.slnx -nologo -v q
-    if unshare -n true 2>/dev/null; then exec unshare -n "$0" --inner; fi
-fi
+    if unshare -n true 2>/dev/null; then exec unshare -n "$0" --inner "$@"; fi
+else shift; fi
 ip link set lo up 2>/dev/null || true
 
 export LANG=de_DE.UTF-8 LC_ALL=de_DE.UTF-8 MONO_IOMAP=all
@@ -58,6 +59,11 @@ mono "$STANDIN" --port 14330 --mariadb "Server=127.0.0.1;Port=13306;User ID=stan
 for _ in $(seq 60); do grep -q listening "$DBDIR/standin.log" && break; sleep 0.5; done
 # the schema (db/*.sql, T-SQL) is loaded through the stand-in
 mono "$STANDIN" --load "Data Source=127.0.0.1,14330;Initial Catalog=Alnolin;User ID=alnolin;Password=alnolin" db/*.sql
+
+if [ "${1:-}" = "--example" ]; then
+    mono example/bin/Debug/net48/Example.exe || { echo "--- stand-in log"; tail -40 "$DBDIR/standin.log"; exit 1; }
+    exit 0
+fi
 
 # TEST_FILTER (a dotnet test --filter expression) runs a part of the tests;
 # the WinForms tests draw on a virtual display (xvfb-run picks a free one)
