@@ -25,12 +25,13 @@ namespace csv_tfp.Standard
                 // repeated name are left out of every row, so the data stays under its header.
                 List<string> header = parser.ReadFields().ToList();
                 dataTable.Columns.AddRange(header.Distinct().Select(colName => new DataColumn(colName) { AllowDBNull = true }).ToArray());
+                bool[] ersteSpalte = header.Select((colName, i) => header.IndexOf(colName) == i).ToArray();
 
                 // Each data row is passed to Rows.Add as an object array, so a row with more
                 // fields than the table has columns throws, while shorter rows leave the remaining
                 // columns null.
                 while (!parser.EndOfData)
-                    dataTable.Rows.Add(parser.ReadFields().Where((s, i) => i >= header.Count || header.IndexOf(header[i]) == i).Select((s) => string.IsNullOrEmpty(s) ? null : s).ToArray());
+                    dataTable.Rows.Add(parser.ReadFields().Where((s, i) => i >= ersteSpalte.Length || ersteSpalte[i]).Select((s) => string.IsNullOrEmpty(s) ? null : s).ToArray());
             }
             return dataTable;
         }
