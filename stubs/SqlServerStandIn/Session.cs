@@ -398,28 +398,23 @@ namespace SqlServerStandIn
         }
 
         /// <summary>Whether a column name is a text column in every table that has it (for + as concatenation).</summary>
-        public bool IsStringColumn(string name)
-        {
-            if (strCols == null)
-            {
-                strCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                using (var c = new MySqlCommand("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() GROUP BY COLUMN_NAME " +
-                    "HAVING SUM(DATA_TYPE NOT IN ('char', 'varchar', 'text', 'mediumtext', 'longtext', 'tinytext')) = 0", my))
-                using (var r = c.ExecuteReader()) while (r.Read()) strCols.Add(r.GetString(0));
-            }
-            return strCols.Contains(name);
-        }
+        public bool IsStringColumn(string name) =>
+            Columns(ref strCols, "DATA_TYPE NOT IN ('char', 'varchar', 'text', 'mediumtext', 'longtext', 'tinytext')").Contains(name);
 
         /// <summary>Whether a column name is a smallint column in every table that has it (ISNULL keeps that type on SQL Server).</summary>
-        public bool IsSmallintColumn(string name)
+        public bool IsSmallintColumn(string name) => Columns(ref shortCols, "DATA_TYPE <> 'smallint'").Contains(name);
+
+        /// <summary>The column names for which no table has a column that is <paramref name="other"/>, read once a session.</summary>
+        HashSet<string> Columns(ref HashSet<string> cols, string other)
         {
-            if (shortCols == null)
+            if (cols == null)
             {
-                shortCols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                using (var c = new MySqlCommand("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() GROUP BY COLUMN_NAME HAVING SUM(DATA_TYPE <> 'smallint') = 0", my))
-                using (var r = c.ExecuteReader()) while (r.Read()) shortCols.Add(r.GetString(0));
+                cols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                using (var c = new MySqlCommand("SELECT COLUMN_NAME FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = DATABASE() GROUP BY COLUMN_NAME " +
+                    "HAVING SUM(" + other + ") = 0", my))
+                using (var r = c.ExecuteReader()) while (r.Read()) cols.Add(r.GetString(0));
             }
-            return shortCols.Contains(name);
+            return cols;
         }
 
         /// <summary>Reads a result set and picks the SQL Server type that the client expects for each column.</summary>
