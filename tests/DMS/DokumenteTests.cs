@@ -7,7 +7,7 @@ using DMS;
 using NORDEREN.DB;
 using Xunit;
 
-namespace Tests.Dms
+namespace Tests.DMS
 {
     /// <summary>The document store's jobs against the schema in db/ (test.sh starts the server).</summary>
     public class DokumenteTests

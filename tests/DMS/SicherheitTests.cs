@@ -5,7 +5,7 @@ using System.Text;
 using DMS;
 using Xunit;
 
-namespace Tests.Dms
+namespace Tests.DMS
 {
     /// <summary>Secure delivery through the SMTP sink and the SMS gateway stand-in on the ports of tests/App.config.</summary>
     [Collection("Mail und SMS")]

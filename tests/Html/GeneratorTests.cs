@@ -4,7 +4,7 @@ using System.Linq;
 using NORDEREN.Net.Html;
 using Xunit;
 
-namespace Tests
+namespace Tests.Html
 {
     public class GeneratorTests
     {

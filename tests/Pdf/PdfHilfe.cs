@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 
-namespace Tests
+namespace Tests.Pdf
 {
     /// <summary>Makes small test PDFs with the library and reads their text back.</summary>
     static class PdfHilfe

@@ -12,11 +12,12 @@ using iTextSharp.text;
 using iTextSharp.text.pdf;
 using NORDEREN.Text.Seiten;
 using Xunit;
-using static Tests.PdfHilfe;
-using Pdf = NORDEREN.Text.pdf.Pdf;
+using static Tests.Pdf.PdfHilfe;
 
-namespace Tests
+namespace Tests.Pdf
 {
+    using Pdf = NORDEREN.Text.pdf.Pdf;
+
     public class PdfTests
     {
         [Fact]

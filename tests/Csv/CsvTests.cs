@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Xunit;
 
-namespace Tests
+namespace Tests.Csv
 {
     public class CsvTests
     {

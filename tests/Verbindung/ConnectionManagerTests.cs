@@ -7,7 +7,7 @@ using System.Web.SessionState;
 using Allgemein.Verbindung;
 using Xunit;
 
-namespace Tests
+namespace Tests.Verbindung
 {
     public class ConnectionManagerTests
     {
@@ -53,7 +53,7 @@ namespace Tests
         {
             // Reads the trace settings before the request exists: Mono's web config cannot map
             // the paths of a request made outside a hosted application.
-            Assert.NotNull(System.Diagnostics.Trace.Listeners);
+            _ = System.Diagnostics.Trace.Listeners;
             var context = new HttpContext(new SimpleWorkerRequest("/", Path.GetTempPath(), "default.aspx", "", new StringWriter()));
             SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("s1",
                 new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true,
