@@ -200,15 +200,12 @@ namespace SqlServerStandIn
                     bulk = (tx.R(t.GetRange(2, g - 2)), TSql.Split(t[g].Kids).Select(c => TSql.Q(c[0].S)).ToList());
                     return;
                 case "UPDATE" when TSql.Find(t, "OUTPUT") > 0:
-                    // UPDATE … OUTPUT deleted.x/inserted.x WHERE …: the old or new values as a result set, then the update
+                    // UPDATE … OUTPUT deleted.x WHERE …: the old values as a result set, then the update
                     int op = TSql.Find(t, "OUTPUT"), wh = TSql.Find(t, "WHERE", op), end = wh < 0 ? t.Count : wh;
-                    var cols = t.GetRange(op + 1, end - op - 1).Where(x => !x.Is("deleted") && !x.Is("inserted") && !x.Is(".")).ToList();
-                    bool after = t[op + 1].Is("inserted");
-                    string sel = "SELECT " + tx.R(cols) + " FROM " + tx.R(t.GetRange(1, 1)) + (wh < 0 ? "" : " " + tx.R(t.Skip(wh).ToList()));
+                    var cols = t.GetRange(op + 1, end - op - 1).Where(x => !x.Is("deleted") && !x.Is(".")).ToList();
+                    Query("SELECT " + tx.R(cols) + " FROM " + tx.R(t.GetRange(1, 1)) + (wh < 0 ? "" : " " + tx.R(t.Skip(wh).ToList())) + " FOR UPDATE", false);
                     t.RemoveRange(op, end - op);
-                    if (!after) Query(sel + " FOR UPDATE", false);
                     Query(tx.Stmt(t), true);
-                    if (after) Query(sel, false);
                     return;
             }
             string sql = tx.Stmt(t);

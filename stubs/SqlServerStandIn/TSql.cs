@@ -204,7 +204,7 @@ namespace SqlServerStandIn
         public Tx(Session s, Dictionary<string, object> p, bool proc) { S = s; P = p ?? new Dictionary<string, object>(); Proc = proc; }
 
         static readonly Regex GermanDate = new Regex(@"^(\d{1,2})\.(\d{1,2})\.(\d{4})( \d{1,2}:\d\d(:\d\d(\.\d+)?)?)?$");
-        static readonly HashSet<string> StrFuncs = new HashSet<string> { "LEFT", "RIGHT", "SUBSTRING", "LTRIM", "RTRIM", "UPPER", "LOWER", "REPLACE", "CONCAT", "VOLLERNAME", "REPLICATE", "SPACE", "STR" };
+        static readonly HashSet<string> StrFuncs = new HashSet<string> { "LEFT", "RIGHT", "SUBSTRING", "LTRIM", "RTRIM", "UPPER", "LOWER", "REPLACE", "CONCAT", "VOLLERNAME", "SPACE", "STR" };
         static readonly HashSet<string> NotAlias = new HashSet<string> { "WHERE", "ORDER", "GROUP", "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "JOIN", "ON", "UNION", "HAVING", "AS" };
 
         public string Var(string name)
@@ -214,8 +214,6 @@ namespace SqlServerStandIn
                 case "@@IDENTITY": return "LAST_INSERT_ID()";
                 case "@@ROWCOUNT": return "ROW_COUNT()";
                 case "@@TRANCOUNT": return "@@in_transaction";
-                case "@@SPID": return "CONNECTION_ID()";
-                case "@@ERROR": return "0";
             }
             if (name.StartsWith("@@")) return name;
             if (P.TryGetValue(name, out var v)) return TSql.Lit(v);
@@ -298,7 +296,7 @@ namespace SqlServerStandIn
                 if (type.StartsWith("DECIMAL")) type = "BIGINT UNSIGNED";
                 extra = " AUTO_INCREMENT" + (TSql.Find(rest, "PRIMARY") >= 0 ? "" : makeKey ? " PRIMARY KEY" : ", UNIQUE KEY (" + Ref(p[0]) + ")");
             }
-            rest.RemoveAll(x => x.Is("CLUSTERED") || x.Is("NONCLUSTERED") || x.Is("ROWGUIDCOL"));
+            rest.RemoveAll(x => x.Is("CLUSTERED") || x.Is("NONCLUSTERED"));
             int c = TSql.Find(rest, "CONSTRAINT"); if (c >= 0) rest.RemoveRange(c, 2);
             int d = TSql.Find(rest, "DEFAULT");
             if (d >= 0 && d + 2 < rest.Count && rest[d + 1].K == K.Word && rest[d + 2].K == K.Group)
@@ -317,7 +315,6 @@ namespace SqlServerStandIn
                 case "BIT": return "TINYINT(1)";
                 case "DECIMAL": case "NUMERIC": case "DEC": return "DECIMAL(" + (n ?? "18,0") + ")";
                 case "MONEY": return "DECIMAL(19,4)";
-                case "SMALLMONEY": return "DECIMAL(10,4)";
                 case "FLOAT": return "DOUBLE";
                 case "REAL": return "FLOAT";
                 case "DATETIME": case "DATETIME2": case "SMALLDATETIME": case "DATETIMEOFFSET": return "DATETIME(3)";
@@ -354,9 +351,8 @@ namespace SqlServerStandIn
             for (int i = 1; i + 1 < L.Count; i++)
                 if (L[i].Is("TOP") && (L[i - 1].Is("SELECT") || L[i - 1].Is("DISTINCT") || L[i - 1].Is("UPDATE") || L[i - 1].Is("DELETE")))
                 {
-                    limit = L[i + 1].K == K.Group ? R(L[i + 1].Kids) : L[i + 1].S; int cnt = 2;
-                    if (i + 2 < L.Count && L[i + 2].Is("PERCENT")) { limit = null; cnt = 3; }
-                    L.RemoveRange(i, cnt); break;
+                    limit = L[i + 1].K == K.Group ? R(L[i + 1].Kids) : L[i + 1].S;
+                    L.RemoveRange(i, 2); break;
                 }
             Concat(L);
             var sb = new StringBuilder();
@@ -441,14 +437,12 @@ namespace SqlServerStandIn
                     var spalte = a[0][a[0].Count - 1];
                     if (a[0].Count <= 3 && spalte.Name && S != null && S.IsSmallintColumn(spalte.S)) S.Hints[spalte.S] = 0x34;
                     return "IFNULL(" + A(0) + ", " + (datum ? "CAST(" + A(1) + " AS DATETIME(3))" : A(1)) + ")";
-                case "GETDATE": case "SYSDATETIME": return "NOW(3)";
-                case "GETUTCDATE": return "UTC_TIMESTAMP(3)";
+                case "GETDATE": return "NOW(3)";
                 case "LEN": return "CHAR_LENGTH(RTRIM(" + A(0) + "))";
                 case "DATALENGTH": return "LENGTH(" + A(0) + ")";
                 case "NEWID": return "UUID()";
                 case "SCOPE_IDENTITY": return "LAST_INSERT_ID()";
                 case "CHARINDEX": return "LOCATE(" + string.Join(", ", a.Select(R)) + ")";
-                case "IIF": return "IF(" + R(kids) + ")";
                 case "APPLOCK_MODE": return "IF(IS_USED_LOCK(" + A(1) + ") = CONNECTION_ID(), 'Exclusive', 'NoLock')";
                 case "OBJECT_ID":
                     var x = a[0].Count == 1 ? a[0][0] : null; object v = null;
@@ -458,11 +452,7 @@ namespace SqlServerStandIn
                 case "CAST":
                     int asAt = a[0].FindLastIndex(y => y.Is("AS"));
                     return "CAST(" + R(a[0].GetRange(0, asAt)) + " AS " + CastType(a[0].Skip(asAt + 1).ToList()) + ")";
-                case "CONVERT":
-                    string fmt = null;
-                    if (a.Count > 2 && a[0][0].U.Contains("CHAR"))
-                        switch (A(2)) { case "104": fmt = "%d.%m.%Y"; break; case "103": fmt = "%d/%m/%Y"; break; case "112": fmt = "%Y%m%d"; break; case "108": fmt = "%H:%i:%s"; break; case "120": fmt = "%Y-%m-%d %H:%i:%s"; break; }
-                    return fmt != null ? "DATE_FORMAT(" + A(1) + ", '" + fmt + "')" : "CAST(" + A(1) + " AS " + CastType(a[0]) + ")";
+                case "CONVERT": return "CAST(" + A(1) + " AS " + CastType(a[0]) + ")";
                 case "DATEADD": return "TIMESTAMPADD(" + Unit(unit) + ", " + A(1) + ", " + A(2) + ")";
                 case "DATEDIFF":
                     switch (Unit(unit))
