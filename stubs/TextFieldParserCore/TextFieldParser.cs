@@ -6,7 +6,7 @@ using VB = Microsoft.VisualBasic.FileIO;
 
 namespace TextFieldParserCore
 {
-    public enum FieldType { Delimited, FixedWidth }
+    public enum FieldType { Delimited }
 
     public class TextFieldParser : IDisposable
     {
@@ -17,23 +17,11 @@ namespace TextFieldParserCore
             parser = new VB.TextFieldParser(path, encoding);
         }
 
-        public bool HasFieldsEnclosedInQuotes
-        {
-            get { return parser.HasFieldsEnclosedInQuotes; }
-            set { parser.HasFieldsEnclosedInQuotes = value; }
-        }
+        public bool HasFieldsEnclosedInQuotes { set { parser.HasFieldsEnclosedInQuotes = value; } }
 
-        public FieldType TextFieldType
-        {
-            get { return (FieldType)parser.TextFieldType; }
-            set { parser.TextFieldType = (VB.FieldType)value; }
-        }
+        public FieldType TextFieldType { set { parser.TextFieldType = (VB.FieldType)value; } }
 
-        public bool TrimWhiteSpace
-        {
-            get { return parser.TrimWhiteSpace; }
-            set { parser.TrimWhiteSpace = value; }
-        }
+        public bool TrimWhiteSpace { set { parser.TrimWhiteSpace = value; } }
 
         public bool EndOfData { get { return parser.EndOfData; } }
 

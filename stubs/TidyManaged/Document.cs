@@ -9,7 +9,7 @@ using System.Text;
 namespace TidyManaged
 {
     public enum AutoBool { No, Yes, Auto }
-    public enum EncodingType { Raw, Ascii, Latin0, Latin1, Utf8, Iso2022, Mac, Win1252, Ibm858, Utf16LE, Utf16BE, Utf16, Big5, ShiftJIS }
+    public enum EncodingType { Utf8 }
     public enum SortStrategy { None, Alphabetical }
 
     public class Document : IDisposable
