@@ -54,11 +54,10 @@ namespace CaldeNex
                         int zweiterBindestrich = polNr.IndexOf('-');
                         if (zweiterBindestrich != -1)
                         {
-                            // Everything from the second hyphen on is cut; the number is written
-                            // back only when a second hyphen exists.
+                            // Everything from the second hyphen on is cut.
                             polNr = polNr.Remove(zweiterBindestrich);
-                            r["PoliceNr"] = polNr;
                         }
+                        r["PoliceNr"] = polNr;
                     }
                 }
 
