@@ -57,7 +57,10 @@ namespace Tests.Abrechnung
             using (var c = ConnectionManager.GetConnection())
             {
                 var lauf = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 804, DateTime.Today, true);
-                Assert.Equal(800205m, lauf.Fehler.Keys.Single().ID);
+                var fehler = lauf.Fehler.Single();
+                Assert.Equal(800205m, fehler.Key.ID);
+                Assert.Contains("keine Provisionsformel", fehler.Value.Item3);
+                Assert.Empty(lauf.Vertraege.Single(va => va.freigabe == fehler.Key).Buchungen);
                 Assert.Equal(3, Anzahl("Provision", "Provisionseingang", 800204));
                 Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800205"));
 

@@ -28,21 +28,6 @@ namespace Tests.Abrechnung
         }
 
         [Fact]
-        public void Abrechnen_simuliert_eine_Freigabe_und_meldet_fehlende_Formel()
-        {
-            var v = Laden(800112);
-            Freigabe freigabe(string art) => new Freigabe { VertragsID = v.ID, Provisionsart = art, Abrechnungsmandant = Mandant, SollBetrag = 60, IstBetrag = 60, Team1Betrag = 50, Override = 10, Einheiten = 10 };
-            var a = v.Abrechnen(freigabe("EAP"));
-            Assert.Empty(a.GetFehler());
-            Assert.Equal(new[] { 30m, 20m, 10m }, a.Ausgaenge.Select(b => b.Bruttoprovision));
-            Assert.Equal(60m, a.Eingaenge.Single().Betrag);
-
-            var ohne = v.Abrechnen(freigabe("XYZ"));
-            Assert.Contains("keine Provisionsformel", ohne.GetFehler().Single().Item2);
-            Assert.Empty(ohne.Buchungen);
-        }
-
-        [Fact]
         public void StelleSoll_speichert_Sollstellungen_die_sich_loeschen_lassen()
         {
             var v = Laden(800114);
