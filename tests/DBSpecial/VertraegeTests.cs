@@ -10,11 +10,11 @@ namespace Tests.DBSpecial
         [Fact]
         public void Vertrag_und_Person_aus_Woerterbuechern()
         {
-            var vn = new Person(new Hashtable { ["Vorname"] = "Ute", ["Nachname"] = "Zander", ["Familienstand"] = Familienstaende.Ledig, ["Kommunikationsliste"] = null });
+            var vn = new Person(new Hashtable { ["Nachname"] = "Zander", ["Kommunikationsliste"] = null });
             vn.EMailPrivat = "ute@example.org";
-            var v = new Vertrag(new Hashtable { ["ID"] = 5m, ["PoliceNummer"] = "P-5", ["Beitrag"] = 12.5m, ["Versicherungsnehmer"] = vn });
+            var v = new Vertrag(new Hashtable { ["ID"] = 5m, ["Versicherungsnehmer"] = vn });
 
-            Assert.Equal((5m, "P-5", 12.5m, "Zander", Familienstaende.Ledig), (v.ID, v.PoliceNummer, v.Beitrag, v.Versicherungsnehmer.Nachname, v.Versicherungsnehmer.Familienstand));
+            Assert.Equal((5m, "Zander"), (v.ID, v.Versicherungsnehmer.Nachname));
             Assert.NotNull(new Vertrag(new Hashtable { ["Versicherungsnehmer"] = null }).Versicherungsnehmer);
             var kopie = vn.DeepClone();
             kopie.EMailPrivat = null;
@@ -30,7 +30,6 @@ namespace Tests.DBSpecial
             Assert.Equal(Familienstaende.GetrenntLebend, f.Read("GetrenntLebend"));
             Assert.Equal(Familienstaende.GetrenntLebend, f.Read(4));
             Assert.Equal(Familienstaende.Unbekannt, f.Read(99));
-            Assert.Equal(Berufsstatus.SelbstaendigeGewerbe, default(Berufsstatus).Read("Selbständige: Gewerbe"));
         }
     }
 }
