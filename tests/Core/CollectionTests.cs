@@ -59,5 +59,18 @@ namespace Tests.Core
         }
 
         public class Leer : IComparable<Leer> { public int CompareTo(Leer l) => 0; }
+
+        [Fact]
+        public void Suchbaum_findet_und_entfernt_Folgen()
+        {
+            var baum = new Suchbaum<char>(' ');
+            baum.Add("LEBEN".ToCharArray());
+            baum.Add("LEER".ToCharArray());
+            Assert.True(baum.Contains("LEER".ToCharArray()));
+            Assert.False(baum.Contains("KFZ".ToCharArray()));
+            baum.Remove("LEBEN".ToCharArray());
+            Assert.False(baum.Contains("LEB".ToCharArray()));
+            Assert.True(baum.Contains("LEER".ToCharArray()));
+        }
     }
 }
