@@ -46,6 +46,10 @@ namespace Tests.Core
             Assert.Equal(new DateTime(2024, 3, 4), objekte[2].Datum);
             Assert.Equal(2, dt.RemoveRows(r => r.fd("ID") > 1));
             Assert.Equal("<table><tr><th>Name</th></tr><tr><td>Anna</td></tr></table>", dt.AsHtml(new[] { "Name", "Fehlt" }));
+            dt.CreateFromList(new List<decimal> { 1.5m, 2.5m });
+            Assert.Equal(new List<decimal> { 1.5m, 2.5m }, dt.AsList<decimal>("value"));
+            dt.CreateFromList(new List<int[]> { new[] { 1, 2 }, new[] { 3 } });
+            Assert.Equal(new List<int> { 1, 2, 3 }, dt.AsList<int>("element"));
         }
 
         [Fact]

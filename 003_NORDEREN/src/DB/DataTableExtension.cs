@@ -392,6 +392,13 @@ namespace NORDEREN.DB {
 		/// <param name="dt">Jedwede DataTable.</param>
 		/// <param name="source">Ein beliebige typisiertes Objekt.</param>
 		private static void ImportObject<T>(this DataTable dt, T source) {
+			// An array or a value type fills the one column CreateFromType built for it, an array
+			// with a row for each element.
+			if (typeof(T).IsArray || typeof(T).IsValueType) {
+				foreach (object o in source as Array ?? new object[] { source })
+					dt.Rows.Add(o);
+				return;
+			}
 			// Values are assigned by position. This relies on GetProperties returning the same
 			// order CreateFromType used to build the columns.
 			PropertyInfo[] properties = typeof(T).GetProperties();
@@ -415,7 +422,7 @@ namespace NORDEREN.DB {
 		/// <param name="source">Ein beliebige typisiertes Objekt.</param>
 		public static void CreateFromObject<T>(this DataTable dt, T source) {
 			// Clears the table first, so any existing rows and columns are lost and the table ends
-			// with exactly one row.
+			// with exactly one row (an array: one row for each element).
 			CreateFromType<T>(dt);
 			ImportObject(dt, source);
 		}
