@@ -18,6 +18,7 @@ namespace Tests.Core
             Assert.Equal("a=ä 100 €", TransferEncoding.Decode("=?utf-8?Q?a=3D=C3=A4_100_=E2=82=AC?=", true));
             Assert.Equal("Grüße", TransferEncoding.Decode("=?iso-8859-1?Q?Gr=FC=DFe?=", true));
             Assert.Equal("nichts kodiert", TransferEncoding.Decode("nichts kodiert", true));
+            Assert.Equal("gekündigt.", NORDEREN.Text.QuotedPrintable.Decode("gek=\r\n=C3=\n=BCndigt.", Encoding.UTF8));
         }
 
         [Fact]

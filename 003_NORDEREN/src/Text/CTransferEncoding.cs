@@ -252,7 +252,8 @@ namespace NORDEREN.Text
         /// States: 1 plain text, 2 after '=', 3 after the first hex digit, 4 group complete, 5
         /// expecting the next '='. A run of complete groups is decoded as one byte sequence, so
         /// characters of any length ("=E2=82=AC") and mixed runs ("=3D=C3=A4") come out whole.
-        /// Any broken sequence is copied out literally.
+        /// A soft line break ("=" at the end of a line) is dropped. Any other broken sequence is
+        /// copied out literally.
         /// </summary>
         private string DecodeQuotedPrintable(string input)
         {
@@ -292,6 +293,13 @@ namespace NORDEREN.Text
                         {
                             currentEncodedChar += input[i++];
                             zustand = 3;
+                        }
+                        else if (input[i] == '\r' || input[i] == '\n')
+                        {
+                            // The soft line break is dropped; a run of groups goes on after it.
+                            currentEncodedChar = currentEncodedChar.Remove(currentEncodedChar.Length - 1);
+                            i += input[i] == '\r' && i + 1 < input.Length && input[i + 1] == '\n' ? 2 : 1;
+                            zustand = 5;
                         }
                         else
                             AddEverything();
