@@ -33,6 +33,7 @@ namespace Tests.Pdf
                 "TABELLE Posten;1;100;30;25;20",
                 "Text;1;100;0;1000;10;;true",
                 "ENDE TABELLE",
+                "\"Bemerkung\";1;300;60",
                 "\"Seite zwei\";2;100;500",
             });
             var posten = new DataTable();
@@ -46,13 +47,14 @@ namespace Tests.Pdf
             Assert.Equal(2, r.NumberOfPages);
             Assert.Equal((420f, 595f, 420f, 595f), (r.GetPageSize(1).Width, r.GetPageSize(1).Height, r.GetPageSize(2).Width, r.GetPageSize(2).Height));
             var s1 = Text(ergebnis, 1);
-            foreach (var t in new[] { "Vorlage|", "Anna Muster|", "Datum: 01.02.2024|", "1.234,56 €|", "P1|", "P2|", "P3|" })
+            foreach (var t in new[] { "Vorlage|", "Anna Muster|", "Datum: 01.02.2024|", "1.234,56 €|", "P1|", "P2|", "P3|", "Bemerkung|" })
                 Assert.Contains(t, s1);
             Assert.DoesNotContain("P4|", s1);
             var s2 = Text(ergebnis, 2);
             foreach (var t in new[] { "Vorlage|", "P4|", "Seite zwei|" })
                 Assert.Contains(t, s2);
             Assert.DoesNotContain("P3|", s2);
+            Assert.DoesNotContain("Bemerkung|", s2);
         }
 
         [Fact]

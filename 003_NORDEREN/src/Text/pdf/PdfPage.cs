@@ -30,6 +30,10 @@ namespace NORDEREN.Text.pdf
         internal Document doc;
         /// <summary>The page being drawn on, from 1.</summary>
         public int Seitennummer { get; private set; }
+        // A template laid over each page begun, so that an element is drawn on the page it names
+        // even when a table has already run on to a later one.
+        readonly List<PdfTemplate> Seiten = new List<PdfTemplate>();
+        PdfContentByte direkt;
 
         public PdfPage(Seite seite, ListDictionary data, DataSet Tabellen)
         {
@@ -58,23 +62,33 @@ namespace NORDEREN.Text.pdf
         /// </summary>
         public void printout(PdfContentByte cb, PdfReader pr, Document doc)
         {
-            this.cb = cb;
+            direkt = cb;
             this.pr = pr;
             this.doc = doc;
-            Seitennummer = 1;
+            Seiten.Clear();
             foreach (var o in liste.Cast<PdfObjekt>().OrderBy(o => o.Seitennummer))
             {
-                while (Seitennummer < o.Seitennummer)
+                Seitennummer = 0;
+                while (Seitennummer < Math.Max(o.Seitennummer, 1))
                     NeueSeite();
                 o.printout(this);
             }
         }
 
+        /// <summary>Goes on to the next page, and begins it if it is not begun yet.</summary>
         public void NeueSeite()
         {
-            doc.NewPage();
-            cb.AddTemplate(cb.PdfWriter.GetImportedPage(pr, 1), 0, 0);
-            Seitennummer++;
+            if (Seitennummer == Seiten.Count)
+            {
+                if (Seiten.Count > 0)
+                {
+                    doc.NewPage();
+                    direkt.AddTemplate(direkt.PdfWriter.GetImportedPage(pr, 1), 0, 0);
+                }
+                Seiten.Add(direkt.CreateTemplate(doc.PageSize.Width, doc.PageSize.Height));
+                direkt.AddTemplate(Seiten[Seitennummer], 0, 0);
+            }
+            cb = Seiten[Seitennummer++];
         }
     }
 }
