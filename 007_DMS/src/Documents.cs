@@ -108,7 +108,7 @@ namespace DMS
                      if (tabelle.Rows.Count > 0)
                      {
                             foreach (DataColumn col in tabelle.Columns)
-                                   dict.Add(col.ColumnName, Convert.ToDouble(tabelle.Rows[0][col]));
+                                   dict.Add(col.ColumnName, tabelle.Rows[0].Get<double>(col.ColumnName));
                      }
                      return dict;
               }

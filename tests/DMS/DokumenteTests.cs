@@ -168,6 +168,7 @@ namespace Tests.DMS
             }
             Assert.Equal(2, Documents.getDocumentsByUsername("dms-abfrage", "Q").Rows.Count);
             Assert.Equal(2d, Documents.getStatistics("dms-abfrage")["Anzahl"]);
+            Assert.Equal(0d, Documents.getStatistics("dms-niemand")["Maximalgroesse MB"]);
         }
     }
 }
