@@ -36,8 +36,9 @@ namespace Tests.DBSpecial
             Neu("KuKommunikation", "Kunden", 920301, "Nummer", "030/1234567");
             NeuerKunde(920302, 920201, "Yilmaz", "Ute", "80331");
             var suche = new SuchKunde();
-            suche.Namen.Add("Yilmaz");
-            suche.Vornamen.Add("Ute");
+            // typed in lower case: the SQL finds them regardless of case, and so must the points
+            suche.Namen.Add("yilmaz");
+            suche.Vornamen.Add("ute");
             suche.Telefonnummern.Add("030 1234567");
 
             // name, first name and phone of one person are certain; name and first name alone give 25 + 15

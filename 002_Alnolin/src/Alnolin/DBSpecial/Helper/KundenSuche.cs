@@ -157,13 +157,14 @@ namespace Alnolin.DBSpecial.Helper
             private static bool HatTreffer(List<string> gesucht, string vorhanden)
             {
                 // An empty search list or an empty stored value never counts as a match, so blank
-                // fields cannot match each other.
-                return gesucht.Count > 0 && vorhanden.Length > 0 && gesucht.Contains(vorhanden);
+                // fields cannot match each other. Case is ignored, as the SQL that found the
+                // candidates compares.
+                return gesucht.Count > 0 && vorhanden.Length > 0 && gesucht.Contains(vorhanden, StringComparer.InvariantCultureIgnoreCase);
             }
 
             private static bool HatTreffer(List<string> gesucht, IEnumerable<string> vorhanden)
             {
-                return gesucht.Count > 0 && vorhanden.Any(gesucht.Contains);
+                return gesucht.Count > 0 && vorhanden.Any(wert => HatTreffer(gesucht, wert));
             }
         }
 
