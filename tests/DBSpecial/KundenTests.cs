@@ -35,6 +35,9 @@ namespace Tests.DBSpecial
             NeuePerson(920320, 920301, "Yilmaz", "Max");
             Neu("KuKommunikation", "Kunden", 920301, "Nummer", "030/1234567");
             NeuerKunde(920302, 920201, "Yilmaz", "Ute", "80331");
+            // found through Person.Kunden alone, without KundenPersonen there is no Kunde to give: left out
+            Neu("Kunden", "ID", 920303, "Nummer", "K920303", "Mitarbeiter", 920201);
+            Neu("Person", "ID", 920313, "Name", "Yilmaz", "Vorname", "Ute", "Kunden", 920303);
             var suche = new SuchKunde();
             // typed in lower case: the SQL finds them regardless of case, and so must the points
             suche.Namen.Add("yilmaz");

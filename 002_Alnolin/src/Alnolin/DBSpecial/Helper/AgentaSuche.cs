@@ -35,13 +35,20 @@ namespace Alnolin.DBSpecial.Helper
         private const double Erdradius = 6371.0;
 
         public List<(Kunde kunde, int punkte)> SucheKundenNN(SuchKunde suche, int anzahl) =>
-            LadeKunden(KundenSuche.Suchen(suche).Take(anzahl));
+            LadeKunden(KundenSuche.Suchen(suche)).Take(anzahl).ToList();
 
         public List<(Kunde kunde, int punkte)> SucheKundenRadius(SuchKunde suche, int minpunkte) =>
-            LadeKunden(KundenSuche.Suchen(suche).Where(t => t.Punkte >= minpunkte));
+            LadeKunden(KundenSuche.Suchen(suche).Where(t => t.Punkte >= minpunkte).ToList()).ToList();
 
-        private static List<(Kunde kunde, int punkte)> LadeKunden(IEnumerable<(decimal ID, int Punkte)> treffer) =>
-            treffer.Select(t => (KundenHelper.GetKunde(t.ID), t.Punkte)).ToList();
+        /// <summary>
+        /// Lädt die Treffer in einer Abfrage (über KundenPersonen); einen Treffer, den die Suche nur
+        /// über Person.Kunden findet, gibt es dort nicht als Kunde, er fällt weg.
+        /// </summary>
+        private static IEnumerable<(Kunde kunde, int punkte)> LadeKunden(List<(decimal ID, int Punkte)> treffer)
+        {
+            var kunden = KundenHelper.GetKunden(treffer.Select(t => t.ID).ToArray()).ToDictionary(k => k.KID);
+            return treffer.Where(t => kunden.ContainsKey(t.ID)).Select(t => (kunden[t.ID], t.Punkte));
+        }
 
         /// <summary>
         /// Die anzahl nächsten Mitarbeiter mit der Entfernung in km, nächster zuerst.
