@@ -3,11 +3,11 @@
 -- IDs are numeric(18,0); most are handed out through Tabellen/GetNewID, the DMS tables count up themselves.
 
 -- ID counters (GetNewID, AgentaHelper.NewId/NewNummer/UpdateTabellen)
-CREATE TABLE Tabellen (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Name varchar(100) NOT NULL UNIQUE, MaxID numeric(18,0) NOT NULL DEFAULT 0, MaxNummer varchar(50) NULL);
+CREATE TABLE Tabellen (ID numeric(18,0) PRIMARY KEY, Name varchar(100) NOT NULL UNIQUE, MaxID numeric(18,0) NOT NULL DEFAULT 0, MaxNummer varchar(50) NULL);
 -- the counters of the commission tables (releases, payouts, incoming commission)
-INSERT INTO Tabellen (Name, MaxID) VALUES ('Provisionseingang', 0);
-INSERT INTO Tabellen (Name, MaxID) VALUES ('Provision', 0);
-INSERT INTO Tabellen (Name, MaxID) VALUES ('GEProvision', 0);
+INSERT INTO Tabellen (ID, Name, MaxID) VALUES (1, 'Provisionseingang', 0);
+INSERT INTO Tabellen (ID, Name, MaxID) VALUES (2, 'Provision', 0);
+INSERT INTO Tabellen (ID, Name, MaxID) VALUES (3, 'GEProvision', 0);
 GO
 -- Tenants, users and permissions
 CREATE TABLE Mandanten (ID numeric(18,0) PRIMARY KEY, Name varchar(200) NULL, Nummer varchar(50) NULL, Art varchar(50) NULL,
