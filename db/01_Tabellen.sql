@@ -22,6 +22,9 @@ CREATE TABLE EinstellungenArten (ID numeric(18,0) PRIMARY KEY, Art varchar(100) 
 CREATE TABLE MandantenEinstellungen (Mandanten numeric(18,0) NOT NULL, Art numeric(18,0) NOT NULL, Wert varchar(max) NULL);
 CREATE TABLE Usernamen (ID numeric(18,0) PRIMARY KEY, MAID numeric(18,0) NULL, Username varchar(100) NOT NULL);
 CREATE TABLE UserRollentypen (ID int PRIMARY KEY, Bezeichnung varchar(100) NULL);
+-- the role types the code names (AgentaHelper.Rollentyp); the rights on products, companies and contract processes join them
+INSERT INTO UserRollentypen (ID, Bezeichnung) VALUES (3, 'Geschaeftsfuehrung'), (10, 'Fachreferent'), (21, 'Geschaeftsleitung'), (22, 'Extranet'),
+  (41, 'Innendienst'), (43, 'Provision'), (44, 'Login');
 CREATE TABLE UserRollen (Usernamen numeric(18,0) NOT NULL, Rollentypen int NOT NULL, Mandanten numeric(18,0) NULL);
 CREATE TABLE UserSettings (Usernamen numeric(18,0) NOT NULL, Setting varchar(50) NOT NULL, Value varchar(100) NULL);
 CREATE TABLE Extranets (ID numeric(18,0) PRIMARY KEY, Mandantenid numeric(18,0) NULL);

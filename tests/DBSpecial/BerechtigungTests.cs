@@ -34,6 +34,7 @@ namespace Tests.DBSpecial
             Neu("SB_Schaden", "ID", 910501, "Vertrag", 910301);
             Neu("Gespraechsprotokoll", "ID", 910401, "Kunden", 910101, "Datum", DateTime.Now.AddDays(-1));
             Neu("Gespraechsprotokoll", "ID", 910402, "Kunden", 910101, "Datum", DateTime.Now.AddDays(-10));
+            Neu("Gesellschaften", "ID", 910901, "Name", "Versicherer");
 
             Assert.Equal(Voll, AgentaHelper.GetBerechtigung("u910000", "KUNDEN", 910101));
             Assert.Equal(Berechtigungen.Keine, AgentaHelper.GetBerechtigung(910001, "KUNDEN", 910102));
@@ -46,6 +47,8 @@ namespace Tests.DBSpecial
             Assert.Equal(Voll | Berechtigungen.LoeschenFremd, gp[910401]);
             Assert.Equal(Voll, gp[910402]);
             Assert.Equal(Berechtigungen.Keine, AgentaHelper.GetBerechtigung("unbekannt", "KUNDEN", 910101));
+            // the office role is one of the shipped role types (UserRollentypen) that give rights on companies
+            Assert.Equal(Voll & ~(Berechtigungen.Loeschen | Berechtigungen.DokLoeschen), AgentaHelper.GetBerechtigung(910001, "GESELLSCHAFT", 910901));
         }
 
         [Fact]
