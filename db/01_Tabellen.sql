@@ -3,11 +3,11 @@
 -- IDs are numeric(18,0); most are handed out through Tabellen/GetNewID, the DMS tables count up themselves.
 
 -- ID counters (GetNewID, AgentaHelper.NewId/NewNummer/UpdateTabellen)
-CREATE TABLE Tabellen (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Name varchar(100) NOT NULL UNIQUE, MaxID numeric(18,0) NOT NULL DEFAULT 0, MaxNummer varchar(50) NULL);
+CREATE TABLE Tabellen (ID numeric(18,0) PRIMARY KEY, Name varchar(100) NOT NULL UNIQUE, MaxID numeric(18,0) NOT NULL DEFAULT 0, MaxNummer varchar(50) NULL);
 -- the counters of the commission tables (releases, payouts, incoming commission)
-INSERT INTO Tabellen (Name, MaxID) VALUES ('Provisionseingang', 0);
-INSERT INTO Tabellen (Name, MaxID) VALUES ('Provision', 0);
-INSERT INTO Tabellen (Name, MaxID) VALUES ('GEProvision', 0);
+INSERT INTO Tabellen (ID, Name, MaxID) VALUES (1, 'Provisionseingang', 0);
+INSERT INTO Tabellen (ID, Name, MaxID) VALUES (2, 'Provision', 0);
+INSERT INTO Tabellen (ID, Name, MaxID) VALUES (3, 'GEProvision', 0);
 GO
 -- Tenants, users and permissions
 CREATE TABLE Mandanten (ID numeric(18,0) PRIMARY KEY, Name varchar(200) NULL, Nummer varchar(50) NULL, Art varchar(50) NULL,
@@ -22,6 +22,9 @@ CREATE TABLE EinstellungenArten (ID numeric(18,0) PRIMARY KEY, Art varchar(100) 
 CREATE TABLE MandantenEinstellungen (Mandanten numeric(18,0) NOT NULL, Art numeric(18,0) NOT NULL, Wert varchar(max) NULL);
 CREATE TABLE Usernamen (ID numeric(18,0) PRIMARY KEY, MAID numeric(18,0) NULL, Username varchar(100) NOT NULL);
 CREATE TABLE UserRollentypen (ID int PRIMARY KEY, Bezeichnung varchar(100) NULL);
+-- the role types the code names (AgentaHelper.Rollentyp); the rights on products, companies and contract processes join them
+INSERT INTO UserRollentypen (ID, Bezeichnung) VALUES (3, 'Geschaeftsfuehrung'), (10, 'Fachreferent'), (21, 'Geschaeftsleitung'), (22, 'Extranet'),
+  (41, 'Innendienst'), (43, 'Provision'), (44, 'Login');
 CREATE TABLE UserRollen (Usernamen numeric(18,0) NOT NULL, Rollentypen int NOT NULL, Mandanten numeric(18,0) NULL);
 CREATE TABLE UserSettings (Usernamen numeric(18,0) NOT NULL, Setting varchar(50) NOT NULL, Value varchar(100) NULL);
 CREATE TABLE Extranets (ID numeric(18,0) PRIMARY KEY, Mandantenid numeric(18,0) NULL);
