@@ -32,7 +32,6 @@ namespace Tests.CaldeNex
                 c.ExecuteNonQuery("IF NOT EXISTS (SELECT 1 FROM Zahlweisen WHERE Kurz = 'M') INSERT INTO Zahlweisen (Kurz, Lang) VALUES ('M', 'monatlich')");
                 // AXA's policy numbers lose their prefix and leading zeros on import (Konverter, BaFin 5515)
                 c.ExecuteNonQuery("INSERT INTO Konvertierung (Bereich, Bafin, Mandanten, Umwandlung, Muster, Ersetzung) VALUES ('Geldkonto', '5515', @M, 'Import', '^AXA0*', '')", "@M", Mandant);
-                c.ExecuteNonQuery("IF NOT EXISTS (SELECT 1 FROM Tabellen WHERE Name = 'Provisionseingang') INSERT INTO Tabellen (Name, MaxID) VALUES ('Provisionseingang', 7100000)");
             }
             foreach (var produkt in new[] { Produkt, Fonds })
                 foreach (var art in new[] { "EAP", "SP", "DYN" })
