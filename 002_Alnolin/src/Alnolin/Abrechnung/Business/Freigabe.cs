@@ -246,6 +246,11 @@ namespace Alnolin.Abrechnung.Business
 
         public static void Save(Freigabe[] freigaben)
         {
+            using (var connection = ConnectionManager.GetConnection())
+            {
+                foreach (var f in freigaben)
+                    f.Speichern(connection, f.Username);
+            }
         }
 
         internal static async Task SetzeAbgerechnet(DbConnection Connection, DbTransaction Transaction, DateTime? Abrechdatum, ConcurrentBag<decimal> FreigabeIDs)

@@ -907,7 +907,11 @@ END; DROP TABLE " + StatusTableName + @";";
 
     public ProvInfos CheckProv(string Provisionsart)
     {
-      var info = new ProvInfos {Provisionsart = Provisionsart, VertragsID = ID};
+      var alle = CheckProvAll(Provisionsart, ID);
+      if (alle.VertragsProbleme.TryGetValue(ID, out var info)) return info;
+      // A contract the check left out (see TechnischeFehler) is not provisionsfähig.
+      info = new ProvInfos {Provisionsart = Provisionsart, VertragsID = ID};
+      info.Meldungen.AddRange(alle.TechnischeFehler);
       return info;
     }
 
