@@ -8,8 +8,7 @@ namespace Tests.Abrechnung
     /// <summary>
     /// The master data of the Abrechnung tests (IDs 8xxxxx), inserted once: a tenant with a main account, an adviser (AV1)
     /// under a team leader on two career levels (60 % and 100 % of the team amount), two products with their formulas
-    /// (product 2 taxable and without SP formula), two customers (the first with a signed consultation record and documents),
-    /// an earlier run 8990 (bulk releases take the next number, above the runs 8xx that the tests settle).
+    /// (product 2 taxable and without SP formula), two customers (the first with a signed consultation record and documents).
     /// Each test adds its own contracts and releases.
     /// </summary>
     static class Abrechnungsdaten
@@ -25,7 +24,6 @@ namespace Tests.Abrechnung
             angelegt = true;
             var seit = new DateTime(2010, 1, 1);
             Neu("Mandanten", "ID", Mandant, "Name", "Abrechnungstest", "Nummer", "8001", "Art", "Vertrieb", "Hauptkonto", Hauptkonto, "Umsatzsteuer", true, "accaris", false);
-            Neu("Provisionsabrechnung", "Nummer", 8990m, "Datum", seit, "Mandanten", Mandant, "Status", "Beendet");
             Neu("Gesellschaften", "ID", Gesellschaft, "Nummer", "G8001", "Name", "Testversicherung");
             Neu("Sparten", "Nummer", "S800", "Gruppe", "Leben");
             foreach (var (p, ust) in new[] { (Produkt, false), (Produkt2, true) })

@@ -30,6 +30,8 @@ namespace Tests.Abrechnung
             NeuerVertrag(800301, "Vertrag");
             NeuerVertrag(800302, "Vertrag", Kunde2);
             NeuerVertrag(800303, "Vertrag", produkt: Produkt2);
+            // the tenant's first run: without a run of its own the releases take number 1
+            Wert("DELETE FROM Provisionsabrechnung WHERE Mandanten=@M", "@M", Mandant);
             using (var c = ConnectionManager.GetConnection())
             {
                 var sp = Anlegen(c, 1, "SP", 800301, 800303);
@@ -39,7 +41,7 @@ namespace Tests.Abrechnung
                 Assert.Contains("A800303: Fehler Vertrag konnte nicht geprüft werden", Protokoll(sp));
 
                 sp.AllesFreigeben(c, "Tester", false);
-                Assert.Equal((800301m, 1m, 1m), sp.VorgeseheneInserts.Select(f => (f.VertragsID, f.SollBetrag, f.Team1Betrag)).Single());
+                Assert.Equal((800301m, 1m, 1m, 1m), sp.VorgeseheneInserts.Select(f => (f.VertragsID, f.SollBetrag, f.Team1Betrag, f.Abrechnungsnummer)).Single());
                 Assert.Contains("A800301: Ok Freigabe von 1,00 € für Betreuer M800010.", Protokoll(sp));
                 Assert.Contains("A800302: Fehler Freigabe blockiert durch: GP, GPDok, GPSig, UnterlagenPrivat", Protokoll(sp));
                 Assert.Equal(0m, Freigegeben(800301, "SP"));

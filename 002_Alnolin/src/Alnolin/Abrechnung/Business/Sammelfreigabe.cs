@@ -760,9 +760,8 @@ namespace Alnolin.Abrechnung.Business
         /// <returns>Die nächste freie Abrechnungsnummer des Mandanten</returns>
         protected decimal NaechsteAbrechnungsnummer(DbConnection Connection, decimal MandantenID)
         {
-            // This returns the largest existing number plus 1. If the client has no billing
-            // record, MAX gives NULL, and the cast to decimal fails.
-            string sql = "SELECT MAX(Nummer)+1 FROM Provisionsabrechnung WHERE Mandanten=@MandantenID";
+            // This returns the largest existing number plus 1, or 1 when the client has no billing record.
+            string sql = "SELECT IsNull(MAX(Nummer), 0)+1 FROM Provisionsabrechnung WHERE Mandanten=@MandantenID";
             return (decimal)Connection.Execute(sql, "@MandantenID", MandantenID);
         }
 
