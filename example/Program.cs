@@ -79,7 +79,7 @@ namespace Beispiel
                 var import = new ProfIT(datei)
                 {
                     ExtranetMandantenID = Mandant, FreigabeMandantenID = -1, AbrNr = Abrechnungsnummer,
-                    BasisPfad = ordner, Protokollpfad = Path.Combine(ordner, "Protokoll") + Path.DirectorySeparatorChar
+                    BasisPfad = Path.Combine(ordner, "Protokoll"), Protokollpfad = Path.Combine(ordner, "Protokoll") + Path.DirectorySeparatorChar
                 };
                 import.PrepareProv();
                 import.Start(ProvImporto.Verarbeitung.Provimport);

@@ -64,14 +64,15 @@ namespace Tests.CaldeNex
             return datei;
         }
 
-        /// <summary>The caller's knobs: own clients of the test client, the contract's client, a fixed billing number, protocol beside the file.</summary>
+        /// <summary>The caller's knobs: own clients of the test client, the contract's client, a fixed billing number, protocol beside the file,
+        /// its folder the store of the numbered import copies (the folder's path holds a "_").</summary>
         public static T Einstellen<T>(T importer, string datei) where T : ProvImporto
         {
             importer.ExtranetMandantenID = Mandant;
             importer.FreigabeMandantenID = -1;
             importer.AbrNr = 77;
-            importer.BasisPfad = Path.GetDirectoryName(datei);
             importer.Protokollpfad = Path.Combine(Path.GetDirectoryName(datei), "Protokoll") + Path.DirectorySeparatorChar;
+            importer.BasisPfad = Directory.CreateDirectory(importer.Protokollpfad).FullName;
             return importer;
         }
 

@@ -22,10 +22,13 @@ namespace Tests.CaldeNex
                               "01.03.2020;PN 7100 1;;7,50;Kaiser;Karl;01.01.2020\r\n" +
                               "01.03.2022;PN 7100 1;;30,00;Kaiser;Karl;01.01.2020\r\n" +
                               "01.03.2020;UNBEKANNT-1;;5,00;Niemand;Nina;01.01.2020\r\n");
-            var imp = Importieren(Einstellen(new ProfIT(datei), datei));
+            var imp = Einstellen(new ProfIT(datei), datei);
+            // an earlier import's copy in the store: this import takes the next number
+            File.WriteAllText(Path.Combine(imp.BasisPfad, "9000.csv"), "");
+            Importieren(imp);
 
-            var rows = Eingaenge(v).Rows.Cast<DataRow>().Select(r => (r.Get("Art"), r.fd("Istbetrag"), r.ft("Faelligkeit"))).OrderBy(t => t.Item1).ToList();
-            Assert.Equal(new[] { ("EAP", 20m, new DateTime(2020, 3, 1)), ("SP", 30m, new DateTime(2022, 3, 1)) }, rows);
+            var rows = Eingaenge(v).Rows.Cast<DataRow>().Select(r => (r.Get("Art"), r.fd("Istbetrag"), r.ft("Faelligkeit"), r.fd("Auftrag"))).OrderBy(t => t.Item1).ToList();
+            Assert.Equal(new[] { ("EAP", 20m, new DateTime(2020, 3, 1), -9001m), ("SP", 30m, new DateTime(2022, 3, 1), -9001m) }, rows);
             Assert.Equal(1, imp.GetAnzahlFehler());
             Assert.Equal(50m, imp.SumEingang);
             var protokoll = Directory.GetFiles(Path.GetDirectoryName(datei) + "/Protokoll");
@@ -157,7 +160,7 @@ namespace Tests.CaldeNex
             finally { server.Stop(); }
 
             var ergebnis = new DataSet();
-            ergebnis.ReadXml(Directory.GetFiles(Path.GetDirectoryName(datei), "700001__*.xml").Single());
+            ergebnis.ReadXml(Directory.GetFiles(imp.BasisPfad, "700001__*.xml").Single());
             var zeile = ergebnis.Tables["Ergebnis"].Rows.Cast<DataRow>().Single();
             Assert.Equal(("NB-7800091", v), (zeile["PoliceNr"], ((Vertrag)zeile["Vertrag"]).ID));
         }

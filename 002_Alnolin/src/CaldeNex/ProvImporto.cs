@@ -1374,7 +1374,7 @@ namespace CaldeNex
             List<int> iDatei = new List<int>();
             foreach (string s in Dateien)
             {
-                if (!s.Contains("_"))
+                if (!Path.GetFileName(s).Contains("_"))
                 {
                     // Provisionsfreigabekopien enthalten ein "_"
                     iDatei.Add(Convert.ToInt32(Path.GetFileNameWithoutExtension(s)));
