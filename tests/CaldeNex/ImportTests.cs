@@ -78,13 +78,13 @@ namespace Tests.CaldeNex
         [Fact]
         public void Netfonds_findet_Vertraege_ueber_Depot_Name_und_Fonds_oder_Depotpraefix()
         {
-            var depot = Vertrag(740000, "NF740000", "Nagel", "Nora", Fonds);
+            var depot = Vertrag(740000, "NF-740000", "Nagel", "Nora", Fonds);
             var name = Vertrag(740010, "ANDERE-1", "Nolte", "Nils", Fonds);
             var praefix = Vertrag(740020, "NF740020-01", "Noack", "Nele", Fonds);
             using (var c = Allgemein.Verbindung.ConnectionManager.GetConnection())
                 c.ExecuteNonQuery("UPDATE Vertraege SET Gesellschaften = 17227 WHERE ID = @ID", "@ID", depot);
             var kopf = "Depotnummer;Kunde Nachname;Kunde Vorname;WKN;Transaktionsdatum;Provisionsart;Bewertungsbasis;Provision(Netto) (Euro);Fondsname;ISIN;Eigen/Overhead\r\n";
-            var datei = Datei(kopf + "NF740000;Nagel;Nora;847402;01.05.2020;Abschlussprovision;1.000,00;10,00;Fonds A;DE0008474024;Eigen\r\n" +
+            var datei = Datei(kopf + "NF-740000;Nagel;Nora;847402;01.05.2020;Abschlussprovision;1.000,00;10,00;Fonds A;DE0008474024;Eigen\r\n" +
                               "NF740010;Nolte;Nils;847402;01.05.2020;Abschlussprovision;1.000,00;20,00;Fonds A;DE0008474024;Eigen\r\n" +
                               "NF740020;Noack;Nele;847402;01.05.2020;Abschlussprovision;1.000,00;30,00;Fonds A;DE0008474024;Eigen\r\n" +
                               "NF749999;Niemand;Nina;847402;01.05.2020;Abschlussprovision;1.000,00;40,00;Fonds A;DE0008474024;Eigen\r\n");

@@ -146,6 +146,9 @@ namespace CaldeNex
                 dt = conn.Fill(sql);
             }
 
+            foreach (DataRow dr in dt.Rows)
+                dr["nDepotnummer"] = dr["nDepotnummer"].ToString().Filter(VertraegeManager.AllowedChars);
+
             // Normalisations run on the loaded result in list order. A null list skips them.
             normalisierungen?.ForEach(n => n.Invoke(dt));
 
