@@ -49,9 +49,10 @@ namespace Tests.Abrechnung
             f.SetzeVergleichsdatum(Antragsdatum);
             f.ReCalc();
             Assert.Equal((60m, 60m, 50m, 0m, 10m), (f.SollBetrag, f.IstBetrag, f.Team1Betrag, f.Team2Betrag, f.Override));
+            f.Username = "Tester";
+            Freigabe.Save(new[] { f });
             using (var c = ConnectionManager.GetConnection())
             {
-                f.Speichern(c, "Tester");
                 var geladen = Freigabe.Laden(c, Mandant, 813).Single();
                 Assert.Equal((f.ID, 60m, 50m, 10m, "Tester"), (geladen.ID, geladen.SollBetrag, geladen.Team1Betrag, geladen.Override, geladen.Username));
             }
@@ -70,6 +71,9 @@ namespace Tests.Abrechnung
             var ungeprueft = Vertrag.CheckProvAll("SP", 800123);
             Assert.Empty(ungeprueft.VertragsProbleme);
             Assert.Contains("A800123", ungeprueft.TechnischeFehler.Single().Text);
+            // one contract checked on its own: a contract the check leaves out is not eligible
+            Assert.True(Vertrag.LadeVertraege(800121).Single().CheckProv("SP").Provisionsfaehig);
+            Assert.False(Vertrag.LadeVertraege(800123).Single().CheckProv("SP").Provisionsfaehig);
         }
     }
 }
