@@ -20,7 +20,7 @@ namespace Tests.CaldeNex
             var datei = Datei("Faelligkeit;Policenummer;PROVART;Netto;Name;Vorname;Beginn\r\n" +
                               "01.03.2020;PN 7100 1;;12,50;Kaiser;Karl;01.01.2020\r\n" +
                               "01.03.2020;PN 7100 1;;7,50;Kaiser;Karl;01.01.2020\r\n" +
-                              "01.03.2022;PN 7100 1;;30,00;Kaiser;Karl;01.01.2020\r\n" +
+                              "01.03.2022;pn 7100 1;;30,00;Kaiser;Karl;01.01.2020\r\n" +
                               "01.03.2020;UNBEKANNT-1;;5,00;Niemand;Nina;01.01.2020\r\n");
             var imp = Einstellen(new ProfIT(datei), datei);
             // an earlier import's copy in the store: this import takes the next number

@@ -110,7 +110,7 @@ namespace CaldeNex
       {
         // The first matching entry in load order wins. With no match the default tuple has ID 0,
         // which the check below treats as "not found".
-        var match = VertraegeLookup.Where(vl => vl.PoliceNr == strPolicenummer && (StatusFilter.Item2==null || StatusFilter.Not != StatusFilter.Item2.Contains(vl.Status))).FirstOrDefault();
+        var match = VertraegeLookup.Where(vl => vl.PoliceNr.Equali(strPolicenummer) && (StatusFilter.Item2==null || StatusFilter.Not != StatusFilter.Item2.Contains(vl.Status))).FirstOrDefault();
 
         var Policenummer = match.PoliceNr;
         var Status = match.Status;
