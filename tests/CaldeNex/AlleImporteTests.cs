@@ -32,7 +32,7 @@ namespace Tests.CaldeNex
         static readonly Dictionary<string, string> Zusatz = new Dictionary<string, string>
         {
             ["AXA"] = "StornoRes=0,00", ["AXA_Detaildaten"] = "VBEGINN=1012020;FAELLIGK=1032020;PROVBETR=12.34", ["CanadaLife"] = "VBEGINN=1012020;BUDAT=1032020;PROV=12.34;+25",
-            ["Continetale"] = "VersNr1=IMP;PoliceNr={N};Faelligkeit=01032020;Beginn=01012020", ["Gothaer"] = "Satzart=400;GESCH-AGT=4711;PoliceNr=4711{P}",
+            ["Continetale"] = "VersNr1=IMP;PoliceNr={N};Faelligkeit=01032020;Beginn=01012020", ["Gothaer"] = "Satzart=400;GESCH-AGT=",
             ["HDI"] = "InhaltK=K;Buchungsdatum=01.03.2020;PoliceNr=IMP-0{N}", ["Stuttgarter"] = "Satzart=OZ4;Netto=0000012,34+;Wertungssumme=0001000,00+;Faelligkeit=200301;Beginn=200101",
             ["Generali"] = "+12", ["VHV"] = "+14", ["Dela"] = "Lastschrift=0;Gutschrift=12,34", ["Ideal"] = "Soll=0;Haben=12,34", ["KSAuxilia"] = "ABRECHNUNGSMONAT=03.2020",
             ["RV_Kravag_Condor"] = "ag=", ["Nuernberger"] = "TEILPROVISION=-12,34", ["Volkswohlbund"] = "LAST=0", ["Rhion"] = "Erhebungs Zeitraum=01.03.2020-31.03.2020",

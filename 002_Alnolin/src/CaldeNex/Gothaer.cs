@@ -42,7 +42,8 @@ namespace CaldeNex
             // Only records of type "400" are kept.
             dt.RemoveRows(r => !"400".Equals(r["Satzart"]));
             for (int zeile = 0; zeile < dt.Rows.Count; zeile++)
-                dt.Rows[zeile]["PoliceNr"] = dt.Rows[zeile]["PoliceNr"].ToString().Replace(dt.Rows[zeile]["GESCH-AGT"].ToString(), "");
+                if (dt.Rows[zeile]["GESCH-AGT"].ToString() != "")
+                    dt.Rows[zeile]["PoliceNr"] = dt.Rows[zeile]["PoliceNr"].ToString().Replace(dt.Rows[zeile]["GESCH-AGT"].ToString(), "");
         }
 
         public override string GetFehlerHeader()
