@@ -31,7 +31,7 @@ namespace Tests.CaldeNex
         /// <summary>Columns beyond the mapping or in the insurer's own format ({P} the policy number, {N} its digits), padding to a column count (+N), and column order (a bare name first).</summary>
         static readonly Dictionary<string, string> Zusatz = new Dictionary<string, string>
         {
-            ["AXA"] = "StornoRes=0,00", ["AXA_Detaildaten"] = "VBEGINN=1012020;FAELLIGK=1032020;PROVBETR=12.34", ["CanadaLife"] = "VBEGINN=1012020;BUDAT=1032020;PROV=12.34;+25",
+            ["AXA"] = "StornoRes=0,00", ["Apella"] = "ISIN=", ["AXA_Detaildaten"] = "VBEGINN=1012020;FAELLIGK=1032020;PROVBETR=12.34", ["CanadaLife"] = "VBEGINN=1012020;BUDAT=1032020;PROV=12.34;+25",
             ["Continetale"] = "VersNr1=IMP;PoliceNr={N};Faelligkeit=01032020;Beginn=01012020", ["Gothaer"] = "Satzart=400;GESCH-AGT=",
             ["HDI"] = "InhaltK=K;Buchungsdatum=01.03.2020;PoliceNr=IMP-0{N}", ["Stuttgarter"] = "Satzart=OZ4;Netto=0000012,34+;Wertungssumme=0001000,00+;Faelligkeit=200301;Beginn=200101",
             ["Generali"] = "+12", ["VHV"] = "+14", ["Dela"] = "Lastschrift=0;Gutschrift=12,34", ["Ideal"] = "Soll=0;Haben=12,34", ["KSAuxilia"] = "ABRECHNUNGSMONAT=03.2020",

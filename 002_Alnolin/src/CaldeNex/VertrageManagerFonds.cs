@@ -29,19 +29,19 @@ namespace CaldeNex
 
     private void CreateTempTable(DbConnection Connection)
     {
-      var lengths = new Dictionary<string, int>();
+      var lengths = new Dictionary<string, int> { { "PoliceNr", 1 }, { "ISIN", 1 }, { "WKN", 1 } };
 
       foreach (DataColumn dt in Input.Columns)
       {
         var colName = dt.ColumnName;
-        // Only string values count. A column whose values are all null or non-string gets no
-        // length entry, which makes the indexer below throw.
+        // Only string values count. A column whose values are all null or non-string keeps the
+        // width 1 given above.
         var values = Input.AsEnumerable().Select(row => row[colName]).OfType<string>();
 
         if (values != null && values.Count() > 0)
         {
           int max = values.Max(val => val.Length);
-          lengths.Add(colName, max);
+          lengths[colName] = max;
         }
       }
 
