@@ -151,11 +151,17 @@ namespace Tests.CaldeNex
             var imp = Einstellen(new Allianz(datei), datei);
             imp.AdresseErkennung = "http://127.0.0.1:18092/";
             imp.SearchDist = 0.3;
+            // an AXA detail file whose contract start is left blank is searched without it
+            var w = Vertrag(780010, "AD-7800101", "Reh", "Rolf");
+            var axaDatei = Datei("VSNR;VBEGINN;FAELLIGK;PROVART;PROVBETR;NAMEVN;VORNAMEVN;BEWSUMME\r\nAD-7800101;;1032020;AP;12.34;Reh;Rolf;1000\r\n");
+            var axa = Einstellen(new AXA_Detaildaten(axaDatei), axaDatei);
+            (axa.AdresseErkennung, axa.SearchDist) = (imp.AdresseErkennung, imp.SearchDist);
             var server = ErkennungServer.Program.Starte(18092);
             try
             {
                 imp.PrepareVertrag();
                 imp.Start(ProvImporto.Verarbeitung.Vertragsabgleich);
+                axa.PrepareVertrag();
             }
             finally { server.Stop(); }
 
@@ -163,6 +169,7 @@ namespace Tests.CaldeNex
             ergebnis.ReadXml(Directory.GetFiles(imp.BasisPfad, "700001__*.xml").Single());
             var zeile = ergebnis.Tables["Ergebnis"].Rows.Cast<DataRow>().Single();
             Assert.Equal(("NB-7800091", v), (zeile["PoliceNr"], ((Vertrag)zeile["Vertrag"]).ID));
+            Assert.Equal(w, (axa.dtImport.Rows[0]["Vertrag"] as Vertrag)?.ID);
         }
     }
 }

@@ -1162,7 +1162,7 @@ namespace CaldeNex
 
             if (row.ContainsColumns("Beginn"))
             {
-                v.Beginn = Convert.ToDateTime(row["Beginn"]);
+                v.Beginn = row.Get("Beginn", (DateTime?)null);
             }
 
             string nachname = null;
