@@ -48,8 +48,8 @@ namespace CaldeNex
             foreach (DataRow r in dt.Rows)
             {
                 string pr = r["Netto"].ToString().TrimStart('0');
-                // Last character is the sign, e.g. "0001250-" gives -125; an empty or zero-only
-                // value makes Substring throw.
+                // Last character is the sign, the decimal comma is written, e.g. "0001250,00-" gives
+                // -1250; an empty or zero-only value makes Substring throw.
                 r["Netto"] = Convert.ToDecimal(pr.Substring(0, pr.Length - 1)) * (pr.Right(1) == "-" ? -1 : 1);
                 
                 string pr1 = r["Wertungssumme"].ToString().TrimStart('0');
