@@ -99,8 +99,9 @@ namespace Tests.CaldeNex
         {
             var v = Vertrag(750000, "ST-750000", "Storch", "Stefan");
             Tests.DBSpecial.Zeilen.Neu("Provisionseingang", "ID", 750009m, "Vertraege", v, "Art", "EAP", "Istbetrag", 200m, "Abrechdatum", new DateTime(2020, 2, 1), "Freigabedatum", new DateTime(2020, 1, 15), "Mandanten", Mandant);
-            var datei = Datei("Faelligkeit;Policenummer;PROVART;Netto;Name;Vorname;Beginn\r\n01.06.2020;ST-750000;;-50,00;Storch;Stefan;01.01.2020\r\n");
-            var imp = Einstellen(new ProfIT(datei), datei);
+            // Universa's statement carries no due date
+            var datei = Datei("VSNR;MK_PROVISIONSART;PROV_BTR;VN_NAME;VN_VORNAME\r\nST-750000;AP;-50,00;Storch;Stefan\r\n");
+            var imp = Einstellen(new Universa(datei), datei);
             imp.PrepareProv();
 
             var storno = imp.Stornos.Tables["Storno"].Rows.Cast<DataRow>().Single();

@@ -1521,11 +1521,11 @@ namespace CaldeNex
                     Freigabe f;
                     if (selected == null)
                     {
-                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), DateTime.Parse(s["Faelligkeit"].ToString()), decimal.Parse(s["Netto"].ToString()), s.Get("Wertungssumme", (decimal?)null), s["StornoArt"].ToString(), id, null, s);
+                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), s.Get<DateTime>("Faelligkeit", new DateTime(1900, 1, 1)), decimal.Parse(s["Netto"].ToString()), s.Get("Wertungssumme", (decimal?)null), s["StornoArt"].ToString(), id, null, s);
                     }
                     else
                     {
-                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), DateTime.Parse(s["Faelligkeit"].ToString()), decimal.Parse(s["Netto"].ToString()), s.Get("Wertungssumme", (decimal?)null), s["StornoArt"].ToString(), (decimal)selected["ID"], selected["Provisionsart"].ToString(), s);
+                        f = this.CreateFreigabe((Vertrag)s["Vertrag"], Convert.ToInt32(this.Protokollname), s.Get<DateTime>("Faelligkeit", new DateTime(1900, 1, 1)), decimal.Parse(s["Netto"].ToString()), s.Get("Wertungssumme", (decimal?)null), s["StornoArt"].ToString(), (decimal)selected["ID"], selected["Provisionsart"].ToString(), s);
                     }
 
                     if (f != null)
