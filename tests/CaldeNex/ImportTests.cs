@@ -119,8 +119,9 @@ namespace Tests.CaldeNex
         {
             var v = Vertrag(760000, "VE-760000", "Vogel", "Vera");
             var zuordnung = new Dictionary<string, List<string>> { ["SP"] = new List<string> { "Folgecourtage", "" } };
-            new MappingProvArten("Vema", Mandant, zuordnung) { Description = "erste" }.Save();
-            new MappingProvArten("Vema", Mandant, zuordnung) { Description = "zweite" }.Save();
+            // system-wide (no client): the second save replaces the first
+            new MappingProvArten("Vema", Mandant, zuordnung) { MandantenID = null, Description = "erste" }.Save();
+            new MappingProvArten("Vema", Mandant, zuordnung) { MandantenID = null, Description = "zweite" }.Save();
 
             var geladen = new MappingProvArten("Vema", Mandant);
             Assert.Equal(("zweite", "SP", "folgecourtage"), (geladen.Description, geladen.TransferToOberflaeche().Single().ProvAlnolin, geladen.TransferToOberflaeche().Single().ProvGesellschaft));

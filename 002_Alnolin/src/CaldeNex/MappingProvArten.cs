@@ -164,13 +164,12 @@ namespace CaldeNex
 
       // Neu versioniert anlegen
       string sql = @"
-        DELETE ProvImport WHERE ImportTyp = @ImportTyp AND Mandanten = @Mandant
+        DELETE ProvImport WHERE ImportTyp = @ImportTyp AND (Mandanten = @Mandant OR Mandanten IS NULL AND @Mandant IS NULL)
         INSERT ProvImport (ImportTyp, Mandanten, Konfiguration) VALUES (@ImportTyp, @Mandant, @Konfiguration)
       ";
 
-      // The DELETE and INSERT run as one batch and replace the row for this type and client. With
-      // a null MandantenID, "Mandanten = NULL" deletes nothing, so each save adds another
-      // system-wide row.
+      // The DELETE and INSERT run as one batch and replace the row for this type and client, or
+      // the system-wide row when MandantenID is null.
       using (DbConnection con = ConnectionManager.GetConnection())
       {
         con.ExecuteEx(sql, "@ImportTyp", this.ImportTyp, "@Mandant", this.MandantenID, "@Konfiguration", doc.InnerXml);
