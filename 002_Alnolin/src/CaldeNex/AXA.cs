@@ -70,7 +70,7 @@ namespace CaldeNex
                 if ("S".Equals(dt.Rows[i]["SBuchungsart"].ToString().ToUpperInvariant()))
                     dt.Rows[i]["StornoRes"] = System.Convert.ToDecimal(dt.Rows[i]["StornoRes"].ToString()) * -1;
                 //Provision + Stuwa müssen vorzeichenrichtig verrechnet werden
-                dt.Rows[i]["Netto"] = System.Convert.ToDecimal(dt.Rows[i]["Netto"]) + System.Convert.ToDecimal(dt.Rows[i]["StornoRes"]);
+                dt.Rows[i]["Netto"] = System.Convert.ToDecimal(dt.Rows[i]["Netto"]) + dt.Rows[i].Get<decimal>("StornoRes");
             }
         }
         public override string GetFehlerHeader()
