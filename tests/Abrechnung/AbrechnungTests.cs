@@ -74,7 +74,7 @@ namespace Tests.Abrechnung
         {
             NeuerVertrag(800102, produkt: Produkt2);
             NeueFreigabe(800202, 800102, 802);
-            NeueFreigabe(800203, 800102, 803, "SVN", 800202);
+            NeueFreigabe(800203, 800102, 803, "SVN", 800202, 85m);
             var datum = DateTime.Today;
             using (var c = ConnectionManager.GetConnection())
             {
@@ -85,12 +85,12 @@ namespace Tests.Abrechnung
                 // the team leader is a small business: no VAT on his share
                 Assert.Equal("0,00 1,90 5,70", ust("Provision", 800202));
 
-                // the cancellation by a run without user name books the old amounts back, VAT included
+                // the cancellation of 85 % by a run without user name books the old amounts back, VAT included, rounded to cents (-25.50 * 19 % = -4.845)
                 var storno = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, null, Mandant, 803, datum, true);
                 Assert.Empty(storno.Fehler);
-                Assert.Equal(-60m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800203"));
-                Assert.Equal("-11,40", ust("GEProvision", 800203));
-                Assert.Equal("-5,70", ust("Provision", 800203, "Mitarbeiter=" + AV1));
+                Assert.Equal(-51m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800203"));
+                Assert.Equal("-9,69", ust("GEProvision", 800203));
+                Assert.Equal("-4,85", ust("Provision", 800203, "Mitarbeiter=" + AV1));
                 Assert.Equal("Storniert", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800102 AND GueltigBis > @D", "@D", datum));
             }
         }

@@ -74,9 +74,9 @@ namespace Tests.Abrechnung
             Neu("VertragsKonstanten", "VertragsID", id, "Beitrag", 100m);
         }
 
-        /// <summary>An unbilled release of 60 (team 1: 50, override: 10) in the run ANr; a cancellation names the release it cancels.</summary>
-        public static void NeueFreigabe(decimal id, decimal vertrag, uint anr, string art = "EAP", decimal? storniert = null)
-            => Neu("Provisionseingang", "ID", id, "Vertraege", vertrag, "Art", art, "StornierteID", storniert, "Stornoprozente", storniert.HasValue ? 100m : (decimal?)null,
+        /// <summary>An unbilled release of 60 (team 1: 50, override: 10) in the run ANr; a cancellation names the release it cancels and its share.</summary>
+        public static void NeueFreigabe(decimal id, decimal vertrag, uint anr, string art = "EAP", decimal? storniert = null, decimal prozent = 100m)
+            => Neu("Provisionseingang", "ID", id, "Vertraege", vertrag, "Art", art, "StornierteID", storniert, "Stornoprozente", storniert.HasValue ? prozent : (decimal?)null,
                 "Sollbetrag", 60m, "Istbetrag", 60m, "Team1", 50m, "Team2", 0m, "Override", 10m, "Freigabedatum", new DateTime(2024, 1, 20),
                 "Username", "Tester", "Abrechnungsnummer", (decimal)anr, "Mandanten", Mandant, "Einheiten", 10m);
 

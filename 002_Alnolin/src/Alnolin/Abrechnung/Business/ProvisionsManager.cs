@@ -47,7 +47,7 @@ namespace Alnolin.Abrechnung.Business
         }
 
         /// <summary>
-        /// Rounds decimal values down to the scale of the target column before the bulk insert, so
+        /// Rounds decimal values to the scale of the target column before the bulk insert, so
         /// the database does not reject or alter them; with umgekehrt the mapping is read from
         /// value to key.
         /// </summary>
@@ -83,9 +83,9 @@ namespace Alnolin.Abrechnung.Business
                     if (row.IsNull(column))
                         continue;
                     var value = new System.Data.SqlTypes.SqlDecimal((decimal)row[column]);
-                    // AdjustScale with fRound false truncates: 1.23456 into scale 2 becomes 1.23.
+                    // AdjustScale with fRound true rounds: 5.7057 into scale 2 becomes 5.71.
                     if (value.Scale > databaseInformation.Scale)
-                        row[column] = System.Data.SqlTypes.SqlDecimal.AdjustScale(value, databaseInformation.Scale - value.Scale, false).Value;
+                        row[column] = System.Data.SqlTypes.SqlDecimal.AdjustScale(value, databaseInformation.Scale - value.Scale, true).Value;
                 }
             }
         }
