@@ -80,6 +80,8 @@ namespace Tests.Abrechnung
             {
                 string ust(string tabelle, decimal freigabe, string wo = "1=1") => string.Join(" ", c.Fill($"SELECT Umsatzsteuer FROM {tabelle} " +
                     $"WHERE Provisionseingang=@F AND {wo} ORDER BY Umsatzsteuer", "@F", freigabe).Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+                // the VAT flags were loaded before the tenant existed: its first run looks them up again
+                Alnolin.Abrechnung.Business.Abrechnung.UStAnwenden = new System.Collections.Generic.Dictionary<decimal, bool>();
                 Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 802, datum, true);
                 Assert.Equal("11,40", ust("GEProvision", 800202));
                 // the team leader is a small business: no VAT on his share

@@ -296,7 +296,8 @@ namespace Alnolin.Abrechnung.Business
             bool IstKleinunternehmer(decimal MID, DateTime Datum)
                 => v.dm.Mitarbeiter.IsKleinunternehmer(MID, Datum);
 
-            if (UStAnwenden == null)
+            // A client created after the flags were loaded (its first run) has them loaded again.
+            if (UStAnwenden == null || !UStAnwenden.ContainsKey(f.Abrechnungsmandant))
             {
                 using (var conn = ConnectionManager.GetConnection())
                 {
@@ -304,7 +305,6 @@ namespace Alnolin.Abrechnung.Business
                 }
             }
 
-            // A client ID missing from the dictionary throws KeyNotFoundException.
             if (UStAnwenden != null && !UStAnwenden[f.Abrechnungsmandant]) return 0;
 
             bool bKleinunternehmer = IstKleinunternehmer(mp.MitarbeiterID, f.Vergleichsdatum);
