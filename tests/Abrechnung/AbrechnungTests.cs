@@ -54,11 +54,17 @@ namespace Tests.Abrechnung
             NeuerVertrag(800103);
             NeueFreigabe(800204, 800103, 804);
             NeueFreigabe(800205, 800103, 804, "XYZ");
+            // the main account, without a career level, on both teams: two errors of one release
+            NeuerVertrag(800104);
+            Wert("UPDATE Vertraege SET Mitarbeiter=@H, Mitarbeiter2=@H WHERE ID=800104", "@H", Hauptkonto);
+            NeueFreigabe(800206, 800104, 804);
+            Wert("UPDATE Provisionseingang SET Team2=10 WHERE ID=800206");
             using (var c = ConnectionManager.GetConnection())
             {
                 var lauf = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 804, DateTime.Today, true);
-                var fehler = lauf.Fehler.Single();
-                Assert.Equal(800205m, fehler.Key.ID);
+                Assert.Equal(new[] { 800205m, 800206m }, lauf.Fehler.Keys.Select(f => f.ID.Value).OrderBy(id => id));
+                Assert.Contains("Mitarbeiterstufe", lauf.Fehler.Single(f => f.Key.ID == 800206).Value.Item3);
+                var fehler = lauf.Fehler.Single(f => f.Key.ID == 800205);
                 Assert.Contains("keine Provisionsformel", fehler.Value.Item3);
                 Assert.Empty(lauf.Vertraege.Single(va => va.freigabe == fehler.Key).Buchungen);
                 Assert.Equal(3, Anzahl("Provision", "Provisionseingang", 800204));

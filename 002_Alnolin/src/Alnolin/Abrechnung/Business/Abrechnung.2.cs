@@ -34,8 +34,8 @@ namespace Alnolin.Abrechnung.Business
 
         public void Add(VertragsAbrechnung va) => Vertraege.Add(va);
         /// <summary>
-        /// Each contract settlement keys the dictionary by its release, so a second error for the
-        /// same release, or two settlements sharing a release, throws on Add.
+        /// Each contract settlement keys the dictionary by its release; of several errors of one
+        /// release the last one is kept (all of them are in its GetFehler).
         /// </summary>
         public Dictionary<Freigabe, (Vertrag, Exception, string)> Fehler
         {
@@ -45,7 +45,7 @@ namespace Alnolin.Abrechnung.Business
                 foreach (var va in Vertraege)
                 {
                     foreach (var item in va.GetFehler())
-                        liste.Add(va.freigabe, (va.vertrag, item.Item1, item.Item2));
+                        liste[va.freigabe] = (va.vertrag, item.Item1, item.Item2);
                 }
                 return liste;
             }
