@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Allgemein.Verbindung;
 using Alnolin.Abrechnung.Business;
 using Xunit;
@@ -43,6 +46,11 @@ namespace Tests.Abrechnung
                 sp.AllesFreigeben(c, "Tester", false);
                 Assert.Equal((800301m, 1m, 1m, 1m), sp.VorgeseheneInserts.Select(f => (f.VertragsID, f.SollBetrag, f.Team1Betrag, f.Abrechnungsnummer)).Single());
                 Assert.Contains("A800301: Ok Freigabe von 1,00 € für Betreuer M800010.", Protokoll(sp));
+                // the protocol is read back from its XML, amounts written as de-DE currency ("1,00 €")
+                var xml = new XmlSerializer(typeof(List<Sammelfreigabe.ProtokollEintrag>));
+                var text = new StringWriter();
+                xml.Serialize(text, sp.Meldungen);
+                Assert.Equal(1.0, ((List<Sammelfreigabe.ProtokollEintrag>)xml.Deserialize(new StringReader(text.ToString()))).Sum(m => m.Betrag));
                 Assert.Contains("A800302: Fehler Freigabe blockiert durch: GP, GPDok, GPSig, UnterlagenPrivat", Protokoll(sp));
                 Assert.Equal(0m, Freigegeben(800301, "SP"));
 

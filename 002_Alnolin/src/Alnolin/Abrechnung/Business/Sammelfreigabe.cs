@@ -1016,11 +1016,10 @@ namespace Alnolin.Abrechnung.Business
             [System.Xml.Serialization.XmlElement("Betrag")]
             public string BetragDE
             {
-                // The amount is serialized as currency text in de-DE format. Parsing reads it back
-                // in the same culture; a string with the currency symbol can fail to parse this
-                // way.
+                // The amount is serialized as currency text in de-DE format and read back in the
+                // same culture, currency symbol included.
                 get { return Betrag.ToString("C", System.Globalization.CultureInfo.GetCultureInfo("de-DE")); }
-                set { Betrag = double.Parse(value, System.Globalization.CultureInfo.GetCultureInfo("de-DE")); }
+                set { Betrag = double.Parse(value, System.Globalization.NumberStyles.Currency, System.Globalization.CultureInfo.GetCultureInfo("de-DE")); }
             }
 
             /// <summary>
@@ -1041,7 +1040,7 @@ namespace Alnolin.Abrechnung.Business
             public string JahresbeitragDE
             {
                 get { return Jahresbeitrag.ToString("C", System.Globalization.CultureInfo.GetCultureInfo("de-DE")); }
-                set { Jahresbeitrag = decimal.Parse(value, System.Globalization.CultureInfo.GetCultureInfo("de-DE")); }
+                set { Jahresbeitrag = decimal.Parse(value, System.Globalization.NumberStyles.Currency, System.Globalization.CultureInfo.GetCultureInfo("de-DE")); }
             }
 
             /// <summary>
