@@ -67,6 +67,7 @@ namespace Tests.Abrechnung
             var alle = Vertrag.CheckProvAll("SP", 800121, 800122);
             Assert.True(alle.VertragsProbleme[800121].Provisionsfaehig);
             Assert.Equal("GP GPDok GPSig UnterlagenPrivat Statusgruppe Status", string.Join(" ", alle.VertragsProbleme[800122].Meldungen.Select(m => m.Pruefungsart)));
+            Assert.False(Vertrag.CheckProvAll("sp", 800122).VertragsProbleme[800122].Provisionsfaehig);
             // product 2 has no SP formula, so its lead time is unknown: the contract is reported, not checked
             var ungeprueft = Vertrag.CheckProvAll("SP", 800123);
             Assert.Empty(ungeprueft.VertragsProbleme);

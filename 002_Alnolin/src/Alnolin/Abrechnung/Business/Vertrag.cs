@@ -937,11 +937,12 @@ END; DROP TABLE " + StatusTableName + @";";
       #region Pruefungscontainer
 
       /// <summary>
-      /// A check is active only when the Provisionsart is listed for it in Pruefungen and it is not
-      /// ignored. A CheckType without an entry in Pruefungen throws KeyNotFoundException.
+      /// A check is active only when the Provisionsart is listed for it in Pruefungen (in any case,
+      /// as the SQL compares it) and it is not ignored. A CheckType without an entry in Pruefungen
+      /// throws KeyNotFoundException.
       /// </summary>
       private bool this[CheckType check]=>
-        Pruefungen[check].Contains(Provisionsart) && !Ignore.Contains(check);
+        Pruefungen[check].Contains(Provisionsart, StringComparer.OrdinalIgnoreCase) && !Ignore.Contains(check);
 
       private readonly Dictionary<CheckType, string[]> Pruefungen = new Dictionary<CheckType, string[]>()
       {
