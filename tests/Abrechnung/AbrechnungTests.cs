@@ -80,7 +80,7 @@ namespace Tests.Abrechnung
         {
             NeuerVertrag(800102, produkt: Produkt2);
             NeueFreigabe(800202, 800102, 802);
-            NeueFreigabe(800203, 800102, 803, "SVN", 800202, 85m);
+            NeueFreigabe(800203, 800102, 803, "svn", 800202, 85m);
             var datum = DateTime.Today;
             using (var c = ConnectionManager.GetConnection())
             {
@@ -93,7 +93,7 @@ namespace Tests.Abrechnung
                 // the team leader is a small business: no VAT on his share
                 Assert.Equal("0,00 1,90 5,70", ust("Provision", 800202));
 
-                // the cancellation of 85 % by a run without user name books the old amounts back, VAT included, rounded to cents (-25.50 * 19 % = -4.845)
+                // the cancellation ("svn" in lower case) of 85 % by a run without user name books the old amounts back, VAT included, rounded to cents (-25.50 * 19 % = -4.845)
                 var storno = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, null, Mandant, 803, datum, true);
                 Assert.Empty(storno.Fehler);
                 Assert.Equal(-51m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800203"));

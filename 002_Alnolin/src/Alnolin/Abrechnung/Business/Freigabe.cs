@@ -51,10 +51,10 @@ namespace Alnolin.Abrechnung.Business
         public bool IsEAP => Provisionsart.Equals("EAP", StringComparison.InvariantCultureIgnoreCase);
 
         /// <summary>
-        /// Every Art starting with "S" counts as a cancellation except "SP", which is handled as an
-        /// ordinary release.
+        /// Every Art starting with "S" (in any case, as IsSP and the status rules compare) counts as a
+        /// cancellation except "SP", which is handled as an ordinary release.
         /// </summary>
-        public bool IsStornoArt => !string.IsNullOrEmpty(Provisionsart) && Provisionsart.StartsWith("S") && !IsSP;
+        public bool IsStornoArt => !string.IsNullOrEmpty(Provisionsart) && Provisionsart.StartsWith("S", StringComparison.OrdinalIgnoreCase) && !IsSP;
 
         public int? Auftrag { get; set; }
 
