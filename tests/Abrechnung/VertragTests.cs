@@ -47,6 +47,10 @@ namespace Tests.Abrechnung
             NeuerVertrag(800113);
             var f = new Freigabe { VertragsID = 800113, Provisionsart = "EAP", Abrechnungsmandant = Mandant, Freigabedatum = DateTime.Today, Faelligkeit = DateTime.Today, Abrechnungsnummer = 813, Einheiten = 10 };
             f.SetzeVergleichsdatum(Antragsdatum);
+            // a release of the service commission (in any case) is compared at its billing date, else now
+            var sp = new Freigabe { Provisionsart = "sp" };
+            sp.SetzeVergleichsdatum(Antragsdatum);
+            Assert.Equal(DateTime.Today, sp.Vergleichsdatum.Date);
             f.ReCalc();
             Assert.Equal((60m, 60m, 50m, 0m, 10m), (f.SollBetrag, f.IstBetrag, f.Team1Betrag, f.Team2Betrag, f.Override));
             f.Username = "Tester";

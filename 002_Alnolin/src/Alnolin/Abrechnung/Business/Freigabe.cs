@@ -387,12 +387,12 @@ namespace Alnolin.Abrechnung.Business
         public void SetzeVergleichsdatum(DateTime Antragsdatum) => SetzeVergleichsdatum(Antragsdatum, null);
 
         /// <summary>
-        /// For these types the comparison date follows the billing date, then the execution time,
-        /// then now; all other types compare against the application date.
+        /// For these types (in any case) the comparison date follows the billing date, then the
+        /// execution time, then now; all other types compare against the application date.
         /// </summary>
         internal void SetzeVergleichsdatum(DateTime Antragsdatum, DateTime? Ausfuehrungszeitpunkt)
         {
-            switch (Provisionsart)
+            switch (Provisionsart?.ToUpper())
             {
                 case "BP":
                 case "SP":
