@@ -54,6 +54,8 @@ namespace Tests.Abrechnung
             NeuerVertrag(800103);
             NeueFreigabe(800204, 800103, 804);
             NeueFreigabe(800205, 800103, 804, "XYZ");
+            // a service commission in lower case goes to the customer's adviser
+            NeueFreigabe(800207, 800103, 804, "sp");
             // the main account, without a career level, on both teams: two errors of one release
             NeuerVertrag(800104);
             Wert("UPDATE Vertraege SET Mitarbeiter=@H, Mitarbeiter2=@H WHERE ID=800104", "@H", Hauptkonto);
@@ -68,6 +70,7 @@ namespace Tests.Abrechnung
                 Assert.Contains("keine Provisionsformel", fehler.Value.Item3);
                 Assert.Empty(lauf.Vertraege.Single(va => va.freigabe == fehler.Key).Buchungen);
                 Assert.Equal(3, Anzahl("Provision", "Provisionseingang", 800204));
+                Assert.Equal(Provisionsrollen.Betreuer, lauf.Ausgaenge.First(a => a.FreigabeID == 800207).Rolle);
                 Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800205"));
 
                 Zeilen.Neu("Provisionsabrechnung", "Nummer", 805m, "Datum", DateTime.Today, "Mandanten", Mandant, "Status", "Aktiv");

@@ -116,9 +116,9 @@ namespace Alnolin.Abrechnung.Business
 				Eigenprovisionsmitarbeiter = v.AV2;
 				Rolle = Provisionsrollen.AV2;
 			}
-			// Substring test, so any substring of "SP BP DYK" also matches, including single
-			// letters and an empty commission type.
-			bool ist_ein_betreuerjob = "SP BP DYK".Contains(f.Provisionsart);
+			// Substring test in any case (as the status rules compare), so any substring of
+			// "SP BP DYK" also matches, including single letters and an empty commission type.
+			bool ist_ein_betreuerjob = "SP BP DYK".Contains(f.Provisionsart.ToUpper());
 
 			if(IsTeam1 && ist_ein_betreuerjob && !AV1HatDV && !g.IsNurAV)
 			{
