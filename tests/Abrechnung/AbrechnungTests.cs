@@ -54,14 +54,23 @@ namespace Tests.Abrechnung
             NeuerVertrag(800103);
             NeueFreigabe(800204, 800103, 804);
             NeueFreigabe(800205, 800103, 804, "XYZ");
+            // a service commission in lower case goes to the customer's adviser
+            NeueFreigabe(800207, 800103, 804, "sp");
+            // the main account, without a career level, on both teams: two errors of one release
+            NeuerVertrag(800104);
+            Wert("UPDATE Vertraege SET Mitarbeiter=@H, Mitarbeiter2=@H WHERE ID=800104", "@H", Hauptkonto);
+            NeueFreigabe(800206, 800104, 804);
+            Wert("UPDATE Provisionseingang SET Team2=10 WHERE ID=800206");
             using (var c = ConnectionManager.GetConnection())
             {
                 var lauf = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 804, DateTime.Today, true);
-                var fehler = lauf.Fehler.Single();
-                Assert.Equal(800205m, fehler.Key.ID);
+                Assert.Equal(new[] { 800205m, 800206m }, lauf.Fehler.Keys.Select(f => f.ID.Value).OrderBy(id => id));
+                Assert.Contains("Mitarbeiterstufe", lauf.Fehler.Single(f => f.Key.ID == 800206).Value.Item3);
+                var fehler = lauf.Fehler.Single(f => f.Key.ID == 800205);
                 Assert.Contains("keine Provisionsformel", fehler.Value.Item3);
                 Assert.Empty(lauf.Vertraege.Single(va => va.freigabe == fehler.Key).Buchungen);
                 Assert.Equal(3, Anzahl("Provision", "Provisionseingang", 800204));
+                Assert.Equal(Provisionsrollen.Betreuer, lauf.Ausgaenge.First(a => a.FreigabeID == 800207).Rolle);
                 Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800205"));
 
                 Zeilen.Neu("Provisionsabrechnung", "Nummer", 805m, "Datum", DateTime.Today, "Mandanten", Mandant, "Status", "Aktiv");
@@ -74,23 +83,25 @@ namespace Tests.Abrechnung
         {
             NeuerVertrag(800102, produkt: Produkt2);
             NeueFreigabe(800202, 800102, 802);
-            NeueFreigabe(800203, 800102, 803, "SVN", 800202);
+            NeueFreigabe(800203, 800102, 803, "svn", 800202, 85m);
             var datum = DateTime.Today;
             using (var c = ConnectionManager.GetConnection())
             {
                 string ust(string tabelle, decimal freigabe, string wo = "1=1") => string.Join(" ", c.Fill($"SELECT Umsatzsteuer FROM {tabelle} " +
                     $"WHERE Provisionseingang=@F AND {wo} ORDER BY Umsatzsteuer", "@F", freigabe).Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+                // the VAT flags were loaded before the tenant existed: its first run looks them up again
+                Alnolin.Abrechnung.Business.Abrechnung.UStAnwenden = new System.Collections.Generic.Dictionary<decimal, bool>();
                 Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 802, datum, true);
                 Assert.Equal("11,40", ust("GEProvision", 800202));
                 // the team leader is a small business: no VAT on his share
                 Assert.Equal("0,00 1,90 5,70", ust("Provision", 800202));
 
-                // the cancellation by a run without user name books the old amounts back, VAT included
+                // the cancellation ("svn" in lower case) of 85 % by a run without user name books the old amounts back, VAT included, rounded to cents (-25.50 * 19 % = -4.845)
                 var storno = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, null, Mandant, 803, datum, true);
                 Assert.Empty(storno.Fehler);
-                Assert.Equal(-60m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800203"));
-                Assert.Equal("-11,40", ust("GEProvision", 800203));
-                Assert.Equal("-5,70", ust("Provision", 800203, "Mitarbeiter=" + AV1));
+                Assert.Equal(-51m, Wert("SELECT Betrag FROM GEProvision WHERE Provisionseingang=800203"));
+                Assert.Equal("-9,69", ust("GEProvision", 800203));
+                Assert.Equal("-4,85", ust("Provision", 800203, "Mitarbeiter=" + AV1));
                 Assert.Equal("Storniert", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800102 AND GueltigBis > @D", "@D", datum));
             }
         }
