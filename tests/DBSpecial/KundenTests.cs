@@ -85,12 +85,16 @@ namespace Tests.DBSpecial
             NeuerVertrag(930702, 930602, 0, "DBS in Kraft");
             Neu("Zusammenarbeit", "Person", 930611, "Dokumenttyp", (long)Dokumenttyp.Maklervollmacht);
             Neu("Zusammenarbeit", "Person", 930611, "Dokumenttyp", (long)Dokumenttyp.Personalausweis);
+            // one row holding two types
+            Neu("Zusammenarbeit", "Person", 930611, "Dokumenttyp", (long)(Dokumenttyp.Maklervertrag | Dokumenttyp.Datenschutzerklaerung));
 
             Assert.Equal(new[] { 930601m }, Kunde.BavHaushalte(930601, 930602));
             Assert.True(Kunde.GetKunde(930601).IstBavHaushalt);
             Assert.True(Kunde.HatDokument(930601, Dokumenttyp.Maklervollmacht));
+            Assert.True(Kunde.HatDokument(930601, Dokumenttyp.Maklervertrag));
             Assert.False(Kunde.HatDokument(930602, Dokumenttyp.Maklervollmacht));
-            Assert.Equal(Dokumenttyp.Maklervollmacht | Dokumenttyp.Personalausweis, Assert.Single(Kunde.GetDokumenttypen(930601, 930602)).Value);
+            Assert.Equal(Dokumenttyp.Maklervollmacht | Dokumenttyp.Personalausweis | Dokumenttyp.Maklervertrag | Dokumenttyp.Datenschutzerklaerung,
+                Assert.Single(Kunde.GetDokumenttypen(930601, 930602)).Value);
             Assert.Equal(2, Kunde.GetKunde(930602).GetAmpel());
         }
     }

@@ -136,8 +136,9 @@ namespace Alnolin.DBSpecial.Helper
         {
             using var connection = ConnectionManager.GetConnection();
 
-            // True when any person of the customer has a collaboration row of this document type.
-            var count = connection.Execute(@"SELECT COUNT(*) FROM Zusammenarbeit AS z WHERE z.Person IN (SELECT kp.PersonID FROM KundenPersonen AS kp WHERE kp.KundenID = @KID) AND z.Dokumenttyp = @DT", "@KID", kundenId, "@DT", dt);
+            // True when any person of the customer has a collaboration row holding this document
+            // type; a row may hold several type flags, as GetDokumenttypen reads them.
+            var count = connection.Execute(@"SELECT COUNT(*) FROM Zusammenarbeit AS z WHERE z.Person IN (SELECT kp.PersonID FROM KundenPersonen AS kp WHERE kp.KundenID = @KID) AND (z.Dokumenttyp & @DT) = @DT", "@KID", kundenId, "@DT", dt);
 
             return count != null && !DBNull.Value.Equals(count) && Convert.ToInt32(count) > 0;
         }
