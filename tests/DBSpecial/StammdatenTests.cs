@@ -38,11 +38,12 @@ namespace Tests.DBSpecial
             Neu("Mandanten", "ID", 940202, "Name", "Extern 940", "Nummer", "E940", "Art", "Extern");
             Neu("EinstellungenArten", "ID", 940901, "Art", "Störgründe");
             Neu("MandantenEinstellungen", "Mandanten", 940201, "Art", 940901, "Wert", "101");
+            Neu("MandantenEinstellungen", "Mandanten", 940202, "Art", 940901, "Wert", null);
 
             var m = Mandant.Cache[940201];
             Assert.Equal(("Vertrieb 940", "V940", true, 5u), (m.Name, m.NameKurz, m.Umsatzsteuer, m.Stoergruende));
             Assert.Equal("Ring 1<br/>20095 Hamburg", m.getAdresse());
-            // without the setting every disturbance counts
+            // with an empty setting (as without one) every disturbance counts
             Assert.Equal(("E940", 0xFFFFFFFFu), (MandantenHelper.GetNummer(940202), MandantenHelper.GetStoergruende(940202)));
             // an external login tenant sees only itself, an internal one every internal tenant
             Assert.Equal(new[] { 940202m }, Mandant.EigeneMandanten(940202).Select(x => x.ID));

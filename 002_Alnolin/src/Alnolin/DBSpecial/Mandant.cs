@@ -119,12 +119,12 @@ namespace Alnolin.DBSpecial.Helper
         {
             get
             {
-                // Every restriction bit is set when the setting is missing or not a binary string
-                // of at most 32 digits.
+                // Every restriction bit is set when the setting is missing, empty or not a binary
+                // string of at most 32 digits.
                 if (!Einstellungen.TryGetValue("Störgründe", out string s)) return 0xFFFFFFFF;
                 // The length check keeps Convert.ToUInt32 from overflowing. For example, "101"
                 // gives 5.
-                if (s is null || s.Any(c => !"01".Contains(c)) || s.Length > 32) return 0xFFFFFFFF;
+                if (string.IsNullOrEmpty(s) || s.Any(c => !"01".Contains(c)) || s.Length > 32) return 0xFFFFFFFF;
                 else return Convert.ToUInt32(s, 2);
             }
         }
