@@ -66,6 +66,8 @@ namespace Tests.DBSpecial
             Neu("Sparten", "Nummer", "950", "Gruppe", "DBS-Sach");
             Neu("Direktvertraege", "Gesellschaften", 950501, "Mitarbeiter", 950002, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "DBS-Sach");
             Neu("Direktvertraege", "Gesellschaften", 950502, "Mitarbeiter", 950002, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "Alle");
+            // a group with no lines of business in Sparten
+            Neu("Direktvertraege", "Gesellschaften", 950503, "Mitarbeiter", 950003, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "DBS-ohne");
             NeuerKunde(950101, 950002);
             Neu("Gespraechsprotokoll", "ID", 950201, "Kunden", 950101, "Datum", DateTime.Today.AddMonths(-1), "GespraechsArt", 2);
             Neu("UserSettings", "Usernamen", 950001, "Setting", "eml", "Value", "True");
@@ -78,6 +80,7 @@ namespace Tests.DBSpecial
             Assert.Equal(new[] { true, false, true }, new[] { m.HatDirektvertrag(950501, "950"), m.HatDirektvertrag(950501, "010"), m.HatDirektvertrag(950502, "010") });
             Assert.Equal(new[] { "950", "*" }, Mitarbeiter.LadeDirektvertraege().Where(d => d.MitarbeiterId == 950002).OrderBy(d => d.GesellschaftsId)
                 .Select(d => string.Join(",", d.Sparten)));
+            Assert.Empty(Mitarbeiter.LadeDirektvertraege().Single(d => d.MitarbeiterId == 950003).Sparten);
 
             var gp = Assert.Single(Mitarbeiter.GetGPX(new List<decimal> { 950002, 950003 }).Rows.Cast<DataRow>());
             Assert.Equal(950201m, Convert.ToDecimal(gp["Gespraechsprotokoll"]));

@@ -193,12 +193,14 @@ namespace Alnolin.DBSpecial.Helper
                 {
                     var m = (decimal)row["Mitarbeiter"];
                     var g = (decimal)row["Gesellschaften"];
-                    var s = (string)row["Sparte"];
+                    // Eine Spartengruppe ohne Zeilen in Sparten (NULL aus dem LEFT JOIN) deckt keine Sparte ab.
+                    var s = row["Sparte"] as string;
 
                     var i = ret.SingleOrDefault(x => x.IsMatch(m, g));
                     if (i == null)
                         ret.Add(i = new DVInfo(m, g));
-                    i.Sparten.Add(s);
+                    if (s != null)
+                        i.Sparten.Add(s);
                 }
                 return ret;
             }
