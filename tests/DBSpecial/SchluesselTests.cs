@@ -19,6 +19,8 @@ namespace Tests.DBSpecial
                 Assert.Equal(999999991m, AgentaHelper.NewId(c, t, "Gesellschaften"));
                 Assert.Equal("999999981", AgentaHelper.NewNummer(c, t, "Gesellschaften"));
                 Assert.Equal((999999991m, "999999981"), AgentaHelper.NewKeys(c, t, "Gesellschaften"));
+                // an int ID column, as NewId reads it
+                Assert.Equal(AgentaHelper.NewId(c, t, "Provisionsabrechnung"), AgentaHelper.NewKeys(c, t, "Provisionsabrechnung").Id);
                 Assert.Throws<ArgumentException>(() => AgentaHelper.NewId(c, t, "Gesellschaften; DROP TABLE Kunden"));
 
                 AgentaHelper.UpdateTabellen(c, t, "DBSpecialTest", 41, "41");

@@ -1227,7 +1227,7 @@ namespace Alnolin.DBSpecial.Helper
         FROM[{table}]";
 
             var dt = Connection.Fill(strSQL, Transaction);
-            return ((decimal)dt.Rows[0][0], dt.Rows[0][1].ToString());
+            return (Convert.ToDecimal(dt.Rows[0][0]), dt.Rows[0][1].ToString());
         }
 
         public static void UpdateTabellen(DbConnection Connection, DbTransaction Transaction, string table,
