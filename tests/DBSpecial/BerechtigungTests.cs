@@ -60,7 +60,9 @@ namespace Tests.DBSpecial
                 c.ExecuteNonQuery("UPDATE Kunden SET Mitarbeiter2 = @MA WHERE ID = @ID", "@MA", 910601m, "@ID", 910702m);
 
             Assert.Equal(Berechtigungen.Keine, AgentaHelper.GetBerechtigung(910601, "Kunden", 910702));
-            AgentaHelper.ResetEntitaet("Kunden", 910702);
+            // the entity name in another case names the same entry
+            Assert.Equal(Berechtigungen.Keine, AgentaHelper.GetBerechtigung(910601, "KUNDEN", 910702));
+            AgentaHelper.ResetEntitaet("kunden", 910702);
             Assert.Equal(Voll & ~Berechtigungen.Loeschen, AgentaHelper.GetBerechtigung(910601, "Kunden", 910702));
         }
     }

@@ -20,12 +20,13 @@ namespace Alnolin.DBSpecial.Helper
         }
 
         /// <summary>
-        /// Entity name compared ordinal and case-sensitive, matching the string hash used below.
+        /// Entity name compared without regard to case, as QueryDBase dispatches it, matching the
+        /// string hash used below.
         /// </summary>
         public bool Equals(CacheKey other) =>
             MitarbeiterID == other.MitarbeiterID &&
             EntitaetID == other.EntitaetID &&
-            string.Equals(Entitaet, other.Entitaet, StringComparison.Ordinal);
+            string.Equals(Entitaet, other.Entitaet, StringComparison.OrdinalIgnoreCase);
 
         public override bool Equals(object obj) =>
             obj is CacheKey other && Equals(other);
@@ -36,7 +37,7 @@ namespace Alnolin.DBSpecial.Helper
             {
                 var hashCode = MitarbeiterID.GetHashCode();
                 // A null Entitaet hashes to 0, so keys without an entity name can still be hashed.
-                hashCode = (hashCode * 397) ^ (Entitaet?.GetHashCode() ?? 0);
+                hashCode = (hashCode * 397) ^ (Entitaet == null ? 0 : StringComparer.OrdinalIgnoreCase.GetHashCode(Entitaet));
                 hashCode = (hashCode * 397) ^ EntitaetID.GetHashCode();
                 return hashCode;
             }

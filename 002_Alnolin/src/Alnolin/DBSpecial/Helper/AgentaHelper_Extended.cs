@@ -994,14 +994,13 @@ namespace Alnolin.DBSpecial.Helper
         }
 
         /// <summary>
-        /// Key comparison is ordinal, so the Entitaet casing must match what GetBerechtigungen was
-        /// called with.
+        /// The entity name is compared without regard to case, as GetBerechtigungen reads it.
         /// </summary>
         public static void ResetEntitaet(string Entitaet, decimal ID)
-            => PruneCache((k, _) => k.Entitaet == Entitaet && k.EntitaetID == ID);
+            => PruneCache((k, _) => string.Equals(k.Entitaet, Entitaet, StringComparison.OrdinalIgnoreCase) && k.EntitaetID == ID);
 
         public static void ResetBerechtigungen(string Entitaet, decimal MitarbeiterID)
-            => PruneCache((k, _) => k.Entitaet == Entitaet && k.MitarbeiterID == MitarbeiterID);
+            => PruneCache((k, _) => string.Equals(k.Entitaet, Entitaet, StringComparison.OrdinalIgnoreCase) && k.MitarbeiterID == MitarbeiterID);
 
         public static void ResetBerechtigungen(decimal MitarbeiterID)
             => PruneCache((k, _) => k.MitarbeiterID == MitarbeiterID);
@@ -1121,8 +1120,8 @@ namespace Alnolin.DBSpecial.Helper
 
 
         /// <summary>
-        /// Dispatch is case-insensitive, but the cache key keeps the caller's casing. Unknown
-        /// entity names get StandardBerechtigungen, while DMS_SECCOM always gets Keine.
+        /// Dispatch is case-insensitive, as is the cache key. Unknown entity names get
+        /// StandardBerechtigungen, while DMS_SECCOM always gets Keine.
         /// </summary>
         private static Dictionary<decimal, Berechtigungen> QueryDBase(decimal MitarbeiterID, string Entitaet,
                                                                         List<decimal> IDs)
