@@ -81,6 +81,8 @@ CREATE TABLE Vertraege (ID numeric(18,0) PRIMARY KEY, Kunden numeric(18,0) NULL,
   Wertungssumme numeric(18,2) NULL, Bilanzengruppe varchar(50) NULL, GemeinsamVermittelt bit NOT NULL DEFAULT 0, Agenturnummer varchar(50) NULL,
   DV1trotzAV2 bit NOT NULL DEFAULT 0);
 CREATE TABLE Vertragsstati (Art varchar(100) PRIMARY KEY, Gruppe varchar(50) NULL);
+-- the statuses the code names in their groups (Ampel_GetStatus, BavHaushalte, CaldeNex's status filters join them)
+INSERT INTO Vertragsstati (Art, Gruppe) VALUES ('Antrag', 'Antrag'), ('Vertrag', 'Vertrag');
 CREATE TABLE Vertragsstatus (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Vertraege numeric(18,0) NOT NULL, Status varchar(100) NOT NULL,
   Datum datetime NOT NULL, GueltigBis datetime NOT NULL, Username varchar(100) NULL, Bemerkung varchar(max) NULL);
 CREATE INDEX IX_Vertragsstatus_Vertraege ON Vertragsstatus (Vertraege, Datum);

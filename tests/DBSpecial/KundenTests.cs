@@ -79,10 +79,12 @@ namespace Tests.DBSpecial
             NeuerMitarbeiter(930501);
             NeuerKunde(930601, 930501);
             NeuerKunde(930602, 930501);
-            Neu("Vertragsstati", "Art", "DBS in Kraft", "Gruppe", "Vertrag");
-            NeuerVertrag(930701, 930601, 0, "DBS in Kraft");
+            NeuerKunde(930603, 930501);
+            // the statuses Vertrag and Antrag ship with the schema (Vertragsstati) in their groups
+            NeuerVertrag(930701, 930601, 0, "Vertrag");
             Neu("VersLV", "LebenVersId", 930801, "LV_PoliceRef", 930701, "LV_Foerderungsart", "bAV");
-            NeuerVertrag(930702, 930602, 0, "DBS in Kraft");
+            NeuerVertrag(930702, 930602, 0, "Vertrag");
+            NeuerVertrag(930703, 930603, 0, "Antrag");
             Neu("Zusammenarbeit", "Person", 930611, "Dokumenttyp", (long)Dokumenttyp.Maklervollmacht);
             Neu("Zusammenarbeit", "Person", 930611, "Dokumenttyp", (long)Dokumenttyp.Personalausweis);
             // one row holding two types
@@ -95,7 +97,7 @@ namespace Tests.DBSpecial
             Assert.False(Kunde.HatDokument(930602, Dokumenttyp.Maklervollmacht));
             Assert.Equal(Dokumenttyp.Maklervollmacht | Dokumenttyp.Personalausweis | Dokumenttyp.Maklervertrag | Dokumenttyp.Datenschutzerklaerung,
                 Assert.Single(Kunde.GetDokumenttypen(930601, 930602)).Value);
-            Assert.Equal(2, Kunde.GetKunde(930602).GetAmpel());
+            Assert.Equal((2, 1), (Kunde.GetKunde(930602).GetAmpel(), Kunde.GetKunde(930603).GetAmpel()));
         }
     }
 }
