@@ -75,8 +75,9 @@ namespace Tests.Db
                 Assert.Equal(400, c.Execute("SELECT COUNT(*) FROM #tmpBulk WHERE Name IS NULL"));
                 Assert.Equal("Zeile 1199", c.Execute("SELECT Name FROM #tmpBulk WHERE ID = @id", "@id", 991199m));
 
-                // the sync form hands on the copy's own exception, not an AggregateException
-                Assert.Throws<SqlException>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht"));
+                // the sync form hands on the copy's own exception, not an AggregateException (SqlClient gives the
+                // SqlException itself or, when its first query completes late, wrapped in "Cannot access destination table")
+                Assert.IsNotType<AggregateException>(Assert.ThrowsAny<Exception>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht")));
             }
         }
 
