@@ -38,11 +38,12 @@ namespace Tests.DBSpecial
             Neu("Mandanten", "ID", 940202, "Name", "Extern 940", "Nummer", "E940", "Art", "Extern");
             Neu("EinstellungenArten", "ID", 940901, "Art", "Störgründe");
             Neu("MandantenEinstellungen", "Mandanten", 940201, "Art", 940901, "Wert", "101");
+            Neu("MandantenEinstellungen", "Mandanten", 940202, "Art", 940901, "Wert", null);
 
             var m = Mandant.Cache[940201];
             Assert.Equal(("Vertrieb 940", "V940", true, 5u), (m.Name, m.NameKurz, m.Umsatzsteuer, m.Stoergruende));
             Assert.Equal("Ring 1<br/>20095 Hamburg", m.getAdresse());
-            // without the setting every disturbance counts
+            // with an empty setting (as without one) every disturbance counts
             Assert.Equal(("E940", 0xFFFFFFFFu), (MandantenHelper.GetNummer(940202), MandantenHelper.GetStoergruende(940202)));
             // an external login tenant sees only itself, an internal one every internal tenant
             Assert.Equal(new[] { 940202m }, Mandant.EigeneMandanten(940202).Select(x => x.ID));
@@ -65,6 +66,8 @@ namespace Tests.DBSpecial
             Neu("Sparten", "Nummer", "950", "Gruppe", "DBS-Sach");
             Neu("Direktvertraege", "Gesellschaften", 950501, "Mitarbeiter", 950002, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "DBS-Sach");
             Neu("Direktvertraege", "Gesellschaften", 950502, "Mitarbeiter", 950002, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "Alle");
+            // a group with no lines of business in Sparten
+            Neu("Direktvertraege", "Gesellschaften", 950503, "Mitarbeiter", 950003, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "DBS-ohne");
             NeuerKunde(950101, 950002);
             Neu("Gespraechsprotokoll", "ID", 950201, "Kunden", 950101, "Datum", DateTime.Today.AddMonths(-1), "GespraechsArt", 2);
             Neu("UserSettings", "Usernamen", 950001, "Setting", "eml", "Value", "True");
@@ -77,6 +80,7 @@ namespace Tests.DBSpecial
             Assert.Equal(new[] { true, false, true }, new[] { m.HatDirektvertrag(950501, "950"), m.HatDirektvertrag(950501, "010"), m.HatDirektvertrag(950502, "010") });
             Assert.Equal(new[] { "950", "*" }, Mitarbeiter.LadeDirektvertraege().Where(d => d.MitarbeiterId == 950002).OrderBy(d => d.GesellschaftsId)
                 .Select(d => string.Join(",", d.Sparten)));
+            Assert.Empty(Mitarbeiter.LadeDirektvertraege().Single(d => d.MitarbeiterId == 950003).Sparten);
 
             var gp = Assert.Single(Mitarbeiter.GetGPX(new List<decimal> { 950002, 950003 }).Rows.Cast<DataRow>());
             Assert.Equal(950201m, Convert.ToDecimal(gp["Gespraechsprotokoll"]));
