@@ -149,6 +149,9 @@ CREATE TABLE ExtranetMenue (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Extranet
 INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('Schlagwort', 'Schlagwort', 'DMS_Schlagwort', 0);
 INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('DOKMENUE', 'Extranet-Menü', 'ExtranetMenue', 0);
 INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('DMS_SecCom', 'Sichere Kommunikation', 'DMS_SecCom', 0);
+-- and the relations DBSpecial reads a conversation's signed documents through
+INSERT INTO DMS_Relationen (Relation, Bezeichnung, Tabelle, Sortierung) VALUES ('Gespraechsprotokoll', 'Gesprächsprotokoll', 'Gespraechsprotokoll', 0),
+  ('BER_Beratung', 'Beratung', 'BER_Beratung', 0), ('BER_Termin', 'Termin', 'BER_Termin', 0);
 GO
 -- Logging (NORDEREN DBLogger)
 CREATE TABLE TRLog (ID numeric(18,0) IDENTITY(1,1) PRIMARY KEY, Task int NOT NULL, Zeit datetime NULL, Text nvarchar(max) NULL, AuthUser nvarchar(200) NULL,
