@@ -761,7 +761,7 @@ namespace DMS
                             {
                                    foreach (var doc in Dokumente)
                                    {
-                                          doc.ReConnect(GetConnection);
+                                          doc.ReConnect(this.GetConnection);
                                           SaveDocument(doc);
                                    }
                             }

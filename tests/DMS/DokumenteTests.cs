@@ -142,6 +142,19 @@ namespace Tests.DMS
         }
 
         [Fact]
+        public void CopyTo_speichert_ueber_die_gegebene_oder_ohne_sie_ueber_die_aktuelle_Verbindung()
+        {
+            var lader = new DetailsLoader("Kunden", "Kunde-C");
+            var doc = Neu("dms-kopie", lader);
+            doc.AddDetailRef(new DetailBase(811, "Kunde-C", "Kunden"));
+            int ziel = 0;
+            new Documents().CopyTo(new List<Document> { doc }, () => { ziel++; return ConnectionManager.GetConnection(); });
+            Assert.True(ziel > 0);
+            new Documents().CopyTo(new List<Document> { doc }, null);
+            Assert.Equal(new List<decimal> { doc.DocumentID }, Documents.LoadDocumentIDs("Kunde-C", 811));
+        }
+
+        [Fact]
         public void Abfragen_und_Statistik_nach_Relation_und_Benutzer()
         {
             var kunde = new DetailsLoader("Kunden", "Kunde-Q");
