@@ -561,9 +561,11 @@ namespace DMS
               {
                      SaveContent(doc);
                      // Details are saved only when SaveContent produced an ID. SaveContent returns
-                     // early when CanSave refuses, leaving the ID unchanged.
-                     if (doc._DocumentID != -1)
-                            SaveDetails(doc);
+                     // early when CanSave refuses, leaving the ID unchanged: a new document stays
+                     // unsaved.
+                     if (doc._DocumentID == -1)
+                            return;
+                     SaveDetails(doc);
 
                      string sql = "SELECT COUNT(ID) FROM DMS_Relation r WHERE r.Dokument=@DID";
                      using (var con = GetConnection())

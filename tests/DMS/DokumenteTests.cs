@@ -49,6 +49,12 @@ namespace Tests.DMS
             Assert.Equal("Speichern", ((Schlagwort)geladen.Details.Values.Single().Single()).Text);
             Assert.Equal(inhalt, Documents.LoadDocumentWithoutContent(doc.DocumentID).Content);
 
+            // a veto of CanSave leaves a new document unsaved
+            var abgelehnt = Neu("dms-speichern", lader);
+            abgelehnt.CanSave = id => false;
+            abgelehnt.Save();
+            Assert.Equal(-1m, Document.Retrieve(abgelehnt.Content));
+
             Assert.NotEqual(Guid.Empty, kopie.Kennzeichen);
             Assert.Equal(doc.DocumentID, Documents.LoadDocument(kopie.Kennzeichen).DocumentID);
             Assert.Null(Documents.LoadDocument(Guid.NewGuid()));
