@@ -34,7 +34,7 @@ namespace DMS
         /// </summary>
         public override void Delete()
         {
-            string stm = "DELETE FROM DMS_Schlagwort WHERE Schlagwort=@SWort";
+            string stm = "DELETE FROM DMS_Schlagwort WHERE Schlagwort=LEFT(@SWort, 50)";
             using (var c = GetConnection())
             using (var cmd = c.CreateCommand(stm, "@SWort", Text))
                 cmd.ExecuteNonQuery();
@@ -42,7 +42,7 @@ namespace DMS
 
         public override bool Exists()
         {
-            string stm = "SELECT ID FROM DMS_Schlagwort WHERE Schlagwort=@Schlagwort";
+            string stm = "SELECT ID FROM DMS_Schlagwort WHERE Schlagwort=LEFT(@Schlagwort, 50)";
             using (var c = GetConnection())
             using (var cmd = c.CreateCommand(stm, "@Schlagwort", Text))
             {
@@ -53,7 +53,7 @@ namespace DMS
 
         public override bool RelatedTo(decimal DocumentID)
         {
-            string stm = "SELECT * FROM DMS_Relation r, DMS_Schlagwort s WHERE Relation='Schlagwort' AND r.Dokument=@DID AND s.ID=r.Pointer AND s.Schlagwort=@Schlagwort";
+            string stm = "SELECT * FROM DMS_Relation r, DMS_Schlagwort s WHERE Relation='Schlagwort' AND r.Dokument=@DID AND s.ID=r.Pointer AND s.Schlagwort=LEFT(@Schlagwort, 50)";
             using (var c = GetConnection())
             using (var cmd = c.CreateCommand(stm, "@DID", DocumentID, "@Schlagwort", Text))
             {
@@ -69,7 +69,7 @@ namespace DMS
         /// </summary>
         public override int Aliens(decimal InterestedDocument)
         {
-            string stm = "SELECT COUNT(*) FROM DMS_Relation r, DMS_Schlagwort s WHERE Relation='Schlagwort' AND r.Dokument<>@DID AND s.ID=r.Pointer AND s.Schlagwort=@SWort";
+            string stm = "SELECT COUNT(*) FROM DMS_Relation r, DMS_Schlagwort s WHERE Relation='Schlagwort' AND r.Dokument<>@DID AND s.ID=r.Pointer AND s.Schlagwort=LEFT(@SWort, 50)";
             using (var c = GetConnection())
             using (var cmd = c.CreateCommand(stm, "@SWort", Text, "@DID", InterestedDocument))
             {
@@ -83,7 +83,7 @@ namespace DMS
 
         public override void Add()
         {
-            // Only the first 50 characters of Text are stored.
+            // Only the first 50 characters of Text are stored (and compared).
             string stm = "INSERT INTO DMS_Schlagwort (Schlagwort) VALUES(LEFT(@Schlagwort, 50)); SELECT @@IDENTITY";
 
             using (var c = GetConnection())
@@ -98,7 +98,7 @@ namespace DMS
         public override void Link(decimal DocumentID)
         {
             string stm = "INSERT INTO DMS_Relation (Dokument, Relation, Pointer, Bezeichnung, Beschreibung, Autor, GelesenAm, Dokumenttyp) " +
-                "SELECT @DID, 'Schlagwort', ID, @Bezeichnung, @B, @A, @G, @T FROM DMS_Schlagwort WHERE Schlagwort=@Schlagwort; SELECT @@IDENTITY";
+                "SELECT @DID, 'Schlagwort', ID, @Bezeichnung, @B, @A, @G, @T FROM DMS_Schlagwort WHERE Schlagwort=LEFT(@Schlagwort, 50); SELECT @@IDENTITY";
 
             using (var c = GetConnection())
                 ID = (decimal)c.ExecuteEx(stm, "@Schlagwort", Text, "@DID", DocumentID, "@Bezeichnung", Bezeichnung, "@B", Beschreibung, "@A", Autor, "@G", GelesenAm, "@T", Typ);

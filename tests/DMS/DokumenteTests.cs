@@ -78,7 +78,9 @@ namespace Tests.DMS
         {
             var lader = new SchlagworteLoader();
             var doc = Neu("dms-schlagwort", lader);
-            doc.AddDetailRef(Wort("Rechnung-SW"), Wort("Mahnung-SW"));
+            // a keyword longer than the 50 characters stored is linked under its first 50
+            var lang = "Beitragsanpassung der Krankenversicherung zum 01.01.2025 (Tarif KV-Plus)";
+            doc.AddDetailRef(Wort("Rechnung-SW"), Wort("Mahnung-SW"), Wort(lang));
             doc.Save();
 
             var treffer = Assert.Single(Finde("Rechn*-SW"));
@@ -90,7 +92,7 @@ namespace Tests.DMS
             doc.Save();
             Assert.Empty(Finde("Rechnung-SW", true));
             var geladen = new Document(doc.DocumentID, new SchlagworteLoader());
-            Assert.Equal("Mahnung-SW", ((Schlagwort)geladen.Details.Values.Single().Single()).Text);
+            Assert.Equal(new[] { lang.Substring(0, 50), "Mahnung-SW" }, geladen.Details.Values.Single().Cast<Schlagwort>().Select(w => w.Text).OrderBy(t => t));
         }
 
         [Fact]
