@@ -43,8 +43,9 @@ namespace DMS {
 		}
 
 		protected internal DetailBase() : base() {
-			// Without an authenticated name, "(unbekannt)" is stored as the author.
-			Autor = System.Threading.Thread.CurrentPrincipal.Identity.Name ?? "(unbekannt)";
+			// Without an authenticated name (an empty one), "(unbekannt)" is stored as the author.
+			string name = System.Threading.Thread.CurrentPrincipal.Identity.Name;
+			Autor = string.IsNullOrEmpty(name) ? "(unbekannt)" : name;
 		}
 
 		/// <summary>

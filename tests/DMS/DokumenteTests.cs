@@ -120,6 +120,7 @@ namespace Tests.DMS
             var geladen = new Document(kundenDoc.DocumentID, new DetailsLoader("Kunden", "Kunde-R"));
             var detail = (DetailBase)geladen.Details.Values.Single().Single();
             Assert.Equal(980101m, detail.Pointer);
+            Assert.Equal("(unbekannt)", detail.Autor);
             Assert.True(detail.Exists());
 
             var details = kunde.LoadDetails(980101);
