@@ -22,6 +22,8 @@ namespace Tests.Erkennung
             var lg = Allianz();
             Assert.Equal(1f, Query.Erkenne(new SGesellschaft(null, "53 12", null), lg));
             Assert.Equal(1f, Query.Erkenne(new SGesellschaft(null, null, new[] { "A 100" }), lg));
+            // agency numbers compare without regard to case, as the Bafin does
+            Assert.Equal(1f, Query.Erkenne(new SGesellschaft(null, null, new[] { "a-100" }), lg));
             // only the name is known: the short name matches, normalising lifts the name weight to 1
             Assert.Equal(1f, Query.Erkenne(lg, new SGesellschaft("Allianz", null, null), true), 3);
             Assert.Equal(0.2f, Query.Erkenne(lg, new SGesellschaft("Allianz", null, null)), 3);

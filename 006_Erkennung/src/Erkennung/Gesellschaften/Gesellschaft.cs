@@ -64,7 +64,7 @@ namespace Erkennung.Gesellschaften
                 Agenturnummern =
                 (Agenturnummern != null && Agenturnummern.Length != 0 &&
                 ges.Agenturnummern != null && ges.Agenturnummern.Length != 0
-                && Agenturnummern.Intersect(ges.Agenturnummern).Any())
+                && Agenturnummern.Intersect(ges.Agenturnummern, StringComparer.InvariantCultureIgnoreCase).Any())
                 ? 1 : 0,
                 Name = MatchByDld(Name, ges.Name)
             };
