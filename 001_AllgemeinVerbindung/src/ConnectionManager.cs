@@ -75,7 +75,9 @@ namespace Allgemein.Verbindung
                             tsConnectionManager.TraceEvent(TraceEventType.Verbose, 0, message);
                             // Only SqlException is translated below. An unregistered provider name
                             // or a non-SQL provider's open failure reaches the caller unchanged.
-                            DbProviderFactory dbFactory = DbProviderFactories.GetFactory(ConStrSetting.ProviderName);
+                            // A setting without providerName is SqlClient's (the framework's
+                            // default, which Mono leaves empty).
+                            DbProviderFactory dbFactory = DbProviderFactories.GetFactory(String.IsNullOrEmpty(ConStrSetting.ProviderName) ? "System.Data.SqlClient" : ConStrSetting.ProviderName);
                             DbConnection dbConn = dbFactory.CreateConnection();
                             dbConn.ConnectionString = ConStrSetting.ConnectionString;
                             // The connection is returned already open, so the caller owns it and

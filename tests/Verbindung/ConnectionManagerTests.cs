@@ -37,6 +37,9 @@ namespace Tests.Verbindung
             var x = Fehler("<add name=\"Andere\" connectionString=\"Server=localhost\" providerName=\"System.Data.SqlClient\"/>",
                            UnbekannterName);
             Assert.Contains("ConnectionString Unbekannt definieren", x.Message);
+            // a setting without providerName is opened with SqlClient: a server not reached is reported as such
+            x = Fehler("<add name=\"Ohne\" connectionString=\"Data Source=127.0.0.1,1;Connect Timeout=2\"/>", OhneName);
+            Assert.Contains("keine Verbindung zur Datenbank", x.Message);
         }
 
         [Fact]
