@@ -49,6 +49,12 @@ namespace Tests.DMS
             Assert.Equal("Speichern", ((Schlagwort)geladen.Details.Values.Single().Single()).Text);
             Assert.Equal(inhalt, Documents.LoadDocumentWithoutContent(doc.DocumentID).Content);
 
+            // a veto of CanSave leaves a new document unsaved
+            var abgelehnt = Neu("dms-speichern", lader);
+            abgelehnt.CanSave = id => false;
+            abgelehnt.Save();
+            Assert.Equal(-1m, Document.Retrieve(abgelehnt.Content));
+
             Assert.NotEqual(Guid.Empty, kopie.Kennzeichen);
             Assert.Equal(doc.DocumentID, Documents.LoadDocument(kopie.Kennzeichen).DocumentID);
             Assert.Null(Documents.LoadDocument(Guid.NewGuid()));
@@ -72,7 +78,9 @@ namespace Tests.DMS
         {
             var lader = new SchlagworteLoader();
             var doc = Neu("dms-schlagwort", lader);
-            doc.AddDetailRef(Wort("Rechnung-SW"), Wort("Mahnung-SW"));
+            // a keyword longer than the 50 characters stored is linked under its first 50
+            var lang = "Beitragsanpassung der Krankenversicherung zum 01.01.2025 (Tarif KV-Plus)";
+            doc.AddDetailRef(Wort("Rechnung-SW"), Wort("Mahnung-SW"), Wort(lang));
             doc.Save();
 
             var treffer = Assert.Single(Finde("Rechn*-SW"));
@@ -84,7 +92,7 @@ namespace Tests.DMS
             doc.Save();
             Assert.Empty(Finde("Rechnung-SW", true));
             var geladen = new Document(doc.DocumentID, new SchlagworteLoader());
-            Assert.Equal("Mahnung-SW", ((Schlagwort)geladen.Details.Values.Single().Single()).Text);
+            Assert.Equal(new[] { lang.Substring(0, 50), "Mahnung-SW" }, geladen.Details.Values.Single().Cast<Schlagwort>().Select(w => w.Text).OrderBy(t => t));
         }
 
         [Fact]
@@ -112,6 +120,7 @@ namespace Tests.DMS
             var geladen = new Document(kundenDoc.DocumentID, new DetailsLoader("Kunden", "Kunde-R"));
             var detail = (DetailBase)geladen.Details.Values.Single().Single();
             Assert.Equal(980101m, detail.Pointer);
+            Assert.Equal("(unbekannt)", detail.Autor);
             Assert.True(detail.Exists());
 
             var details = kunde.LoadDetails(980101);
@@ -139,6 +148,19 @@ namespace Tests.DMS
             Assert.Equal(new List<decimal> { doc.DocumentID }, Documents.LoadDocumentIDs("DOKMENUE", ziel.Pointer));
             var menues = new Document(doc.DocumentID, new ExtranetMenusLoader()).Details.Values.Single().Cast<ExtranetMenu>();
             Assert.Equal(new[] { "31/41", "32/42" }, menues.Select(m => m.Extranet + "/" + m.Menu).OrderBy(s => s));
+        }
+
+        [Fact]
+        public void CopyTo_speichert_ueber_die_gegebene_oder_ohne_sie_ueber_die_aktuelle_Verbindung()
+        {
+            var lader = new DetailsLoader("Kunden", "Kunde-C");
+            var doc = Neu("dms-kopie", lader);
+            doc.AddDetailRef(new DetailBase(811, "Kunde-C", "Kunden"));
+            int ziel = 0;
+            new Documents().CopyTo(new List<Document> { doc }, () => { ziel++; return ConnectionManager.GetConnection(); });
+            Assert.True(ziel > 0);
+            new Documents().CopyTo(new List<Document> { doc }, null);
+            Assert.Equal(new List<decimal> { doc.DocumentID }, Documents.LoadDocumentIDs("Kunde-C", 811));
         }
 
         [Fact]
