@@ -27,7 +27,7 @@ BEGIN
   IF @GueltigAb IS NULL SET @GueltigAb = GETDATE()
   UPDATE Vertragsstatus SET GueltigBis = @GueltigAb WHERE Vertraege = @VID AND Datum <= @GueltigAb AND GueltigBis > @GueltigAb
   INSERT INTO Vertragsstatus (Vertraege, Status, Datum, GueltigBis, Username, Bemerkung)
-  VALUES (@VID, @NeuerStatus, @GueltigAb, '31.12.9999', @Username, @Bemerkung)
+  VALUES (@VID, @NeuerStatus, @GueltigAb, '99991231', @Username, @Bemerkung)
 END
 GO
 -- Traffic light of a customer (KundenAnalyticsHelper.GetAmpel): 2 = a contract in force, 1 = applications only, 0 = neither;
