@@ -17,6 +17,8 @@ namespace Tests.Mathe
             Assert.Equal(119306, Taxes.EkSt(2012, 300000, false));
             Assert.Equal(10872, Taxes.EkSt(2024, 50000, false));
             Assert.Equal(21744, Taxes.EkSt(2024, 100000, true));
+            // Vor der ersten Tabelle (2005) galt ein anderer Tarif
+            Assert.Throws<ArgumentException>(() => Taxes.EkSt(2004, 60000, false));
             // Ein Jahr voraus wird aus dem Vorjahr fortgeschrieben
             Assert.Equal(Taxes.EkSt(DateTime.Now.Year - 1, 50000, false), Taxes.EkSt(DateTime.Now.Year + 1, 50000, false), 6);
         }

@@ -43,10 +43,8 @@ namespace NORDEREN.Finance
             if (Jahr > DateTime.Now.Year && !Jahre.ContainsKey(Jahr)) return EkStFuture(Jahr, Betrag, Gemeinsam);
             else if (Jahr < -2500000)
                 return 0.0;
-            // Snaps the year to the nearest year present in Jahre, so 1990 is computed with the
-            // 2005 table. On a tie, OrderBy is stable and keeps the earlier-inserted, earlier
-            // year.
-            Jahr = Jahre.OrderBy(x => Math.Abs(x.Key - Jahr)).First().Key;
+            // A year takes the latest table not after it; a year before the first table has none.
+            Jahr = Jahre.Keys.Where(x => x <= Jahr).DefaultIfEmpty(Jahr).Max();
             if (!Jahre.ContainsKey(Jahr))
                 throw new ArgumentException(string.Format("Einkommensteuerberechnungen für das Jahr {0} werden noch nicht unterstützt!", Jahr), "Jahr");
             double EktSt = 0.0;
@@ -101,11 +99,13 @@ namespace NORDEREN.Finance
 			List<double> Steuern = new List<double>();
 			// Uses as many past years as the forecast lies ahead. Example: now 2025 and Jahr 2028
 			// give a distance of 3, so the years 2022 to 2024 are used.
-			for (int x = DateTime.Now.Year - jahresabstand; x < DateTime.Now.Year; x++)
+			// Years before the first table are left out.
+			int von = Math.Max(DateTime.Now.Year - jahresabstand, Jahre.Keys.Min());
+			for (int x = von; x < DateTime.Now.Year; x++)
 				Steuern.Add(EkSt(x, Betrag, Gemeinsam));
 			// Best fit lineare Regression
 			int n = Steuern.Count;
-			var X = Enumerable.Range(DateTime.Now.Year - jahresabstand, n).ToList();
+			var X = Enumerable.Range(von, n).ToList();
 			double SX = X.Sum();
 			double SY = Steuern.Sum();
 			double SXY = X.Zip(Steuern, (x, y) => x * y).Sum();
