@@ -34,6 +34,10 @@ namespace Tests.Mathe
             Assert.Equal(100m, Math.Round(new Sparkassenformel { Anfangskapital = 1000, Zinssatz = 5, Laufzeit = 10, Endkapital = 2886.68388m }.Rate, 4));
             Assert.Equal(5, new Sparkassenformel { Anfangskapital = 1000, Rate = 100, Laufzeit = 10, Endkapital = 2886.68388m }.Zinssatz, 5);
             Assert.Equal(10, new Sparkassenformel { Anfangskapital = 1000, Rate = 100, Zinssatz = 5, Endkapital = 2886.68388m }.Laufzeit, 5);
+            // Ohne Zins addieren sich die Raten; gleiches End- und Anfangskapital trotz Raten heißt Verlust
+            Assert.Equal(2000m, new Sparkassenformel { Anfangskapital = 1000, Rate = 100, Zinssatz = 0, Laufzeit = 10 }.Endkapital);
+            Assert.Equal(10, new Sparkassenformel { Anfangskapital = 1000, Rate = 100, Zinssatz = 0, Endkapital = 2000 }.Laufzeit, 5);
+            Assert.Equal(-10, new Sparkassenformel { Anfangskapital = 1000, Rate = 100, Laufzeit = 10, Endkapital = 1000 }.Zinssatz, 5);
             // Ohne Laufzeit braucht ein Zuwachs einen unendlich hohen Zins
             s = new Sparkassenformel { Anfangskapital = 100, Rate = 0, Laufzeit = 0, Endkapital = 200 };
             Assert.Equal(double.PositiveInfinity, s.Zinssatz);

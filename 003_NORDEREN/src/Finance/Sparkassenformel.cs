@@ -38,25 +38,23 @@ namespace NORDEREN.Finance
 		/// </summary>
 		protected virtual void CalculateAnfangskapital()
 		{
-			decimal qPn = (decimal)q;
 			decimal qStnq = (decimal)pow(q, _Laufzeit);
 			// Solves Kn = K0·q^n + R·(q^n - 1)/(q - 1) for K0.
-			_Anfangskapital = (_Endkapital - _Rate * (qStnq - 1) / (qPn - 1)) / qStnq;
+			_Anfangskapital = (_Endkapital - _Rate * Rentenfaktor) / qStnq;
 		}
 
 		protected virtual void CalculateRate()
 		{
-			decimal qPn = (decimal)q;
 			decimal qStnq = (decimal)pow(q, _Laufzeit);
 			// The same equation solved for R.
-			_Rate = (_Endkapital - _Anfangskapital * qStnq) * (qPn - 1) / (qStnq - 1);
+			_Rate = (_Endkapital - _Anfangskapital * qStnq) / Rentenfaktor;
 		}
 
 
 		public virtual void CalculateZinssatz(decimal epsilon=0.0000001M, int maxIterations = 10000)
 		{
-			// Beide gleich - null Zinssatz
-			if (_Endkapital == _Anfangskapital) _Zinssatz = 0.0;
+			// Endkapital gleich Anfangskapital plus Raten - null Zinssatz
+			if (_Endkapital == _Anfangskapital + _Rate * (decimal)_Laufzeit) _Zinssatz = 0.0;
 			// Laufzeit gleich null, Zinssatz +∞ oder -∞
 			else if (_Laufzeit == 0.0) _Zinssatz = Double.PositiveInfinity * Math.Sign(_Endkapital - _Anfangskapital);
 			// Newtonsches Verfahren für nichttriviale Probleme
@@ -113,16 +111,16 @@ namespace NORDEREN.Finance
 
 		protected virtual void CalculateEndkapital()
 		{
-			decimal qPn = (decimal)q;
 			decimal qStnq = (decimal)pow(q, _Laufzeit);
-			_Endkapital = _Anfangskapital * qStnq + _Rate * (qStnq - 1) / (qPn - 1);
+			_Endkapital = _Anfangskapital * qStnq + _Rate * Rentenfaktor;
 		}
 
 		protected virtual void CalculateLaufzeit()
 		{	// Alles wieder in double
 			double K0 = (double)_Anfangskapital, R = (double)_Rate, Kn = (double)_Endkapital;
-			// The same equation solved for n, using logarithms.
-			_Laufzeit = ((Math.Log(Kn * (q - 1.0) + R) - Math.Log(K0 * q - K0 + R))) / Math.Log(q);
+			// The same equation solved for n, using logarithms; without interest the rates only add up.
+			if (q == 1.0) _Laufzeit = (Kn - K0) / R;
+			else _Laufzeit = ((Math.Log(Kn * (q - 1.0) + R) - Math.Log(K0 * q - K0 + R))) / Math.Log(q);
 		}
 
 		/// <summary>
@@ -179,6 +177,13 @@ namespace NORDEREN.Finance
 				// Example: a Zinssatz of 6 gives q = 1.06.
 				return 1.0 + _Zinssatz / 100.0;
 			}
+		}
+		/// <summary>
+		/// (q^n - 1)/(q - 1), der Wert der Raten am Ende; ohne Zins die Laufzeit
+		/// </summary>
+		protected decimal Rentenfaktor
+		{
+			get { return q == 1.0 ? (decimal)_Laufzeit : ((decimal)pow(q, _Laufzeit) - 1) / ((decimal)q - 1); }
 		}
 		decimal _Endkapital = 0M;
 
