@@ -161,6 +161,12 @@ namespace Tests.Pdf
             var ergebnis = Pdf.RemoveBlankPages(pdf);
             Assert.Equal(2, Pdf.GetNumberOfPages(ergebnis));
             Assert.StartsWith("drei", Text(ergebnis, 2));
+            // Viele Erzeuger schreiben die Ressourcen einer Seite als eigenes Objekt (/Resources 5 0 R)
+            string inhalt = "BT /F1 12 Tf 72 720 Td (" + lang + ") Tj ET";
+            pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n" +
+                "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources 5 0 R >> endobj\n4 0 obj << /Length " + inhalt.Length + " >> stream\n" + inhalt +
+                "\nendstream endobj\n5 0 obj << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF");
+            Assert.StartsWith("Inhalt", Text(Pdf.RemoveBlankPages(pdf), 1));
         }
 
         [Fact]

@@ -697,7 +697,7 @@ namespace NORDEREN.Text.pdf
                     for (int i2 = 1; i2 <= reader.NumberOfPages; ++i2)
                     {
                         var dict = reader.GetPageN(i2);
-                        var resources = (PdfDictionary)dict.Get(PdfName.Resources);
+                        var resources = dict.GetAsDict(PdfName.Resources);
                         var noFontsOrImages = true;
                         // A page without a resources dictionary counts as having no fonts or
                         // images and is dropped.
