@@ -198,10 +198,12 @@ namespace Tests.Pdf
             }) { IsBackground = true }.Start();
             try
             {
-                var pdf = Pdf.HtmlToPdf("<html><body><p>Hallo Welt</p><img src=\"/bilder/logo.png\" /></body></html>", new Uri($"http://127.0.0.1:{port}/seite.aspx"));
-                Assert.Contains("/bilder/logo.png", angefragt);
+                // Pfade behalten ihre Schreibweise, ein Pfad ohne "/" gilt relativ zur Seite
+                var pdf = Pdf.HtmlToPdf("<html><body><p>Hallo Welt</p><img src=\"/Bilder/Logo.png\" /><img src='Klein.png' /></body></html>", new Uri($"http://127.0.0.1:{port}/app/seite.aspx"));
+                Assert.Contains("/Bilder/Logo.png", angefragt);
+                Assert.Contains("/app/Klein.png", angefragt);
                 Assert.Contains("Hallo Welt|", Text(pdf, 1));
-                Assert.Equal(1, Bilder(pdf, 1));
+                Assert.Equal(2, Bilder(pdf, 1));
             }
             finally { server.Close(); }
         }

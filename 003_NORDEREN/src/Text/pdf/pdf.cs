@@ -550,12 +550,12 @@ namespace NORDEREN.Text.pdf
                     Match match = regex.Match(match2.Value);
                     if (match.Success)
                     {
-                        // The extracted path is lower-cased, so mixed-case paths reach the server
-                        // in lower case.
-                        str2 = match.Value.ToLower().Replace(@"src=", "").Replace("\"", "").Replace("'", "");
+                        // The path keeps its case; a path relative to the page is resolved
+                        // against RequestUri.
+                        str2 = match.Groups[1].Value;
                         if (!str2.ToLower().Contains("http://") && !str2.ToLower().Contains("https://"))
                         {
-                            str2 = "src=\"" + RequestUri.Scheme + @"://" + RequestUri.Authority + str2 + "\"";
+                            str2 = "src=\"" + new Uri(RequestUri, str2).AbsoluteUri + "\"";
                             input = input.Remove(match.Index, match.Length);
                             input = input.Insert(match.Index, str2);
                             s = s.Remove(match2.Index, match2.Length);
