@@ -13,8 +13,8 @@ namespace Tests.Html
         {
             var g = new Generator { HeaderData = new HeaderData { Title = "Tarif", Headline = "Größe & Gewicht" } };
             g.Add(new TextFeld("Name") { Default = "Müller" });
-            g.Add(new JaNeinFeld("Raucher") { Typ = JaNeinFeld.Feldtyp.Radio }, "Gesundheit");
-            g.Add(new Werteliste("Tarif") { Werte = new Dictionary<string, string> { { "A", "Basis" }, { "B", "Komfort" } } }, "Gesundheit");
+            g.Add(new JaNeinFeld("Raucher") { Typ = JaNeinFeld.Feldtyp.Radio }, "Gesundheit à la carte");
+            g.Add(new Werteliste("Tarif") { Werte = new Dictionary<string, string> { { "A", "Basis" }, { "B", "Komfort" } } }, "Gesundheit à la carte");
 
             var html = g.Render();
 
@@ -27,7 +27,8 @@ namespace Tests.Html
             Assert.Equal("Tarifrechner.aspx", (string)form.Attribute("action"));
             Assert.Equal("Müller", (string)form.Descendants(x + "input").First(e => (string)e.Attribute("id") == "Name").Attribute("value"));
             var fieldset = form.Descendants(x + "fieldset").Single();
-            Assert.Equal("Gesundheit", fieldset.Element(x + "legend").Value);
+            // Bereichsnamen stehen roh im Text; Zeichen außerhalb von windows-1250 (à) bleiben erhalten
+            Assert.Equal("Gesundheit à la carte", fieldset.Element(x + "legend").Value);
             Assert.Equal(2, fieldset.Descendants(x + "input").Count(e => (string)e.Attribute("type") == "radio"));
             Assert.Equal(new[] { "A", "B" }, fieldset.Descendants(x + "option").Select(o => (string)o.Attribute("value")));
         }

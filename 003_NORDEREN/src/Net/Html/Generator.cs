@@ -62,12 +62,8 @@ namespace NORDEREN.Net.Html {
                 strHTML = strHTML.Replace("%Action%", "Tarifrechner.aspx").Replace("%Form%", erg.ToString());
             }
 
-            //INPUT: Prima? Kein Standard-Encoding? DANN WANDLE
-            var fromEncoding = Encoding.GetEncoding("windows-1250");
-            var data         = fromEncoding.GetBytes(strHTML);  // Datenstrom der Eingangsdaten erzeugen
-            var toEncoding   = Encoding.UTF8;
-            byte[] convertedData = Encoding.Convert(fromEncoding, toEncoding, data); // Konvertieren
-            var ms           = new System.IO.MemoryStream(convertedData);              // Konvertierter Datenstrom
+            // Tidy liest UTF-8; der Text geht ohne Umweg über eine Codepage hinein, die Zeichen verlöre
+            var ms           = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(strHTML));
             
             using(var doc = Document.FromStream(ms)) {
                 // These output options are set before CleanAndRepair so they shape the saved
