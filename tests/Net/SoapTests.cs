@@ -15,6 +15,12 @@ namespace Tests.Net
         protected override string InterceptImmission(string TextReceived) => Regex.Replace(TextReceived, "Result>(\\d+)<", m => $"Result>{int.Parse(m.Groups[1].Value) * 100}<");
     }
 
+    /// <summary>Ruft die Protokollierung einer ausgehenden Nachricht direkt auf.</summary>
+    public class Protokollierer : SoapLogger
+    {
+        public string Sende(string Text) => InterceptEmission(Text);
+    }
+
     public class UmschreiberAttribute : InterceptingSoapExtensionAttribute
     {
         public override Type ExtensionType => typeof(Umschreiber);
@@ -58,6 +64,13 @@ namespace Tests.Net
             string req = File.ReadAllText("SoapTests_Addiere.req.xml"), res = File.ReadAllText("SoapTests_Addiere.res.xml");
             Assert.Matches("<Addiere xmlns=\"urn:rechner\">\\s*<a>2</a>\\s*<b>3</b>", req);
             Assert.Contains("<AddiereResult>5</AddiereResult>", res);
+
+            // Lässt sich die Datei nicht schreiben, bleibt die Nachricht unverändert und beide Fehler werden gesammelt
+            var p = new Protokollierer();
+            p.Initialize(p.GetInitializer(null, new SoapLoggerAttribute(Path.Combine("fehlt", "Addiere"))));
+            Assert.Equal("<a>1</a>", p.Sende("<a>1</a>"));
+            Assert.Equal(2, p.Fehler.Count);
+            Assert.NotSame(p.Fehler[0], p.Fehler[1]);
         }
 
         [Fact]

@@ -76,8 +76,8 @@ namespace NORDEREN.Net {
                     // instead. A second failure is only recorded, so write errors never reach the
                     // SOAP call.
                     File.WriteAllText(Filename, e.Info(2));
-                } catch {
-                    Fehler.Add(e);
+                } catch(Exception e2) {
+                    Fehler.Add(e2);
                 }
             }
         }
