@@ -101,7 +101,7 @@ namespace Tests.Net
             var msg = new MemoryStream();
             using (var email = new MsgKit.Email(new MsgKit.Sender("kunde@kunde.example", "Kunde"), "Schaden Nr. 7")) {
                 email.Recipients.AddTo("makler@firma.example", "Makler");
-                email.Recipients.AddTo("buero@firma.example", "Büro");
+                email.Recipients.AddCc("buero@firma.example", "Büro");
                 email.BodyText = "Bitte melden";
                 email.Attachments.Add(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Foto")), "schaden.jpg");
                 email.Save(msg);
@@ -110,7 +110,8 @@ namespace Tests.Net
 
             var eml = new Eml(Mail.msg2eml(msg));
             Assert.Equal("kunde@kunde.example", eml.Headers.From.Address);
-            Assert.Equal(new[] { "makler@firma.example", "buero@firma.example" }, eml.Headers.To.Select(t => t.Address));
+            Assert.Equal("makler@firma.example", eml.Headers.To.Single().Address);
+            Assert.Equal("buero@firma.example", eml.Headers.Cc.Single().Address);
             Assert.Equal("Schaden Nr. 7", eml.Headers.Subject);
             Assert.Equal("Bitte melden", eml.TextBody.GetBodyAsText().TrimEnd());
             Assert.Equal("schaden.jpg:Foto", eml.Attachments.Select(t => t.FileName + ":" + System.Text.Encoding.UTF8.GetString(t.Body)).Single());

@@ -274,7 +274,9 @@ namespace NORDEREN.Net
             string SenderEmail = msg.Sender.Email;
             if (string.IsNullOrWhiteSpace(SenderEmail)) SenderEmail = msg.Sender.Raw;
             if (string.IsNullOrWhiteSpace(SenderEmail)) SenderEmail = "invalid@invalid.invalid";
-            var eml = new MailMessage(SenderEmail, msg.Recipients.Concatenate((r, b) => r.Email + (b ? "" : ",")), msg.Subject, msg.BodyText);
+            var eml = new MailMessage { From = new MailAddress(SenderEmail), Subject = msg.Subject, Body = msg.BodyText };
+            // A recipient in copy stays in copy; every other one goes to To.
+            foreach (var r in msg.Recipients) (r.Type == MsgReader.Outlook.RecipientType.Cc ? eml.CC : eml.To).Add(r.Email);
 
             foreach (var att in msg.Attachments) {
                 if (att is MsgReader.Outlook.Storage.Attachment a)
