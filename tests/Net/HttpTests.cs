@@ -41,6 +41,9 @@ namespace Tests.Net
                 using (var wc = new WebClient { Proxy = proxy })
                     Assert.Equal("über Proxy: http://dienst.example/pfad", wc.DownloadString("http://dienst.example/pfad"));
                 Assert.Equal("127.0.0.1:" + server.Port, proxy.ToString());
+                // Erfolge vorher schieben den dritten Fehlschlag nicht hinaus
+                proxy.Succeed();
+                proxy.Succeed();
                 Assert.False(proxy.Fail());
                 Assert.False(proxy.Fail());
                 proxy.Succeed();

@@ -25,8 +25,8 @@ namespace NORDEREN.Net {
         /// Erfolgreicher Aufruf. Verringert den Failcounter.
         /// </summary>
         public void Succeed() {
-            // Each success offsets one failure. The counter has no lower bound.
-            FailCounter--;
+            // Each success offsets one failure; successes build up no credit below zero.
+            if (FailCounter > 0) FailCounter--;
         }
         public override String ToString() {
             return String.Format("{0}:{1}", Address.Host, Address.Port);
