@@ -138,6 +138,15 @@ namespace Tests.Pdf
                 Assert.Equal(3, Pdf.GetNumberOfPages(ergebnis));
                 Assert.Equal("A1|B1|B2|", Text(ergebnis, 1) + Text(ergebnis, 2) + Text(ergebnis, 3));
             }
+            // Eine gedrehte Seite (/Rotate 180 oder 270) wird so eingelegt, wie der Betrachter sie zeigt: die Drehung, die der Schreiber vorweg setzt, hebt sich auf
+            foreach (var (drehung, matrix) in new[] { (180, "-1 0 0 -1 595 842 cm /Xf1"), (270, "0 1 -1 0 842 0 cm /Xf1") })
+            {
+                var format = new Rectangle(PageSize.A4);
+                for (int i = 0; i < drehung / 90; i++) format = format.Rotate();
+                var gedreht = Dokument(format, null, "G");
+                foreach (var ergebnis in new[] { Pdf.Concatenate(gedreht), Pdf.ConcatenateAlt(new[] { gedreht }) })
+                    Assert.Contains(matrix, Encoding.ASCII.GetString(new PdfReader(ergebnis).GetPageContent(1)));
+            }
         }
 
         [Fact]

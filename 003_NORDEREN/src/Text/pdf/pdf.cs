@@ -351,13 +351,22 @@ namespace NORDEREN.Text.pdf
                                 document.NewPage();
                                 var page = writer.GetImportedPage(reader, p);
                                 int rotation = reader.GetPageRotation(p);
-                                if (rotation == 90 || rotation == 270)
+                                if (rotation == 90)
                                 {
-                                    // For pages rotated by 90 or 270 degrees, the matrix turns the
-                                    // imported content a quarter turn and shifts it up by the
-                                    // rotated page height, so it lands inside the page. Other
+                                    // The matrix turns the imported content as a viewer shows
+                                    // the page: a quarter turn clockwise for 90 degrees, shifted
+                                    // up by the rotated page height so it lands inside the page;
+                                    // counter-clockwise for 270 and a half turn for 180. Other
                                     // pages are copied unchanged.
                                     cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
+                                }
+                                else if (rotation == 270)
+                                {
+                                    cb.AddTemplate(page, 0, 1f, -1f, 0, reader.GetPageSizeWithRotation(p).Width, 0);
+                                }
+                                else if (rotation == 180)
+                                {
+                                    cb.AddTemplate(page, -1f, 0, 0, -1f, reader.GetPageSizeWithRotation(p).Width, reader.GetPageSizeWithRotation(p).Height);
                                 }
                                 else
                                 {
@@ -445,9 +454,17 @@ namespace NORDEREN.Text.pdf
                             document.NewPage();
                             var page = writer.GetImportedPage(reader, p);
                             int rotation = reader.GetPageRotation(p);
-                            if (rotation == 90 || rotation == 270)
+                            if (rotation == 90)
                             {
                                 cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
+                            }
+                            else if (rotation == 270)
+                            {
+                                cb.AddTemplate(page, 0, 1f, -1f, 0, reader.GetPageSizeWithRotation(p).Width, 0);
+                            }
+                            else if (rotation == 180)
+                            {
+                                cb.AddTemplate(page, -1f, 0, 0, -1f, reader.GetPageSizeWithRotation(p).Width, reader.GetPageSizeWithRotation(p).Height);
                             }
                             else
                             {
