@@ -55,6 +55,11 @@ namespace Tests.Pdf
                 Assert.Contains(t, s2);
             Assert.DoesNotContain("P3|", s2);
             Assert.DoesNotContain("Bemerkung|", s2);
+
+            // Eine quer gedrehte Vorlage (/Rotate 90) liegt auf jeder Seite so, wie der Betrachter sie zeigt
+            r = new PdfReader(new Pdf(Dokument(PageSize.A4.Rotate(), null, "Quer"), positionen, data).printout());
+            foreach (int seite in new[] { 1, 2 })
+                Assert.Contains("0 -1 1 0 0 595 cm /Xf1", Encoding.ASCII.GetString(r.GetPageContent(seite)));
         }
 
         [Fact]

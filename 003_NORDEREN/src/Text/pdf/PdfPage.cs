@@ -83,7 +83,7 @@ namespace NORDEREN.Text.pdf
                 if (Seiten.Count > 0)
                 {
                     doc.NewPage();
-                    direkt.AddTemplate(direkt.PdfWriter.GetImportedPage(pr, 1), 0, 0);
+                    Pdf.Einlegen(direkt, pr, 1);
                 }
                 Seiten.Add(direkt.CreateTemplate(doc.PageSize.Width, doc.PageSize.Height));
                 direkt.AddTemplate(Seiten[Seitennummer], 0, 0);

@@ -81,7 +81,7 @@ namespace NORDEREN.Text.pdf
                         doc.Open();
                         PdfContentByte cb = writer.DirectContent;
                         doc.NewPage();
-                        cb.AddTemplate(writer.GetImportedPage(pr, 1), 0, 0);
+                        Einlegen(cb, pr, 1);
 
                         // pdfseite draws the data over the imported template page. It must run
                         // before doc.Close, while the content byte is still open.
@@ -312,6 +312,34 @@ namespace NORDEREN.Text.pdf
                     throw new InvalidOperationException("PDF darf nicht verschlüsselt sein!");
             return r;
         }
+        /// <summary>
+        /// Lays page p of reader onto cb as a viewer shows it: the matrix turns the imported
+        /// content a quarter turn clockwise for /Rotate 90, shifted up by the rotated page height
+        /// so it lands inside the page, counter-clockwise for 270 and a half turn for 180. Other
+        /// pages are copied unchanged.
+        /// </summary>
+        internal static void Einlegen(PdfContentByte cb, PdfReader reader, int p)
+        {
+            var page = cb.PdfWriter.GetImportedPage(reader, p);
+            var size = reader.GetPageSizeWithRotation(p);
+            int rotation = reader.GetPageRotation(p);
+            if (rotation == 90)
+            {
+                cb.AddTemplate(page, 0, -1f, 1f, 0, 0, size.Height);
+            }
+            else if (rotation == 270)
+            {
+                cb.AddTemplate(page, 0, 1f, -1f, 0, size.Width, 0);
+            }
+            else if (rotation == 180)
+            {
+                cb.AddTemplate(page, -1f, 0, 0, -1f, size.Width, size.Height);
+            }
+            else
+            {
+                cb.AddTemplate(page, 1f, 0, 0, 1f, 0, 0);
+            }
+        }
         public static byte[] Concatenate(params byte[][] args) => Concatenate(args, null);
         [CLSCompliant(false)]
         public static byte[] Concatenate(byte[][] args, byte[] Password = null)
@@ -349,29 +377,7 @@ namespace NORDEREN.Text.pdf
                                 // pages started after the call.
                                 document.SetPageSize(reader.GetPageSizeWithRotation(p));
                                 document.NewPage();
-                                var page = writer.GetImportedPage(reader, p);
-                                int rotation = reader.GetPageRotation(p);
-                                if (rotation == 90)
-                                {
-                                    // The matrix turns the imported content as a viewer shows
-                                    // the page: a quarter turn clockwise for 90 degrees, shifted
-                                    // up by the rotated page height so it lands inside the page;
-                                    // counter-clockwise for 270 and a half turn for 180. Other
-                                    // pages are copied unchanged.
-                                    cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
-                                }
-                                else if (rotation == 270)
-                                {
-                                    cb.AddTemplate(page, 0, 1f, -1f, 0, reader.GetPageSizeWithRotation(p).Width, 0);
-                                }
-                                else if (rotation == 180)
-                                {
-                                    cb.AddTemplate(page, -1f, 0, 0, -1f, reader.GetPageSizeWithRotation(p).Width, reader.GetPageSizeWithRotation(p).Height);
-                                }
-                                else
-                                {
-                                    cb.AddTemplate(page, 1f, 0, 0, 1f, 0, 0);
-                                }
+                                Einlegen(cb, reader, p);
                             }
                             i++;
                             if (i < l.Count)
@@ -452,24 +458,7 @@ namespace NORDEREN.Text.pdf
                             p++;
                             document.SetPageSize(reader.GetPageSizeWithRotation(p));
                             document.NewPage();
-                            var page = writer.GetImportedPage(reader, p);
-                            int rotation = reader.GetPageRotation(p);
-                            if (rotation == 90)
-                            {
-                                cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
-                            }
-                            else if (rotation == 270)
-                            {
-                                cb.AddTemplate(page, 0, 1f, -1f, 0, reader.GetPageSizeWithRotation(p).Width, 0);
-                            }
-                            else if (rotation == 180)
-                            {
-                                cb.AddTemplate(page, -1f, 0, 0, -1f, reader.GetPageSizeWithRotation(p).Width, reader.GetPageSizeWithRotation(p).Height);
-                            }
-                            else
-                            {
-                                cb.AddTemplate(page, 1f, 0, 0, 1f, 0, 0);
-                            }
+                            Einlegen(cb, reader, p);
                         }
                         // Moves to the next non-empty entry. Past the last entry, the document is
                         // closed and the result returned.
