@@ -165,6 +165,9 @@ namespace Tests.Pdf
             var breite = FontFactory.GetFont(FontFactory.HELVETICA, 10, Font.BOLD).BaseFont.GetWidthPoint("1/3", 10);
             var inhalt = Encoding.ASCII.GetString(new PdfReader(p).GetPageContent(1));
             Assert.Matches(@"\b" + ((595 - breite) / 2).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + @" 20(\.\d+)? Tm", inhalt);
+            // Auf einer quer gedrehten Seite (/Rotate 90) zählt die Seite, wie der Betrachter sie sieht: oben ist 595 - 20
+            inhalt = Encoding.ASCII.GetString(new PdfReader(Pdf.Paginate(Dokument(PageSize.A4.Rotate(), null, "q"), Pdf.PaginationsPositionen.Oben | Pdf.PaginationsPositionen.Rechts)).GetPageContent(1));
+            Assert.Matches(@" 575 Tm", inhalt);
         }
 
         [Fact]

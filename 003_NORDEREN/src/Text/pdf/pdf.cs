@@ -619,9 +619,9 @@ namespace NORDEREN.Text.pdf
                     if (GetText != null)
                         Text = GetText(i, n);
                     Text = Text ?? i.ToString() + "/" + n.ToString();
-                    // The position is computed per page, so mixed page sizes each get their own
-                    // position.
-                    var (x, y) = CalcPaginationsPosition(pr.GetPageSize(i), PaginationsPosition, padding);
+                    // The position is computed per page, as the page is shown (its rotation
+                    // included), so mixed page sizes each get their own position.
+                    var (x, y) = CalcPaginationsPosition(pr.GetPageSizeWithRotation(i), PaginationsPosition, padding);
                     ColumnText.ShowTextAligned(st.GetOverContent(i), Element.ALIGN_CENTER, new Phrase(Text, Font), x, y, 0);
                 }
                 st.Close();
