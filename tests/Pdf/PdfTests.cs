@@ -129,6 +129,9 @@ namespace Tests.Pdf
             var b = Pdf.AddImageOn(zwei, png, 2);
             Assert.Equal((0, 1), (Bilder(b, 1), Bilder(b, 2)));
             Assert.Contains("133 0 0 50 408 755 cm", Encoding.ASCII.GetString(new PdfReader(b).GetPageContent(2)));
+            // quer gedreht (/Rotate 90, gezeigt 842 x 595): 842 - 54 - 133 und 595 - 37 - 50
+            b = Pdf.AddImageOn(Dokument(PageSize.A4.Rotate(), null, "quer"), png, 1);
+            Assert.Contains("133 0 0 50 655 508 cm", Encoding.ASCII.GetString(new PdfReader(b).GetPageContent(1)));
             var c = Pdf.AddImageOn2(zwei, png, 1, 60, 60, 10, 20);
             Assert.Contains("60 0 0 22.56 10 20 cm", Encoding.ASCII.GetString(new PdfReader(c).GetPageContent(1)));
         }

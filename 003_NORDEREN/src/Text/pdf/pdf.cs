@@ -255,11 +255,12 @@ namespace NORDEREN.Text.pdf
                     using (PdfStamper stamper = new PdfStamper(r, m))
                     {
                         iTextSharp.text.Image i = iTextSharp.text.Image.GetInstance(ImageFileName);
-                        var s = r.GetPageSize(PageNum);
+                        var s = r.GetPageSizeWithRotation(PageNum);
                         i.ScaleToFit(Width, Height);
-                        // The offsets are measured from the right and top edges of the given page.
-                        // For example, on A4 (595 x 842) an image scaled to 133 x 50 with the
-                        // defaults lands at x = 595 - 54 - 133 = 408 and y = 842 - 37 - 50 = 755.
+                        // The offsets are measured from the right and top edges of the given page
+                        // as it is shown (its rotation included). For example, on A4 (595 x 842)
+                        // an image scaled to 133 x 50 with the defaults lands at x = 595 - 54 -
+                        // 133 = 408 and y = 842 - 37 - 50 = 755.
                         i.SetAbsolutePosition(s.Width - rechts - i.ScaledWidth, s.Height - oben - i.ScaledHeight);
                         PdfContentByte page = stamper.GetOverContent(PageNum);
                         page.AddImage(i);
