@@ -31,6 +31,13 @@ namespace Tests.Html
             Assert.Equal("Gesundheit à la carte", fieldset.Element(x + "legend").Value);
             Assert.Equal(2, fieldset.Descendants(x + "input").Count(e => (string)e.Attribute("type") == "radio"));
             Assert.Equal(new[] { "A", "B" }, fieldset.Descendants(x + "option").Select(o => (string)o.Attribute("value")));
+
+            // Ohne HeaderData fehlen nur Titel und Überschrift, das Formular bleibt
+            var ohne = new Generator();
+            ohne.Add(new TextFeld("Ort"));
+            form = XDocument.Parse(ohne.Render()).Descendants(x + "form").Single();
+            Assert.Equal("Tarifrechner.aspx", (string)form.Attribute("action"));
+            Assert.Single(form.Descendants(x + "input"), e => (string)e.Attribute("id") == "Ort");
         }
     }
 }

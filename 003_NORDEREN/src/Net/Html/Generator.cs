@@ -55,12 +55,10 @@ namespace NORDEREN.Net.Html {
             // throws.
             var sr = new System.IO.StreamReader(assembly.GetManifestResourceStream(String.Format("{0}.Net.Html.Geruest.html", assembly.GetName().Name)));
             var strHTML = sr.ReadToEnd();
-            // Placeholders, including the form content, are replaced only when HeaderData is set;
-            // otherwise the template keeps them.
-            if(HeaderData != null) {
-                strHTML = strHTML.Replace("%Title%", HeaderData.getTitle()).Replace("%Header%", HeaderData.getHeadline());
-                strHTML = strHTML.Replace("%Action%", "Tarifrechner.aspx").Replace("%Form%", erg.ToString());
-            }
+            // Without HeaderData the page gets no title and no headline, but still its form.
+            var kopf = HeaderData ?? new HeaderData();
+            strHTML = strHTML.Replace("%Title%", kopf.getTitle()).Replace("%Header%", kopf.getHeadline());
+            strHTML = strHTML.Replace("%Action%", "Tarifrechner.aspx").Replace("%Form%", erg.ToString());
 
             // Tidy liest UTF-8; der Text geht ohne Umweg über eine Codepage hinein, die Zeichen verlöre
             var ms           = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(strHTML));
