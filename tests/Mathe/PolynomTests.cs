@@ -19,7 +19,10 @@ namespace Tests.Mathe
         public void Newtonform_aus_dividierten_Differenzen()
         {
             var s = Punkte();
-            Polynom p = new Polynom(0.0);
+            // die Summe beginnt beim leeren Polynom
+            Polynom p = new Polynom();
+            Assert.True(p.IsEmpty);
+            Assert.Equal("0", p.ToString());
             for (int i = 0; i < 4; i++) p = p + s.DivDiff(0, i) * s.NewtonBasis(i);
             Assert.True(s.Hits > 0);
             Assert.Equal(new[] { 1.0, 1, 1, 0 }, p.Koeffizienten);

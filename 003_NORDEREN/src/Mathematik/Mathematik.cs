@@ -41,7 +41,10 @@ namespace NORDEREN.Mathematik
         /// A null operand makes the sum null instead of throwing.
         /// </summary>
         public static Polynom operator +(Polynom a, Polynom b) { if (a == null || b == null) return null; else return a.Add(b); }
-        public Polynom() { }
+        /// <summary>
+        /// The empty polynomial: no coefficients, degree -1.
+        /// </summary>
+        public Polynom() { Koeffizienten = new double[0]; }
         /// <summary>
         /// Copies the array so the sum in Add does not change the left operand.
         /// </summary>
