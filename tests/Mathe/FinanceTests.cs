@@ -48,6 +48,9 @@ namespace Tests.Mathe
         {
             Assert.Equal(1200, FinancialMath.RiesterBrutto(30000, 746, new List<ushort> { 2010 }));
             Assert.Equal(600, FinancialMath.RiesterBrutto(30000, 373, new List<ushort> { 2010 }));
+            // 4 % höchstens 2100, mindestens der Sockelbetrag von 60
+            Assert.Equal(2100, FinancialMath.RiesterBrutto(80000, 1946, null));
+            Assert.Equal(854, FinancialMath.RiesterBrutto(10000, 100, new List<ushort> { 2010, 2012 }));
         }
 
         [Fact]

@@ -19,9 +19,10 @@ namespace NORDEREN.Finance
             double KGes = 0;
             // Each child adds 300 if the year in the list is after 2007, otherwise 185.
             if (KGeb != null && KGeb.Count > 0) KGeb.ForEach(u => KGes += (u > 2007 ? 300 : 185));
-            // Required own contribution: 4 % of gross minus the allowances. Example: 30000 € gross
-            // and one child from 2010 give 1200 - 300 - 154 = 746.
-            double Grundzulage = Jahresbrutto * 0.04 - KGes - 154;
+            // Required own contribution: 4 % of gross, at most 2100, minus the allowances, and at
+            // least the base amount of 60. Example: 30000 € gross and one child from 2010 give
+            // 1200 - 300 - 154 = 746.
+            double Grundzulage = Math.Max(Math.Min(Jahresbrutto * 0.04, 2100) - KGes - 154, 60);
             // Share of the required contribution actually paid, clamped to between 0 and 1.
             double Prozent = Math.Max(Math.Min(JahresNettobeitrag / Grundzulage, 1), 0);
             // Full allowances plus own payment. In the example above, paying 746 gives 454 + 746 =
