@@ -61,6 +61,8 @@ namespace Tests.Mathe
             Assert.Equal(1131.895047m, Math.Round(FinancialMath.RLV(100, 6, 1, 10, 0, 0, DateTime.MaxValue), 6));
             // Mit Dynamik, jährlich gezahlt: 50 + 99 (110 - 10 %) + 108,9 (121 - 10 %), verzinst mit 6 %
             Assert.Equal(270.02m, Math.Round(FinancialMath.KLV(100, 6, 1, 3, 10, 1, DateTime.MaxValue), 6));
+            // ohne Zins zählt die Dynamik ebenso: 50 + 99 + 108,9
+            Assert.Equal(257.9m, Math.Round(FinancialMath.KLV(100, 0, 1, 3, 10, 1, DateTime.MaxValue), 6));
         }
 
         [Fact]

@@ -46,9 +46,9 @@ namespace NORDEREN.Finance
         public static decimal KLV(decimal Beitrag, decimal Rendite, int ZW, int LZ, decimal Dynamik, int DInt, DateTime DEnde)
         {
             if (ZW <= 0) return decimal.Zero;
-            // A rising premium is only modelled when the premium increase, its interval and the
-            // return are all positive.
-            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m) && (Rendite > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, LVKOSTENANTEIL);
+            // A rising premium is modelled whenever there is a premium increase and a positive
+            // interval, whatever the return (0 % included).
+            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, LVKOSTENANTEIL);
             else
             {
                 // The first 8 % of all payments (ZW 12 and LZ 20 give 19.2 of 240) are credited at
@@ -63,7 +63,7 @@ namespace NORDEREN.Finance
         public static decimal RLV(decimal Beitrag, decimal Rendite, int ZW, int LZ, decimal Dynamik, int DInt, DateTime DEnde)
         {
             if (ZW <= 0) return decimal.Zero;
-            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m) && (Rendite > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, RVKOSTENANTEIL);
+            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, RVKOSTENANTEIL);
             else
             {
                 // Same split as KLV, but with RVKOSTENANTEIL.
