@@ -15,7 +15,7 @@ namespace Tests.Mathe
             // 2010 bis 2012: 0,42 x - 8172 ab 52882 €, 0,45 x - 15694 ab 250731 €
             Assert.Equal(17028, Taxes.EkSt(2011, 60000, false));
             Assert.Equal(119306, Taxes.EkSt(2012, 300000, false));
-            Assert.Equal(10872, Taxes.EkSt(2024, 50000, false));
+            Assert.Equal(10872, Taxes.EkSt(2024, 50000.99, false));   // zählt in vollen Euro
             Assert.Equal(21744, Taxes.EkSt(2024, 100000, true));
             // Vor der ersten Tabelle (2005) galt ein anderer Tarif
             Assert.Throws<ArgumentException>(() => Taxes.EkSt(2004, 60000, false));

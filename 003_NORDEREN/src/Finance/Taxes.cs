@@ -53,6 +53,9 @@ namespace NORDEREN.Finance
             if (Gemeinsam) EktSt = 2 * EkSt(Jahr, Betrag / 2.0, false);
             else
             {
+                // The taxable income counts in whole euros, rounded down (§ 32a (1) EStG); for joint
+                // filing that is the half.
+                Betrag = Math.Floor(Betrag);
                 List<Zone> Zonen = Jahre[Jahr];
                 for (int i = 0; i < Zonen.Count; i++)
 				{
