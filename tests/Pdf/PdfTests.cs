@@ -26,7 +26,7 @@ namespace Tests.Pdf
             var positionen = Path.GetTempFileName();
             File.WriteAllLines(positionen, new[] {
                 "-- Kommentar",
-                "Name;1;100;500",
+                "Name;1;100;500;200;12;Arial",   // eine Schrift, die die PDF-Bibliothek nicht kennt
                 "\"Datum: \"Datum;1;100;480;200;12;;;Date",
                 "Betrag;1;250;460;-100;12;Helvetica;;Currency",
                 "Linie;1;50;450",

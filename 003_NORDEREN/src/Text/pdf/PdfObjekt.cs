@@ -77,7 +77,8 @@ namespace NORDEREN.Text.pdf
         {
             string wert = Wert(werte);
             if (wert == null) return;
-            var font = new Font(BaseFont.CreateFont(text.FontName, BaseFont.CP1252, BaseFont.NOT_EMBEDDED), text.FontSize, Font.NORMAL,
+            // A font the PDF library does not know (e.g. Arial) falls back to its default font.
+            var font = FontFactory.GetFont(text.FontName, BaseFont.CP1252, BaseFont.NOT_EMBEDDED, text.FontSize, Font.NORMAL,
                 new BaseColor(text.color.R, text.color.G, text.color.B));
             // Right and centred texts are aligned within maxWidth from x.
             float breite = text.maxWidth == Int32.MaxValue ? 0 : text.maxWidth;
