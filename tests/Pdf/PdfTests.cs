@@ -26,7 +26,7 @@ namespace Tests.Pdf
             var positionen = Path.GetTempFileName();
             File.WriteAllLines(positionen, new[] {
                 "-- Kommentar",
-                "Name;1;100;500",
+                "Name;1;100;500;200;12;Arial",   // eine Schrift, die die PDF-Bibliothek nicht kennt
                 "\"Datum: \"Datum;1;100;480;200;12;;;Date",
                 "Betrag;1;250;460;-100;12;Helvetica;;Currency",
                 "Linie;1;50;450",
@@ -55,6 +55,11 @@ namespace Tests.Pdf
                 Assert.Contains(t, s2);
             Assert.DoesNotContain("P3|", s2);
             Assert.DoesNotContain("Bemerkung|", s2);
+
+            // Eine quer gedrehte Vorlage (/Rotate 90) liegt auf jeder Seite so, wie der Betrachter sie zeigt
+            r = new PdfReader(new Pdf(Dokument(PageSize.A4.Rotate(), null, "Quer"), positionen, data).printout());
+            foreach (int seite in new[] { 1, 2 })
+                Assert.Contains("0 -1 1 0 0 595 cm /Xf1", Encoding.ASCII.GetString(r.GetPageContent(seite)));
         }
 
         [Fact]
@@ -124,6 +129,9 @@ namespace Tests.Pdf
             var b = Pdf.AddImageOn(zwei, png, 2);
             Assert.Equal((0, 1), (Bilder(b, 1), Bilder(b, 2)));
             Assert.Contains("133 0 0 50 408 755 cm", Encoding.ASCII.GetString(new PdfReader(b).GetPageContent(2)));
+            // quer gedreht (/Rotate 90, gezeigt 842 x 595): 842 - 54 - 133 und 595 - 37 - 50
+            b = Pdf.AddImageOn(Dokument(PageSize.A4.Rotate(), null, "quer"), png, 1);
+            Assert.Contains("133 0 0 50 655 508 cm", Encoding.ASCII.GetString(new PdfReader(b).GetPageContent(1)));
             var c = Pdf.AddImageOn2(zwei, png, 1, 60, 60, 10, 20);
             Assert.Contains("60 0 0 22.56 10 20 cm", Encoding.ASCII.GetString(new PdfReader(c).GetPageContent(1)));
         }
@@ -138,6 +146,15 @@ namespace Tests.Pdf
                 Assert.Equal(3, Pdf.GetNumberOfPages(ergebnis));
                 Assert.Equal("A1|B1|B2|", Text(ergebnis, 1) + Text(ergebnis, 2) + Text(ergebnis, 3));
             }
+            // Eine gedrehte Seite (/Rotate 180 oder 270) wird so eingelegt, wie der Betrachter sie zeigt: die Drehung, die der Schreiber vorweg setzt, hebt sich auf
+            foreach (var (drehung, matrix) in new[] { (180, "-1 0 0 -1 595 842 cm /Xf1"), (270, "0 1 -1 0 842 0 cm /Xf1") })
+            {
+                var format = new Rectangle(PageSize.A4);
+                for (int i = 0; i < drehung / 90; i++) format = format.Rotate();
+                var gedreht = Dokument(format, null, "G");
+                foreach (var ergebnis in new[] { Pdf.Concatenate(gedreht), Pdf.ConcatenateAlt(new[] { gedreht }) })
+                    Assert.Contains(matrix, Encoding.ASCII.GetString(new PdfReader(ergebnis).GetPageContent(1)));
+            }
         }
 
         [Fact]
@@ -151,6 +168,9 @@ namespace Tests.Pdf
             var breite = FontFactory.GetFont(FontFactory.HELVETICA, 10, Font.BOLD).BaseFont.GetWidthPoint("1/3", 10);
             var inhalt = Encoding.ASCII.GetString(new PdfReader(p).GetPageContent(1));
             Assert.Matches(@"\b" + ((595 - breite) / 2).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + @" 20(\.\d+)? Tm", inhalt);
+            // Auf einer quer gedrehten Seite (/Rotate 90) zählt die Seite, wie der Betrachter sie sieht: oben ist 595 - 20
+            inhalt = Encoding.ASCII.GetString(new PdfReader(Pdf.Paginate(Dokument(PageSize.A4.Rotate(), null, "q"), Pdf.PaginationsPositionen.Oben | Pdf.PaginationsPositionen.Rechts)).GetPageContent(1));
+            Assert.Matches(@" 575 Tm", inhalt);
         }
 
         [Fact]
@@ -161,6 +181,12 @@ namespace Tests.Pdf
             var ergebnis = Pdf.RemoveBlankPages(pdf);
             Assert.Equal(2, Pdf.GetNumberOfPages(ergebnis));
             Assert.StartsWith("drei", Text(ergebnis, 2));
+            // Viele Erzeuger schreiben die Ressourcen einer Seite als eigenes Objekt (/Resources 5 0 R)
+            string inhalt = "BT /F1 12 Tf 72 720 Td (" + lang + ") Tj ET";
+            pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n" +
+                "3 0 obj << /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources 5 0 R >> endobj\n4 0 obj << /Length " + inhalt.Length + " >> stream\n" + inhalt +
+                "\nendstream endobj\n5 0 obj << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> endobj\ntrailer << /Root 1 0 R >>\n%%EOF");
+            Assert.StartsWith("Inhalt", Text(Pdf.RemoveBlankPages(pdf), 1));
         }
 
         [Fact]
@@ -192,10 +218,12 @@ namespace Tests.Pdf
             }) { IsBackground = true }.Start();
             try
             {
-                var pdf = Pdf.HtmlToPdf("<html><body><p>Hallo Welt</p><img src=\"/bilder/logo.png\" /></body></html>", new Uri($"http://127.0.0.1:{port}/seite.aspx"));
-                Assert.Contains("/bilder/logo.png", angefragt);
+                // Pfade behalten ihre Schreibweise, ein Pfad ohne "/" gilt relativ zur Seite
+                var pdf = Pdf.HtmlToPdf("<html><body><p>Hallo Welt</p><img src=\"/Bilder/Logo.png\" /><img src='Klein.png' /></body></html>", new Uri($"http://127.0.0.1:{port}/app/seite.aspx"));
+                Assert.Contains("/Bilder/Logo.png", angefragt);
+                Assert.Contains("/app/Klein.png", angefragt);
                 Assert.Contains("Hallo Welt|", Text(pdf, 1));
-                Assert.Equal(1, Bilder(pdf, 1));
+                Assert.Equal(2, Bilder(pdf, 1));
             }
             finally { server.Close(); }
         }

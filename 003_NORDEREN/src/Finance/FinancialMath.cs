@@ -19,9 +19,10 @@ namespace NORDEREN.Finance
             double KGes = 0;
             // Each child adds 300 if the year in the list is after 2007, otherwise 185.
             if (KGeb != null && KGeb.Count > 0) KGeb.ForEach(u => KGes += (u > 2007 ? 300 : 185));
-            // Required own contribution: 4 % of gross minus the allowances. Example: 30000 € gross
-            // and one child from 2010 give 1200 - 300 - 154 = 746.
-            double Grundzulage = Jahresbrutto * 0.04 - KGes - 154;
+            // Required own contribution: 4 % of gross, at most 2100, minus the allowances, and at
+            // least the base amount of 60. Example: 30000 € gross and one child from 2010 give
+            // 1200 - 300 - 154 = 746.
+            double Grundzulage = Math.Max(Math.Min(Jahresbrutto * 0.04, 2100) - KGes - 154, 60);
             // Share of the required contribution actually paid, clamped to between 0 and 1.
             double Prozent = Math.Max(Math.Min(JahresNettobeitrag / Grundzulage, 1), 0);
             // Full allowances plus own payment. In the example above, paying 746 gives 454 + 746 =
@@ -45,9 +46,9 @@ namespace NORDEREN.Finance
         public static decimal KLV(decimal Beitrag, decimal Rendite, int ZW, int LZ, decimal Dynamik, int DInt, DateTime DEnde)
         {
             if (ZW <= 0) return decimal.Zero;
-            // A rising premium is only modelled when the premium increase, its interval and the
-            // return are all positive.
-            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m) && (Rendite > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, LVKOSTENANTEIL);
+            // A rising premium is modelled whenever there is a premium increase and a positive
+            // interval, whatever the return (0 % included).
+            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, LVKOSTENANTEIL);
             else
             {
                 // The first 8 % of all payments (ZW 12 and LZ 20 give 19.2 of 240) are credited at
@@ -62,7 +63,7 @@ namespace NORDEREN.Finance
         public static decimal RLV(decimal Beitrag, decimal Rendite, int ZW, int LZ, decimal Dynamik, int DInt, DateTime DEnde)
         {
             if (ZW <= 0) return decimal.Zero;
-            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m) && (Rendite > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, RVKOSTENANTEIL);
+            if ((Math.Abs(Dynamik) > 0.00001M) && (DInt > 0.00001m)) return fDynamik(Rendite, Dynamik, Beitrag, DInt * 12, 12 / ZW, LZ * 12, RVKOSTENANTEIL);
             else
             {
                 // Same split as KLV, but with RVKOSTENANTEIL.

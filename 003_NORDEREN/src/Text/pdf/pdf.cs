@@ -81,7 +81,7 @@ namespace NORDEREN.Text.pdf
                         doc.Open();
                         PdfContentByte cb = writer.DirectContent;
                         doc.NewPage();
-                        cb.AddTemplate(writer.GetImportedPage(pr, 1), 0, 0);
+                        Einlegen(cb, pr, 1);
 
                         // pdfseite draws the data over the imported template page. It must run
                         // before doc.Close, while the content byte is still open.
@@ -255,11 +255,12 @@ namespace NORDEREN.Text.pdf
                     using (PdfStamper stamper = new PdfStamper(r, m))
                     {
                         iTextSharp.text.Image i = iTextSharp.text.Image.GetInstance(ImageFileName);
-                        var s = r.GetPageSize(PageNum);
+                        var s = r.GetPageSizeWithRotation(PageNum);
                         i.ScaleToFit(Width, Height);
-                        // The offsets are measured from the right and top edges of the given page.
-                        // For example, on A4 (595 x 842) an image scaled to 133 x 50 with the
-                        // defaults lands at x = 595 - 54 - 133 = 408 and y = 842 - 37 - 50 = 755.
+                        // The offsets are measured from the right and top edges of the given page
+                        // as it is shown (its rotation included). For example, on A4 (595 x 842)
+                        // an image scaled to 133 x 50 with the defaults lands at x = 595 - 54 -
+                        // 133 = 408 and y = 842 - 37 - 50 = 755.
                         i.SetAbsolutePosition(s.Width - rechts - i.ScaledWidth, s.Height - oben - i.ScaledHeight);
                         PdfContentByte page = stamper.GetOverContent(PageNum);
                         page.AddImage(i);
@@ -312,6 +313,34 @@ namespace NORDEREN.Text.pdf
                     throw new InvalidOperationException("PDF darf nicht verschlüsselt sein!");
             return r;
         }
+        /// <summary>
+        /// Lays page p of reader onto cb as a viewer shows it: the matrix turns the imported
+        /// content a quarter turn clockwise for /Rotate 90, shifted up by the rotated page height
+        /// so it lands inside the page, counter-clockwise for 270 and a half turn for 180. Other
+        /// pages are copied unchanged.
+        /// </summary>
+        internal static void Einlegen(PdfContentByte cb, PdfReader reader, int p)
+        {
+            var page = cb.PdfWriter.GetImportedPage(reader, p);
+            var size = reader.GetPageSizeWithRotation(p);
+            int rotation = reader.GetPageRotation(p);
+            if (rotation == 90)
+            {
+                cb.AddTemplate(page, 0, -1f, 1f, 0, 0, size.Height);
+            }
+            else if (rotation == 270)
+            {
+                cb.AddTemplate(page, 0, 1f, -1f, 0, size.Width, 0);
+            }
+            else if (rotation == 180)
+            {
+                cb.AddTemplate(page, -1f, 0, 0, -1f, size.Width, size.Height);
+            }
+            else
+            {
+                cb.AddTemplate(page, 1f, 0, 0, 1f, 0, 0);
+            }
+        }
         public static byte[] Concatenate(params byte[][] args) => Concatenate(args, null);
         [CLSCompliant(false)]
         public static byte[] Concatenate(byte[][] args, byte[] Password = null)
@@ -349,20 +378,7 @@ namespace NORDEREN.Text.pdf
                                 // pages started after the call.
                                 document.SetPageSize(reader.GetPageSizeWithRotation(p));
                                 document.NewPage();
-                                var page = writer.GetImportedPage(reader, p);
-                                int rotation = reader.GetPageRotation(p);
-                                if (rotation == 90 || rotation == 270)
-                                {
-                                    // For pages rotated by 90 or 270 degrees, the matrix turns the
-                                    // imported content a quarter turn and shifts it up by the
-                                    // rotated page height, so it lands inside the page. Other
-                                    // pages are copied unchanged.
-                                    cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
-                                }
-                                else
-                                {
-                                    cb.AddTemplate(page, 1f, 0, 0, 1f, 0, 0);
-                                }
+                                Einlegen(cb, reader, p);
                             }
                             i++;
                             if (i < l.Count)
@@ -443,16 +459,7 @@ namespace NORDEREN.Text.pdf
                             p++;
                             document.SetPageSize(reader.GetPageSizeWithRotation(p));
                             document.NewPage();
-                            var page = writer.GetImportedPage(reader, p);
-                            int rotation = reader.GetPageRotation(p);
-                            if (rotation == 90 || rotation == 270)
-                            {
-                                cb.AddTemplate(page, 0, -1f, 1f, 0, 0, reader.GetPageSizeWithRotation(p).Height);
-                            }
-                            else
-                            {
-                                cb.AddTemplate(page, 1f, 0, 0, 1f, 0, 0);
-                            }
+                            Einlegen(cb, reader, p);
                         }
                         // Moves to the next non-empty entry. Past the last entry, the document is
                         // closed and the result returned.
@@ -550,12 +557,12 @@ namespace NORDEREN.Text.pdf
                     Match match = regex.Match(match2.Value);
                     if (match.Success)
                     {
-                        // The extracted path is lower-cased, so mixed-case paths reach the server
-                        // in lower case.
-                        str2 = match.Value.ToLower().Replace(@"src=", "").Replace("\"", "").Replace("'", "");
+                        // The path keeps its case; a path relative to the page is resolved
+                        // against RequestUri.
+                        str2 = match.Groups[1].Value;
                         if (!str2.ToLower().Contains("http://") && !str2.ToLower().Contains("https://"))
                         {
-                            str2 = "src=\"" + RequestUri.Scheme + @"://" + RequestUri.Authority + str2 + "\"";
+                            str2 = "src=\"" + new Uri(RequestUri, str2).AbsoluteUri + "\"";
                             input = input.Remove(match.Index, match.Length);
                             input = input.Insert(match.Index, str2);
                             s = s.Remove(match2.Index, match2.Length);
@@ -613,9 +620,9 @@ namespace NORDEREN.Text.pdf
                     if (GetText != null)
                         Text = GetText(i, n);
                     Text = Text ?? i.ToString() + "/" + n.ToString();
-                    // The position is computed per page, so mixed page sizes each get their own
-                    // position.
-                    var (x, y) = CalcPaginationsPosition(pr.GetPageSize(i), PaginationsPosition, padding);
+                    // The position is computed per page, as the page is shown (its rotation
+                    // included), so mixed page sizes each get their own position.
+                    var (x, y) = CalcPaginationsPosition(pr.GetPageSizeWithRotation(i), PaginationsPosition, padding);
                     ColumnText.ShowTextAligned(st.GetOverContent(i), Element.ALIGN_CENTER, new Phrase(Text, Font), x, y, 0);
                 }
                 st.Close();
@@ -697,7 +704,7 @@ namespace NORDEREN.Text.pdf
                     for (int i2 = 1; i2 <= reader.NumberOfPages; ++i2)
                     {
                         var dict = reader.GetPageN(i2);
-                        var resources = (PdfDictionary)dict.Get(PdfName.Resources);
+                        var resources = dict.GetAsDict(PdfName.Resources);
                         var noFontsOrImages = true;
                         // A page without a resources dictionary counts as having no fonts or
                         // images and is dropped.
