@@ -45,6 +45,7 @@ namespace Tests.Core
             var jo = JObject.Parse("{\"Kunde\":{\"Name\":\"Müller\",\"Orte\":[\"Kiel\"]}}");
             Assert.Equal("Müller", (string)jo.SelectTokenNoCase("KUNDE.name"));
             Assert.Equal("Kiel", (string)jo.SelectTokenNoCase("kunde.orte[0]"));
+            Assert.Equal("Kiel", (string)jo.SelectTokenNoCase("KUNDE.Orte")[0]);
             Assert.Null(jo.SelectTokenNoCase("kunde.fehlt"));
         }
     }

@@ -17,8 +17,10 @@ namespace NORDEREN.Collections {
         }
 		
 		internal static JToken ct(JToken jt, string path) {
-            // Depth-first search; the first token whose path equals ignoring case is returned.
-            if (StringEx.Equali(jt.Path, path, StringComparison.InvariantCultureIgnoreCase)) return jt;
+            // Depth-first search; the first token whose path equals ignoring case is returned. A
+            // property has the path of its value, so it is passed over: the value comes back, as
+            // from SelectToken.
+            if (!(jt is JProperty) && StringEx.Equali(jt.Path, path, StringComparison.InvariantCultureIgnoreCase)) return jt;
 			foreach(JToken c in jt.Children()) {
                 JToken x = ct(c, path);
                 if (x != null) return x;   
