@@ -19,6 +19,7 @@ namespace Tests.Core
             Assert.Equal("Grüße", TransferEncoding.Decode("=?iso-8859-1?Q?Gr=FC=DFe?=", true));
             Assert.Equal("nichts kodiert", TransferEncoding.Decode("nichts kodiert", true));
             Assert.Equal("gekündigt.", NORDEREN.Text.QuotedPrintable.Decode("gek=\r\n=C3=\n=BCndigt.", Encoding.UTF8));
+            Assert.Equal("Grüße ä", NORDEREN.Text.QuotedPrintable.Decode("Gr=C3=BC=C3=9Fe =C3=A4=", Encoding.UTF8));
         }
 
         [Fact]

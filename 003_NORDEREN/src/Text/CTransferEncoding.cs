@@ -333,6 +333,12 @@ namespace NORDEREN.Text
                 }
 
             }
+            // A final "=" is a soft line break too: the text ends without a line break (RFC 2045).
+            if (zustand == 2)
+            {
+                currentEncodedChar = currentEncodedChar.Remove(currentEncodedChar.Length - 1);
+                zustand = 5;
+            }
             // Complete groups left at the end are decoded; a partial one is appended raw.
             return ret + (zustand >= 4 ? DecodeChar(currentEncodedChar) : currentEncodedChar);
         }
