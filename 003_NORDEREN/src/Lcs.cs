@@ -153,29 +153,14 @@ public class Lcs
         }
     }
 
-    void print(int i, int j)
-    {
-        int k;
-        for (k = i; k <= j && (text[k] != '#'); k++)
-            Console.Write(text[k]);
-        if (k <= j)
-            Console.Write("#");
-    }
-
     void setSuffixIndexByDFS(SuffixTreeNode n, int labelHeight)
     {
         if (n == null) return;
-        if (n.start != -1)
-        {
-            print(n.start, n.end);
-        }
         int leaf = 1;
         for (int i = 0; i < MAX_CHAR; i++)
         {
             if (n.children[i] != null)
             {
-                if (leaf == 1 && n.start != -1)
-                    Console.WriteLine(" [{0}]", n.suffixIndex);
                 leaf = 0;
                 setSuffixIndexByDFS(n.children[i], labelHeight + edgeLength(n.children[i]));
             }
@@ -188,7 +173,6 @@ public class Lcs
                     n.end = k;
             // The suffix index is where the leaf's path starts: size 10 and label height 4 give 6.
             n.suffixIndex = size - labelHeight;
-            Console.WriteLine(" [{0}]", n.suffixIndex);
         }
     }
 
@@ -252,13 +236,6 @@ public class Lcs
         int maxHeight = 0;
         int substringStartIndex = 0;
         doTraversal(root, 0, ref maxHeight, ref substringStartIndex);
-        string common = new string(text, substringStartIndex, maxHeight);
-        Console.Write(common);
-
-        if (maxHeight == 0)
-            Console.WriteLine("No common substring");
-        else
-            Console.WriteLine(", of length: {0}", maxHeight);
-        return common;
+        return new string(text, substringStartIndex, maxHeight);
     }
 }

@@ -9,6 +9,10 @@ namespace Tests.Core
         [Fact]
         public void Lcs_findet_den_laengsten_gemeinsamen_Teilstring()
         {
+            // the recognition compares through it: nothing goes to the console
+            var konsole = Console.Out;
+            var ausgabe = new System.IO.StringWriter();
+            Console.SetOut(ausgabe);
             var baum = new Lcs { text = "xabxac#abcabxabcd$".ToCharArray(), size1 = 7 };
             baum.buildSuffixTree();
             Assert.Equal("abxa", baum.getLongestCommonSubstring());
@@ -21,6 +25,8 @@ namespace Tests.Core
             Assert.Equal("#1€$", gemeinsam);
             Assert.Equal(0, StringEx.lcs("ABC", "XYZ", ref gemeinsam));
             Assert.Equal("", gemeinsam);
+            Console.SetOut(konsole);
+            Assert.Equal("", ausgabe.ToString());
         }
 
         [Fact]
