@@ -46,6 +46,9 @@ namespace Tests.Core
             Assert.Equal(new DateTime(2024, 3, 4), objekte[2].Datum);
             Assert.Equal(2, dt.RemoveRows(r => r.fd("ID") > 1));
             Assert.Equal("<table><tr><th>Name</th></tr><tr><td>Anna</td></tr></table>", dt.AsHtml(new[] { "Name", "Fehlt" }));
+            // a column named as the schema spells it ("SELECT *")
+            dt.Columns["Name"].ColumnName = "name";
+            Assert.Equal("Anna", dt.ToObjects<Zeile>()[0].Name);
             dt.CreateFromList(new List<decimal> { 1.5m, 2.5m });
             Assert.Equal(new List<decimal> { 1.5m, 2.5m }, dt.AsList<decimal>("value"));
             dt.CreateFromList(new List<int[]> { new[] { 1, 2 }, new[] { 3 } });

@@ -496,9 +496,9 @@ namespace NORDEREN.DB {
 			T obj = Activator.CreateInstance<T>();
 			foreach (DataColumn column in dr.Table.Columns) {
 				foreach (PropertyInfo prop in typeof(T).GetProperties()) {
-					// Names must match exactly, including case. Columns without a matching
-					// property are ignored.
-					if (prop.Name == column.ColumnName)
+					// Names match without regard to case, as SQL Server's column names do.
+					// Columns without a matching property are ignored.
+					if (string.Equals(prop.Name, column.ColumnName, StringComparison.OrdinalIgnoreCase))
 						SetProperty(dr[column.ColumnName], obj, prop);
 					else
 						continue;
