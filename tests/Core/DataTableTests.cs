@@ -51,6 +51,10 @@ namespace Tests.Core
             Assert.Equal("Anna", dt.ToObjects<Zeile>()[0].Name);
             dt.CreateFromList(new List<decimal> { 1.5m, 2.5m });
             Assert.Equal(new List<decimal> { 1.5m, 2.5m }, dt.AsList<decimal>("value"));
+            dt.CreateFromList(new List<string> { "Müller", null });
+            Assert.Equal(new List<string> { "Müller", null }, dt.AsList<string>("value", true));
+            dt.CreateFromList(new List<int?> { 7, null });
+            Assert.Equal(new List<int> { 7 }, dt.AsList<int>("value"));
             dt.CreateFromList(new List<int[]> { new[] { 1, 2 }, new[] { 3 } });
             Assert.Equal(new List<int> { 1, 2, 3 }, dt.AsList<int>("element"));
         }

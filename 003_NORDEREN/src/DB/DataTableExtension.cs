@@ -392,9 +392,9 @@ namespace NORDEREN.DB {
 		/// <param name="dt">Jedwede DataTable.</param>
 		/// <param name="source">Ein beliebige typisiertes Objekt.</param>
 		private static void ImportObject<T>(this DataTable dt, T source) {
-			// An array or a value type fills the one column CreateFromType built for it, an array
-			// with a row for each element.
-			if (typeof(T).IsArray || typeof(T).IsValueType) {
+			// An array, a value type or a string fills the one column CreateFromType built for it,
+			// an array with a row for each element.
+			if (typeof(T).IsArray || typeof(T).IsValueType || typeof(T) == typeof(string)) {
 				foreach (object o in source as Array ?? new object[] { source })
 					dt.Rows.Add(o);
 				return;
@@ -441,12 +441,12 @@ namespace NORDEREN.DB {
 			dt.Columns.Clear();
 
 			var type = typeof(T);
-			// Arrays get one column typed by the element type, and value types one column named
-			// "value". Other types get a column per public property.
+			// Arrays get one column typed by the element type, and value types and strings one
+			// column named "value" (int? an int column). Other types get a column per public property.
 			if (type.IsArray) {
 				dt.Columns.Add("element", type.GetElementType());
-			} else if (type.IsValueType) {
-				dt.Columns.Add("value", type);
+			} else if (type.IsValueType || type == typeof(string)) {
+				dt.Columns.Add("value", Nullable.GetUnderlyingType(type) ?? type);
 			} else {
 				var p = typeof(T).GetProperties();
 				foreach (var pp in p) {
