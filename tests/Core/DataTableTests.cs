@@ -39,6 +39,7 @@ namespace Tests.Core
         {
             var dt = Tabelle();
             Assert.Equal(new List<decimal> { 1, 2, 3 }, dt.AsList<decimal>("ID"));
+            Assert.Equal(new List<DateTime?> { new DateTime(2024, 1, 2), null, new DateTime(2024, 3, 4) }, dt.AsList<DateTime?>("Datum", true));
             Assert.Equal("Carl", dt.AsDictionary<int, string>(c0: 0, c1: 1)[3]);
             var objekte = dt.ToObjects<Zeile>();
             Assert.Equal("Anna", objekte[0].Name);

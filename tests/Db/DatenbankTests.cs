@@ -33,6 +33,8 @@ namespace Tests.Db
                 // Retrieve: a NULL value and no row at all give the default that the caller names
                 Assert.Equal(20m, c.Retrieve("SELECT Betrag FROM #tmpWerte WHERE ID = @id", 20m, "@id", id + 1));
                 Assert.Equal(20m, c.Retrieve("SELECT Betrag FROM #tmpWerte WHERE ID = @id", 20m, "@id", 0m));
+                Assert.Equal(1234.5m, c.Retrieve<decimal?>("SELECT Betrag FROM #tmpWerte WHERE ID = @id", "@id", id));
+                Assert.Null(c.Retrieve<decimal?>("SELECT Betrag FROM #tmpWerte WHERE ID = @id", "@id", id + 1));
             }
         }
 

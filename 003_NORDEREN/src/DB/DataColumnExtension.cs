@@ -14,7 +14,7 @@ namespace NORDEREN.DB {
 		/// <returns>Alle Werte aus der Spalte ind eine typisierte Liste.</returns>
 		public static List<T> AsList<T>(this DataColumn col, bool AllowNull = false) {
 			// DBNull cells are dropped unless AllowNull is set; then they become default(T), e.g.
-			// 0 for int and null for string.
+			// 0 for int and null for string or int?. Nullable<T> converts through its underlying type.
 			List<T> ret = new List<T>();
 			DataTable dt = col.Table;
 
@@ -22,7 +22,7 @@ namespace NORDEREN.DB {
 
 				bool IsNull = DBNull.Value.Equals(row[col]);
 				if (!IsNull | AllowNull)
-					ret.Add(IsNull ? default(T) : (T)Convert.ChangeType(row[col], typeof(T)));
+					ret.Add(IsNull ? default(T) : (T)Convert.ChangeType(row[col], Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T)));
 			}
 
 			return ret;

@@ -336,10 +336,11 @@ namespace NORDEREN.DB
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, DbTransaction trans, T Standard, params object[] Parameter)
         {
             object a = Execute(Connection, strSQL, trans, Parameter);
-            // No row and a NULL value both return Standard.
+            // No row and a NULL value both return Standard. Nullable<T> converts through its
+            // underlying type.
             if (a == null || a.Equals(DBNull.Value))
                 return Standard;
-            return (T)Convert.ChangeType(a, typeof(T));
+            return (T)Convert.ChangeType(a, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, T Standard, params object[] Parameter) => Connection.Retrieve(strSQL, null, Standard, Parameter);
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, DbTransaction trans, params object[] Parameter)
@@ -347,7 +348,7 @@ namespace NORDEREN.DB
             object a = Execute(Connection, strSQL, trans, Parameter);
             if (a == null || a.Equals(DBNull.Value))
                 return default(T);
-            return (T)Convert.ChangeType(a, typeof(T));
+            return (T)Convert.ChangeType(a, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, params object[] Parameter) => Connection.Retrieve<T>(strSQL, null, Parameter);
         /// <summary>
