@@ -59,6 +59,7 @@ namespace Tests.Db
                 // the one candidate that exists, found by the key column that is named
                 Assert.Equal(990003m, c.SingleID("#tmpListe", new List<decimal> { 990003m, 990009m }, 0m, "VID"));
                 Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal> { 990002m }, 0m, "VID"));
+                Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal>(), 0m, "VID"));
             }
         }
 

@@ -33,8 +33,9 @@ namespace NORDEREN.DB
         }
         public static T SingleID<T>(this DbConnection Connection, string tableName, List<T> PossibleIDs, T Standard = default(T), string keyName = "ID") where T : struct
         {
-            // The IDs are joined into the IN list as literal text. An empty list yields "IN ()",
-            // which SQL Server rejects.
+            // The IDs are joined into the IN list as literal text. No candidate is no match.
+            if (PossibleIDs.Count == 0)
+                return Standard;
             string sql = $"SELECT {keyName} FROM {tableName} WHERE {keyName} IN ({PossibleIDs.Concatenate(",")})";
             DataTable t = Fill(Connection, sql);
             // Zero matches and several matches both fall back to Standard. For example, IDs 3,5
