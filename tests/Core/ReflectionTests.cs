@@ -26,8 +26,10 @@ namespace Tests.Core
             var v = new Vertrag { Name = "alt" };
             R.SetDataMember(v, members[0], "42");
             R.SetDataMember(v, members[1], DBNull.Value);
+            R.SetDataMember(v, members[3], 12);
             Assert.Equal(42, v.Nummer);
             Assert.Equal("alt", v.Name);
+            Assert.Equal(12m, v.Beitrag);
             Assert.Throws<BJException>(() => R.SetDataMember(v, members[2], "kein Datum"));
         }
 

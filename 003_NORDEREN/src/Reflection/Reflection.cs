@@ -51,12 +51,13 @@ namespace NORDEREN.Reflection {
             try {
                 if (mi is FieldInfo) {
                     FieldInfo field = mi as FieldInfo;
-                    // Fields get the value converted to the field type; properties receive it
-                    // unconverted.
+                    // Fields and properties get the value converted to their type; a property
+                    // takes a value that already fits (null, an object, a list) as it is.
                     field.SetValue(target, Convert.ChangeType(value, field.FieldType));
                 } else if (mi is PropertyInfo) {
                     PropertyInfo property = mi as PropertyInfo;
-                    property.SetValue(target, value, null);
+                    property.SetValue(target, value == null || property.PropertyType.IsInstanceOfType(value) ? value
+                        : Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType), null);
                 }
             } catch (Exception e) {
                 // Every failure, including a conversion error, is rewrapped with the member name
