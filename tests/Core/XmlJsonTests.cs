@@ -21,6 +21,12 @@ namespace Tests.Core
             Assert.Equal("x", h.GetValue("/Antrag/Satz/@wert").Value);
             Assert.Equal(-12.5m, h.GetDecimal("/Antrag/Beitrag"));
             Assert.Throws<NotFoundException>(() => h.AddValue("/Antrag/Fehlt/x", "1"));
+            var ns = new XmlDocument();
+            ns.LoadXml("<a:Antrag xmlns:a=\"urn:a\"><a:Satz wert=\"\" /></a:Antrag>");
+            var nsm = new XmlNamespaceManager(ns.NameTable);
+            nsm.AddNamespace("a", "urn:a");
+            XmlHelper.AddValue(ns, "/a:Antrag/a:Satz/wert", "y", nsm);
+            Assert.Equal("y", ns.DocumentElement.FirstChild.Attributes["wert"].Value);
             var ld = new ListDictionary();
             h.AddLD("/Antrag/Satz", ld, "Satz", "0.00");
             Assert.Equal("3,50", ld["Satz"]);

@@ -52,8 +52,8 @@ namespace NORDEREN.Collections {
                 int index = Ziel.LastIndexOf('/');
                 String path = Ziel.Substring(0, index);
                 String attrib = Ziel.Substring(index + 1);
-                // This lookup ignores nsm, so a prefixed parent path fails here.
-                n = xml.SelectSingleNode(path);
+                if (nsm != null) n = xml.SelectSingleNode(path, nsm);
+                else n = xml.SelectSingleNode(path);
                 if (n != null) {
                     XmlAttribute a = n.Attributes[attrib];
                     if (a != null) a.InnerText = Wert;
