@@ -33,6 +33,8 @@ namespace Tests.Core
             Assert.Equal("<a>\r\n  <b>1</b>\r\n</a>".Replace("\r\n", System.Environment.NewLine), "<a><b>1</b></a>".PrettyPrint(true));
             Assert.Equal("<Envelope>\r\n  <Wert>5</Wert>\r\n</Envelope>".Replace("\r\n", System.Environment.NewLine),
                 XmlHelper.RemoveAllNamespaces("<s:Envelope xmlns:s=\"urn:s\"><Wert xmlns=\"urn:w\">5</Wert></s:Envelope>"));
+            Assert.Equal("<Antwort id=\"7\">\r\n  <Wert nil=\"true\"></Wert>\r\n</Antwort>".Replace("\r\n", System.Environment.NewLine),
+                XmlHelper.RemoveAllNamespaces("<a:Antwort xmlns:a=\"urn:a\" xmlns:xsi=\"urn:xsi\" id=\"7\"><a:Wert xsi:nil=\"true\" /></a:Antwort>"));
         }
 
         [Fact]

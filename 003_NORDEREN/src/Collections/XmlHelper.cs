@@ -256,21 +256,19 @@ namespace NORDEREN.Collections {
         /// <param name="xmlDocument">XML-Element, dessen Namespaces zu entfernen sind</param>
         /// <returns>XML-Element, ohne Namespaces</returns>
         private static XElement RemoveAllNamespaces(XElement xmlDocument) {
-            // Leaf elements keep their value and attributes; inner elements keep only their
-            // children, so their attributes and any mixed text are dropped.
+            // Every element keeps its attributes under their local names; namespace declarations
+            // stay behind. Leaf elements keep their value; inner elements keep their child
+            // elements, so any mixed text is dropped.
+            var attributes = xmlDocument.Attributes().Where(a => !a.IsNamespaceDeclaration).Select(a => new XAttribute(a.Name.LocalName, a.Value));
             if (!xmlDocument.HasElements) {
-                XElement xElement = new XElement(xmlDocument.Name.LocalName);
+                XElement xElement = new XElement(xmlDocument.Name.LocalName, attributes);
                 xElement.Value = xmlDocument.Value;
-
-                // Namespace declarations stay behind; copied onto the bare name they would clash.
-                foreach (XAttribute attribute in xmlDocument.Attributes().Where(a => !a.IsNamespaceDeclaration))
-                    xElement.Add(attribute);
 
                 return xElement;
             }
             // Only the local names are kept, so elements that differed only by namespace become
             // indistinguishable.
-            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
+            return new XElement(xmlDocument.Name.LocalName, attributes, xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
         }
         #endregion
         #endregion
