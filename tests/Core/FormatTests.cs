@@ -34,6 +34,8 @@ namespace Tests.Core
             Assert.Equal("Dr.", p.Titel);
             Assert.Equal("Anna Maria", p.Vorname);
             Assert.Equal("Schulz", p.Nachname);
+            p = Format.SplitName("Herr Dipl.-Ing. Hans-Peter Meier");
+            Assert.Equal(("Dipl.-Ing.", "Hans-Peter"), (p.Titel, p.Vorname));
         }
 
         [Fact]

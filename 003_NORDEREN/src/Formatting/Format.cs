@@ -257,7 +257,8 @@ namespace NORDEREN.Formatting
         }
         private static bool IstTitelTeil(string str)
         {
-            return Array.BinarySearch(TitelSorted, str.ToLower()) >= 0;
+            // "Dipl.-Ing." or "Dr.-Ing." joins title parts with a hyphen.
+            return Array.TrueForAll(str.Split('-'), t => Array.BinarySearch(TitelSorted, t.ToLower()) >= 0);
         }
         /// <summary>
         /// The last token is the surname; names before it go into Vorname until a title or
