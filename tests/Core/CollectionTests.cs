@@ -55,6 +55,10 @@ namespace Tests.Core
             Assert.False(baum.Strip());
             Assert.Equal(new[] { 3, 1 }, baum.Select(k => k.ID));
             Assert.Equal(new[] { 3, 1 }, ((IEnumerable)baum).Cast<Knoten>().Select(k => k.ID));
+            var en = ((IEnumerable)baum).GetEnumerator();
+            en.MoveNext();
+            en.Reset();
+            Assert.True(en.MoveNext() && ((Knoten)en.Current).ID == 3);
             Assert.Throws<CollectionException>(() => Tree<Leer>.Emerge(new List<Leer> { new Leer() }));
         }
 

@@ -198,9 +198,7 @@ namespace NORDEREN.Collections {
         }
 
         void System.Collections.IEnumerator.Reset() {
-            // Reset also drops the tree, so MoveNext after Reset throws NullReferenceException in
-            // populate.
-            currentData = null;
+            // The next MoveNext reads the tree again from the start.
             currentItem = default(T);
             enumData = null;
         }
