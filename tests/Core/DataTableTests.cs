@@ -65,6 +65,8 @@ namespace Tests.Core
         {
             var datei = Tabelle().SaveCsv(AllowedColumns: new[] { "id", "NAME" });
             Assert.Equal(new[] { "ID;Name", "1;\"Anna\"", "2;\"Bert \"\"B\"\"\"", "3;\"Carl\"" }, File.ReadAllLines(datei));
+            Tabelle().SaveCsv(datei, "'", AllowedColumns: new[] { "Name" });
+            Assert.Equal(new[] { "Name", "'Anna'", "'Bert \"B\"'", "'Carl'" }, File.ReadAllLines(datei));
             File.Delete(datei);
         }
     }

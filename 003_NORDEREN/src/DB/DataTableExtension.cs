@@ -296,11 +296,11 @@ namespace NORDEREN.DB {
 						// A DBNull cell prints as an empty string, because DBNull.ToString
 						// returns "".
 						string Val = row[c]?.ToString() ?? "";
-						// Only string columns are wrapped, and embedded double quotes are
+						// Only string columns are wrapped, and an embedded text marker is
 						// doubled, e.g. a"b becomes "a""b". Numbers and dates are written bare
 						// with the current culture.
-						if (c.DataType == typeof(string))
-							Val = Textmarker + Val.Replace("\"", "\"\"") + Textmarker;
+						if (c.DataType == typeof(string) && !string.IsNullOrEmpty(Textmarker))
+							Val = Textmarker + Val.Replace(Textmarker, Textmarker + Textmarker) + Textmarker;
 						return Val;
 					})));
 				}
