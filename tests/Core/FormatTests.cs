@@ -12,6 +12,7 @@ namespace Tests.Core
             Assert.Equal(1234.56, Format.Str2Dbl("1.234,56 EUR"));
             Assert.Equal(-12.5, Format.Str2Dbl("-12,50"));
             Assert.Equal("3,50", Format.FormatData("3.5", "0.00"));
+            Assert.Equal("-1.234,50", Format.FormatData("-1.234,5", "#,##0.00"));
             Assert.Equal("01.03.2024", Format.FormatData("2024-03-01", "dd.MM.yyyy"));
             Assert.Equal("1,5", Format.FormatData(1.5m, "0.0"));
             Assert.Equal("abc", Format.FormatData("abc", "0.00"));

@@ -66,9 +66,9 @@ namespace NORDEREN.Formatting
             {
                 string s = Data.ToString();
                 DateTime dt;
-                // A plain number such as "3.5" or "1,5" is no date, although DateTime.TryParse
-                // takes it for one under de-DE.
-                if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^\s*[-+]?\d+([.,]\d+)?\s*$") && DateTime.TryParse(s, out dt)) return dt.ToString(Format);
+                // A number such as "3.5", "1,5" or "1.234,56" is no date, although DateTime.TryParse
+                // takes it for one under de-DE ("1.234,5" as a day in the year 234).
+                if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^\s*[-+]?(\d+|\d{1,3}([.,]\d{3})+)([.,]\d+)?\s*$") && DateTime.TryParse(s, out dt)) return dt.ToString(Format);
                 decimal d;
                 // The decimal check uses the current culture, but the value is converted by
                 // Str2Dbl.
