@@ -43,10 +43,11 @@ namespace Tests.Core
             j.NewEntry += (s, e) => gemeldet.Add(((Eintrag)e.j).Text);
             j.log(new Eintrag { Text = "Müller" });
             j.log(new Eintrag { Text = "Meier" });
-            Assert.Equal(new[] { "Müller", "Meier" }, gemeldet);
+            j.log(new Eintrag { Text = "Schulz; \"Kiel\"" });
+            Assert.Equal(new[] { "Müller", "Meier", "Schulz; \"Kiel\"" }, gemeldet);
             var csv = Path.GetTempFileName();
             j.SaveAsCsv(csv);
-            Assert.Equal(new[] { "Nr;Text", "1;Müller", "2;Meier" }, File.ReadAllLines(csv, j.encoding));
+            Assert.Equal(new[] { "Nr;Text", "1;Müller", "2;Meier", "3;\"Schulz; \"\"Kiel\"\"\"" }, File.ReadAllLines(csv, j.encoding));
             var xml = Path.GetTempFileName();
             j.SaveAsXml(xml);
             var ds = new DataSet();

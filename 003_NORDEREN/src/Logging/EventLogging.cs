@@ -158,8 +158,8 @@ namespace NORDEREN.Logging
         }
         public virtual void SaveAsCsv(string FileName)
         {
-            // Fields are joined with ';' and not quoted, so a value containing ';' or a line break
-            // moves the columns.
+            // Fields are joined with ';'; a value holding ';', '"' or a line break is put in quotes,
+            // its quotes doubled, so that it stays one field.
             DataTable dt = AsTable();
             using (StreamWriter w = new StreamWriter(FileName, false, this.encoding))
             {
@@ -171,7 +171,11 @@ namespace NORDEREN.Logging
                 foreach (DataRow r in dt.Rows)
                 {
                     line = "";
-                    foreach (DataColumn c in dt.Columns) line += r[c] + ";";
+                    foreach (DataColumn c in dt.Columns)
+                    {
+                        string s = r[c].ToString();
+                        line += (s.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0 ? s : "\"" + s.Replace("\"", "\"\"") + "\"") + ";";
+                    }
                     if (line != "") line = line.Remove(line.LastIndexOf(';'));
                     w.WriteLine(line);
                 }
