@@ -78,8 +78,11 @@ namespace Tests.Db
                 Assert.Equal(400, c.Execute("SELECT COUNT(*) FROM #tmpBulk WHERE Name IS NULL"));
                 Assert.Equal("Zeile 1199", c.Execute("SELECT Name FROM #tmpBulk WHERE ID = @id", "@id", 991199m));
 
-                // the sync form hands on the copy's own exception, not an AggregateException
-                Assert.Throws<SqlException>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht"));
+                // the sync form hands on the copy's own exception, not an AggregateException; the
+                // client reports the missing table as the server's SqlException or wraps it in an
+                // InvalidOperationException ("Cannot access destination table"), as timing has it
+                var fehler = Assert.ThrowsAny<Exception>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht"));
+                Assert.IsType<SqlException>(fehler is InvalidOperationException ? fehler.InnerException : fehler);
             }
         }
 
