@@ -39,6 +39,7 @@ namespace Tests.Core
         {
             var dt = Tabelle();
             Assert.Equal(new List<decimal> { 1, 2, 3 }, dt.AsList<decimal>("ID"));
+            Assert.Equal(new List<DateTime?> { new DateTime(2024, 1, 2), null, new DateTime(2024, 3, 4) }, dt.AsList<DateTime?>("Datum", true));
             Assert.Equal("Carl", dt.AsDictionary<int, string>(c0: 0, c1: 1)[3]);
             var objekte = dt.ToObjects<Zeile>();
             Assert.Equal("Anna", objekte[0].Name);
@@ -46,8 +47,15 @@ namespace Tests.Core
             Assert.Equal(new DateTime(2024, 3, 4), objekte[2].Datum);
             Assert.Equal(2, dt.RemoveRows(r => r.fd("ID") > 1));
             Assert.Equal("<table><tr><th>Name</th></tr><tr><td>Anna</td></tr></table>", dt.AsHtml(new[] { "Name", "Fehlt" }));
+            // a column named as the schema spells it ("SELECT *")
+            dt.Columns["Name"].ColumnName = "name";
+            Assert.Equal("Anna", dt.ToObjects<Zeile>()[0].Name);
             dt.CreateFromList(new List<decimal> { 1.5m, 2.5m });
             Assert.Equal(new List<decimal> { 1.5m, 2.5m }, dt.AsList<decimal>("value"));
+            dt.CreateFromList(new List<string> { "Müller", null });
+            Assert.Equal(new List<string> { "Müller", null }, dt.AsList<string>("value", true));
+            dt.CreateFromList(new List<int?> { 7, null });
+            Assert.Equal(new List<int> { 7 }, dt.AsList<int>("value"));
             dt.CreateFromList(new List<int[]> { new[] { 1, 2 }, new[] { 3 } });
             Assert.Equal(new List<int> { 1, 2, 3 }, dt.AsList<int>("element"));
         }
@@ -57,6 +65,8 @@ namespace Tests.Core
         {
             var datei = Tabelle().SaveCsv(AllowedColumns: new[] { "id", "NAME" });
             Assert.Equal(new[] { "ID;Name", "1;\"Anna\"", "2;\"Bert \"\"B\"\"\"", "3;\"Carl\"" }, File.ReadAllLines(datei));
+            Tabelle().SaveCsv(datei, "'", AllowedColumns: new[] { "Name" });
+            Assert.Equal(new[] { "Name", "'Anna'", "'Bert \"B\"'", "'Carl'" }, File.ReadAllLines(datei));
             File.Delete(datei);
         }
     }

@@ -12,6 +12,7 @@ namespace Tests.Core
             Assert.Equal(1234.56, Format.Str2Dbl("1.234,56 EUR"));
             Assert.Equal(-12.5, Format.Str2Dbl("-12,50"));
             Assert.Equal("3,50", Format.FormatData("3.5", "0.00"));
+            Assert.Equal("-1.234,50", Format.FormatData("-1.234,5", "#,##0.00"));
             Assert.Equal("01.03.2024", Format.FormatData("2024-03-01", "dd.MM.yyyy"));
             Assert.Equal("1,5", Format.FormatData(1.5m, "0.0"));
             Assert.Equal("abc", Format.FormatData("abc", "0.00"));
@@ -34,13 +35,19 @@ namespace Tests.Core
             Assert.Equal("Dr.", p.Titel);
             Assert.Equal("Anna Maria", p.Vorname);
             Assert.Equal("Schulz", p.Nachname);
+            p = Format.SplitName("Herr Dipl.-Ing. Hans-Peter Meier");
+            Assert.Equal(("Dipl.-Ing.", "Hans-Peter"), (p.Titel, p.Vorname));
         }
 
         [Fact]
         public void Platzhalter_ersetzen()
         {
             var r = new StringReplace(new Hashtable { { "Name", "Anna" }, { "NameLang", "Anna Schulz" }, { "Betrag", 1.5 } });
+            var log = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "StringReplace.log");
+            System.IO.File.Delete(log);
             Assert.Equal("Anna Schulz / Anna: 1.5", r.Process("%NameLang% / %Name%: %Betrag%"));
+            // no trace of the values is left in the temp folder
+            Assert.False(System.IO.File.Exists(log));
         }
     }
 }

@@ -21,12 +21,20 @@ namespace Tests.Core
             Assert.Equal("x", h.GetValue("/Antrag/Satz/@wert").Value);
             Assert.Equal(-12.5m, h.GetDecimal("/Antrag/Beitrag"));
             Assert.Throws<NotFoundException>(() => h.AddValue("/Antrag/Fehlt/x", "1"));
+            var ns = new XmlDocument();
+            ns.LoadXml("<a:Antrag xmlns:a=\"urn:a\"><a:Satz wert=\"\" /></a:Antrag>");
+            var nsm = new XmlNamespaceManager(ns.NameTable);
+            nsm.AddNamespace("a", "urn:a");
+            XmlHelper.AddValue(ns, "/a:Antrag/a:Satz/wert", "y", nsm);
+            Assert.Equal("y", ns.DocumentElement.FirstChild.Attributes["wert"].Value);
             var ld = new ListDictionary();
             h.AddLD("/Antrag/Satz", ld, "Satz", "0.00");
             Assert.Equal("3,50", ld["Satz"]);
             Assert.Equal("<a>\r\n  <b>1</b>\r\n</a>".Replace("\r\n", System.Environment.NewLine), "<a><b>1</b></a>".PrettyPrint(true));
             Assert.Equal("<Envelope>\r\n  <Wert>5</Wert>\r\n</Envelope>".Replace("\r\n", System.Environment.NewLine),
                 XmlHelper.RemoveAllNamespaces("<s:Envelope xmlns:s=\"urn:s\"><Wert xmlns=\"urn:w\">5</Wert></s:Envelope>"));
+            Assert.Equal("<Antwort id=\"7\">\r\n  <Wert nil=\"true\"></Wert>\r\n</Antwort>".Replace("\r\n", System.Environment.NewLine),
+                XmlHelper.RemoveAllNamespaces("<a:Antwort xmlns:a=\"urn:a\" xmlns:xsi=\"urn:xsi\" id=\"7\"><a:Wert xsi:nil=\"true\" /></a:Antwort>"));
         }
 
         [Fact]
@@ -45,6 +53,7 @@ namespace Tests.Core
             var jo = JObject.Parse("{\"Kunde\":{\"Name\":\"Müller\",\"Orte\":[\"Kiel\"]}}");
             Assert.Equal("Müller", (string)jo.SelectTokenNoCase("KUNDE.name"));
             Assert.Equal("Kiel", (string)jo.SelectTokenNoCase("kunde.orte[0]"));
+            Assert.Equal("Kiel", (string)jo.SelectTokenNoCase("KUNDE.Orte")[0]);
             Assert.Null(jo.SelectTokenNoCase("kunde.fehlt"));
         }
     }

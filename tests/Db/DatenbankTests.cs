@@ -33,6 +33,8 @@ namespace Tests.Db
                 // Retrieve: a NULL value and no row at all give the default that the caller names
                 Assert.Equal(20m, c.Retrieve("SELECT Betrag FROM #tmpWerte WHERE ID = @id", 20m, "@id", id + 1));
                 Assert.Equal(20m, c.Retrieve("SELECT Betrag FROM #tmpWerte WHERE ID = @id", 20m, "@id", 0m));
+                Assert.Equal(1234.5m, c.Retrieve<decimal?>("SELECT Betrag FROM #tmpWerte WHERE ID = @id", "@id", id));
+                Assert.Null(c.Retrieve<decimal?>("SELECT Betrag FROM #tmpWerte WHERE ID = @id", "@id", id + 1));
             }
         }
 
@@ -57,6 +59,7 @@ namespace Tests.Db
                 // the one candidate that exists, found by the key column that is named
                 Assert.Equal(990003m, c.SingleID("#tmpListe", new List<decimal> { 990003m, 990009m }, 0m, "VID"));
                 Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal> { 990002m }, 0m, "VID"));
+                Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal>(), 0m, "VID"));
             }
         }
 
@@ -75,9 +78,11 @@ namespace Tests.Db
                 Assert.Equal(400, c.Execute("SELECT COUNT(*) FROM #tmpBulk WHERE Name IS NULL"));
                 Assert.Equal("Zeile 1199", c.Execute("SELECT Name FROM #tmpBulk WHERE ID = @id", "@id", 991199m));
 
-                // the sync form hands on the copy's own exception, not an AggregateException (SqlClient gives the
-                // SqlException itself or, when its first query completes late, wrapped in "Cannot access destination table")
-                Assert.IsNotType<AggregateException>(Assert.ThrowsAny<Exception>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht")));
+                // the sync form hands on the copy's own exception, not an AggregateException; the
+                // client reports the missing table as the server's SqlException or wraps it in an
+                // InvalidOperationException ("Cannot access destination table"), as timing has it
+                var fehler = Assert.ThrowsAny<Exception>(() => quelle.BulkInsert(c, "#tmpGibtEsNicht"));
+                Assert.IsType<SqlException>(fehler is InvalidOperationException ? fehler.InnerException : fehler);
             }
         }
 

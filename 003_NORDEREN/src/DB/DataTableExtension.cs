@@ -296,11 +296,11 @@ namespace NORDEREN.DB {
 						// A DBNull cell prints as an empty string, because DBNull.ToString
 						// returns "".
 						string Val = row[c]?.ToString() ?? "";
-						// Only string columns are wrapped, and embedded double quotes are
+						// Only string columns are wrapped, and an embedded text marker is
 						// doubled, e.g. a"b becomes "a""b". Numbers and dates are written bare
 						// with the current culture.
-						if (c.DataType == typeof(string))
-							Val = Textmarker + Val.Replace("\"", "\"\"") + Textmarker;
+						if (c.DataType == typeof(string) && !string.IsNullOrEmpty(Textmarker))
+							Val = Textmarker + Val.Replace(Textmarker, Textmarker + Textmarker) + Textmarker;
 						return Val;
 					})));
 				}
@@ -392,9 +392,9 @@ namespace NORDEREN.DB {
 		/// <param name="dt">Jedwede DataTable.</param>
 		/// <param name="source">Ein beliebige typisiertes Objekt.</param>
 		private static void ImportObject<T>(this DataTable dt, T source) {
-			// An array or a value type fills the one column CreateFromType built for it, an array
-			// with a row for each element.
-			if (typeof(T).IsArray || typeof(T).IsValueType) {
+			// An array, a value type or a string fills the one column CreateFromType built for it,
+			// an array with a row for each element.
+			if (typeof(T).IsArray || typeof(T).IsValueType || typeof(T) == typeof(string)) {
 				foreach (object o in source as Array ?? new object[] { source })
 					dt.Rows.Add(o);
 				return;
@@ -441,12 +441,12 @@ namespace NORDEREN.DB {
 			dt.Columns.Clear();
 
 			var type = typeof(T);
-			// Arrays get one column typed by the element type, and value types one column named
-			// "value". Other types get a column per public property.
+			// Arrays get one column typed by the element type, and value types and strings one
+			// column named "value" (int? an int column). Other types get a column per public property.
 			if (type.IsArray) {
 				dt.Columns.Add("element", type.GetElementType());
-			} else if (type.IsValueType) {
-				dt.Columns.Add("value", type);
+			} else if (type.IsValueType || type == typeof(string)) {
+				dt.Columns.Add("value", Nullable.GetUnderlyingType(type) ?? type);
 			} else {
 				var p = typeof(T).GetProperties();
 				foreach (var pp in p) {
@@ -496,9 +496,9 @@ namespace NORDEREN.DB {
 			T obj = Activator.CreateInstance<T>();
 			foreach (DataColumn column in dr.Table.Columns) {
 				foreach (PropertyInfo prop in typeof(T).GetProperties()) {
-					// Names must match exactly, including case. Columns without a matching
-					// property are ignored.
-					if (prop.Name == column.ColumnName)
+					// Names match without regard to case, as SQL Server's column names do.
+					// Columns without a matching property are ignored.
+					if (string.Equals(prop.Name, column.ColumnName, StringComparison.OrdinalIgnoreCase))
 						SetProperty(dr[column.ColumnName], obj, prop);
 					else
 						continue;

@@ -33,8 +33,9 @@ namespace NORDEREN.DB
         }
         public static T SingleID<T>(this DbConnection Connection, string tableName, List<T> PossibleIDs, T Standard = default(T), string keyName = "ID") where T : struct
         {
-            // The IDs are joined into the IN list as literal text. An empty list yields "IN ()",
-            // which SQL Server rejects.
+            // The IDs are joined into the IN list as literal text. No candidate is no match.
+            if (PossibleIDs.Count == 0)
+                return Standard;
             string sql = $"SELECT {keyName} FROM {tableName} WHERE {keyName} IN ({PossibleIDs.Concatenate(",")})";
             DataTable t = Fill(Connection, sql);
             // Zero matches and several matches both fall back to Standard. For example, IDs 3,5
@@ -336,10 +337,11 @@ namespace NORDEREN.DB
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, DbTransaction trans, T Standard, params object[] Parameter)
         {
             object a = Execute(Connection, strSQL, trans, Parameter);
-            // No row and a NULL value both return Standard.
+            // No row and a NULL value both return Standard. Nullable<T> converts through its
+            // underlying type.
             if (a == null || a.Equals(DBNull.Value))
                 return Standard;
-            return (T)Convert.ChangeType(a, typeof(T));
+            return (T)Convert.ChangeType(a, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, T Standard, params object[] Parameter) => Connection.Retrieve(strSQL, null, Standard, Parameter);
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, DbTransaction trans, params object[] Parameter)
@@ -347,7 +349,7 @@ namespace NORDEREN.DB
             object a = Execute(Connection, strSQL, trans, Parameter);
             if (a == null || a.Equals(DBNull.Value))
                 return default(T);
-            return (T)Convert.ChangeType(a, typeof(T));
+            return (T)Convert.ChangeType(a, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T));
         }
         public static T Retrieve<T>(this DbConnection Connection, string strSQL, params object[] Parameter) => Connection.Retrieve<T>(strSQL, null, Parameter);
         /// <summary>

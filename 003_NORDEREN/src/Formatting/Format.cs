@@ -33,18 +33,11 @@ namespace NORDEREN.Formatting
         public string EscapeRight = "%";
         public string Process(string Pattern)
         {
-            // Every call appends the pattern and each replacement step to StringReplace.log in the
-            // temp folder.
-            StreamWriter log = new StreamWriter(Path.Combine(Path.GetTempPath(), "StringReplace.log"), true);
-            log.WriteLine();
-            log.WriteLine(Pattern);
             if (Lookup != null && Pattern != null)
                 foreach (string k in Keys)
                 {
-                    log.WriteLine("key: " + k);
                     if (Lookup[k] != null)
                     {
-                        log.WriteLine("lookup: " + Lookup[k].ToString());
                         string s = Lookup[k].ToString();
                         // Doubles are written with the invariant culture, so the decimal separator
                         // is always '.'.
@@ -53,11 +46,8 @@ namespace NORDEREN.Formatting
                         // Only %key% is replaced, or the text between EscapeLeft and EscapeRight;
                         // null values leave the placeholder in place.
                         Pattern = Pattern.Replace(EscapeLeft + k + EscapeRight, s);
-                        log.WriteLine("result: " + Pattern);
                     }
                 }
-            log.Flush();
-            log.Close();
             return Pattern;
         }
     }
@@ -76,9 +66,9 @@ namespace NORDEREN.Formatting
             {
                 string s = Data.ToString();
                 DateTime dt;
-                // A plain number such as "3.5" or "1,5" is no date, although DateTime.TryParse
-                // takes it for one under de-DE.
-                if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^\s*[-+]?\d+([.,]\d+)?\s*$") && DateTime.TryParse(s, out dt)) return dt.ToString(Format);
+                // A number such as "3.5", "1,5" or "1.234,56" is no date, although DateTime.TryParse
+                // takes it for one under de-DE ("1.234,5" as a day in the year 234).
+                if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^\s*[-+]?(\d+|\d{1,3}([.,]\d{3})+)([.,]\d+)?\s*$") && DateTime.TryParse(s, out dt)) return dt.ToString(Format);
                 decimal d;
                 // The decimal check uses the current culture, but the value is converted by
                 // Str2Dbl.
@@ -267,7 +257,8 @@ namespace NORDEREN.Formatting
         }
         private static bool IstTitelTeil(string str)
         {
-            return Array.BinarySearch(TitelSorted, str.ToLower()) >= 0;
+            // "Dipl.-Ing." or "Dr.-Ing." joins title parts with a hyphen.
+            return Array.TrueForAll(str.Split('-'), t => Array.BinarySearch(TitelSorted, t.ToLower()) >= 0);
         }
         /// <summary>
         /// The last token is the surname; names before it go into Vorname until a title or
