@@ -45,6 +45,21 @@ namespace Tests.Abrechnung
                 Assert.Equal(DBNull.Value, Wert("SELECT Abrechdatum FROM Provisionseingang WHERE ID=800201"));
                 Assert.Equal("Antrag", Wert("SELECT Status FROM Vertragsstatus WHERE Vertraege=800101 AND GueltigBis > @D", "@D", datum));
                 Assert.Equal(0, Convert.ToInt32(Wert("SELECT COUNT(*) FROM Provisionsabrechnung WHERE Mandanten=@M AND Nummer=801", "@M", Mandant)));
+
+                // billed by another client (no contract of its own in the run): the contract client's main account, on the billing client's structure and rates
+                const decimal fremd = 800002;
+                Zeilen.Neu("Mandanten", "ID", fremd, "Name", "Fremd", "Nummer", "8002");
+                Zeilen.Neu("Mitarbeitermandant", "Mitarbeiter", Hauptkonto, "Mandant", fremd, "Eintritt", Beginn, "Austritt", Ewig);
+                Zeilen.Neu("Karriereplan", "ID", 800003m, "Mandanten", Mandant);
+                Zeilen.Neu("Mitarbeiterstufe", "Mitarbeiter", Hauptkonto, "Karriereplan", 800003m, "Beginn", new DateTime(2020, 1, 1), "Ende", Ewig);
+                Zeilen.Neu("Prozente", "Prozent", 100m, "BPProzent", 100m, "Stornoreserve", 1m, "Stufe", 800003m, "GueltigAb", Beginn, "GueltigBis", Ewig, "Mandanten", fremd, "Pauschal", 0m);
+                NeuerVertrag(800105);
+                Wert("UPDATE Vertraege SET Antragsdatum=@D WHERE ID=800105", "@D", new DateTime(2021, 1, 1));
+                NeueFreigabe(800208, 800105, 806);
+                Wert("UPDATE Provisionseingang SET Mandanten=@M WHERE ID=800208", "@M", fremd);
+                var fremdlauf = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", fremd, 806, datum);
+                Assert.Empty(fremdlauf.Fehler);
+                Assert.Equal((Hauptkonto, 45m, fremd), fremdlauf.Ausgaenge.Where(b => b.Beteiligungsart == Beteiligungsarten.E).Select(b => (b.MitarbeiterID, b.Nettoprovision, b.MandantenID)).Single());
             }
         }
 

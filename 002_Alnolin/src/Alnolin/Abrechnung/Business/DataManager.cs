@@ -52,8 +52,12 @@ namespace Alnolin.Abrechnung.Business
       }
     }
     // Es wäre kompletter Schwachsinn, einen anderen Konstruktor außer diesen zu verwenden!
-    public DataManager(params Freigabe[] Freigaben) : this(Freigaben.Select(f => f.VertragsID).Distinct().ToArray())
+    public DataManager(params Freigabe[] Freigaben)
     {
+      // The billing clients are loaded with the contracts' clients: a release billed by another
+      // client distributes along that client's structure and rates.
+      Abrechnungsmandanten = Freigaben.Select(f => f.Abrechnungsmandant);
+      Init(Freigaben.Select(f => f.VertragsID).Distinct().ToArray());
       // Loads cancellations only if the Init run has not found any yet; reading Ausgang or Eingang
       // here may create the manager and load through the VID table first.
       if (Ausgang.Stornos == null || Ausgang.Stornos.Count() == 0)
@@ -81,6 +85,7 @@ namespace Alnolin.Abrechnung.Business
     }
 
     decimal[] VIDs;
+    IEnumerable<decimal> Abrechnungsmandanten = Enumerable.Empty<decimal>();
 
     protected void Init(params decimal[] VIDs)
     {
@@ -97,11 +102,13 @@ namespace Alnolin.Abrechnung.Business
       // clients and staff; otherwise they are created on first access.
       if (MandantenIDs.Count() > 0 && MitarbeiterIDs.Count() > 0)
       {
+        // A main account starts the chain of a release billed by another client, so it is loaded
+        // with the structures.
+        this.MitarbeiterIDs = this.MitarbeiterIDs.Union(ManEinstellungen.AlleHauptkonten);
         this.Strukturen = new StrukturManager(this, this.MandantenIDs, this.MitarbeiterIDs);
         // The staff list grows to include superiors, main accounts and referrers before staff and
         // levels are loaded, so their data is also available.
         this.MitarbeiterIDs = this.MitarbeiterIDs.Union(this.Strukturen.VorgesetztenIDs);
-        this.MitarbeiterIDs = this.MitarbeiterIDs.Union(ManEinstellungen.AlleHauptkonten);
         this.MitarbeiterIDs = this.MitarbeiterIDs.Union(this.Zufuehrer.MitarbeiterIDs);
         this.Stufen = new StufenManager(this, this.MandantenIDs, MitarbeiterIDs);
         this.Mitarbeiter = new MitarbeiterManager(this, MitarbeiterIDs.ToArray());
@@ -141,7 +148,7 @@ namespace Alnolin.Abrechnung.Business
         dtErg = dbAMS.Fill(strSql);
       }
 
-      this._MandantenIDs = dtErg.AsList<decimal>("Mandanten").Distinct();
+      this._MandantenIDs = dtErg.AsList<decimal>("Mandanten").Union(Abrechnungsmandanten).Distinct();
       // Joins with the BAV account managers; reading Bav creates its manager when none exists yet.
       this._MitarbeiterIDs = new[] { "Mitarbeiter", "Mitarbeiter2", "Betreuer" }.SelectMany(s => dtErg.AsList<decimal>(s)).Union(Bav.BetreuerIDs).Distinct();
       this._GesellschaftsIDs = dtErg.AsList<decimal>("Gesellschaften").Distinct();
