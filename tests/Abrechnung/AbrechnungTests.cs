@@ -60,6 +60,18 @@ namespace Tests.Abrechnung
                 var fremdlauf = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", fremd, 806, datum);
                 Assert.Empty(fremdlauf.Fehler);
                 Assert.Equal((Hauptkonto, 45m, fremd), fremdlauf.Ausgaenge.Where(b => b.Beteiligungsart == Beteiligungsarten.E).Select(b => (b.MitarbeiterID, b.Nettoprovision, b.MandantenID)).Single());
+
+                // the introducer (the team leader) of team 2's adviser gets team 2's share of the units: 30 broker percent, 3 of 10
+                Zeilen.NeuerMitarbeiter(800012);
+                Zeilen.Neu("Mitarbeitermandant", "Mitarbeiter", 800012m, "Mandant", Mandant, "Eintritt", Antragsdatum, "Austritt", Ewig);
+                Zeilen.Neu("Mitarbeiterstufe", "Mitarbeiter", 800012m, "Karriereplan", 800002m, "Beginn", Antragsdatum, "Ende", Ewig);
+                Zeilen.Neu("Zufuehrer", "ZufuehrerID", Leiter, "Mitarbeiter", 800012m, "BezogenerID", 800012m, "Prozent", 10m, "Beginn", Antragsdatum, "Ende", Ewig);
+                NeuerVertrag(800106);
+                Wert("UPDATE Vertraege SET Mitarbeiter2=800012, Vermittlerprozente=30 WHERE ID=800106");
+                NeueFreigabe(800209, 800106, 807);
+                Wert("UPDATE Provisionseingang SET Team1=35, Team2=15 WHERE ID=800209");
+                var zufuehrer = Alnolin.Abrechnung.Business.Abrechnung.MandantAbrechnen(c, "Tester", Mandant, 807, datum).Ausgaenge.Where(b => b.Beteiligungsart == Beteiligungsarten.Z);
+                Assert.Equal(new[] { (Leiter, 1.5m, 3m), (800012m, -1.5m, 3m) }, zufuehrer.Select(b => (b.MitarbeiterID, b.Bruttoprovision, b.Einheiten)));
             }
         }
 

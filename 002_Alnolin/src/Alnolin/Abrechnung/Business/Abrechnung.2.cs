@@ -235,7 +235,7 @@ namespace Alnolin.Abrechnung.Business
                 team.Buche(fdlAb, TeamNr);
 
                 // Check: Verteilungsart = nur_av -> nur AV-Monat einbuchen und fertig (AB-268)
-                team.CheckZufuehrer(fdlAb);
+                team.CheckZufuehrer(fdlAb, TeamNr);
 
                 // For the "only AV" distribution, the chain stops after the first supervisor who
                 // is booked.

@@ -235,13 +235,13 @@ namespace Alnolin.Abrechnung.Business
 			Add(b);
 		}
 
-		internal void CheckZufuehrer(FdlAbrechnung Fdl)
+		internal void CheckZufuehrer(FdlAbrechnung Fdl, int TeamNr)
 		{
 			IEnumerable<Zufuehrer> ZeZuList = v.dm.Zufuehrer[Fdl.AktuellerMitarbeiter, f.Vergleichsdatum];
 			foreach(var z in ZeZuList)
 			{
-				// Example: 30 broker percent and 10 units gives 0.7 * 10 = 7 units.
-				var EigenEinheitenMitarbeiter = (100 - v.Vermittlerprozente) / 100 * f.Einheiten;
+				// Example: 30 broker percent and 10 units gives 0.7 * 10 = 7 units for team 1, 3 for team 2.
+				var EigenEinheitenMitarbeiter = (TeamNr == 1 ? 100 - v.Vermittlerprozente : v.Vermittlerprozente) / 100 * f.Einheiten;
 				var bruttozuführervorgesetzterbetrag = z.GetBetrag(Verteilungsbetrag);
 				decimal stornofaktor = GetStornoFaktor(z);
 				// Example: 5 % cancellation rate, factor 2, gross 100 gives net 100 * (100 - 10) /
