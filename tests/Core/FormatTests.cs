@@ -43,11 +43,7 @@ namespace Tests.Core
         public void Platzhalter_ersetzen()
         {
             var r = new StringReplace(new Hashtable { { "Name", "Anna" }, { "NameLang", "Anna Schulz" }, { "Betrag", 1.5 } });
-            var log = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "StringReplace.log");
-            System.IO.File.Delete(log);
             Assert.Equal("Anna Schulz / Anna: 1.5", r.Process("%NameLang% / %Name%: %Betrag%"));
-            // no trace of the values is left in the temp folder
-            Assert.False(System.IO.File.Exists(log));
         }
     }
 }

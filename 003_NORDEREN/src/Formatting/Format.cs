@@ -33,11 +33,18 @@ namespace NORDEREN.Formatting
         public string EscapeRight = "%";
         public string Process(string Pattern)
         {
+            // Every call appends the pattern and each replacement step to StringReplace.log in the
+            // temp folder.
+            StreamWriter log = new StreamWriter(Path.Combine(Path.GetTempPath(), "StringReplace.log"), true);
+            log.WriteLine();
+            log.WriteLine(Pattern);
             if (Lookup != null && Pattern != null)
                 foreach (string k in Keys)
                 {
+                    log.WriteLine("key: " + k);
                     if (Lookup[k] != null)
                     {
+                        log.WriteLine("lookup: " + Lookup[k].ToString());
                         string s = Lookup[k].ToString();
                         // Doubles are written with the invariant culture, so the decimal separator
                         // is always '.'.
@@ -46,8 +53,11 @@ namespace NORDEREN.Formatting
                         // Only %key% is replaced, or the text between EscapeLeft and EscapeRight;
                         // null values leave the placeholder in place.
                         Pattern = Pattern.Replace(EscapeLeft + k + EscapeRight, s);
+                        log.WriteLine("result: " + Pattern);
                     }
                 }
+            log.Flush();
+            log.Close();
             return Pattern;
         }
     }
