@@ -143,13 +143,13 @@ namespace Tests.Net
             var dt = new DataTable();
             dt.Columns.Add("Betrag", typeof(decimal)); dt.Columns.Add("Aktiv", typeof(bool));
             dt.Rows.Add(1234.5m, true);
-            var gv = new GridView { AutoGenerateColumns = false };
+            var gv = new GridView { AutoGenerateColumns = false, AutoGenerateSelectButton = true };
             gv.AddBoundColumn("Betrag", "Betrag", "{0:N2} €", Tooltip: "in Euro");
             gv.AddCheckBoxColumn("Aktiv", "Aktiv");
             gv.DataSource = dt;
             gv.DataBind();
             html = Html(gv);
-            Assert.Contains("title=\"in Euro\"", html);
+            Assert.Contains("<th title=\"in Euro\" align=\"left\" scope=\"col\">Betrag</th>", html);
             Assert.Contains("align=\"right\">1.234,50 €</td>", html);
             Assert.Contains("checked=\"checked\"", html);
 

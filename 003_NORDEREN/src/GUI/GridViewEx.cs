@@ -43,11 +43,11 @@ namespace NORDEREN.GUI
                 {
                     if (e.Row.RowType == DataControlRowType.Header)
                     {
-                        // The index is looked up at bind time, so the tooltip follows the column
-                        // if columns are inserted before it; a removed column is skipped.
-                        int index = gv.Columns.IndexOf(col);
-                        if (index < 0) return;
-                        e.Row.Cells[index].ToolTip = Tooltip;
+                        // The cell is found by its field at bind time, so the tooltip follows the column
+                        // if columns (also a generated button column) precede it; a removed column is skipped.
+                        foreach (DataControlFieldCell cell in e.Row.Cells)
+                            if (cell.ContainingField == col)
+                                cell.ToolTip = Tooltip;
                     }
                 };
 
