@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using BJ.Chronos;
 using NORDEREN.Collections;
 using Xunit;
 
@@ -60,6 +61,20 @@ namespace Tests.Core
             en.Reset();
             Assert.True(en.MoveNext() && ((Knoten)en.Current).ID == 3);
             Assert.Throws<CollectionException>(() => Tree<Leer>.Emerge(new List<Leer> { new Leer() }));
+        }
+
+        [Fact]
+        public void Zeitraum_Endtag_und_Schnittmenge()
+        {
+            var quartal = new Zeitraum(new DateTime(2024, 1, 1), new DateTime(2024, 3, 31), true);
+            Assert.True(quartal.Contains(new DateTime(2024, 3, 31, 18, 0, 0)));
+            Assert.False(new Zeitraum(new DateTime(2024, 1, 1), new DateTime(2024, 3, 31), false).Contains(new DateTime(2024, 3, 31)));
+            Assert.False(quartal.Intersect(new Zeitraum(new DateTime(2024, 3, 31), DateTime.MaxValue, true)).Empty);
+            Assert.True(quartal.Intersect(new Zeitraum(new DateTime(2024, 4, 1), DateTime.MaxValue, true)).Empty);
+            // inklusive bis 31.03. und exklusiv bis 31.03. 12 Uhr: die Schnittmenge endet um 12 Uhr
+            var mittag = new Zeitraum(new DateTime(2024, 2, 29), new DateTime(2024, 3, 31, 12, 0, 0), false);
+            Assert.False(quartal.Intersect(mittag).Contains(new DateTime(2024, 3, 31, 18, 0, 0)));
+            Assert.False(mittag.Intersect(quartal).Contains(new DateTime(2024, 3, 31, 18, 0, 0)));
         }
 
         public class Leer : IComparable<Leer> { public int CompareTo(Leer l) => 0; }

@@ -22,7 +22,10 @@ namespace BJ.Chronos {
         /// <summary>Die Schnittmenge beider Zeiträume (leer, wenn sie sich nicht überschneiden).</summary>
         public Zeitraum Intersect(Zeitraum andere) {
             DateTime beginn = Beginn > andere.Beginn ? Beginn : andere.Beginn;
-            if (Ende < andere.Ende || Ende == andere.Ende && !Inklusive)
+            // inklusive zählt der Endtag bis zu seinem letzten Tick
+            DateTime ende = Inklusive ? Ende.Date.AddTicks(TimeSpan.TicksPerDay - 1) : Ende;
+            DateTime andereEnde = andere.Inklusive ? andere.Ende.Date.AddTicks(TimeSpan.TicksPerDay - 1) : andere.Ende;
+            if (ende < andereEnde || ende == andereEnde && !Inklusive)
                 return new Zeitraum(beginn, Ende, Inklusive);
             return new Zeitraum(beginn, andere.Ende, andere.Inklusive);
         }
