@@ -50,7 +50,7 @@ namespace Tests.CaldeNex
             var v = Vertrag(720000, "720001", "Axt", "Anna");
             var datei = Datei("VORSATZ AXA 2020\r\n" +
                               AxaSatz("P", "AXA00720001", "AP", "100,00", "H", "") +
-                              AxaSatz("P", "AXA00720001", "AP", "10,00", "S", "5,00") +
+                              AxaSatz("P", "axa00720001", "AP", "10,00", "S", "5,00") +
                               AxaSatz("P", "AXA00720001", "AP", "40,00", "H", "0,00", "********") +
                               AxaSatz("S", "AXA00720001", "AP", "999,00", "H", "0,00"));
             var imp = Importieren(Einstellen(new AXA(datei), datei));

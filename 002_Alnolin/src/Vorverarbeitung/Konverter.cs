@@ -3,6 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using NORDEREN.DB;
+using NORDEREN.Sys;
 
 namespace Vorverarbeitung
 {
@@ -51,10 +52,10 @@ namespace Vorverarbeitung
         {
             foreach (DataRow r in Regeln.Rows)
             {
-                if (r.Get("Bafin") == BafinNr && r.Get("Umwandlung") == Richtung.ToString()
-                    && (r.IsNull("Mandanten") || r.fd("Mandanten") == MandantenID) && (r.IsNull("Sparte") || r.Get("Sparte") == Sparte))
+                if (r.Get("Bafin").Equali(BafinNr) && r.Get("Umwandlung").Equali(Richtung.ToString())
+                    && (r.IsNull("Mandanten") || r.fd("Mandanten") == MandantenID) && (r.IsNull("Sparte") || r.Get("Sparte").Equali(Sparte)))
                 {
-                    Wert = Regex.Replace(Wert, r.Get("Muster"), r.Get("Ersetzung") ?? "");
+                    Wert = Regex.Replace(Wert, r.Get("Muster"), r.Get("Ersetzung") ?? "", RegexOptions.IgnoreCase);
                 }
             }
 
