@@ -71,6 +71,8 @@ namespace Tests.DBSpecial
             NeuerKunde(950101, 950002);
             Neu("Gespraechsprotokoll", "ID", 950201, "Kunden", 950101, "Datum", DateTime.Today.AddMonths(-1), "GespraechsArt", 2);
             Neu("UserSettings", "Usernamen", 950001, "Setting", "eml", "Value", "True");
+            Neu("UserSettings", "Usernamen", 950002, "Setting", "eml", "Value", "1");
+            Neu("UserSettings", "Usernamen", 950003, "Setting", "eml", "Value", DBNull.Value);
 
             Assert.Equal(("Vorname950002 Name950002", "m2@firma.de"), (MitarbeiterHelper.GetVollerName(950002), MitarbeiterHelper.GetEMail(950002)));
             Assert.Equal(new[] { 950002m, 950003m }, Mitarbeiter.Load(950003, 950002).Select(x => x.MitarbeiterID).OrderBy(x => x));
@@ -86,7 +88,7 @@ namespace Tests.DBSpecial
             Assert.Equal(950201m, Convert.ToDecimal(gp["Gespraechsprotokoll"]));
             Assert.Empty(Mitarbeiter.GetGPX(new List<decimal> { 950002 }, 21, "Aktiv").Rows);
 
-            Assert.Equal(new[] { true, false }, new[] { UserSettings.Get(950001).Eml, UserSettings.Get(950003).Eml });
+            Assert.Equal(new[] { true, true, false, false }, new[] { UserSettings.Get(950001).Eml, UserSettings.Get(950002).Eml, UserSettings.Get(950003).Eml, UserSettings.Get(950004).Eml });
         }
 
         [Fact]

@@ -25,10 +25,9 @@ namespace Alnolin.DBSpecial.Helper
 				val = con.Execute(sql, "@UID", UserId);
 			}
 
-			// With no row, Eml stays false. The stored value must be something Convert.ToBoolean
-			// accepts, such as a bit or "True", otherwise an exception is thrown.
-			if(val != null)
-				settings.Eml = Convert.ToBoolean(val);
+			// With no row or NULL, Eml stays false. The stored value is a bit, "True"/"False" or "1"/"0".
+			if(val != null && val != DBNull.Value)
+				settings.Eml = val is string s && int.TryParse(s, out var zahl) ? zahl != 0 : Convert.ToBoolean(val);
 
 			return settings;
 		}
