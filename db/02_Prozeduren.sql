@@ -46,7 +46,8 @@ BEGIN
 END
 GO
 -- The consultation records (Gespraechsprotokoll) of the last @Monate months for the customers of the employees in
--- @Mitarbeiter (IDs separated by commas), leaving out employees whose status is in @NegStatus (Mitarbeiter.GetGPX)
+-- @Mitarbeiter (IDs separated by commas), leaving out employees whose status is in @NegStatus (Mitarbeiter.GetGPX);
+-- months counted as the release checks count a record's age (DATEDIFF(m, Datum, GETDATE()) <= months)
 CREATE PROCEDURE dbo.GP21 @Mitarbeiter varchar(max), @Monate int, @NegStatus varchar(max)
 AS
 BEGIN
@@ -57,7 +58,7 @@ BEGIN
     JOIN Kunden k ON k.ID = g.Kunden
     JOIN Mitarbeiter m ON m.ID = k.Mitarbeiter
   WHERE CHARINDEX(',' + CAST(CAST(m.ID AS bigint) AS varchar(20)) + ',', ',' + REPLACE(@Mitarbeiter, ' ', '') + ',') > 0
-    AND g.Datum >= DATEADD(month, -@Monate, GETDATE())
+    AND DATEDIFF(m, g.Datum, GETDATE()) <= @Monate
     AND (ISNULL(@NegStatus, '') = '' OR CHARINDEX(',' + ISNULL(m.Status, '') + ',', ',' + REPLACE(@NegStatus, ' ', '') + ',') = 0)
   ORDER BY m.ID, g.Datum DESC
 END

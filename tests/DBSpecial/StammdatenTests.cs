@@ -70,6 +70,9 @@ namespace Tests.DBSpecial
             Neu("Direktvertraege", "Gesellschaften", 950503, "Mitarbeiter", 950003, "Beginn", Vorher, "Ende", Nachher, "SP", 0, "Spartengruppe", "DBS-ohne");
             NeuerKunde(950101, 950002);
             Neu("Gespraechsprotokoll", "ID", 950201, "Kunden", 950101, "Datum", DateTime.Today.AddMonths(-1), "GespraechsArt", 2);
+            // 21 months old (dated today's day) still counts, as in the release checks; 22 months old does not
+            Neu("Gespraechsprotokoll", "ID", 950202, "Kunden", 950101, "Datum", DateTime.Today.AddMonths(-21), "GespraechsArt", 2);
+            Neu("Gespraechsprotokoll", "ID", 950203, "Kunden", 950101, "Datum", DateTime.Today.AddMonths(-22), "GespraechsArt", 2);
             Neu("UserSettings", "Usernamen", 950001, "Setting", "eml", "Value", "True");
             Neu("UserSettings", "Usernamen", 950002, "Setting", "eml", "Value", "1");
             Neu("UserSettings", "Usernamen", 950003, "Setting", "eml", "Value", DBNull.Value);
@@ -84,8 +87,7 @@ namespace Tests.DBSpecial
                 .Select(d => string.Join(",", d.Sparten)));
             Assert.Empty(Mitarbeiter.LadeDirektvertraege().Single(d => d.MitarbeiterId == 950003).Sparten);
 
-            var gp = Assert.Single(Mitarbeiter.GetGPX(new List<decimal> { 950002, 950003 }).Rows.Cast<DataRow>());
-            Assert.Equal(950201m, Convert.ToDecimal(gp["Gespraechsprotokoll"]));
+            Assert.Equal(new[] { 950201m, 950202m }, Mitarbeiter.GetGPX(new List<decimal> { 950002, 950003 }).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Gespraechsprotokoll"])));
             Assert.Empty(Mitarbeiter.GetGPX(new List<decimal> { 950002 }, 21, "Aktiv").Rows);
 
             Assert.Equal(new[] { true, true, false, false }, new[] { UserSettings.Get(950001).Eml, UserSettings.Get(950002).Eml, UserSettings.Get(950003).Eml, UserSettings.Get(950004).Eml });
