@@ -59,7 +59,7 @@ BEGIN
     JOIN Mitarbeiter m ON m.ID = k.Mitarbeiter
   WHERE CHARINDEX(',' + CAST(CAST(m.ID AS bigint) AS varchar(20)) + ',', ',' + REPLACE(@Mitarbeiter, ' ', '') + ',') > 0
     AND DATEDIFF(m, g.Datum, GETDATE()) <= @Monate
-    AND (ISNULL(@NegStatus, '') = '' OR CHARINDEX(',' + ISNULL(m.Status, '') + ',', ',' + REPLACE(@NegStatus, ' ', '') + ',') = 0)
+    AND (ISNULL(@NegStatus, '') = '' OR CHARINDEX(',' + REPLACE(ISNULL(m.Status, ''), ' ', '') + ',', ',' + REPLACE(@NegStatus, ' ', '') + ',') = 0)
   ORDER BY m.ID, g.Datum DESC
 END
 GO

@@ -89,6 +89,11 @@ namespace Tests.DBSpecial
 
             Assert.Equal(new[] { 950201m, 950202m }, Mitarbeiter.GetGPX(new List<decimal> { 950002, 950003 }).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Gespraechsprotokoll"])));
             Assert.Empty(Mitarbeiter.GetGPX(new List<decimal> { 950002 }, 21, "Aktiv").Rows);
+            // a status with a blank in it is left out too
+            NeuerMitarbeiter(950005, status: "Nicht aktiv");
+            NeuerKunde(950105, 950005);
+            Neu("Gespraechsprotokoll", "ID", 950205, "Kunden", 950105, "Datum", DateTime.Today, "GespraechsArt", 2);
+            Assert.Empty(Mitarbeiter.GetGPX(new List<decimal> { 950005 }, 21, "Passiv, Nicht aktiv").Rows);
 
             Assert.Equal(new[] { true, true, false, false }, new[] { UserSettings.Get(950001).Eml, UserSettings.Get(950002).Eml, UserSettings.Get(950003).Eml, UserSettings.Get(950004).Eml });
         }
