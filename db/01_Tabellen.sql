@@ -74,6 +74,8 @@ CREATE TABLE Produkte (ID numeric(18,0) PRIMARY KEY, Gesellschaften numeric(18,0
   kurzbezeichnung varchar(100) NULL, tarif varchar(100) NULL, Sparte varchar(20) NULL, gueltig_ab datetime NULL, gueltig_bis datetime NULL,
   USt bit NOT NULL DEFAULT 0, WKN varchar(20) NULL, ISIN varchar(20) NULL);
 CREATE TABLE Zahlweisen (Kurz char(1) PRIMARY KEY, Lang varchar(50) NULL);
+-- the payment frequencies the code names (J the default, E a single premium, M/V/H in FreigabeVertraege)
+INSERT INTO Zahlweisen (Kurz, Lang) VALUES ('J', 'jährlich'), ('H', 'halbjährlich'), ('V', 'vierteljährlich'), ('M', 'monatlich'), ('E', 'Einmalbeitrag');
 CREATE TABLE Vertraege (ID numeric(18,0) PRIMARY KEY, Kunden numeric(18,0) NULL, Person numeric(18,0) NULL, Mandanten numeric(18,0) NULL,
   Mitarbeiter numeric(18,0) NULL, Mitarbeiter2 numeric(18,0) NULL, Produkte numeric(18,0) NULL, Gesellschaften numeric(18,0) NULL,
   Antragsnummer varchar(50) NULL, Policenummer varchar(50) NULL, Antragsdatum datetime NULL, Beginndatum datetime NULL, Endedatum datetime NULL,

@@ -29,7 +29,6 @@ namespace Tests.CaldeNex
             Neu("Vertragsstati", "Art", "CX-Vertrag", "Gruppe", "Vertrag");
             using (var c = ConnectionManager.GetConnection())
             {
-                c.ExecuteNonQuery("IF NOT EXISTS (SELECT 1 FROM Zahlweisen WHERE Kurz = 'M') INSERT INTO Zahlweisen (Kurz, Lang) VALUES ('M', 'monatlich')");
                 // AXA's policy numbers lose their prefix and leading zeros on import (Konverter, BaFin 5515)
                 c.ExecuteNonQuery("INSERT INTO Konvertierung (Bereich, Bafin, Mandanten, Umwandlung, Muster, Ersetzung) VALUES ('Geldkonto', '5515', @M, 'Import', '^AXA0*', '')", "@M", Mandant);
             }
