@@ -22,13 +22,13 @@ namespace BJ.Chronos {
         /// <summary>Die Schnittmenge beider Zeiträume (leer, wenn sie sich nicht überschneiden).</summary>
         public Zeitraum Intersect(Zeitraum andere) {
             DateTime beginn = Beginn > andere.Beginn ? Beginn : andere.Beginn;
-            // inklusive zählt der Endtag bis zu seinem letzten Tick
-            DateTime ende = Inklusive ? Ende.Date.AddTicks(TimeSpan.TicksPerDay - 1) : Ende;
-            DateTime andereEnde = andere.Inklusive ? andere.Ende.Date.AddTicks(TimeSpan.TicksPerDay - 1) : andere.Ende;
-            if (ende < andereEnde || ende == andereEnde && !Inklusive)
+            if (LetzterTick < andere.LetzterTick || LetzterTick == andere.LetzterTick && !Inklusive)
                 return new Zeitraum(beginn, Ende, Inklusive);
             return new Zeitraum(beginn, andere.Ende, andere.Inklusive);
         }
+
+        // inklusive zählt der Endtag bis zu seinem letzten Tick
+        private DateTime LetzterTick => Inklusive ? Ende.Date.AddTicks(TimeSpan.TicksPerDay - 1) : Ende;
 
         public bool Empty {
             get { return Inklusive ? Beginn.Date > Ende.Date : Beginn >= Ende; }
