@@ -264,7 +264,7 @@ namespace Alnolin.Abrechnung.Business
 			var result = Formelparser.QFunction(strEin, strAus);
 			if (result != null)
 			{
-				if (result.Contains(',')) Debugger.Break();
+				if (result.Contains(',') && Debugger.IsAttached) Debugger.Break();
 			}
 			return result;
 		}
