@@ -19,10 +19,10 @@ namespace Alnolin.Abrechnung.Business
             public bool Equals(Freigabe x, Freigabe y) => x.VertragsID == y.VertragsID && x.StornoID == y.StornoID;
 
             /// <summary>
-            /// The hash casts both ids to int and needs StornoID to have a value; a release without
-            /// one throws here.
+            /// The hash casts both ids to int; a release without StornoID uses the default value
+            /// for it.
             /// </summary>
-            public int GetHashCode(Freigabe obj) => (int)obj.VertragsID * (int)obj.StornoID.Value % int.MaxValue;
+            public int GetHashCode(Freigabe obj) => (int)obj.VertragsID * (int)obj.StornoID.GetValueOrDefault() % int.MaxValue;
         }
 
         /// <summary>
