@@ -24,6 +24,7 @@ namespace Tests.Abrechnung
             Assert.Equal(800001m, dm.Formeln[Mandant, Produkt, "eap", Antragsdatum].ID);
             Assert.Equal(new[] { AV1, Leiter }, dm.Strukturen[Mandant, AV1, Antragsdatum].Select(s => s.Vorgesetzter));
             Assert.Equal(800002, dm.Stufen[Mandant, Leiter, Antragsdatum].Stufe);
+            Assert.Contains(Mandant, ProzenteManager.ProzenteLaden().Keys);
             Assert.True(dm.Mitarbeiter.IsKleinunternehmer(Leiter, DateTime.Today));
         }
 

@@ -49,10 +49,11 @@ namespace Alnolin.Abrechnung.Business {
 		/// </summary>
 		public static Dictionary<decimal, List<Prozente>> ProzenteLaden(params decimal[] Mandanten) {
 			Dictionary<decimal, List<Prozente>> result = new Dictionary<decimal, List<Prozente>>();
-			string sql = "SELECT Prozent, BPProzent, Stornoreserve, IsNull(Mitarbeiter, -1) As Mitarbeiter, IsNull(Produkt, -1) As Produkt, IsNull(Stufe, -1) As Stufe, GueltigAb, GueltigBis, Mandanten, Sparte, IsNull(Formel, '') As Formel, ProvArt, IsNull(Pauschal, 0) As Pauschal, Spartengruppe FROM Prozente WHERE ('{0}' = '' OR Mandanten IN ({0}))";
+			string sql = "SELECT Prozent, BPProzent, Stornoreserve, IsNull(Mitarbeiter, -1) As Mitarbeiter, IsNull(Produkt, -1) As Produkt, IsNull(Stufe, -1) As Stufe, GueltigAb, GueltigBis, Mandanten, Sparte, IsNull(Formel, '') As Formel, ProvArt, IsNull(Pauschal, 0) As Pauschal, Spartengruppe FROM Prozente WHERE ('{0}' = '' OR Mandanten IN ({1}))";
 			DataTable table;
+			string liste = Mandanten.Concatenate(",");
 			using (var connection = ConnectionManager.GetConnection())
-				table = connection.Fill(string.Format(sql, Mandanten.Concatenate(",")));
+				table = connection.Fill(string.Format(sql, liste, liste == "" ? "NULL" : liste));
 			foreach (DataRow r in table.Rows) {
 				decimal mand = (decimal)r["Mandanten"];
 				if (!result.ContainsKey(mand)) result.Add(mand, new List<Prozente>());
