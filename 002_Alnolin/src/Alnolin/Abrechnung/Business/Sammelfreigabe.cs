@@ -585,9 +585,9 @@ namespace Alnolin.Abrechnung.Business
                 // remaining blocking bit lies in this mask.
                 const uint kundenWaiverErlaubt = 7u;
                 // This builds one bit per reported check type, as 1 << Pruefungsart. Example:
-                // reports of type 0 and type 3 give 1 + 8 = 9. The sum is exact only while each
-                // check type appears once; a duplicate type adds into a higher bit.
-                uint ResMask = (uint)allErgEntry.Meldungen.Sum(p => (long)(uint)(1 << (int)p.Pruefungsart));
+                // reports of type 0 and type 3 give 1 | 8 = 9. A check type that appears more than
+                // once sets the same bit.
+                uint ResMask = allErgEntry.Meldungen.Aggregate(0u, (acc, p) => acc | (uint)(1 << (int)p.Pruefungsart));
                 // Only the reported check types that the executing client marks as disturbance
                 // reasons in its Stoergruende block the release.
                 uint ResultOfCheck = ResMask & blockierendeStoergruende;
