@@ -23,6 +23,14 @@ namespace Tests.Abrechnung
             var dm = new DataManager(800111m);
             Assert.Equal(800001m, dm.Formeln[Mandant, Produkt, "eap", Antragsdatum].ID);
             Assert.Equal(new[] { AV1, Leiter }, dm.Strukturen[Mandant, AV1, Antragsdatum].Select(s => s.Vorgesetzter));
+            // A supervisor who left and came back has two memberships, but is one direct supervisor
+            foreach (var (m, eintritt, austritt) in new[] { (800013m, Beginn, Ewig), (800014m, new DateTime(2010, 1, 1), new DateTime(2012, 12, 31)), (800014m, Antragsdatum, Ewig) })
+                Tests.DBSpecial.Zeilen.Neu("Mitarbeitermandant", "Mitarbeiter", m, "Mandant", Mandant, "Eintritt", eintritt, "Austritt", austritt);
+            Tests.DBSpecial.Zeilen.Neu("Mitarbeiterstrukt", "Mitarbeiter", 800013m, "Vorgesetzter", 800014m, "Mandant", Mandant, "Beginn", new DateTime(2010, 1, 1), "Ende", Ewig, "Direkt", true);
+            foreach (var m in new[] { 800013m, 800014m }) Tests.DBSpecial.Zeilen.NeuerMitarbeiter(m);
+            var kette = new StrukturManager(dm, new[] { Mandant }, new[] { 800013m })[Mandant, 800013m, Beginn];
+            Assert.Equal(new[] { 800013m, 800014m }, kette.Select(s => s.Vorgesetzter));
+            Assert.True(kette[1].MMZeitraum.Contains(Beginn));
             Assert.Equal(800002, dm.Stufen[Mandant, Leiter, Antragsdatum].Stufe);
             Assert.Contains(Mandant, ProzenteManager.ProzenteLaden().Keys);
             Assert.True(dm.Mitarbeiter.IsKleinunternehmer(Leiter, DateTime.Today));

@@ -85,7 +85,10 @@ namespace Alnolin.Abrechnung.Business
         while (true)
         {
           // Strukturen kann für VZen null sein
-          List<MitarbeiterStrukt> VZ = Strukturen.NullDef(Mandant)?.NullDef(maID)?.Where(s => s.StruktZeitraum.Contains(Stichtag))?.ToList();
+          // A supervisor with several memberships at the client has a row for each; the one
+          // valid at the reference date is kept, else the first.
+          List<MitarbeiterStrukt> VZ = Strukturen.NullDef(Mandant)?.NullDef(maID)?.Where(s => s.StruktZeitraum.Contains(Stichtag))
+            .GroupBy(s => s.Vorgesetzter).Select(g => g.FirstOrDefault(s => s.MMZeitraum.Contains(Stichtag)) ?? g.First()).ToList();
           if ((VZ == null) || (VZ.Count == 0))
             return Ergebnis;
 
