@@ -207,7 +207,7 @@ namespace CaldeNex
                 {"VERTRAG", "PoliceNr"},
                 {"PROVISION", "Netto"},
                 {"VN_NAME1", "VN_Name"},
-                {"NV_NAME2", "VN_Vorname"}
+                {"VN_NAME2", "VN_Vorname"}
             };
         }
 
