@@ -61,6 +61,17 @@ namespace Tests.CaldeNex
         }
 
         [Fact]
+        public void Kravag_stellt_die_Agentur_vor_die_auf_neun_Stellen_aufgefuellte_Policennummer()
+        {
+            var kurz = Vertrag(790000, "7000001234", "Kurz", "Karl");
+            var lang = Vertrag(790010, "71234567890", "Lang", "Lena");
+            var datei = Datei("ag;vsnr;prov_art;prov_betr;vn_name;beg_wirk_dat\r\n7;1234;1;10,00;Kurz;01.03.2020\r\n7;1234567890;1;20,00;Lang;01.03.2020\r\n");
+            var imp = Einstellen(new RV_Kravag_Condor(datei), datei);
+            imp.PrepareProv();
+            Assert.Equal(new[] { (kurz, 10m), (lang, 20m) }, imp.dtImport.Rows.Cast<DataRow>().Select(r => (((Vertrag)r["Vertrag"]).ID, r.Get<decimal>("Netto"))).OrderBy(t => t.Item1));
+        }
+
+        [Fact]
         public void Fondsabrechnung_erkennt_Depot_nur_mit_passendem_Fonds()
         {
             var v = Vertrag(730000, "DEP-730000", "Fuchs", "Frida", Fonds);

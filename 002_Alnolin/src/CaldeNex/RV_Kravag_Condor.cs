@@ -25,8 +25,8 @@ namespace CaldeNex
                 string polNr = r["PoliceNr"].ToString();
                 string ag = r["ag"].ToString();
                 // E.g. ag "7" and "1234" give "7000001234"; numbers longer than nine characters
-                // make the padding count negative and throw.
-                string polNrMitNullen = ag + new string('0', 9 - polNr.Length) + polNr;
+                // are kept without padding.
+                string polNrMitNullen = ag + polNr.PadLeft(9, '0');
 
                 r["PoliceNr"] = polNrMitNullen;
             }
