@@ -59,7 +59,7 @@ namespace CaldeNex
             if (row.ContainsColumns("AV1")) AV1 = row.Get<decimal>("AV1");
             if (row.ContainsColumns("AV1Name")) AV1Name = row["AV1Name"].ToString();
             if (row.ContainsColumns("AV1Status")) AV1Status = row["AV1Status"].ToString();
-            if (row.ContainsColumns("AV2")) AV2 = row.Get<decimal>("AV2");
+            if (row.ContainsColumns("AV2")) AV2 = row.Get<decimal?>("AV2");
             if (row.ContainsColumns("AV2Name")) AV2Name = row["AV2Name"].ToString();
             if (row.ContainsColumns("KB1")) KB1 = row.Get<decimal>("KB1");
             if (row.ContainsColumns("KB1Name")) KB1Name = row["KB1Name"].ToString();
