@@ -91,5 +91,15 @@ namespace Tests.Core
             Assert.False(baum.Contains("LEB".ToCharArray()));
             Assert.True(baum.Contains("LEER".ToCharArray()));
         }
+
+        [Fact]
+        public void RemoveAll_laesst_die_Reihenfolge_eines_Stapels()
+        {
+            var stapel = new System.Collections.Concurrent.ConcurrentStack<int>(new[] { 1, 2, 3, 4 });
+            stapel.RemoveAll(2);
+            Assert.Equal(new[] { 4, 3, 1 }, stapel);
+            stapel.RemoveAll(x => x == 3);
+            Assert.Equal(new[] { 4, 1 }, stapel);
+        }
     }
 }

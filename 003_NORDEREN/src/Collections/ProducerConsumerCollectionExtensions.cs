@@ -26,6 +26,7 @@ namespace NORDEREN.Collections {
 				}
 				if(!test) tempBag.Add(curr);
 			}
+			if (collection is ConcurrentStack<T>) tempBag.Reverse();
 			foreach (T b in tempBag)
 				collection.TryAdd(b);
 		}
@@ -47,6 +48,7 @@ namespace NORDEREN.Collections {
 				}
 				if(!predicate(curr)) tempBag.Add(curr);
 			}
+			if (collection is ConcurrentStack<T>) tempBag.Reverse();
 			foreach (T b in tempBag)
 				collection.TryAdd(b);
 		}
