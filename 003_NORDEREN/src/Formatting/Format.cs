@@ -159,7 +159,7 @@ namespace NORDEREN.Formatting
                             // Commas become the decimal mark, so the value is parsed with a
                             // culture that uses ',' as decimal separator.
                             s = s.Replace(".", ",");
-                            double d = double.Parse(s);
+                            double d = double.Parse(s, new NumberFormatInfo { NumberDecimalSeparator = ",", NumberGroupSeparator = "." });
                             return d.ToString(format_spec ?? "#,##0.00");
                         default: break;
                     }
