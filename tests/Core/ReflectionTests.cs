@@ -41,6 +41,8 @@ namespace Tests.Core
             Assert.Equal(new[] { "Beginn", "Beitrag", "Name", "Ort" }, d.Keys.OrderBy(k => k));
             Assert.Equal(new DateTime(2024, 5, 1), d["Beginn"]);
             Assert.Equal(12.5m, d["Beitrag"]);
+            // Plain values in a list are kept under their type's name
+            Assert.Equal(new object[] { 7m, "Kiel" }, R.GetDataRecursive(new object[] { "Kiel", 7m }).OrderBy(e => e.Key).Select(e => e.Value));
         }
     }
 }

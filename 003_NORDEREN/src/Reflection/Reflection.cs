@@ -101,13 +101,13 @@ namespace NORDEREN.Reflection {
             if (target == null || visited.Contains(target)) return;
             visited.Add(target);
             IEnumerable list = target as IEnumerable;
-            if (list != null) {
+            if (list != null && !(target is string)) {
                 // A collection adds no key of its own; only the values of its items are collected.
                 foreach (object item in list) collectData(item, result, visited);
-            } else if (target.GetType().IsEnum) {
-                // An enum reached directly, e.g. as a list item, is keyed by its type name, so
-                // several such items keep only the last.
-                result[target.GetType().Name] = target.ToString();
+            } else if (target.GetType().IsEnum || target.GetType().IsPrimitive || target is string || target is decimal) {
+                // An enum, primitive, string or decimal reached directly, e.g. as a list item, is keyed by
+                // its type name, so several such items keep only the last.
+                result[target.GetType().Name] = target.GetType().IsEnum ? target.ToString() : target;
             } else {
                 // Instance properties only: a static one such as DateTime.Now would lead on forever.
                 foreach (PropertyInfo property in target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance)) {
