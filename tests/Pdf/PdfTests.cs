@@ -82,6 +82,8 @@ namespace Tests.Pdf
             Assert.Equal(("T", 700, 15), (tab.TabellenName, tab.StartY, tab.Zeilenabstand));
             Assert.Equal(new[] { "A", "B" }, tab.liste.Cast<SeitenText>().Select(x => x.Text));
             Assert.Throws<SeitenParserFehler>(() => Seite.CreateInstance("X;eins;1;1"));
+            // Quotes in a later field do not make a prefix or postfix of the text
+            Assert.Equal("Summe", ((SeitenText)Seite.CreateInstance("Summe;2;10;20;-50;9;Courier;;Currency;\"0.00\"")).Text);
         }
 
         [Fact]

@@ -238,10 +238,10 @@ namespace NORDEREN.Text.Seiten
                 switch (i)
                 {
                     case 0:
-                        // Quoted parts are searched in the whole line, not only the first field.
+                        // Quoted parts are searched in the first field only.
                         // Example: "\"Nr. \"Kunde" gives Prefix "Nr. " and Text "Kunde".
                         System.Text.RegularExpressions.Regex r = new System.Text.RegularExpressions.Regex(@"\""[^\""]*\""");
-                        System.Text.RegularExpressions.MatchCollection mC = r.Matches(s);
+                        System.Text.RegularExpressions.MatchCollection mC = r.Matches(zerlegt[0]);
                         switch (mC.Count)
                         {
                             case 0:
