@@ -89,6 +89,8 @@ namespace Tests.Erkennung
 
             Assert.StartsWith("Längster gemeinsamer Substring ('MEIER') am Rand → fehlende Zeichen: 1", Query.ExplainMatchByLcs("Meier", "Meiers"));
             Assert.Equal("9 von 10 Zeichen sind erlaubt → unerlaubte Zeichen werden entfernt Ergebnis: 'AB1234567'", Query.ExplainBereinigen("AB-1234567"));
+            // An empty set of allowed characters keeps ASCII and drops only umlauts and the like
+            Assert.Equal("Caf Strae 5", Query.Bereinigen("Café Straße 5", new char[0]));
         }
 
         [Fact]

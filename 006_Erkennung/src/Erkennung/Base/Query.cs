@@ -133,6 +133,12 @@ namespace Erkennung.Base
                 foreach (var ch in allowed)
                     if (ch <= 255) bm[ch >> 6] |= 1UL << (ch & 63);
             }
+            else
+            {
+                // Leere Menge: alle ASCII-Zeichen (0 bis 127) bleiben, nur Umlaute & Co entfallen.
+                bm[0] = ulong.MaxValue;
+                bm[1] = ulong.MaxValue;
+            }
             return bm;
         }
 
