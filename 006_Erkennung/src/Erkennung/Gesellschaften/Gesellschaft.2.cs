@@ -65,12 +65,11 @@ namespace Erkennung.Gesellschaften
 #endif
         protected static float AgenturnummernMatch(string[] ist, string[] is2)
         {
-            // No own agency numbers gives 0.0, but a null list on the other side throws; the check
-            // is not symmetric.
+            // Missing agency numbers on either side give 0.0; the check is symmetric.
             if (null == ist)
                 return ZONK;
             if (is2 == null)
-                throw new InvalidOperationException("Vergleich der regionalen Zuständigkeiten mit Null.");
+                return ZONK;
 
             float match = 0.0f;
             // An empty own array gives infinity here. The loops below then add nothing, so the
