@@ -215,8 +215,8 @@ namespace DMS
             if (IDs.Length == doc.Details[this].Count)
             {
                 string stm = "SELECT r.ID, d.ID FROM DMS_Relation r INNER JOIN " + Tabelle +
-                    " d ON r.Pointer=d.ID WHERE r.Dokument=@DID AND r.Relation=@R AND NOT r.ID IN (" +
-                    IDs.Concatenate(",") + ")";
+                    " d ON r.Pointer=d.ID WHERE r.Dokument=@DID AND r.Relation=@R" +
+                    (IDs.Length > 0 ? " AND NOT r.ID IN (" + IDs.Concatenate(",") + ")" : "");
 
                 DataTable tab;
 
@@ -235,7 +235,11 @@ namespace DMS
 
 
                 foreach (decimal d in others)
-                    DetailBase.CreateDetail(d, false).Delete();
+                {
+                    var det = DetailBase.CreateDetail(d, false);
+                    if (!det.Alienated(doc.DocumentID))
+                        det.Delete();
+                }
 
             }
         }
