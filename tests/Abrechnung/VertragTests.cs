@@ -32,7 +32,10 @@ namespace Tests.Abrechnung
             Assert.Equal(new[] { 800013m, 800014m }, kette.Select(s => s.Vorgesetzter));
             Assert.True(kette[1].MMZeitraum.Contains(Beginn));
             Assert.Equal(800002, dm.Stufen[Mandant, Leiter, Antragsdatum].Stufe);
+            // no client and no employee IDs: all rows are loaded
             Assert.Contains(Mandant, ProzenteManager.ProzenteLaden().Keys);
+            Assert.Equal(2, new StrukturManager(dm, new decimal[0], new decimal[0])[Mandant, AV1, Antragsdatum].Count);
+            Assert.Equal(800002, new StufenManager(dm, new decimal[0], new decimal[0])[Mandant, Leiter, Antragsdatum].Stufe);
             Assert.True(dm.Mitarbeiter.IsKleinunternehmer(Leiter, DateTime.Today));
         }
 

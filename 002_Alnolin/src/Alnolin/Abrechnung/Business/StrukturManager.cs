@@ -118,8 +118,9 @@ namespace Alnolin.Abrechnung.Business
 FROM MitarbeiterStrukt strukt
   INNER JOIN Mitarbeiter m ON strukt.Vorgesetzter = m.ID
   INNER JOIN Mitarbeitermandant mm ON mm.Mitarbeiter = strukt.Vorgesetzter
-WHERE strukt.Direkt = 1 AND ('{0}' = '' OR strukt.Mandant IN ({0})) AND strukt.Mandant=mm.Mandant";
-      sql = string.Format(sql, Mandanten.Concatenate(","));
+WHERE strukt.Direkt = 1 AND ('{0}' = '' OR strukt.Mandant IN ({1})) AND strukt.Mandant=mm.Mandant";
+      string liste = Mandanten.Concatenate(",");
+      sql = string.Format(sql, liste, liste == "" ? "NULL" : liste);
 
       using (var cnn = ConnectionManager.GetConnection())
       {
@@ -166,8 +167,9 @@ WHERE strukt.Direkt = 1 AND ('{0}' = '' OR strukt.Mandant IN ({0})) AND strukt.M
   IsNull(mm.Eintritt, '01.01.1970') AS Eintritt
 FROM Mitarbeiter m
 INNER JOIN Mitarbeitermandant mm ON mm.Mitarbeiter = m.ID
-WHERE ('{0}' = '' OR m.ID IN ({0})) AND ('{1}' = '' OR mm.Mandant IN ({1}))";
-      sql = string.Format(sql, Mitarbeiter.Distinct().Concatenate(","), Mandanten.Concatenate(","));
+WHERE ('{0}' = '' OR m.ID IN ({2})) AND ('{1}' = '' OR mm.Mandant IN ({3}))";
+      string maListe = Mitarbeiter.Distinct().Concatenate(","), mandListe = Mandanten.Concatenate(",");
+      sql = string.Format(sql, maListe, mandListe, maListe == "" ? "NULL" : maListe, mandListe == "" ? "NULL" : mandListe);
 
       using (var cnn = ConnectionManager.GetConnection())
       {

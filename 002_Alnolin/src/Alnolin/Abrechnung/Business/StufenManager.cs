@@ -41,8 +41,9 @@ namespace Alnolin.Abrechnung.Business
       Dictionary<decimal, /*MandantenID*/Dictionary<decimal, /*MitarbeiterID*/List<MitarbeiterStufe>>> Ergebnis = new Dictionary<decimal, /*MandantenID*/Dictionary<decimal, /*MitarbeiterID*/List<MitarbeiterStufe>>>();
       // An empty ID list turns the placeholder test into '' = '', which drops that filter and
       // loads all rows. The IDs are formatted straight into the SQL text.
-      string sql = @"SELECT k.ID As Stufe, ms.Beginn, ms.Ende, ms.Mitarbeiter, k.Mandanten FROM Mitarbeiterstufe ms inner join Karriereplan k on k.id = ms.Karriereplan WHERE ('{0}' = '' OR ms.Mitarbeiter IN ({0})) AND ('{1}' = '' OR k.Mandanten IN ({1}))";
-      sql = string.Format(sql, Mitarbeiter.Concatenate(","), Mandanten.Concatenate(","));
+      string sql = @"SELECT k.ID As Stufe, ms.Beginn, ms.Ende, ms.Mitarbeiter, k.Mandanten FROM Mitarbeiterstufe ms inner join Karriereplan k on k.id = ms.Karriereplan WHERE ('{0}' = '' OR ms.Mitarbeiter IN ({2})) AND ('{1}' = '' OR k.Mandanten IN ({3}))";
+      string maListe = Mitarbeiter.Concatenate(","), mandListe = Mandanten.Concatenate(",");
+      sql = string.Format(sql, maListe, mandListe, maListe == "" ? "NULL" : maListe, mandListe == "" ? "NULL" : mandListe);
 
       using (var cnn = ConnectionManager.GetConnection())
       {
