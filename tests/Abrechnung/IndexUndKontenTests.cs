@@ -68,7 +68,7 @@ namespace Tests.Abrechnung
                 Assert.Equal((HICKategorien.Versicherung, true), (konto.Kategorie, konto.USt));
                 Assert.Equal("4000", konto[Kontovorlage.Arten.Brutto, false].Vorlage);
                 Assert.Null(konto[Kontovorlage.Arten.Brutto]);
-                var netto = konto.NextoKonten(new Dictionary<string, string> { { "Mandant", "1" }, { "Mitarbeiter", "42" } });
+                var netto = konto.NettoKonten(new Dictionary<string, string> { { "Mandant", "1" }, { "Mitarbeiter", "42" } });
                 Assert.Equal(("400100042", "742"), (netto.Soll, netto.Haben));
 
                 HICGEKonto.Store(datei, new List<Konto> { new HICGEKonto { Kategorie = HICKategorien.Fonds, Soll = new Kontovorlage[0], Haben = new Kontovorlage[0] } });
