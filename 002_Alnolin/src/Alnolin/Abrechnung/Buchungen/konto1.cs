@@ -77,17 +77,17 @@ namespace Alnolin.Abrechnung.Buchungen
         /// <summary>
         /// Expands the Netto debit and credit templates with the same replacement values.
         /// </summary>
-        public ArxtenKonto NettoKonten(IDictionary<string, string> p)
+        public ArtenKontonummern NettoKonten(IDictionary<string, string> p)
         {
             return NettoKonto.Expand(p);
         }
 
-        public ArxtenKonto BruttoKonten(IDictionary<string, string> p)
+        public ArtenKontonummern BruttoKonten(IDictionary<string, string> p)
         {
             return BruttoKonto.Expand(p);
         }
 
-        public ArxtenKonto StoResKonten(IDictionary<string, string> p)
+        public ArtenKontonummern StoResKonten(IDictionary<string, string> p)
         {
             return StoResKonto.Expand(p);
         }

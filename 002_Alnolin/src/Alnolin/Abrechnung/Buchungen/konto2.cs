@@ -82,13 +82,13 @@ namespace Alnolin.Abrechnung.Buchungen
             Haben = Habens.SingleOrDefault(k => k.Art == Art);
         }
 
-        public ArxtenKonto Expand(IDictionary<string, string> p)
+        public ArtenKontonummern Expand(IDictionary<string, string> p)
         {
-            return new ArxtenKonto(this, p);
+            return new ArtenKontonummern(this, p);
         }
     }
 
-    public struct ArxtenKonto
+    public struct ArtenKontonummern
     {
         public string Soll { get; set; }
         public string Haben { get; set; }
@@ -96,7 +96,7 @@ namespace Alnolin.Abrechnung.Buchungen
         /// <summary>
         /// Both Soll and Haben must be set, otherwise Expand throws NullReferenceException.
         /// </summary>
-        public ArxtenKonto(ArtenKonto ak, IDictionary<string, string> p)
+        public ArtenKontonummern(ArtenKonto ak, IDictionary<string, string> p)
         {
             Soll = ak.Soll.Expand(p);
             Haben = ak.Haben.Expand(p);
