@@ -12,7 +12,7 @@ namespace Alnolin.Abrechnung.Business
         public decimal VID { get; set; }
     }
 
-    public class Base
+    public class BusyObject
     {
         public event EventHandler<ProgressEventArgs> Progress;
 

@@ -21,7 +21,7 @@ namespace Alnolin.Abrechnung.Business
     /// - Lfp-Freigabe (Art 2)
     /// - Kfz-Freigabe (Art 3)
     /// </remarks>
-    public abstract class Sammelfreigabe:Base
+    public abstract class Sammelfreigabe:BusyObject
     {
         #region Konstruktoren
         /// <summary>
