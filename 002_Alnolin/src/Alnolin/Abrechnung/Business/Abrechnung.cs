@@ -310,14 +310,14 @@ namespace Alnolin.Abrechnung.Business
             bool bKleinunternehmer = IstKleinunternehmer(mp.MitarbeiterID, f.Vergleichsdatum);
             bool bVorgangUSt = IstUmsatzsteuerbar(v);
             bool bGemeinsamVermittelt = v.GemeinsamVermittelt;
-            bool bPauschelle = !bKleinunternehmer && (bVorgangUSt || !bGemeinsamVermittelt);
+            bool bMitUSt = !bKleinunternehmer && (bVorgangUSt || !bGemeinsamVermittelt);
 
             // For participation type E only product taxability and small-business status count;
             // joint brokering is ignored.
             if (mp.Beteiligungsart == Beteiligungsarten.E)
-                bPauschelle = bVorgangUSt && !bKleinunternehmer;
+                bMitUSt = bVorgangUSt && !bKleinunternehmer;
 
-            return bPauschelle ? mp.Bruttoprovision * USTFAKTOR : 0;
+            return bMitUSt ? mp.Bruttoprovision * USTFAKTOR : 0;
         }
 
         public static bool IstUmsatzsteuerbar(Vertrag v)
