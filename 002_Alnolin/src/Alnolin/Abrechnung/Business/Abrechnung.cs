@@ -90,7 +90,6 @@ namespace Alnolin.Abrechnung.Business
             DateTime Abrechnungsdatum,
             bool Persistieren = false)
         {
-            string FUsername = Username;
             MandantenAbrechnung res = new MandantenAbrechnung();
             var sw = DateTime.Now;
 
@@ -110,7 +109,7 @@ namespace Alnolin.Abrechnung.Business
 
                 b += ", " + freigabe.Provisionsart;
 
-                var abrechnung = vertrag.Abrechnen(freigabe, res, FUsername);
+                var abrechnung = vertrag.Abrechnen(freigabe, res, Username);
 
                 res.Add(abrechnung);
 
@@ -130,7 +129,7 @@ namespace Alnolin.Abrechnung.Business
                 // Check comes before inserting the active row so a second parallel run stops here
                 // instead of adding a duplicate.
                 FailIfRunning(Connection, MandantenID, ANr);
-                AbrechnungsID = SetRunning(Connection, FUsername, MandantenID, ANr, Abrechnungsdatum);
+                AbrechnungsID = SetRunning(Connection, Username, MandantenID, ANr, Abrechnungsdatum);
             }
 
             try
@@ -140,7 +139,7 @@ namespace Alnolin.Abrechnung.Business
                 {
                     var FallStatusZurueck = new List<Vertrag.NeuerStatus>();
                     var dm = new DataManager(freigaben) { Abrechnungsdatum = Abrechnungsdatum };
-                    dm.Status.Benutzername = FUsername;
+                    dm.Status.Benutzername = Username;
                     var vertraege = Vertrag.LadeVertraege(dm);
 
                     int FreigabenAnzahl = freigaben.Select(f => f.VertragsID).Distinct().Count();
@@ -167,7 +166,7 @@ namespace Alnolin.Abrechnung.Business
                         if (v == null)
                             res.Add(new FehlerAbrechnung(v, f, new AbrechnungsException($"Zur Freigabe ID {f.ID} wurde der Vertrag {f.VertragsID} nicht in die Abrechnung geladen!"),
                                 $"Zur Freigabe ID {f.ID} wurde der Vertrag {f.VertragsID} nicht in die Abrechnung geladen!",
-                                FUsername));
+                                Username));
                         else
                         {
                             var abr = mh(dm, v, f);
