@@ -91,23 +91,23 @@ namespace Alnolin.Abrechnung.Business
             bool Persistieren = false)
         {
             MandantenAbrechnung res = new MandantenAbrechnung();
-            var sw = DateTime.Now;
+            var Messbeginn = DateTime.Now;
 
             bool bAbgeschlossen = false;
             int? AbrechnungsID = null;
 
             // Settles one release and, when persisting, queues the status change with a note of
             // who released it and when, e.g. "(Unbekannter Benutzer, BP)".
-            VertragsAbrechnung mh(DataManager dm, Vertrag vertrag, Freigabe freigabe)
+            VertragsAbrechnung FreigabeAbrechnen(DataManager dm, Vertrag vertrag, Freigabe freigabe)
             {
-                var b = "Unbekannter Benutzer";
+                var vermerk = "Unbekannter Benutzer";
                 if (!string.IsNullOrEmpty(freigabe.Username))
-                    b = freigabe.Username;
+                    vermerk = freigabe.Username;
 
                 if (freigabe.Updatedatum.HasValue)
-                    b += " am " + freigabe.Updatedatum.Value.ToString("dd.MM.yyyy");
+                    vermerk += " am " + freigabe.Updatedatum.Value.ToString("dd.MM.yyyy");
 
-                b += ", " + freigabe.Provisionsart;
+                vermerk += ", " + freigabe.Provisionsart;
 
                 var abrechnung = vertrag.Abrechnen(freigabe, res, Username);
 
@@ -117,7 +117,7 @@ namespace Alnolin.Abrechnung.Business
                 {
                     string zs = ErmittleZielstatus(abrechnung);
                     if (zs != null)
-                        dm.Status.Add(zs, Abrechnungsdatum, $"({b})", vertrag.ID);
+                        dm.Status.Add(zs, Abrechnungsdatum, $"({vermerk})", vertrag.ID);
                 }
 
                 return abrechnung;
@@ -153,8 +153,8 @@ namespace Alnolin.Abrechnung.Business
                         throw new AbrechnungsException($"Für {freigaben.Length} Freigaben mit {FreigabenAnzahl} verschiedenen Vertrags-IDs wurde kein Vertrag in die Abrechnung geladen. {dm.VIDsTableName} enthält für den Discriminator {dm.Discriminator} zu diesem Zeitpunkt {ZielVerträge} verschiedene Vertrags-IDs.");
                     }
 
-                    Debug.WriteLine($"{(DateTime.Now - sw).TotalMilliseconds} für die Vorbereitung");
-                    sw = DateTime.Now;
+                    Debug.WriteLine($"{(DateTime.Now - Messbeginn).TotalMilliseconds} für die Vorbereitung");
+                    Messbeginn = DateTime.Now;
                     var AbgerechneteFreigaben = new ConcurrentBag<Freigabe>();
 
                     foreach (var f in freigaben)
@@ -169,7 +169,7 @@ namespace Alnolin.Abrechnung.Business
                                 Username));
                         else
                         {
-                            var abr = mh(dm, v, f);
+                            var abr = FreigabeAbrechnen(dm, v, f);
 
                             if (abr.IstErfolgreich)
                                 AbgerechneteFreigaben.Add(f);
@@ -177,8 +177,8 @@ namespace Alnolin.Abrechnung.Business
                         }
                     }
 
-                    Debug.WriteLine($"{(DateTime.Now - sw).TotalMilliseconds} für die Abrechnung");
-                    sw = DateTime.Now;
+                    Debug.WriteLine($"{(DateTime.Now - Messbeginn).TotalMilliseconds} für die Abrechnung");
+                    Messbeginn = DateTime.Now;
 
                     if (Persistieren)
                     {
@@ -193,7 +193,7 @@ namespace Alnolin.Abrechnung.Business
                             .GetAwaiter()
                             .GetResult();
 
-                        Debug.WriteLine($"{(DateTime.Now - sw).TotalMilliseconds} zum Zurückspeichern");
+                        Debug.WriteLine($"{(DateTime.Now - Messbeginn).TotalMilliseconds} zum Zurückspeichern");
                     }
                 }
 
