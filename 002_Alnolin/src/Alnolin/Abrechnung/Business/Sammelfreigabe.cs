@@ -613,7 +613,7 @@ namespace Alnolin.Abrechnung.Business
                 try
                 {
                     double summ = executeFreigabe(r, Vertraege);
-                    Summe += (double)summ;
+                    Summe += summ;
                     // For SP releases, any amount below 0.000001, negative amounts included, is
                     // logged as zero commission instead of as a release. Summe has already been
                     // increased by the amount at that point.
@@ -621,7 +621,7 @@ namespace Alnolin.Abrechnung.Business
                         AddMeldung(Meldungen, Antragsnummer, "SP-Formel ergab keine Provision (0,- EUR)",
                                0, GNr, PNr, FDL, Status.NullProvision, Gesell, Betreuer, Jahresbeitrag, Sparte);
                     else
-                        AddMeldung(Meldungen, Antragsnummer, string.Format("Freigabe von {0:c} für Betreuer {1}.", summ, r["MaNr"]), (double)summ,
+                        AddMeldung(Meldungen, Antragsnummer, string.Format("Freigabe von {0:c} für Betreuer {1}.", summ, r["MaNr"]), summ,
                                GNr, PNr, FDL, Status.Ok, Gesell, Betreuer, Jahresbeitrag, Sparte);
                 }
                 catch (AbrechnungsException ex) when (ex.IstFachlich)
