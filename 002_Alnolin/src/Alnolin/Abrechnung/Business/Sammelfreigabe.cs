@@ -669,29 +669,29 @@ namespace Alnolin.Abrechnung.Business
                 Provisionsart = reader.GetString(4);
             }
 
-            Sammelfreigabe skff;
+            Sammelfreigabe sammelfreigabe;
             switch (Art)
             {
                 case 1:
-                    skff = new SPSammelfreigabe(ID, AusfuehrungsMandant, Titel, Abfrage, Art, Provisionsart, Connection);
+                    sammelfreigabe = new SPSammelfreigabe(ID, AusfuehrungsMandant, Titel, Abfrage, Art, Provisionsart, Connection);
                     break;
                 case 2:
-                    skff = new LfpSammelfreigabe(ID, AusfuehrungsMandant, Titel, Abfrage, Art, Provisionsart, Connection);
+                    sammelfreigabe = new LfpSammelfreigabe(ID, AusfuehrungsMandant, Titel, Abfrage, Art, Provisionsart, Connection);
                     break;
                 case 3:
-                    skff = new KfzSammelFreigabe(ID, AusfuehrungsMandant, Titel, Abfrage, Art, Provisionsart, Connection);
+                    sammelfreigabe = new KfzSammelFreigabe(ID, AusfuehrungsMandant, Titel, Abfrage, Art, Provisionsart, Connection);
                     break;
                 default:
                     throw new InvalidOperationException(string.Format("Unbekannte Art für eine Sammelfreigabendefinition: {0}", Art));
             }
             // Creating the object already loads the contract IDs. AllesFreigeben loads them again
             // on every run.
-            skff.LadeVertragsIDs(Connection);
-            skff.kik = new KundenIgnorierKlasse(Connection);
+            sammelfreigabe.LadeVertragsIDs(Connection);
+            sammelfreigabe.kik = new KundenIgnorierKlasse(Connection);
             // The client's disturbance reasons are loaded only after the contract IDs, and after
             // KundenIgnorierKlasse.
-            skff.Ausfuehrungsmandant = ladeMandant(AusfuehrungsMandant);
-            return skff;
+            sammelfreigabe.Ausfuehrungsmandant = ladeMandant(AusfuehrungsMandant);
+            return sammelfreigabe;
         }
         #region Public functions
         #endregion
