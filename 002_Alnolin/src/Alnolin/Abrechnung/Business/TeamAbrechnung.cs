@@ -237,8 +237,8 @@ namespace Alnolin.Abrechnung.Business
 
 		internal void CheckZufuehrer(FdlAbrechnung Fdl, int TeamNr)
 		{
-			IEnumerable<Zufuehrer> ZeZuList = v.dm.Zufuehrer[Fdl.AktuellerMitarbeiter, f.Vergleichsdatum];
-			foreach(var z in ZeZuList)
+			IEnumerable<Zufuehrer> zufuehrer = v.dm.Zufuehrer[Fdl.AktuellerMitarbeiter, f.Vergleichsdatum];
+			foreach(var z in zufuehrer)
 			{
 				// Example: 30 broker percent and 10 units gives 0.7 * 10 = 7 units for team 1, 3 for team 2.
 				var EigenEinheitenMitarbeiter = (TeamNr == 1 ? 100 - v.Vermittlerprozente : v.Vermittlerprozente) / 100 * f.Einheiten;
