@@ -266,12 +266,12 @@ namespace Alnolin.Abrechnung.Business
 			var team2nichtNull = f.Team2Betrag != 0;
 			// A direct contract counts for team 1 only if team 2 gets nothing or DV1trotzAV2 is
 			// set.
-			var dvdv1 = directv != null && IsTeam1 && (!team2nichtNull || v.DV1trotzAV2);
+			var dvGiltFuerTeam1 = directv != null && IsTeam1 && (!team2nichtNull || v.DV1trotzAV2);
 			// Every level below the current person in the hierarchy must itself have a direct
 			// contract.
 			var alleEbenenHaben = ebenen.All(m => (v.GetSpDv(m) ?? v.GetDv(m)) != null);
 			var notSP = !f.IsSP;
-			bool RueckverUeber = dvdv1 && alleEbenenHaben && notSP && Team.UnterDVdesAV1eingereicht;
+			bool RueckverUeber = dvGiltFuerTeam1 && alleEbenenHaben && notSP && Team.UnterDVdesAV1eingereicht;
 			if(RueckverUeber)
 			{
 				Team.Abrechnung.SummeDirektProvision += Brutto;
