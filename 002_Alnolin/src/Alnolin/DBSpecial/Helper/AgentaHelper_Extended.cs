@@ -127,9 +127,9 @@ namespace Alnolin.DBSpecial.Helper
 
             // Indexing the contract result cannot miss, because GetBerechtigungenVertrag seeds
             // every requested ID with Keine.
-            var vertragBechtigung = GetBerechtigungenVertrag(containerPairs.Select(c => c.Item2).Distinct().ToList(), MitarbeiterID);
+            var vertragsBerechtigungen = GetBerechtigungenVertrag(containerPairs.Select(c => c.Item2).Distinct().ToList(), MitarbeiterID);
             foreach (var kvp in containerPairs)
-                result[kvp.Item1] = vertragBechtigung[kvp.Item2];
+                result[kvp.Item1] = vertragsBerechtigungen[kvp.Item2];
 
             return result;
         }
@@ -389,14 +389,14 @@ namespace Alnolin.DBSpecial.Helper
                 containerPairs.Add(new Tuple<decimal, decimal, int>(row.Get<decimal>("ID"), row.Get<decimal>("Kunden"),
                     row.Get<int>("Alter")));
 
-            var kundenGps = GetBerechtigungenKunden(containerPairs.Select(c => c.Item2).Distinct().ToList(), mitarbeiterID);
+            var kundenBerechtigungen = GetBerechtigungenKunden(containerPairs.Select(c => c.Item2).Distinct().ToList(), mitarbeiterID);
             var tageGps = 3; // 3 Tage
             foreach (var kvp in containerPairs)
             {
                 if (kvp.Item3 > tageGps)
-                    result[kvp.Item1] = kundenGps[kvp.Item2];
+                    result[kvp.Item1] = kundenBerechtigungen[kvp.Item2];
                 else
-                    result[kvp.Item1] = kundenGps[kvp.Item2] | Berechtigungen.LoeschenFremd;
+                    result[kvp.Item1] = kundenBerechtigungen[kvp.Item2] | Berechtigungen.LoeschenFremd;
             }
 
             return result;
@@ -814,9 +814,9 @@ namespace Alnolin.DBSpecial.Helper
                     foreach (DataRow row in dtVertragsprozess.Rows)
                         containerPairs.Add(new Tuple<decimal, decimal>(row.Get<decimal>("ID"), row.Get<decimal>("Vertrag")));
 
-                    var vertragBeheiten = GetBerechtigungenVertrag(containerPairs.Select(c => c.Item2).Distinct().ToList(), mitarbeiterID);
+                    var vertragsBerechtigungen = GetBerechtigungenVertrag(containerPairs.Select(c => c.Item2).Distinct().ToList(), mitarbeiterID);
                     foreach (var kvp in containerPairs)
-                        result[kvp.Item1] = vertragBeheiten[kvp.Item2];
+                        result[kvp.Item1] = vertragsBerechtigungen[kvp.Item2];
                 }
             }
             return result;
@@ -849,10 +849,10 @@ namespace Alnolin.DBSpecial.Helper
                 List<Tuple<decimal, decimal>> containerPairs = new List<Tuple<decimal, decimal>>();
                 foreach (DataRow row in dtVertragsprozess.Rows)
                     containerPairs.Add(new Tuple<decimal, decimal>(row.Get<decimal>("ID"), row.Get<decimal>("Vertrag")));
-                Dictionary<decimal, Berechtigungen> vertragBeheiten = GetBerechtigungenVertrag(containerPairs.Select((Tuple<decimal, decimal> c) => c.Item2).Distinct().ToList(), mitarbeiterID);
+                Dictionary<decimal, Berechtigungen> vertragsBerechtigungen = GetBerechtigungenVertrag(containerPairs.Select((Tuple<decimal, decimal> c) => c.Item2).Distinct().ToList(), mitarbeiterID);
                 foreach (Tuple<decimal, decimal> kvp in containerPairs)
                 {
-                    result[kvp.Item1] = vertragBeheiten[kvp.Item2];
+                    result[kvp.Item1] = vertragsBerechtigungen[kvp.Item2];
                 }
             }
             return result;
