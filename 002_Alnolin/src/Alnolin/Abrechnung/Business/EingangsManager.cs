@@ -35,7 +35,7 @@ namespace Alnolin.Abrechnung.Business
             string strSql = "SELECT IsNull(MAX(id), 0)+1 FROM GEProvision";
             using (DbCommand cmd = Connection.CreateCommand(strSql))
             {
-                cmd.Transaction = (DbTransaction)Transaction;
+                cmd.Transaction = Transaction;
                 object o = await cmd.ExecuteScalarAsync();
                 decimal GEID = (decimal)o;
                 for (int i = 0; i < Provisionen.Count; i++)
