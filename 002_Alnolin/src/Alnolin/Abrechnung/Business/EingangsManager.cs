@@ -36,8 +36,7 @@ namespace Alnolin.Abrechnung.Business
             using (DbCommand cmd = Connection.CreateCommand(strSql))
             {
                 cmd.Transaction = Transaction;
-                object o = await cmd.ExecuteScalarAsync();
-                decimal GEID = (decimal)o;
+                decimal GEID = (decimal)await cmd.ExecuteScalarAsync();
                 for (int i = 0; i < Provisionen.Count; i++)
                     Provisionen[i].ID = GEID + i;
                 strSql = "UPDATE Tabellen SET MaxID = @maxid WHERE Name='GEProvision'";
