@@ -34,8 +34,7 @@ WHERE mz.Art = 'Erfolgskonto' AND mz.Wert = Mandanten.Nummer";
         DataTable t = cnn.Fill(sql);
         // Sorting by client ID has no effect, because the result is put into a dictionary.
         var s = t.AsEnumerable().GroupBy(a => Convert.ToDecimal(a["MandantenID"])).OrderBy(Mandanten => Mandanten.Key);
-        Dictionary<decimal, decimal[]> erg = s.ToDictionary(gdc => gdc.Key, gdc => gdc.Select(r => Convert.ToDecimal(r["MitarbeiterID"])).ToArray());
-        return erg;
+        return s.ToDictionary(gdc => gdc.Key, gdc => gdc.Select(r => Convert.ToDecimal(r["MitarbeiterID"])).ToArray());
       }
     }
 
