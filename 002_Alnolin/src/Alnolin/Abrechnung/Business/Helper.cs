@@ -172,7 +172,7 @@ namespace Alnolin.Abrechnung.Business
 			          // thread.
 			          if (reportProgress && (currentProgress % 100 == 0 || currentProgress == gesamtAnzahl))
 			          {
-				            double percent = (double)currentProgress / (double)gesamtAnzahl * 100;
+				            double percent = (double)currentProgress / gesamtAnzahl * 100;
 				            progressCallback?.Invoke(currentProgress, gesamtAnzahl, percent);
 			          }
 			      }
