@@ -15,7 +15,7 @@ namespace Alnolin.Abrechnung.Business
     /// <summary>
     /// This is evaluated on every access, so the cutoff moves with the current time.
     /// </summary>
-    internal static DateTime MinDokumentdatum => DateTime.Now.AddMonths(-24);
+    internal static DateTime MinDokumentdatum => DateTime.Now.AddMonths(-Vertrag.MAX_GP_ALTER);
 
     internal static Dictionary<decimal, Kunde.GPStatus> Lade(DbConnection connection, IEnumerable<decimal> kundenIDs)
     {
@@ -26,7 +26,7 @@ namespace Alnolin.Abrechnung.Business
       Dictionary<decimal, Kunde.GPStatus> ergebnis = ids.ToDictionary(id => id, _ => Kunde.GPStatus.Fehlt);
       if (ids.Length == 0) return ergebnis;
 
-      using (DataTable tabelle = connection.Fill(Sql(ids), "@Alter", 24, "@MinDatum", MinDokumentdatum))
+      using (DataTable tabelle = connection.Fill(Sql(ids), "@Alter", Vertrag.MAX_GP_ALTER, "@MinDatum", MinDokumentdatum))
       {
         // The row status codes 1, 2 and 3 from the query are cast straight to GPStatus, so the
         // enum values must match them.
