@@ -93,7 +93,7 @@ namespace CaldeNex
         /// <summary>
         /// Alle eigenen Mandanten
         /// </summary>
-        private IEnumerable<Mandant> _EigeneMandante;
+        private IEnumerable<Mandant> _EigeneMandanten;
 
         /// <summary>
         /// Die zu importierenden Daten
@@ -418,12 +418,12 @@ namespace CaldeNex
         {
             get
             {
-                if (this._EigeneMandante == null)
+                if (this._EigeneMandanten == null)
                 {
-                    this._EigeneMandante = Mandant.EigeneMandanten(ExtranetMandantenID);
+                    this._EigeneMandanten = Mandant.EigeneMandanten(ExtranetMandantenID);
                 }
 
-                return this._EigeneMandante;
+                return this._EigeneMandanten;
             }
         }
 
