@@ -506,7 +506,7 @@ namespace CaldeNex
         /// </summary>
         /// <param name="LogFile"></param>
         /// <param name="Nachricht"></param>
-        private void AppenLog(string LogFile, string Nachricht)
+        private void AppendLog(string LogFile, string Nachricht)
         {
             Nachricht = Nachricht.Replace("\"", "\"\"");
             Nachricht = "\"" + Nachricht.Replace(";", "\";\"") + "\"";
@@ -539,7 +539,7 @@ namespace CaldeNex
         /// <param name="Nachricht"></param>
         private void Erfolg(string Nachricht)
         {
-            this.AppenLog("Erfolgslog", Nachricht);
+            this.AppendLog("Erfolgslog", Nachricht);
         }
 
         /// <summary>
@@ -558,7 +558,7 @@ namespace CaldeNex
         /// <param name="Nachricht">Die Fehlernaschricht</param>
         public void Fehler(string Nachricht)
         {
-            this.AppenLog("Fehlerlog", Nachricht);
+            this.AppendLog("Fehlerlog", Nachricht);
         }
 
         #endregion
