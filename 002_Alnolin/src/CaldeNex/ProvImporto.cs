@@ -1234,7 +1234,7 @@ namespace CaldeNex
         private DataTable Grouping(Func<IEnumerable<MyGroupedData>> getGroupedData)
         {
             IEnumerable<MyGroupedData> grouped = getGroupedData();
-            string delimitier = "[,]";
+            string delimiter = "[,]";
             DataTable dtNew = this.dtImport.Clone();
             foreach (MyGroupedData groupedData in grouped)
             {
@@ -1253,7 +1253,7 @@ namespace CaldeNex
                                 continue;
                         }
 
-                        newDataRow[column.Ordinal] = newDataRow[column.Ordinal] + r[column.ColumnName].ToString() + delimitier;
+                        newDataRow[column.Ordinal] = newDataRow[column.Ordinal] + r[column.ColumnName].ToString() + delimiter;
                     }
                 }
 
@@ -1266,7 +1266,7 @@ namespace CaldeNex
                 {
                     if (!"Vertrag Netto".Contains(column.ColumnName))
                     {
-                        r[column.ColumnName] = r[column.ColumnName].ToString().Split(new[] { delimitier }, StringSplitOptions.RemoveEmptyEntries).Distinct().Concatenate(", ");
+                        r[column.ColumnName] = r[column.ColumnName].ToString().Split(new[] { delimiter }, StringSplitOptions.RemoveEmptyEntries).Distinct().Concatenate(", ");
                     }
                 }
             }
