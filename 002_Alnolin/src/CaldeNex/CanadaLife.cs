@@ -25,8 +25,8 @@ namespace CaldeNex
 
             // Column positions 1 and 24 are passed by index, so a change in the file layout shifts
             // them.
-            RepalceTrim(dt, 1);
-            RepalceTrim(dt, 24);
+            ReplaceTrim(dt, 1);
+            ReplaceTrim(dt, 24);
             
             // Rows without a policy number, including blank-only ones, are discarded before dates
             // are parsed.

@@ -1663,7 +1663,7 @@ namespace CaldeNex
             }
         }
 
-        protected void RepalceTrim(DataTable dt, int Index)
+        protected void ReplaceTrim(DataTable dt, int Index)
         {
             foreach (DataRow row in dt.Rows)
             {

@@ -50,8 +50,8 @@ namespace CaldeNex
             base.Normalize(dt);
             // Columns 1 and 13 are cleaned by position, so the column order of the VHV file must
             // not change.
-            RepalceTrim(dt, 1);
-            RepalceTrim(dt, 13);
+            ReplaceTrim(dt, 1);
+            ReplaceTrim(dt, 13);
 
             // Rows with an empty contract number are removed. A DBNull value is not equal to ""
             // and stays.
