@@ -62,7 +62,7 @@ namespace CaldeNex
             // Only the combined type "EAP/LAP" is resolved further, and only when the row's
             // contract is a fund contract whose recognition type is "abschlussprovision".
             if (r["Vertrag"] is VertragFond v && Strart == "EAP/LAP")
-                switch (v.PovisionsartZurErkennung.ToLowerInvariant())
+                switch (v.ProvisionsartZurErkennung.ToLowerInvariant())
                 {
                     case "abschlussprovision":
                         // EAP is chosen only for a single payment (Zahlweise "E") whose status

@@ -8,7 +8,7 @@ namespace CaldeNex
 
         public string WKN { get; set; }
         public string ISIN { get; set; }
-        public string PovisionsartZurErkennung { get; set; }
+        public string ProvisionsartZurErkennung { get; set; }
 
         /// <summary>
         /// Requires WKN, ISIN and PROVART columns, because the DataRow indexer throws for a missing
@@ -19,7 +19,7 @@ namespace CaldeNex
             base.Load(row);
             WKN = row["WKN"] != DBNull.Value ? row["WKN"].ToString() : null;
             ISIN = row["ISIN"] != DBNull.Value ? row["ISIN"].ToString() : null;
-            PovisionsartZurErkennung = row["PROVART"].ToString();
+            ProvisionsartZurErkennung = row["PROVART"].ToString();
         }
     }
 }
