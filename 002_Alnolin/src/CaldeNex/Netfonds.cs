@@ -58,22 +58,22 @@ namespace CaldeNex
 
         public override string ErkenneProvisionsart(DataRow r)
         {
-            string Strart = base.ErkenneProvisionsart(r);
+            string provisionsart = base.ErkenneProvisionsart(r);
             // Only the combined type "EAP/LAP" is resolved further, and only when the row's
             // contract is a fund contract whose recognition type is "abschlussprovision".
-            if (r["Vertrag"] is VertragFond v && Strart == "EAP/LAP")
+            if (r["Vertrag"] is VertragFond v && provisionsart == "EAP/LAP")
                 switch (v.ProvisionsartZurErkennung.ToLowerInvariant())
                 {
                     case "abschlussprovision":
                         // EAP is chosen only for a single payment (Zahlweise "E") whose status
                         // group is not "vertrag". Every other case becomes LAP.
-                        Strart = !v.StatusGruppe.ToLowerInvariant().Equals("vertrag") && v.Zahlweise.ToUpperInvariant() == "E"
+                        provisionsart = !v.StatusGruppe.ToLowerInvariant().Equals("vertrag") && v.Zahlweise.ToUpperInvariant() == "E"
                             ? "EAP"
                             : "LAP";
                         break;
                 }
 
-            return Strart;
+            return provisionsart;
         }
 
         /// <summary>
