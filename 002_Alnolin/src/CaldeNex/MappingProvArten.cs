@@ -136,9 +136,9 @@ namespace CaldeNex
       attr.InnerText = this.ImportTyp;
       GesMapping.Attributes.Append(attr);
 
-      System.Xml.XmlAttribute ageAttr = doc.CreateAttribute("Description");
-      ageAttr.InnerText = this.Description;
-      GesMapping.Attributes.Append(ageAttr);
+      System.Xml.XmlAttribute beschreibungAttr = doc.CreateAttribute("Description");
+      beschreibungAttr.InnerText = this.Description;
+      GesMapping.Attributes.Append(beschreibungAttr);
 
       // Empty external entries are dropped, so an internal type with only empty values disappears
       // from the saved XML.
