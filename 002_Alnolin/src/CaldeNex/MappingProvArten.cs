@@ -142,9 +142,9 @@ namespace CaldeNex
 
       // Empty external entries are dropped, so an internal type with only empty values disappears
       // from the saved XML.
-      foreach (String FibiVal in this.Mapping.Keys)
+      foreach (String alnolinArt in this.Mapping.Keys)
       {
-        foreach (String GesProvArt in this.Mapping[FibiVal])
+        foreach (String GesProvArt in this.Mapping[alnolinArt])
         {
           if (!string.IsNullOrEmpty(GesProvArt))
           {
@@ -156,7 +156,7 @@ namespace CaldeNex
             provMapping.AppendChild(Gesellschaft);
 
             System.Xml.XmlElement proviEl = doc.CreateElement("Alnolin");
-            proviEl.InnerText = FibiVal;
+            proviEl.InnerText = alnolinArt;
             provMapping.AppendChild(proviEl);
           }
         }
@@ -206,11 +206,11 @@ namespace CaldeNex
     public List<Mapping> TransferToOberflaeche()
     {
       var liste = new List<Mapping>();
-      foreach (string FibiVal in this.Mapping.Keys)
+      foreach (string alnolinArt in this.Mapping.Keys)
       {
-        foreach (string gesProv in this.Mapping[FibiVal])
+        foreach (string gesProv in this.Mapping[alnolinArt])
         {
-          liste.Add(new Mapping(FibiVal, gesProv));
+          liste.Add(new Mapping(alnolinArt, gesProv));
         }
       }
 
