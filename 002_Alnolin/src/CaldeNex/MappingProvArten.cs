@@ -155,9 +155,9 @@ namespace CaldeNex
             Gesellschaft.InnerText = GesProvArt;
             provMapping.AppendChild(Gesellschaft);
 
-            System.Xml.XmlElement proviEl = doc.CreateElement("Alnolin");
-            proviEl.InnerText = alnolinArt;
-            provMapping.AppendChild(proviEl);
+            System.Xml.XmlElement alnolinElement = doc.CreateElement("Alnolin");
+            alnolinElement.InnerText = alnolinArt;
+            provMapping.AppendChild(alnolinElement);
           }
         }
       }
