@@ -240,13 +240,13 @@ namespace CaldeNex
             return Abweichung > ErlaubterBetrag;
         }
 
-        internal static double BerechneProvisionsfaktor(Alnolin.Abrechnung.Business.Vertrag Vertrag1, Freigabe f1)
+        internal static double BerechneProvisionsfaktor(Alnolin.Abrechnung.Business.Vertrag vertrag, Freigabe freigabe)
         {
             double dBerechneterFaktor = double.NaN;
 
             try
             {
-                Provisionsformel fo = Vertrag1.dm.Formeln[Vertrag1.Mandant, Vertrag1.Produkt, f1.Provisionsart, f1.Vergleichsdatum];
+                Provisionsformel fo = vertrag.dm.Formeln[vertrag.Mandant, vertrag.Produkt, freigabe.Provisionsart, freigabe.Vergleichsdatum];
                 bool EAPSP = fo.ProvisionsArt.Equali("DYN", StringComparison.InvariantCultureIgnoreCase);
                 bool WertungsSumme = fo.Ausgang.Containsi("Wertungssumme");
 
@@ -266,7 +266,7 @@ namespace CaldeNex
                 {
                     using (DbConnection con = ConnectionManager.GetConnection())
                     {
-                        Dictionary<string, string> Konstanten = Helper.ErmittleKonstanten(con, Vertrag1.ID, f1);
+                        Dictionary<string, string> Konstanten = Helper.ErmittleKonstanten(con, vertrag.ID, freigabe);
 
                         //Formelparser
                         Formelparser f = new Formelparser(fo.Faktor);
@@ -289,7 +289,7 @@ namespace CaldeNex
             {
                 try
                 {
-                    dBerechneterFaktor = f1.AusgabeFaktorF(Vertrag1);
+                    dBerechneterFaktor = freigabe.AusgabeFaktorF(vertrag);
                 }
                 catch (Exception)
                 {
