@@ -308,9 +308,9 @@ namespace CaldeNex
         /// <returns></returns>
         private decimal BerechneFreigabebetragMitDirektprovision(Vertrag v, decimal a)
         {
-            Alnolin.Abrechnung.Business.Vertrag vertrag2 = this.VertragsCacheAbrechnung.Where(v1 => v1.ID == v.ID).SingleOrDefault();
+            Alnolin.Abrechnung.Business.Vertrag abrechnungsvertrag = this.VertragsCacheAbrechnung.Where(v1 => v1.ID == v.ID).SingleOrDefault();
 
-            if (vertrag2 != null)
+            if (abrechnungsvertrag != null)
             {
                 Freigabe f = new Freigabe
                 {
@@ -326,7 +326,7 @@ namespace CaldeNex
 
                 if (dFaktor2 == -1)
                 {
-                    double dBerechneterFaktor = BerechneProvisionsfaktor(vertrag2, f);
+                    double dBerechneterFaktor = BerechneProvisionsfaktor(abrechnungsvertrag, f);
 
                     if (double.IsNaN(dBerechneterFaktor))
                     {
@@ -347,7 +347,7 @@ namespace CaldeNex
                 decimal FreigabegeldRaw;
                 lock (_lock)
                 {
-                    VertragsAbrechnung Abrechnung = vertrag2.Abrechnen(f, null, this.Username);
+                    VertragsAbrechnung Abrechnung = abrechnungsvertrag.Abrechnen(f, null, this.Username);
                     decimal Gesamtbrutto = Abrechnung.Ausgaenge.Sum(x => x.Bruttoprovision);
 
                     FreigabegeldRaw = sollBetrag * a / Gesamtbrutto;
