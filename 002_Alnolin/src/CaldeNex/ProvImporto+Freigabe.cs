@@ -322,9 +322,9 @@ namespace CaldeNex
                 };
 
                 // Provisionsformel
-                decimal dFaktor2 = this.ProvisionsFaktor;
+                decimal faktor = this.ProvisionsFaktor;
 
-                if (dFaktor2 == -1)
+                if (faktor == -1)
                 {
                     double dBerechneterFaktor = BerechneProvisionsfaktor(abrechnungsvertrag, f);
 
@@ -333,11 +333,11 @@ namespace CaldeNex
                         return decimal.MinValue;
                     }
 
-                    dFaktor2 = (decimal)dBerechneterFaktor;
+                    faktor = (decimal)dBerechneterFaktor;
                 }
 
                 decimal sollBetrag = 100.00m;
-                decimal IstBetrag = sollBetrag * dFaktor2;
+                decimal IstBetrag = sollBetrag * faktor;
 
                 f.SollBetrag = f.IstBetrag = sollBetrag;
                 f.Team1Betrag = IstBetrag * (1 - (v.VermProz / 100));
