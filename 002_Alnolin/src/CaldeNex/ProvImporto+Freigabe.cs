@@ -128,7 +128,7 @@ namespace CaldeNex
                 VertragsID = vertrag.ID,
                 Abrechnungsnummer = nr,
                 Abrechnungsmandant = vertrag.Mandant,
-                StornoID = StornierteID == decimal.MinValue ? (decimal?)null : StornierteID,
+                StornoID = StornierteID == decimal.MinValue ? null : StornierteID,
                 Freigabedatum = DateTime.Now,
                 Auftrag = Auftrag * -1,
             };
@@ -226,7 +226,7 @@ namespace CaldeNex
             f.Team1Betrag = IstBetrag * (1 - (vertrag.VermProz / 100));
             f.Team2Betrag = IstBetrag - f.Team1Betrag;
             f.Override = f.IstBetrag - (f.Team1Betrag + f.Team2Betrag);
-            f.Stornoprozente = stornoProz != -1 ? stornoProz : (decimal?)null;
+            f.Stornoprozente = stornoProz != -1 ? stornoProz : null;
 
             Erfolg($"{vertrag.ID};{vertrag.Antragsnummer};{vertrag.Policenummer};Erfolgreich importiert {(this.ErkennungDirektvertraege && DV_erkannt ? "(DV berücksichtigt)" : "")}");
             return f;
