@@ -52,8 +52,8 @@ namespace CaldeNex
         {
             if (row.ContainsColumns("ID")) ID = row.Get<decimal>("ID");
             if (row.ContainsColumns("PoliceNr")) Policenummer = row["PoliceNr"].ToString();
-            if (row.ContainsColumns("VN_Vorname")) VN_Vorname = row.Get<string>((string)null, new[] { "VN_Vorname" });
-            if (row.ContainsColumns("VN_Name")) VN_Name = row.Get<string>((string)null, new[] { "VN_Name" });
+            if (row.ContainsColumns("VN_Vorname")) VN_Vorname = row.Get<string>(null, new[] { "VN_Vorname" });
+            if (row.ContainsColumns("VN_Name")) VN_Name = row.Get<string>(null, new[] { "VN_Name" });
             if (row.ContainsColumns("Antragsdatum")) Antragsdatum = row.Get<DateTime>("Antragsdatum");
             if (row.ContainsColumns("Antragsnummer")) Antragsnummer = row["Antragsnummer"].ToString();
             if (row.ContainsColumns("AV1")) AV1 = row.Get<decimal>("AV1");
