@@ -100,7 +100,7 @@ namespace CaldeNex
         VertragsstatusVerhalten.AntragVertrag => (Not: false, new string[] { "Antrag", "Vertrag" }),
         VertragsstatusVerhalten.AntragPoliciert => (Not: false, new string[] { "Antrag", "Policiert" }),
         VertragsstatusVerhalten.NichtAntragPoliciert => (Not: true, new string[] { "Antrag", "Policiert" }),
-        _ => (Not: false, (string[])null)
+        _ => (Not: false, null)
       };
       string strPolicenummer = v.Policenummer.Filter(AllowedChars);
       v.Erkennung = 0;
