@@ -31,8 +31,7 @@ namespace CaldeNex
             get
             {
                 // A fixed company id is returned for HKD instead of the base value.
-                var a = 15910;
-                return a;
+                return 15910;
             }
         }
         protected override void PrepareInput()
