@@ -45,8 +45,7 @@ namespace CaldeNex
         {
             // The valuation sum is part of the key, so rows differing only in that value stay in
             // separate groups.
-            var g = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"], Wertungssumme = r["Wertungssumme"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
-            return g;
+            return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"], Wertungssumme = r["Wertungssumme"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
         }
     }
 }

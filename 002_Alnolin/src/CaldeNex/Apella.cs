@@ -74,14 +74,13 @@ namespace CaldeNex
         {
             // Groups by account, customer, commission type and WKN; unlike FondsFinanz there is no
             // first name column.
-            var g = dtImport.AsEnumerable().GroupBy(r => new
+            return dtImport.AsEnumerable().GroupBy(r => new
             {
                 PoliceNr = r["PoliceNr"],
                 VN_Name = r["VN_Name"],
                 PROVART = r["PROVART"],
                 WKN = r["WKN"]
             }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
-            return g;
         }
     }
 }

@@ -46,8 +46,7 @@ namespace CaldeNex
         {
             // Groups by contract, policyholder name and due date; a name spelled differently on
             // two rows yields two groups.
-            var g = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], VN_Name = r["VN_Name"], Faelligkeit = r["Faelligkeit"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
-            return g;
+            return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], VN_Name = r["VN_Name"], Faelligkeit = r["Faelligkeit"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
         }
     }
 }

@@ -95,7 +95,7 @@ namespace CaldeNex
         {
             // One group per depot, customer name and first name, commission type and WKN, so each
             // fund in a depot is summed separately.
-            var g = dtImport.AsEnumerable().GroupBy(r => new
+            return dtImport.AsEnumerable().GroupBy(r => new
             {
                 PoliceNr = r["PoliceNr"],
                 VN_Name = r["VN_Name"],
@@ -103,7 +103,6 @@ namespace CaldeNex
                 PROVART = r["PROVART"],
                 WKN = r["WKN"]
             }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
-            return g;
         }
     }
 }

@@ -47,8 +47,7 @@ namespace CaldeNex
         {
             // Groups by contract, policyholder and insured person; all bookings of one commission
             // type for that combination are summed.
-            var g = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], VN_Name = r["VN_Name"], VP_Name = r["VP_Name"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
-            return g;
+            return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], VN_Name = r["VN_Name"], VP_Name = r["VP_Name"] }).Select(h => new MyGroupedData { Rows = h.ToList(), Netto = h.Sum(z => z.Get<decimal>("Netto")) });
         }
     }
 }
