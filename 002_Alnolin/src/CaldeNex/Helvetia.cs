@@ -65,9 +65,7 @@ namespace CaldeNex
         {
             // Entries are summed per policy, commission type and due date; rows differing in any
             // of the three stay in separate groups.
-            var GroupedData = dtImport.AsEnumerable().GroupBy(r => new {PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"] }).Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-
-            return GroupedData;
+            return dtImport.AsEnumerable().GroupBy(r => new {PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"] }).Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
         }
 
     }

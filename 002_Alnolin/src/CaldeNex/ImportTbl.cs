@@ -47,7 +47,7 @@ namespace CaldeNex
             // Rows with the same policy number, commission type and due date are collapsed into
             // one group. Example: 10,00 and -2,50 under one key give Netto 7,50. The query is
             // deferred, so it runs against dtImport each time the result is enumerated.
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -60,7 +60,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z=>z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -80,7 +79,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -93,7 +92,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -128,7 +126,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -141,7 +139,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -162,7 +159,7 @@ namespace CaldeNex
         {
             // The file has no commission type; rows for the same policy and due date are summed.
             // Example: 20,00 and 5,00 give 25,00.
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -174,7 +171,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -215,7 +211,7 @@ namespace CaldeNex
         {
             // The key is policy and due date only, because no commission type is mapped for this
             // company.
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -227,7 +223,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -258,7 +253,7 @@ namespace CaldeNex
         {
             // The key is policy and due date only; PrepareProv keeps the mapped Prov_Art types
             // apart.
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -270,7 +265,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -302,7 +296,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -314,7 +308,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -357,7 +350,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -369,7 +362,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -438,7 +430,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -450,7 +442,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -478,7 +469,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -490,7 +481,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 
@@ -517,7 +507,7 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var GroupedData = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new
                 {
                     PoliceNr = r["PoliceNr"],
@@ -529,7 +519,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-            return GroupedData;
         }
     }
 

@@ -85,9 +85,7 @@ namespace CaldeNex
         {
             // For movement types 45 and 55 the weighting sum is ignored in the key; otherwise its
             // absolute value splits groups.
-            var GroupedData = dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"], Beginn = r["Beginn"], Wertungssumme = new string[] { "45", "55" }.Contains(r["Bewegungsart"].ToString().Trim()) ? null : (Decimal?)Math.Abs(r.Get<decimal>("Wertungssumme")) }).Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
-
-            return GroupedData;
+            return dtImport.AsEnumerable().GroupBy(r => new { PoliceNr = r["PoliceNr"], PROVART = r["PROVART"], Faelligkeit = r["Faelligkeit"], Beginn = r["Beginn"], Wertungssumme = new string[] { "45", "55" }.Contains(r["Bewegungsart"].ToString().Trim()) ? null : (Decimal?)Math.Abs(r.Get<decimal>("Wertungssumme")) }).Select(g => new MyGroupedData() { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) });
         }
 
         private DateTime GetDatum(string strDatum)
