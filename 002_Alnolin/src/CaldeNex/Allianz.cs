@@ -55,7 +55,7 @@ namespace CaldeNex
             // The absolute value of the assessment sum is used, so a booking and its reversal with
             // the opposite sign land in the same group and offset each other. For example, 100 and
             // -100 sum to 0.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                       group r by new { P = r["PoliceNr"], A = r["PROVART"], F = r["Faelligkeit"], W = Math.Abs(r.Get<decimal>("Wertungssumme")), HB = r["HaftzeitBis"] }
                 into g
                       select new MyGroupedData
@@ -63,8 +63,6 @@ namespace CaldeNex
                           Rows = g.ToList(),
                           Netto = g.Sum(z => z.Get<decimal>("Netto"))
                       };
-
-            return erg;
         }
     }
 }

@@ -113,12 +113,10 @@ namespace CaldeNex
         {
             // Groups by depot, commission type and WKN, then sums Netto per group. For example,
             // two rows of 10.00 and 5.50 for the same fund give 15.50.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new { P = r["PoliceNr"], A = r["PROVART"], W = r["WKN"] }
                 into g
                 select new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) };
-
-            return erg;
         }
 
     }

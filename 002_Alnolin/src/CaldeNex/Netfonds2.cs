@@ -82,12 +82,10 @@ namespace CaldeNex
         {
             // Grouping by depot and type alone adds up all funds of one depot into a single amount
             // per commission type.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new { P = r["PoliceNr"], A = r["PROVART"] }
                 into g
                 select new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) };
-
-            return erg;
         }
     }
 }

@@ -58,12 +58,10 @@ namespace CaldeNex
         /// </summary>
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                       group r by new { P = r["PoliceNr"], A = r["PROVART"], F = r["Faelligkeit"] }
                 into g
                       select new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) };
-
-            return erg;
         }
     }
 }

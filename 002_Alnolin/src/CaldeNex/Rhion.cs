@@ -72,7 +72,7 @@ namespace CaldeNex
         {
             // Grouping includes the due date, so the same policy and type in different periods
             // stay separate.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                 group r by new { P = r["PoliceNr"], A = r["PROVART"], F = r["Faelligkeit"] }
                 into g
                 select new MyGroupedData
@@ -80,8 +80,6 @@ namespace CaldeNex
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 };
-
-            return erg;
         }
     }
 }

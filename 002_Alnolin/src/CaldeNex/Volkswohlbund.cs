@@ -58,24 +58,20 @@ namespace CaldeNex
         {
             // Groups by policy, start date and assessment sum, so entries with different sums for
             // the same policy are billed separately.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                       group r by new { P = r["PoliceNr"], B = r["Beginn"], WS = r["Wertungssumme"] }
                 into g
                       select new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) };
-
-            return erg;
         }
 
         protected override IEnumerable<MyGroupedData> GetGroupedDataVertrag()
         {
             // Contract grouping also separates by insured person and policyholder with their birth
             // dates and postcode.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                       group r by new { P = r["PoliceNr"], B = r["Beginn"], V = r["VP_Name"], VGB = r["VP_Geburtstag"], N = r["VN_Name"], NGB = r["VN_Geburtstag"], NPLZ = r["VN_PLZ"], WS = r["Wertungssumme"] }
                 into g
                       select new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) };
-
-            return erg;
         }
 
         /// <summary>

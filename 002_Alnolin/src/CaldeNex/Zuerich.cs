@@ -51,12 +51,10 @@ namespace CaldeNex
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
             // Grouping by due date keeps separate postings for the same policy and type apart.
-            var erg = from r in dtImport.AsEnumerable()
+            return from r in dtImport.AsEnumerable()
                       group r by new { P = r["PoliceNr"], A = r["PROVART"], F = r["Faelligkeit"] }
                 into g
                       select new MyGroupedData { Rows = g.ToList(), Netto = g.Sum(z => z.Get<decimal>("Netto")) };
-
-            return erg;
         }
     }
 }
