@@ -87,13 +87,12 @@ namespace CaldeNex
         {
             // Wertungssumme is part of the key, so bookings that differ only in valuation sum stay
             // separate.
-            IEnumerable<MyGroupedData> ar = dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"], a = r["PROVART"], d = r["Faelligkeit"], e = r["Wertungssumme"] })
+            return dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"], a = r["PROVART"], d = r["Faelligkeit"], e = r["Wertungssumme"] })
                 .Select(g => new MyGroupedData
                 {
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 });
-            return ar;
         }
         #endregion
     }

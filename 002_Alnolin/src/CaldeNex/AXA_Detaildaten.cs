@@ -62,13 +62,12 @@ namespace CaldeNex
 
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            IEnumerable<MyGroupedData> ar = dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"], a = r["PROVART"], d = r["Faelligkeit"], e = r["Wertungssumme"] })
+            return dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"], a = r["PROVART"], d = r["Faelligkeit"], e = r["Wertungssumme"] })
                 .Select(g => new MyGroupedData
                 {
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 });
-            return ar;
         }
 
         /// <summary>

@@ -32,13 +32,12 @@ namespace CaldeNex
         /// </summary>
         protected override IEnumerable<MyGroupedData> GetGroupedData()
         {
-            IEnumerable<MyGroupedData> ar = dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"] })
+            return dtImport.AsEnumerable().GroupBy(r => new { id = r["PoliceNr"] })
                 .Select(g => new MyGroupedData
                 {
                     Rows = g.ToList(),
                     Netto = g.Sum(z => z.Get<decimal>("Netto"))
                 });
-            return ar;
         }
         #endregion
 
