@@ -136,15 +136,15 @@ namespace CaldeNex
       attr.InnerText = this.ImportTyp;
       GesMapping.Attributes.Append(attr);
 
-      System.Xml.XmlAttribute ageAttr = doc.CreateAttribute("Description");
-      ageAttr.InnerText = this.Description;
-      GesMapping.Attributes.Append(ageAttr);
+      System.Xml.XmlAttribute beschreibungAttr = doc.CreateAttribute("Description");
+      beschreibungAttr.InnerText = this.Description;
+      GesMapping.Attributes.Append(beschreibungAttr);
 
       // Empty external entries are dropped, so an internal type with only empty values disappears
       // from the saved XML.
-      foreach (String FibiVal in this.Mapping.Keys)
+      foreach (String alnolinArt in this.Mapping.Keys)
       {
-        foreach (String GesProvArt in this.Mapping[FibiVal])
+        foreach (String GesProvArt in this.Mapping[alnolinArt])
         {
           if (!string.IsNullOrEmpty(GesProvArt))
           {
@@ -155,9 +155,9 @@ namespace CaldeNex
             Gesellschaft.InnerText = GesProvArt;
             provMapping.AppendChild(Gesellschaft);
 
-            System.Xml.XmlElement proviEl = doc.CreateElement("Alnolin");
-            proviEl.InnerText = FibiVal;
-            provMapping.AppendChild(proviEl);
+            System.Xml.XmlElement alnolinElement = doc.CreateElement("Alnolin");
+            alnolinElement.InnerText = alnolinArt;
+            provMapping.AppendChild(alnolinElement);
           }
         }
       }
@@ -206,11 +206,11 @@ namespace CaldeNex
     public List<Mapping> TransferToOberflaeche()
     {
       var liste = new List<Mapping>();
-      foreach (string FibiVal in this.Mapping.Keys)
+      foreach (string alnolinArt in this.Mapping.Keys)
       {
-        foreach (string gesProv in this.Mapping[FibiVal])
+        foreach (string gesProv in this.Mapping[alnolinArt])
         {
-          liste.Add(new Mapping(FibiVal, gesProv));
+          liste.Add(new Mapping(alnolinArt, gesProv));
         }
       }
 

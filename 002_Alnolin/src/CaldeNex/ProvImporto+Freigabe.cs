@@ -128,7 +128,7 @@ namespace CaldeNex
                 VertragsID = vertrag.ID,
                 Abrechnungsnummer = nr,
                 Abrechnungsmandant = vertrag.Mandant,
-                StornoID = StornierteID == decimal.MinValue ? (decimal?)null : StornierteID,
+                StornoID = StornierteID == decimal.MinValue ? null : StornierteID,
                 Freigabedatum = DateTime.Now,
                 Auftrag = Auftrag * -1,
             };
@@ -226,7 +226,7 @@ namespace CaldeNex
             f.Team1Betrag = IstBetrag * (1 - (vertrag.VermProz / 100));
             f.Team2Betrag = IstBetrag - f.Team1Betrag;
             f.Override = f.IstBetrag - (f.Team1Betrag + f.Team2Betrag);
-            f.Stornoprozente = stornoProz != -1 ? stornoProz : (decimal?)null;
+            f.Stornoprozente = stornoProz != -1 ? stornoProz : null;
 
             Erfolg($"{vertrag.ID};{vertrag.Antragsnummer};{vertrag.Policenummer};Erfolgreich importiert {(this.ErkennungDirektvertraege && DV_erkannt ? "(DV berücksichtigt)" : "")}");
             return f;
@@ -240,13 +240,13 @@ namespace CaldeNex
             return Abweichung > ErlaubterBetrag;
         }
 
-        internal static double BerechneProvisionsfaktor(Alnolin.Abrechnung.Business.Vertrag Vertrag1, Freigabe f1)
+        internal static double BerechneProvisionsfaktor(Alnolin.Abrechnung.Business.Vertrag vertrag, Freigabe freigabe)
         {
             double dBerechneterFaktor = double.NaN;
 
             try
             {
-                Provisionsformel fo = Vertrag1.dm.Formeln[Vertrag1.Mandant, Vertrag1.Produkt, f1.Provisionsart, f1.Vergleichsdatum];
+                Provisionsformel fo = vertrag.dm.Formeln[vertrag.Mandant, vertrag.Produkt, freigabe.Provisionsart, freigabe.Vergleichsdatum];
                 bool EAPSP = fo.ProvisionsArt.Equali("DYN", StringComparison.InvariantCultureIgnoreCase);
                 bool WertungsSumme = fo.Ausgang.Containsi("Wertungssumme");
 
@@ -266,7 +266,7 @@ namespace CaldeNex
                 {
                     using (DbConnection con = ConnectionManager.GetConnection())
                     {
-                        Dictionary<string, string> Konstanten = Helper.ErmittleKonstanten(con, Vertrag1.ID, f1);
+                        Dictionary<string, string> Konstanten = Helper.ErmittleKonstanten(con, vertrag.ID, freigabe);
 
                         //Formelparser
                         Formelparser f = new Formelparser(fo.Faktor);
@@ -289,7 +289,7 @@ namespace CaldeNex
             {
                 try
                 {
-                    dBerechneterFaktor = f1.AusgabeFaktorF(Vertrag1);
+                    dBerechneterFaktor = freigabe.AusgabeFaktorF(vertrag);
                 }
                 catch (Exception)
                 {
@@ -308,9 +308,9 @@ namespace CaldeNex
         /// <returns></returns>
         private decimal BerechneFreigabebetragMitDirektprovision(Vertrag v, decimal a)
         {
-            Alnolin.Abrechnung.Business.Vertrag vertrag2 = this.VertragsCacheAbrechnung.Where(v1 => v1.ID == v.ID).SingleOrDefault();
+            Alnolin.Abrechnung.Business.Vertrag abrechnungsvertrag = this.VertragsCacheAbrechnung.Where(v1 => v1.ID == v.ID).SingleOrDefault();
 
-            if (vertrag2 != null)
+            if (abrechnungsvertrag != null)
             {
                 Freigabe f = new Freigabe
                 {
@@ -322,22 +322,22 @@ namespace CaldeNex
                 };
 
                 // Provisionsformel
-                decimal dFaktor2 = this.ProvisionsFaktor;
+                decimal faktor = this.ProvisionsFaktor;
 
-                if (dFaktor2 == -1)
+                if (faktor == -1)
                 {
-                    double dBerechneterFaktor = BerechneProvisionsfaktor(vertrag2, f);
+                    double dBerechneterFaktor = BerechneProvisionsfaktor(abrechnungsvertrag, f);
 
                     if (double.IsNaN(dBerechneterFaktor))
                     {
                         return decimal.MinValue;
                     }
 
-                    dFaktor2 = (decimal)dBerechneterFaktor;
+                    faktor = (decimal)dBerechneterFaktor;
                 }
 
                 decimal sollBetrag = 100.00m;
-                decimal IstBetrag = sollBetrag * dFaktor2;
+                decimal IstBetrag = sollBetrag * faktor;
 
                 f.SollBetrag = f.IstBetrag = sollBetrag;
                 f.Team1Betrag = IstBetrag * (1 - (v.VermProz / 100));
@@ -347,7 +347,7 @@ namespace CaldeNex
                 decimal FreigabegeldRaw;
                 lock (_lock)
                 {
-                    VertragsAbrechnung Abrechnung = vertrag2.Abrechnen(f, null, this.Username);
+                    VertragsAbrechnung Abrechnung = abrechnungsvertrag.Abrechnen(f, null, this.Username);
                     decimal Gesamtbrutto = Abrechnung.Ausgaenge.Sum(x => x.Bruttoprovision);
 
                     FreigabegeldRaw = sollBetrag * a / Gesamtbrutto;

@@ -93,7 +93,7 @@ namespace CaldeNex
         /// <summary>
         /// Alle eigenen Mandanten
         /// </summary>
-        private IEnumerable<Mandant> _EigeneMandante;
+        private IEnumerable<Mandant> _EigeneMandanten;
 
         /// <summary>
         /// Die zu importierenden Daten
@@ -418,12 +418,12 @@ namespace CaldeNex
         {
             get
             {
-                if (this._EigeneMandante == null)
+                if (this._EigeneMandanten == null)
                 {
-                    this._EigeneMandante = Mandant.EigeneMandanten(ExtranetMandantenID);
+                    this._EigeneMandanten = Mandant.EigeneMandanten(ExtranetMandantenID);
                 }
 
-                return this._EigeneMandante;
+                return this._EigeneMandanten;
             }
         }
 
@@ -506,7 +506,7 @@ namespace CaldeNex
         /// </summary>
         /// <param name="LogFile"></param>
         /// <param name="Nachricht"></param>
-        private void AppenLog(string LogFile, string Nachricht)
+        private void AppendLog(string LogFile, string Nachricht)
         {
             Nachricht = Nachricht.Replace("\"", "\"\"");
             Nachricht = "\"" + Nachricht.Replace(";", "\";\"") + "\"";
@@ -539,7 +539,7 @@ namespace CaldeNex
         /// <param name="Nachricht"></param>
         private void Erfolg(string Nachricht)
         {
-            this.AppenLog("Erfolgslog", Nachricht);
+            this.AppendLog("Erfolgslog", Nachricht);
         }
 
         /// <summary>
@@ -558,7 +558,7 @@ namespace CaldeNex
         /// <param name="Nachricht">Die Fehlernaschricht</param>
         public void Fehler(string Nachricht)
         {
-            this.AppenLog("Fehlerlog", Nachricht);
+            this.AppendLog("Fehlerlog", Nachricht);
         }
 
         #endregion
@@ -1234,7 +1234,7 @@ namespace CaldeNex
         private DataTable Grouping(Func<IEnumerable<MyGroupedData>> getGroupedData)
         {
             IEnumerable<MyGroupedData> grouped = getGroupedData();
-            string delimitier = "[,]";
+            string delimiter = "[,]";
             DataTable dtNew = this.dtImport.Clone();
             foreach (MyGroupedData groupedData in grouped)
             {
@@ -1253,7 +1253,7 @@ namespace CaldeNex
                                 continue;
                         }
 
-                        newDataRow[column.Ordinal] = newDataRow[column.Ordinal] + r[column.ColumnName].ToString() + delimitier;
+                        newDataRow[column.Ordinal] = newDataRow[column.Ordinal] + r[column.ColumnName].ToString() + delimiter;
                     }
                 }
 
@@ -1266,7 +1266,7 @@ namespace CaldeNex
                 {
                     if (!"Vertrag Netto".Contains(column.ColumnName))
                     {
-                        r[column.ColumnName] = r[column.ColumnName].ToString().Split(new[] { delimitier }, StringSplitOptions.RemoveEmptyEntries).Distinct().Concatenate(", ");
+                        r[column.ColumnName] = r[column.ColumnName].ToString().Split(new[] { delimiter }, StringSplitOptions.RemoveEmptyEntries).Distinct().Concatenate(", ");
                     }
                 }
             }
@@ -1663,7 +1663,7 @@ namespace CaldeNex
             }
         }
 
-        protected void RepalceTrim(DataTable dt, int Index)
+        protected void ReplaceTrim(DataTable dt, int Index)
         {
             foreach (DataRow row in dt.Rows)
             {
