@@ -247,47 +247,47 @@ namespace Erkennung.Vertraege
         {
             if (this == other)
                 return "Identische Objekte";
-            var qq = other as Vertrag;
-            if (qq == null)
+            var anderer = other as Vertrag;
+            if (anderer == null)
                 throw new InvalidOperationException("Verträge können nur Verträge erkennen!");
             var text = new StringBuilder();
-            var with11 = new Vertragsgewichte();
-            text.AppendLine($"Gewichte anfangs:           {with11}");
+            var gewichte = new Vertragsgewichte();
+            text.AppendLine($"Gewichte anfangs:           {gewichte}");
 
-            this.Skaliere(with11);
-            text.AppendLine($"Gewichte skaliert mit this: {with11}");
-            qq.Skaliere(with11);
-            text.AppendLine($"Gewichte skaliert mit QBE:  {with11}");
-            with11.Normiere();
-            text.AppendLine($"Gewichte normiert:          {with11}");
+            this.Skaliere(gewichte);
+            text.AppendLine($"Gewichte skaliert mit this: {gewichte}");
+            anderer.Skaliere(gewichte);
+            text.AppendLine($"Gewichte skaliert mit QBE:  {gewichte}");
+            gewichte.Normiere();
+            text.AppendLine($"Gewichte normiert:          {gewichte}");
             // Stops here with 0 when too little weight is left after scaling and normalising.
-            if (!with11.Erkennbar)
+            if (!gewichte.Erkennbar)
             {
-                text.AppendLine($"{with11.Restgewicht} ist kleiner als das minimale Restgewicht => Ergebnis 0.");
+                text.AppendLine($"{gewichte.Restgewicht} ist kleiner als das minimale Restgewicht => Ergebnis 0.");
                 return text.ToString();
             }
 
-            var with12 = new Vertragsgewichte()
+            var erkennungen = new Vertragsgewichte()
             {
-                Policenummer = ErkennePolicennummer(qq.Policenummer),
-                Sparte = this.Sparte != null && this.Sparte.Equals(qq.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
-                Gruppe = this.Gruppe != null && this.Gruppe.Equals(qq.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
-                Beginn = (this.Beginn != null && qq.Beginn != null && this.Beginn.Value.Ticks.Equals(qq.Beginn.Value.Ticks)) ? 1f : 0f,
-                Mandant = (this.Mandant != null && this.Mandant.Equals(qq.Mandant)) ? 1f : 0f,
-                VN = ErkenneVN(qq.VN),
-                Gesellschaft = ErkenneGes(qq.Gesellschaft)
+                Policenummer = ErkennePolicennummer(anderer.Policenummer),
+                Sparte = this.Sparte != null && this.Sparte.Equals(anderer.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
+                Gruppe = this.Gruppe != null && this.Gruppe.Equals(anderer.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
+                Beginn = (this.Beginn != null && anderer.Beginn != null && this.Beginn.Value.Ticks.Equals(anderer.Beginn.Value.Ticks)) ? 1f : 0f,
+                Mandant = (this.Mandant != null && this.Mandant.Equals(anderer.Mandant)) ? 1f : 0f,
+                VN = ErkenneVN(anderer.VN),
+                Gesellschaft = ErkenneGes(anderer.Gesellschaft)
             };
-            var erkennungGesamt = with11.Gewichte(with12);
-            var neu = Distance(qq);
-            var normiert = Distance(qq, true);
+            var erkennungGesamt = gewichte.Gewichte(erkennungen);
+            var neu = Distance(anderer);
+            var normiert = Distance(anderer, true);
 
-            text.AppendLine($"Erkennung der Policennummer = {with12.Policenummer:#,##0.00}");
-            text.AppendLine($"Erkennung der Sparte = {with12.Sparte:#,##0.00}");
-            text.AppendLine($"Erkennung der Gruppe = {with12.Gruppe:#,##0.00}");
-            text.AppendLine($"Erkennung des Beginns = {with12.Beginn:#,##0.00}");
-            text.AppendLine($"Erkennung des Mandanten = {with12.Mandant:#,##0.00}");
-            text.AppendLine($"Erkennung des VN = {with12.VN:#,##0.00}");
-            text.AppendLine($"Erkennung der Gesellschaft = {with12.Gesellschaft:#,##0.00}");
+            text.AppendLine($"Erkennung der Policennummer = {erkennungen.Policenummer:#,##0.00}");
+            text.AppendLine($"Erkennung der Sparte = {erkennungen.Sparte:#,##0.00}");
+            text.AppendLine($"Erkennung der Gruppe = {erkennungen.Gruppe:#,##0.00}");
+            text.AppendLine($"Erkennung des Beginns = {erkennungen.Beginn:#,##0.00}");
+            text.AppendLine($"Erkennung des Mandanten = {erkennungen.Mandant:#,##0.00}");
+            text.AppendLine($"Erkennung des VN = {erkennungen.VN:#,##0.00}");
+            text.AppendLine($"Erkennung der Gesellschaft = {erkennungen.Gesellschaft:#,##0.00}");
             text.AppendLine($"Gewichtete Summe der normierten Erkennungen = {erkennungGesamt:#,##0.00}");
             text.AppendLine($"Neue Distanz = {neu:#,##0.00}");
             text.AppendLine($"Normierte Distanz = {normiert:#,##0.00}");
