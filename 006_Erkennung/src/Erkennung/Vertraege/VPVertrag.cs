@@ -78,16 +78,16 @@ namespace Erkennung.Vertraege
             if (va == null)
                 return base.Erklaere(other);
             var s = new StringBuilder();
-            var s11 = new VpVertragsgewichte();
-            s.AppendLine("Gewichte anfangs:           " + s11.ToString());
+            var gewichte = new VpVertragsgewichte();
+            s.AppendLine("Gewichte anfangs:           " + gewichte.ToString());
 
-            Skaliere(s11);
-            s.AppendLine("Gewichte skaliert mit this: " + s11.ToString());
-            va.Skaliere(s11);
-            s.AppendLine("Gewichte skaliert mit QBE:  " + s11.ToString());
-            s11.Normiere();
-            s.AppendLine("Gewichte normiert:          " + s11.ToString());
-            if (!s11.Erkennbar)
+            Skaliere(gewichte);
+            s.AppendLine("Gewichte skaliert mit this: " + gewichte.ToString());
+            va.Skaliere(gewichte);
+            s.AppendLine("Gewichte skaliert mit QBE:  " + gewichte.ToString());
+            gewichte.Normiere();
+            s.AppendLine("Gewichte normiert:          " + gewichte.ToString());
+            if (!gewichte.Erkennbar)
             {
                 // The 0.35 in the text repeats MinimalesRestgewicht from the constructor and has
                 // to be changed with it.
@@ -95,37 +95,37 @@ namespace Erkennung.Vertraege
                 return s.ToString();
             }
 
-            var c = new VpVertragsgewichte();
-            c.Policenummer = ErkennePolicennummer(va.Policenummer);
-            s.AppendLine($"Erkennung der Policennummer = {c.Policenummer:#,##0.00}");
-            c.Sparte = this.Sparte != null && this.Sparte.Equals(va.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f;
-            s.AppendLine($"Erkennung der Sparte = {c.Sparte:#,##0.00} ");
+            var erkennungen = new VpVertragsgewichte();
+            erkennungen.Policenummer = ErkennePolicennummer(va.Policenummer);
+            s.AppendLine($"Erkennung der Policennummer = {erkennungen.Policenummer:#,##0.00}");
+            erkennungen.Sparte = this.Sparte != null && this.Sparte.Equals(va.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f;
+            s.AppendLine($"Erkennung der Sparte = {erkennungen.Sparte:#,##0.00} ");
 
-            c.Gruppe = this.Gruppe != null && this.Gruppe.Equals(va.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f;
-            s.AppendLine($"Erkennung der Gruppe = {c.Gruppe:#,##0.00} ");
+            erkennungen.Gruppe = this.Gruppe != null && this.Gruppe.Equals(va.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f;
+            s.AppendLine($"Erkennung der Gruppe = {erkennungen.Gruppe:#,##0.00} ");
 
             if (this.Beginn != null && va.Beginn != null && this.Beginn.Value.Ticks.Equals(va.Beginn.Value.Ticks))
-                c.Beginn = 1f;
+                erkennungen.Beginn = 1f;
             else
-                c.Beginn = 0f;
-            s.AppendLine($"Erkennung des Beginns = {c.Beginn:#,##0.00} ");
+                erkennungen.Beginn = 0f;
+            s.AppendLine($"Erkennung des Beginns = {erkennungen.Beginn:#,##0.00} ");
 
             if (this.Mandant != null && this.Mandant.Equals(va.Mandant))
-                c.Mandant = 1f;
+                erkennungen.Mandant = 1f;
             else
-                c.Mandant = 0f;
-            s.AppendLine($"Erkennung des Mandanten = {c.Mandant:#,##0.00} ");
+                erkennungen.Mandant = 0f;
+            s.AppendLine($"Erkennung des Mandanten = {erkennungen.Mandant:#,##0.00} ");
 
-            c.VN = ErkenneVN(va.VN);
-            s.AppendLine($"Erkennung des VN = {c.VN:#,##0.00} ");
+            erkennungen.VN = ErkenneVN(va.VN);
+            s.AppendLine($"Erkennung des VN = {erkennungen.VN:#,##0.00} ");
 
-            c.VP = ErkenneVP(va.VP);
-            s.AppendLine($"Erkennung der VP = {c.VP:#,##0.00} ");
+            erkennungen.VP = ErkenneVP(va.VP);
+            s.AppendLine($"Erkennung der VP = {erkennungen.VP:#,##0.00} ");
 
-            c.Gesellschaft = ErkenneGes(va.Gesellschaft);
-            s.AppendLine($"Erkennung der Gesellschaft = {c.Gesellschaft:#,##0.00} ");
+            erkennungen.Gesellschaft = ErkenneGes(va.Gesellschaft);
+            s.AppendLine($"Erkennung der Gesellschaft = {erkennungen.Gesellschaft:#,##0.00} ");
 
-            var erg = s11.Gewichte(c);
+            var erg = gewichte.Gewichte(erkennungen);
             var fd = Distance(va);
             var nd = Distance(va, true);
             s.AppendLine($"Gewichtete Summe der normierten Erkennungen = {erg:#,##0.00}");
