@@ -63,22 +63,22 @@ namespace Erkennung.Gesellschaften
         /// </summary>
         public override void Skaliere(IGewichte g) { }
 #endif
-        protected static float AgenturnummernMatch(string[] ist, string[] is2)
+        protected static float AgenturnummernMatch(string[] eigene, string[] andere)
         {
             // Missing agency numbers on either side give 0.0; the check is symmetric.
-            if (null == ist)
+            if (null == eigene)
                 return ZONK;
-            if (is2 == null)
+            if (andere == null)
                 return ZONK;
 
             float match = 0.0f;
             // An empty own array gives infinity here. The loops below then add nothing, so the
             // result is 0.0 minus no malus.
-            float pro = 1.0f / ist.Length;
+            float pro = 1.0f / eigene.Length;
 
-            foreach (var a in is2)
+            foreach (var a in andere)
             {
-                foreach (var s in ist)
+                foreach (var s in eigene)
                 {
                     // Any single shared number already counts as a full match, so the partial
                     // score below is only reached when the lists have nothing in common.
@@ -91,9 +91,9 @@ namespace Erkennung.Gesellschaften
 
             int gegenprobeFehlt = 0;
 
-            foreach (var a in ist)
+            foreach (var a in eigene)
             {
-                if (Array.Exists(is2, _ => _ == a))
+                if (Array.Exists(andere, _ => _ == a))
                 {
                     match += pro;
                 }
