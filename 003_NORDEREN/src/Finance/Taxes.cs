@@ -47,10 +47,10 @@ namespace NORDEREN.Finance
             Jahr = Jahre.Keys.Where(x => x <= Jahr).DefaultIfEmpty(Jahr).Max();
             if (!Jahre.ContainsKey(Jahr))
                 throw new ArgumentException(string.Format("Einkommensteuerberechnungen für das Jahr {0} werden noch nicht unterstützt!", Jahr), "Jahr");
-            double EktSt = 0.0;
+            double steuer = 0.0;
             // Joint filing taxes half the income and doubles the result. Example: 40000 € joint
             // gives 2 × EkSt(20000 €) single. The recursion uses the already snapped year.
-            if (Gemeinsam) EktSt = 2 * EkSt(Jahr, Betrag / 2.0, false);
+            if (Gemeinsam) steuer = 2 * EkSt(Jahr, Betrag / 2.0, false);
             else
             {
                 // The taxable income counts in whole euros, rounded down (§ 32a (1) EStG); for joint
@@ -75,14 +75,14 @@ namespace NORDEREN.Finance
                         // The second argument is the distance above the previous zone's upper
                         // bound, in units of 10000 €. Example: 20000 € in the 2005 table gives
                         // (20000 - 12739) / 1e4 = 0.7261.
-                        if (i > 0) EktSt = p.Berechne(k, (Betrag - Zonen[i - 1].sup) / 1e4);
-                        else EktSt = p.Berechne(k,0);
+                        if (i > 0) steuer = p.Berechne(k, (Betrag - Zonen[i - 1].sup) / 1e4);
+                        else steuer = p.Berechne(k,0);
                         break;
                     }
                 }
             }
             // Tax is rounded down to whole euros.
-            return Math.Floor(EktSt);
+            return Math.Floor(steuer);
         }
 
 		/// <summary>
