@@ -402,14 +402,14 @@ namespace NORDEREN.DB {
 			// Values are assigned by position. This relies on GetProperties returning the same
 			// order CreateFromType used to build the columns.
 			PropertyInfo[] properties = typeof(T).GetProperties();
-			object[] thevalues = new object[properties.Length];
+			object[] werte = new object[properties.Length];
 
-			for (int i = 0; i < thevalues.Length; i++) {
-				thevalues[i] = properties[i].GetValue(source);
+			for (int i = 0; i < werte.Length; i++) {
+				werte[i] = properties[i].GetValue(source);
 			}
 
 			DataRow row = dt.NewRow();
-			row.ItemArray = thevalues;
+			row.ItemArray = werte;
 			dt.Rows.Add(row);
 		}
 
