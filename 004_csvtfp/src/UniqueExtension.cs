@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace csv_tfp
 {
-    internal static class Unq
+    internal static class UniqueExtension
     {
         internal static List<string> Unique(this List<string> List)
         {
