@@ -71,7 +71,7 @@ namespace Erkennung.Gesellschaften
             if (andere == null)
                 return ZONK;
 
-            float match = 0.0f;
+            float match = ZONK;
             // An empty own array gives infinity here. The loops below then add nothing, so the
             // result is 0.0 minus no malus.
             float pro = 1.0f / eigene.Length;

@@ -60,12 +60,12 @@ namespace Erkennung.Gesellschaften
                 throw new InvalidOperationException("Gesellschaften können nur andere Gesellschaften erkennen.");
             var r = new Gesellschaftsgewichte()
             {
-                Bafin = (Bafin != null && Bafin.Equals(ges.Bafin, StringComparison.InvariantCultureIgnoreCase)) ? 1f : 0f,
+                Bafin = (Bafin != null && Bafin.Equals(ges.Bafin, StringComparison.InvariantCultureIgnoreCase)) ? VOLLER_MATCH : ZONK,
                 Agenturnummern =
                 (Agenturnummern != null && Agenturnummern.Length != 0 &&
                 ges.Agenturnummern != null && ges.Agenturnummern.Length != 0
                 && Agenturnummern.Intersect(ges.Agenturnummern, StringComparer.InvariantCultureIgnoreCase).Any())
-                ? 1 : 0,
+                ? VOLLER_MATCH : ZONK,
                 Name = MatchByDld(Name, ges.Name)
             };
             return r;
@@ -130,9 +130,9 @@ namespace Erkennung.Gesellschaften
             public override float Gewichte(Gewichtsvektor Vergleichsergebnis)
             {
                 var er = Vergleichsergebnis as Gesellschaftsgewichte;
-                bool ja = er.Bafin == 1f || er.Agenturnummern == 1f;
+                bool ja = er.Bafin == VOLLER_MATCH || er.Agenturnummern == VOLLER_MATCH;
                 if (ja)
-                    return 1f;
+                    return VOLLER_MATCH;
                 return this.Name * er.Name
                     + this.Bafin * er.Bafin
                     + this.Agenturnummern * er.Agenturnummern;

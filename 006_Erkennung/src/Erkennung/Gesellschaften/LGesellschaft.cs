@@ -83,7 +83,7 @@ namespace Erkennung.Gesellschaften
         protected override Erkennung.Base.Gewichtsvektor ErkenneI(Erkennung.Base.Query q)
         {
             Gesellschaftsgewichte gw = (Gesellschaftsgewichte)base.ErkenneI(q);
-            if (gw.Name != 1.0f)
+            if (gw.Name != VOLLER_MATCH)
                 gw.Name = AbsolutMatch(q);
             return gw;
         }
@@ -102,7 +102,7 @@ namespace Erkennung.Gesellschaften
              ? new[] { qg2.Name, qg2.Kurzname, qg2.Suchname }
              : new[] { qg.Name };
 
-            float maxmatch = 0.0f;
+            float maxmatch = ZONK;
 
             foreach (var mk in meinKriterium)
             {

@@ -76,9 +76,9 @@ namespace Erkennung.Personen
         float match(DateTime? other)
         {
             if (Geburtsdatum == null || other == null)
-                return 0;
+                return ZONK;
             if (Geburtsdatum == other)
-                return 1f;
+                return VOLLER_MATCH;
             if (Geburtsdatum.Value.Month == other.Value.Month
                 && Geburtsdatum.Value.Day == other.Value.Day)
                 return 0.6f;
@@ -86,7 +86,7 @@ namespace Erkennung.Personen
                 return 0.3f;
             if (Math.Abs((Geburtsdatum.Value - other.Value).TotalDays) < 30)
                 return 0.2f;
-            return 0f;
+            return ZONK;
         }
         /// <summary>
         /// Postcode match by shared leading digits: all equal 1, first 4 digits 0.9, first 3 0.7,
@@ -95,16 +95,16 @@ namespace Erkennung.Personen
         float matchStr(string other)
         {
             if (string.IsNullOrEmpty(Postleitzahl) || string.IsNullOrEmpty(other))
-                return 0;
+                return ZONK;
             if (Postleitzahl == other)
-                return 1f;
+                return VOLLER_MATCH;
             if (match(Postleitzahl, other, 4))
                 return 0.9f;
             if (match(Postleitzahl, other, 3))
                 return 0.7f;
             if (match(Postleitzahl, other, 2))
                 return 0.4f;
-            return 0f;
+            return ZONK;
         }
         /// <summary>
         /// Compares ordinally the first len characters; false if either string is shorter.
@@ -123,9 +123,9 @@ namespace Erkennung.Personen
         internal static float match(string a, string b)
         {
             if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b))
-                return 0;
+                return ZONK;
             if (a.Equals(b, StringComparison.OrdinalIgnoreCase))
-                return 1f;
+                return VOLLER_MATCH;
             float cont = 0f;
             if (a.IndexOf(b, StringComparison.OrdinalIgnoreCase) >= 0
                 || b.IndexOf(a, StringComparison.OrdinalIgnoreCase) >= 0)

@@ -52,7 +52,7 @@ namespace Erkennung.Vertraege
         protected float ErkenneVP(Personen.Person p)
         {
             if (this.VP == null || p == null)
-                return 0;
+                return ZONK;
             return Erkenne(VP, p);
         }
 
@@ -98,22 +98,22 @@ namespace Erkennung.Vertraege
             var erkennungen = new VpVertragsgewichte();
             erkennungen.Policenummer = ErkennePolicennummer(va.Policenummer);
             s.AppendLine($"Erkennung der Policennummer = {erkennungen.Policenummer:#,##0.00}");
-            erkennungen.Sparte = this.Sparte != null && this.Sparte.Equals(va.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f;
+            erkennungen.Sparte = this.Sparte != null && this.Sparte.Equals(va.Sparte, StringComparison.InvariantCultureIgnoreCase) ? VOLLER_MATCH : ZONK;
             s.AppendLine($"Erkennung der Sparte = {erkennungen.Sparte:#,##0.00} ");
 
-            erkennungen.Gruppe = this.Gruppe != null && this.Gruppe.Equals(va.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f;
+            erkennungen.Gruppe = this.Gruppe != null && this.Gruppe.Equals(va.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? VOLLER_MATCH : ZONK;
             s.AppendLine($"Erkennung der Gruppe = {erkennungen.Gruppe:#,##0.00} ");
 
             if (this.Beginn != null && va.Beginn != null && this.Beginn.Value.Ticks.Equals(va.Beginn.Value.Ticks))
-                erkennungen.Beginn = 1f;
+                erkennungen.Beginn = VOLLER_MATCH;
             else
-                erkennungen.Beginn = 0f;
+                erkennungen.Beginn = ZONK;
             s.AppendLine($"Erkennung des Beginns = {erkennungen.Beginn:#,##0.00} ");
 
             if (this.Mandant != null && this.Mandant.Equals(va.Mandant))
-                erkennungen.Mandant = 1f;
+                erkennungen.Mandant = VOLLER_MATCH;
             else
-                erkennungen.Mandant = 0f;
+                erkennungen.Mandant = ZONK;
             s.AppendLine($"Erkennung des Mandanten = {erkennungen.Mandant:#,##0.00} ");
 
             erkennungen.VN = ErkenneVN(va.VN);

@@ -94,10 +94,10 @@ namespace Erkennung.Vertraege
             var i = new Vertragsgewichte()
             {
                 Policenummer = ErkennePolicennummer(v.Policenummer),
-                Sparte = Sparte != null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
-                Gruppe = Gruppe != null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
-                Beginn = Beginn != null && v.Beginn != null && Beginn.Value.Ticks == v.Beginn.Value.Ticks ? 1f : 0f,
-                Mandant = Mandant != null && Mandant.Equals(v.Mandant) ? 1f : 0f,
+                Sparte = Sparte != null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) ? VOLLER_MATCH : ZONK,
+                Gruppe = Gruppe != null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? VOLLER_MATCH : ZONK,
+                Beginn = Beginn != null && v.Beginn != null && Beginn.Value.Ticks == v.Beginn.Value.Ticks ? VOLLER_MATCH : ZONK,
+                Mandant = Mandant != null && Mandant.Equals(v.Mandant) ? VOLLER_MATCH : ZONK,
                 VN = ErkenneVN(v.VN),
                 Gesellschaft = ErkenneGes(v.Gesellschaft)
             };
@@ -107,13 +107,13 @@ namespace Erkennung.Vertraege
         protected float ErkenneGes(Gesellschaft g)
         {
             if (g == null || this.Gesellschaft == null)
-                return 0;
+                return ZONK;
             return Erkenne(Gesellschaft, g);
         }
         protected float ErkenneVN(Person p)
         {
             if (this.VN == null || p == null)
-                return 0;
+                return ZONK;
             return Erkenne(VN, p);
         }
         /// <summary>
@@ -124,9 +124,9 @@ namespace Erkennung.Vertraege
         protected float ErkennePolicennummer(string AnderePNr)
         {
             if (string.IsNullOrEmpty(this.Policenummer) || string.IsNullOrEmpty(AnderePNr))
-                return 0;
+                return ZONK;
             var erg = MatchByLcs(Policenummer, AnderePNr);
-            if (erg == 1f || Math.Min(Policenummer.Length, AnderePNr.Length) < 8)
+            if (erg == VOLLER_MATCH || Math.Min(Policenummer.Length, AnderePNr.Length) < 8)
                 return erg;
             erg = Math.Max(erg, MatchByDld(Policenummer, AnderePNr));
             return erg;
@@ -270,10 +270,10 @@ namespace Erkennung.Vertraege
             var erkennungen = new Vertragsgewichte()
             {
                 Policenummer = ErkennePolicennummer(anderer.Policenummer),
-                Sparte = this.Sparte != null && this.Sparte.Equals(anderer.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
-                Gruppe = this.Gruppe != null && this.Gruppe.Equals(anderer.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
-                Beginn = (this.Beginn != null && anderer.Beginn != null && this.Beginn.Value.Ticks.Equals(anderer.Beginn.Value.Ticks)) ? 1f : 0f,
-                Mandant = (this.Mandant != null && this.Mandant.Equals(anderer.Mandant)) ? 1f : 0f,
+                Sparte = this.Sparte != null && this.Sparte.Equals(anderer.Sparte, StringComparison.InvariantCultureIgnoreCase) ? VOLLER_MATCH : ZONK,
+                Gruppe = this.Gruppe != null && this.Gruppe.Equals(anderer.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? VOLLER_MATCH : ZONK,
+                Beginn = (this.Beginn != null && anderer.Beginn != null && this.Beginn.Value.Ticks.Equals(anderer.Beginn.Value.Ticks)) ? VOLLER_MATCH : ZONK,
+                Mandant = (this.Mandant != null && this.Mandant.Equals(anderer.Mandant)) ? VOLLER_MATCH : ZONK,
                 VN = ErkenneVN(anderer.VN),
                 Gesellschaft = ErkenneGes(anderer.Gesellschaft)
             };
