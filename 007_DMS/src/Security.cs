@@ -37,7 +37,7 @@ namespace DMS {
 			string pw = getSmsPw();
 			// Passing a null salt lets Password generate a salt; Hash and Salt are stored, the
 			// plain password never is.
-			Password pwo = new Password(pw, null as string);
+			Password pwo = new Password(pw, null);
 			// Access expires three days after creation (GETDATE()+3), and SecRecv checks TTL
 			// against the current time.
 			string sql = "INSERT INTO DMS_SecCom (EMail, GUID, Key_MFA, Salt, TTL) VALUES (@e, @g, @k, @s, GETDATE()+3); SELECT @@IDENTITY";

@@ -115,9 +115,9 @@ namespace NORDEREN.Collections {
                     if(xn.Value != null) {
                             // For element nodes Value is null, so the InnerText branch below is
                             // used.
-                            t = Format == null ? (string)xn.Value : xn.Value.ToString((IFormatProvider)Format);
+                            t = Format == null ? xn.Value : xn.Value.ToString(Format);
                     } else {
-                            t = Format == null ? xn.InnerText : xn.InnerText.ToString((IFormatProvider)Format);
+                            t = Format == null ? xn.InnerText : xn.InnerText.ToString(Format);
                     }
                     if(t != null) Ziel.Add(Name, t );
                     else Ziel.Add(Name, xn.InnerText);
@@ -141,7 +141,7 @@ namespace NORDEREN.Collections {
                     Ziel.Remove(Name);
                     string t = "";
                     if(xn.Value != null) {
-                            t = Format == null ? (string)xn.Value : NORDEREN.Formatting.Format.FormatData(xn.Value, Format).ToString();
+                            t = Format == null ? xn.Value : NORDEREN.Formatting.Format.FormatData(xn.Value, Format).ToString();
                     } else {
                             t = Format == null ? xn.InnerText : NORDEREN.Formatting.Format.FormatData(xn.InnerText, Format).ToString();
                     }

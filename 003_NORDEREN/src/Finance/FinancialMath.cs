@@ -125,14 +125,14 @@ namespace NORDEREN.Finance
             Kapital = Kn = Of - Kv;
             Pm = 1.0M + (Rendite / 100);
             // Converts the yearly rate into a factor for one payment interval of ZInt months.
-            Pn = pow(Pm, (decimal)ZInt / 12.0M);
+            Pn = pow(Pm, ZInt / 12.0M);
             Rendite = (Pn - 1) * 100;
             while ((j * ZInt) < LZ)
             {
                 j++;
                 // k is the number of premium increases completed when payment j falls due, (j - 1) * ZInt
                 // months after the first.
-                k = (int)Math.Floor(((decimal)(j - 1)) * ((decimal)ZInt) / DInt);
+                k = (int)Math.Floor((decimal)(j - 1) * ZInt / DInt);
                 Of = Beitrag * pow(1 + Dynamik / 100, k);
                 // Until costs reach 4 % of Maxkosten, half of each payment goes to costs. After
                 // that, only Kostenanteil % does.

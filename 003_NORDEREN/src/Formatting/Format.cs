@@ -183,7 +183,7 @@ namespace NORDEREN.Formatting
         {
             int alpha = 0;
             for (int i = 0; i < s.Length; i++) if (s[i] >= 'A' && s[i] <= 'Z' || s[i] >= 'a' && s[i] <= 'z') alpha++;
-            return (float)alpha / (float)s.Length;
+            return (float)alpha / s.Length;
         }
         static string[] SplitStrasseHausNr(string S)
         {

@@ -143,7 +143,7 @@ namespace NORDEREN.Text.pdf
                 stamper.Close();
             }
         }
-        public static byte[] FormFillAll(IDictionary data, byte[] PDF) => FormFillAll(data, PDF, (byte[])null, true);
+        public static byte[] FormFillAll(IDictionary data, byte[] PDF) => FormFillAll(data, PDF, null, true);
         public static byte[] FormFillAll(IDictionary data, byte[] PDF, byte[] Password) => FormFillAll(data, PDF, Password, true);
         public static byte[] FormFillAll(IDictionary data, byte[] PDF, byte[] Password, bool flatten) => FormFillAll(data, PDF, Password, flatten, false);
         public static byte[] FormFillAll(IDictionary data, byte[] PDF, byte[] Password, bool flatten, bool IgnoreCase = false)
