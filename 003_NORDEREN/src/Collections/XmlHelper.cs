@@ -111,7 +111,7 @@ namespace NORDEREN.Collections {
                     // The old entry is dropped before the new value is added, so the Add below
                     // cannot meet a duplicate key.
                     Ziel.Remove(Name);
-                    string t = "";
+                    string t;
                     if(xn.Value != null) {
                             // For element nodes Value is null, so the InnerText branch below is
                             // used.
@@ -139,7 +139,7 @@ namespace NORDEREN.Collections {
                 else xn = xml.SelectSingleNode(Quelle);
                 if (xn != null) {
                     Ziel.Remove(Name);
-                    string t = "";
+                    string t;
                     if(xn.Value != null) {
                             t = Format == null ? xn.Value : NORDEREN.Formatting.Format.FormatData(xn.Value, Format).ToString();
                     } else {
