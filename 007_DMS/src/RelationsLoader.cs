@@ -87,7 +87,6 @@ namespace DMS
 
         public virtual void Save(Document doc)
         {
-            string stm = "";
         }
 
         public abstract void Delete(Document doc);
