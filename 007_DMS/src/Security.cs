@@ -47,10 +47,8 @@ namespace DMS {
 				SecCom = (decimal)con.Execute(sql, "@e", toAddr, "@g", g, "@k", pwo.Hash, "@s", pwo.Salt);
 			}
 			DetailsLoader dl = new DetailsLoader(RELSECCOM, RELSECCOM);
-			List<Document> refdDocz = new List<Document>();
 			foreach (decimal docID in AlleDocIDs) {
 				Document d = new Document(docID, dl);
-				refdDocz.Add(d);
 				// Each document gets a detail in DMS_SecCom that points at the new row ID, which
 				// ties the package together for SecRecv.
 				d.AddDetailRef(new DetailBase(SecCom, RELSECCOM, RELSECCOM));
