@@ -101,8 +101,7 @@ namespace DMS {
 		}
 
 		public override object Clone() {
-			DetailBase ret = new DetailBase(this);
-			return ret;
+			return new DetailBase(this);
 		}
 
 		public static Document LoadDocument(decimal DetailID, params IDetailsLoader[] additionalLoaders ) { return LoadDocument(DetailID, true, additionalLoaders); }
@@ -117,8 +116,7 @@ namespace DMS {
 				// The loader for the detail's own relation is appended after the caller's
 				// additional loaders.
 				l2.Add(l);
-				Document ret = new Document((decimal)tbl[0], IncludeContent, l2.ToArray());
-				return ret;
+				return new Document((decimal)tbl[0], IncludeContent, l2.ToArray());
 			}
 		}
 

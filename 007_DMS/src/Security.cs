@@ -104,8 +104,7 @@ namespace DMS {
 			// Format: one digit thread ID mod 10, the 8-character generated part, then
 			// milliseconds mod 99 (0–98). For example thread 13 at 457 ms gives "3" + 8 chars +
 			// "61".
-			string pw = string.Format("{0}{1}{2}", tID, NORDEREN.Sys.Tools.GeneratePassword(8), mils);
-			return pw;
+			return string.Format("{0}{1}{2}", tID, NORDEREN.Sys.Tools.GeneratePassword(8), mils);
 		}
 
 		/// <summary>

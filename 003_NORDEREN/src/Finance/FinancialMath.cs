@@ -93,8 +93,7 @@ namespace NORDEREN.Finance
         {
             double bd = (double)b;
             double ed = (double)e;
-            double pd = Math.Pow(bd, ed);
-            return (decimal)pd;
+            return (decimal)Math.Pow(bd, ed);
 
         }
 

@@ -119,8 +119,7 @@ namespace NORDEREN.Finance
 			// to whole euros.
 			double om = n > 1 ? (rn * SXY - SX * SY) / (rn * SXX - SX * SX) : 0;
 			double ch = (SY - om * SX)/rn;
-			double res = om * Jahr + ch;
-			return res;
+			return om * Jahr + ch;
 		}
 		/// <summary>
 		/// One bracket: the formula applies to incomes up to and including sup.
