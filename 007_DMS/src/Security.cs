@@ -37,7 +37,7 @@ namespace DMS {
 			string pw = getSmsPw();
 			// Passing a null salt lets Password generate a salt; Hash and Salt are stored, the
 			// plain password never is.
-			Password pwo = new Password(pw, null as string);
+			Password pwo = new Password(pw, null);
 			// Access expires three days after creation (GETDATE()+3), and SecRecv checks TTL
 			// against the current time.
 			string sql = "INSERT INTO DMS_SecCom (EMail, GUID, Key_MFA, Salt, TTL) VALUES (@e, @g, @k, @s, GETDATE()+3); SELECT @@IDENTITY";
@@ -47,10 +47,8 @@ namespace DMS {
 				SecCom = (decimal)con.Execute(sql, "@e", toAddr, "@g", g, "@k", pwo.Hash, "@s", pwo.Salt);
 			}
 			DetailsLoader dl = new DetailsLoader(RELSECCOM, RELSECCOM);
-			List<Document> refdDocz = new List<Document>();
 			foreach (decimal docID in AlleDocIDs) {
 				Document d = new Document(docID, dl);
-				refdDocz.Add(d);
 				// Each document gets a detail in DMS_SecCom that points at the new row ID, which
 				// ties the package together for SecRecv.
 				d.AddDetailRef(new DetailBase(SecCom, RELSECCOM, RELSECCOM));
@@ -106,8 +104,7 @@ namespace DMS {
 			// Format: one digit thread ID mod 10, the 8-character generated part, then
 			// milliseconds mod 99 (0–98). For example thread 13 at 457 ms gives "3" + 8 chars +
 			// "61".
-			string pw = string.Format("{0}{1}{2}", tID, NORDEREN.Sys.Tools.GeneratePassword(8), mils);
-			return pw;
+			return string.Format("{0}{1}{2}", tID, NORDEREN.Sys.Tools.GeneratePassword(8), mils);
 		}
 
 		/// <summary>

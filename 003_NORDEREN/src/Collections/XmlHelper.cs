@@ -111,13 +111,13 @@ namespace NORDEREN.Collections {
                     // The old entry is dropped before the new value is added, so the Add below
                     // cannot meet a duplicate key.
                     Ziel.Remove(Name);
-                    string t = "";
+                    string t;
                     if(xn.Value != null) {
                             // For element nodes Value is null, so the InnerText branch below is
                             // used.
-                            t = Format == null ? (string)xn.Value : xn.Value.ToString((IFormatProvider)Format);
+                            t = Format == null ? xn.Value : xn.Value.ToString(Format);
                     } else {
-                            t = Format == null ? xn.InnerText : xn.InnerText.ToString((IFormatProvider)Format);
+                            t = Format == null ? xn.InnerText : xn.InnerText.ToString(Format);
                     }
                     if(t != null) Ziel.Add(Name, t );
                     else Ziel.Add(Name, xn.InnerText);
@@ -139,9 +139,9 @@ namespace NORDEREN.Collections {
                 else xn = xml.SelectSingleNode(Quelle);
                 if (xn != null) {
                     Ziel.Remove(Name);
-                    string t = "";
+                    string t;
                     if(xn.Value != null) {
-                            t = Format == null ? (string)xn.Value : NORDEREN.Formatting.Format.FormatData(xn.Value, Format).ToString();
+                            t = Format == null ? xn.Value : NORDEREN.Formatting.Format.FormatData(xn.Value, Format).ToString();
                     } else {
                             t = Format == null ? xn.InnerText : NORDEREN.Formatting.Format.FormatData(xn.InnerText, Format).ToString();
                     }
