@@ -1,5 +1,5 @@
 // Stand-in for the package TextFieldParserCore (not served here): only the members that
-// 005_csvtfpStandard calls, handing the parsing on to Microsoft.VisualBasic.FileIO.TextFieldParser.
+// csv_tfp.Standard calls, handing the parsing on to Microsoft.VisualBasic.FileIO.TextFieldParser.
 using System;
 using System.Text;
 using VB = Microsoft.VisualBasic.FileIO;
