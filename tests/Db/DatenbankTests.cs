@@ -61,6 +61,14 @@ namespace Tests.Db
                 Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal> { 990002m }, 0m, "VID"));
                 Assert.Equal(0m, c.SingleID("#tmpListe", new List<decimal>(), 0m, "VID"));
             }
+            // another provider's connection (the MariaDB behind the stand-in, test.sh) is refused before Overwrite drops its table
+            using (var m = new MySqlConnector.MySqlConnection("Server=127.0.0.1;Port=13306;User ID=standin;Database=Alnolin"))
+            {
+                m.Open();
+                m.ExecuteNonQuery("CREATE TEMPORARY TABLE tmpFremd (ID int); INSERT INTO tmpFremd VALUES (1)");
+                Assert.Throws<InvalidOperationException>(() => DbConnectionExtension.Inject(m, null, dt, "tmpFremd", DbConnectionExtension.InjectOption.Overwrite));
+                Assert.Equal(1L, m.Execute("SELECT COUNT(*) FROM tmpFremd"));
+            }
         }
 
         [Fact]

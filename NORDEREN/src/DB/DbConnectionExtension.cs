@@ -371,13 +371,14 @@ namespace NORDEREN.DB
         }
         /// <summary>
         /// The name is passed as a parameter to OBJECT_ID but spliced into the text for DROP. A
-        /// failed existence check throws before anything is created. Overwrite drops the table
-        /// before the connection type is checked, so on a non-SQL connection the drop has already
-        /// happened when this throws.
+        /// failed existence check throws before anything is created. A non-SQL connection is
+        /// refused before Overwrite drops anything.
         /// </summary>
         public static void Inject(this DbConnection Connection, DbTransaction Transaction, DataTable dt, string TableName, InjectOption UseExisting = InjectOption.FailIfExists)
         {
             SqlTableCreator c;
+            if (!(Connection is SqlConnection))
+                throw new InvalidOperationException("zur Zeit werden nur SqlConnections unterstützt!");
             switch (UseExisting)
             {
                 case InjectOption.FailIfExists:
@@ -394,8 +395,6 @@ namespace NORDEREN.DB
                 default:
                     break;
             }
-            if (!(Connection is SqlConnection))
-                throw new InvalidOperationException("zur Zeit werden nur SqlConnections unterstützt!");
 
             c = new SqlTableCreator(Connection as SqlConnection, Transaction as SqlTransaction);
             c.DestinationTableName = TableName;
