@@ -271,12 +271,10 @@ namespace NORDEREN.DB
                 cmd.CommandText = strProcName;
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Transaction = trans;
-                // This runs while the collection is still empty, so the parameters added on the
-                // next line are not adjusted by it.
-                cmd.Parameters.ModNullParams();
                 // The CreateCommand used here takes no parameter list, so the parameters are
                 // attached by hand.
                 cmd.AddParameters(Parameter);
+                cmd.Parameters.ModNullParams();
                 using (DbDataAdapter da = Connection.CreateDataAdapter(cmd))
                 {
                     da.Fill(dt);
@@ -292,8 +290,8 @@ namespace NORDEREN.DB
                 cmd.CommandText = strProcName;
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.Transaction = trans;
-                cmd.Parameters.ModNullParams();
                 cmd.AddParameters(Parameter);
+                cmd.Parameters.ModNullParams();
                 // Same pattern as FillAsync. The fill runs on the thread pool while the command
                 // stays alive until the await completes.
                 await Task.Run(() =>
