@@ -50,6 +50,9 @@ namespace Tests.Core
             // a column named as the schema spells it ("SELECT *")
             dt.Columns["Name"].ColumnName = "name";
             Assert.Equal("Anna", dt.ToObjects<Zeile>()[0].Name);
+            // markup in stored data is shown as text
+            dt.Rows[0]["name"] = "<b>Anna</b> & Co";
+            Assert.Equal("<table><tr><th>name</th></tr><tr><td>&lt;b&gt;Anna&lt;/b&gt; &amp; Co</td></tr></table>", dt.AsHtml(new[] { "name" }));
             dt.CreateFromList(new List<decimal> { 1.5m, 2.5m });
             Assert.Equal(new List<decimal> { 1.5m, 2.5m }, dt.AsList<decimal>("value"));
             dt.CreateFromList(new List<string> { "Müller", null });

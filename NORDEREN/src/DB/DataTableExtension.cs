@@ -363,7 +363,7 @@ namespace NORDEREN.DB {
 			// Überschriften anlegen
 			sb.Append("<tr>");
 			for (int i = 0; i < dc.Count; i++)
-				sb.Append("<th>" + dc[i].ColumnName + "</th>");
+				sb.Append("<th>" + System.Net.WebUtility.HtmlEncode(dc[i].ColumnName) + "</th>");
 			sb.Append("</tr>");
 
 			// Zeileninhalte übernehmen
@@ -371,7 +371,7 @@ namespace NORDEREN.DB {
 				// neue Zeile
 				sb.Append("<tr>");
 				for (int j = 0; j < dc.Count; j++)
-					sb.Append("<td>" + dt.Rows[i][dc[j]].ToString() + "</td>");
+					sb.Append("<td>" + System.Net.WebUtility.HtmlEncode(dt.Rows[i][dc[j]].ToString()) + "</td>");
 
 				// Zeileninhalte
 				sb.Append("</tr>");
