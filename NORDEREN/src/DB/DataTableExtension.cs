@@ -565,7 +565,7 @@ namespace NORDEREN.DB {
 				dt.Columns.Add(info.Name, info.PropertyType);
 			}
 
-			return null;
+			return dt;
 		}
 
 		public DataTable CreateFromValue<T>(T value) {
