@@ -115,6 +115,16 @@ namespace Tests.Pdf
             Assert.True(Pdf.IsEncrypted(verschluesselt));
             Assert.False(Pdf.IsEncrypted(formular));
             Assert.Throws<InvalidOperationException>(() => Pdf.FormFillAll(new Hashtable(), verschluesselt));
+            // a protected form is filled with its password
+            var passwort = Encoding.ASCII.GetBytes("geheim");
+            using (var m = new MemoryStream())
+            {
+                var st = new PdfStamper(new PdfReader(formular), m);
+                st.SetEncryption(null, passwort, 0, PdfWriter.STRENGTH128BITS);
+                st.Close();
+                r = new PdfReader(Pdf.FormFillAll(new Hashtable { { "Vorname", "Anna" }, { "Name", "Muster" } }, m.ToArray(), passwort, false), passwort).AcroFields;
+            }
+            Assert.Equal("Muster, Anna", r.GetField("Vorname$Name"));
         }
 
         static string Matrix(byte[] pdf, int seite) =>

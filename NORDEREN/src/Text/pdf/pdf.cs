@@ -191,8 +191,8 @@ namespace NORDEREN.Text.pdf
                 r = new PdfReader(PDF);
             else
                 r = new PdfReader(PDF, Password);
-            // Encrypted input is rejected before any field is touched.
-            if (r.IsEncrypted())
+            // Encrypted input without its password is rejected before any field is touched.
+            if (Password == null && r.IsEncrypted())
                 throw new InvalidOperationException("PDF darf nicht verschlüsselt sein!");
             using (var m = new MemoryStream())
             {
