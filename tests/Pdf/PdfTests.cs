@@ -167,6 +167,11 @@ namespace Tests.Pdf
                 foreach (var ergebnis in new[] { Pdf.Concatenate(gedreht), Pdf.ConcatenateAlt(new[] { gedreht }) })
                     Assert.Contains(matrix, Encoding.ASCII.GetString(new PdfReader(ergebnis).GetPageContent(1)));
             }
+            // a corrupt input is an error, not a partial document; nothing to join is an empty result
+            var kaputt = Encoding.ASCII.GetBytes("kein PDF");
+            Assert.ThrowsAny<Exception>(() => Pdf.Concatenate(a, kaputt));
+            Assert.ThrowsAny<Exception>(() => Pdf.ConcatenateAlt(new[] { a, kaputt }));
+            Assert.Empty(Pdf.ConcatenateAlt(new[] { null, new byte[0] }));
         }
 
         [Fact]

@@ -401,11 +401,8 @@ namespace NORDEREN.Text.pdf
                 {
                     Console.Error.WriteLine(e.Message);
                     Console.Error.WriteLine(e.StackTrace);
-                    // Only InvalidOperationException (an encrypted input without a password)
-                    // propagates. Other errors are written to stderr, and whatever was already
-                    // written to m is returned.
-                    if (e is InvalidOperationException)
-                        throw;
+                    // Errors are written to stderr and passed on to the caller.
+                    throw;
                 }
             }
             return m.ToArray();
@@ -438,8 +435,9 @@ namespace NORDEREN.Text.pdf
             try
             {
                 int i = 0;
-                // Skips leading null or empty entries before the first reader is opened.
-                while ((args[i] == null) || (args[i].Length == 0))
+                // Skips leading null or empty entries before the first reader is opened; with none
+                // left the empty result is returned.
+                while ((i >= args.Length) || (args[i] == null) || (args[i].Length == 0))
                     if (i < args.Length)
                         i++;
                     else
@@ -477,7 +475,7 @@ namespace NORDEREN.Text.pdf
                         {
                             reader = new PdfReader(args[i]);
                             // Encrypted inputs after the first are rejected. The exception is
-                            // caught below, logged, and the bytes written so far are returned.
+                            // caught below, logged, and passed on.
                             if (reader.IsEncrypted())
                                 throw new InvalidOperationException("PDF darf nicht verschlüsselt sein!");
                             n = reader.NumberOfPages;
@@ -490,6 +488,7 @@ namespace NORDEREN.Text.pdf
             {
                 Console.Error.WriteLine(e.Message);
                 Console.Error.WriteLine(e.StackTrace);
+                throw;
             }
             return m.ToArray();
         }
