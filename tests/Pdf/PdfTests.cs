@@ -198,6 +198,7 @@ namespace Tests.Pdf
             var ergebnis = Pdf.RemoveBlankPages(pdf);
             Assert.Equal(2, Pdf.GetNumberOfPages(ergebnis));
             Assert.StartsWith("drei", Text(ergebnis, 2));
+            Assert.Empty(Pdf.RemoveBlankPages(Dokument(new string[] { null, null })));
             // Viele Erzeuger schreiben die Ressourcen einer Seite als eigenes Objekt (/Resources 5 0 R)
             string inhalt = "BT /F1 12 Tf 72 720 Td (" + lang + ") Tj ET";
             pdf = Encoding.ASCII.GetBytes("%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n2 0 obj << /Type /Pages /Kids [3 0 R] /Count 1 >> endobj\n" +

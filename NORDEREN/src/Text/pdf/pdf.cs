@@ -688,6 +688,7 @@ namespace NORDEREN.Text.pdf
                 RandomAccessFileOrArray raf = null;
                 Document document = null;
                 PdfCopy writer = null;
+                PdfImportedPage page = null;
                 try
                 {
                     reader = new PdfReader(PDF);
@@ -699,7 +700,6 @@ namespace NORDEREN.Text.pdf
                     writer = new PdfCopy(document, m);
                     document.Open();
 
-                    PdfImportedPage page = null;
                     for (int i2 = 1; i2 <= reader.NumberOfPages; ++i2)
                     {
                         var dict = reader.GetPageN(i2);
@@ -737,13 +737,17 @@ namespace NORDEREN.Text.pdf
                 finally
                 {
                     // The document is closed before the writer and sources, so the copied pages
-                    // are written to m before the reader is released.
-                    document?.Close();
-                    writer?.Close();
+                    // are written to m before the reader is released. A document without a
+                    // kept page cannot be closed; the result is then empty.
+                    if (page != null)
+                    {
+                        document?.Close();
+                        writer?.Close();
+                    }
                     raf?.Close();
                     reader?.Close();
                 }
-                return m.ToArray();
+                return page == null ? Array.Empty<byte>() : m.ToArray();
             }
         }
         #endregion
