@@ -1,5 +1,8 @@
+using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IO;
 using System.Xml;
+using System.Xml.Serialization;
 using Newtonsoft.Json.Linq;
 using NORDEREN.Collections;
 using NORDEREN.DB;
@@ -35,6 +38,14 @@ namespace Tests.Core
                 XmlHelper.RemoveAllNamespaces("<s:Envelope xmlns:s=\"urn:s\"><Wert xmlns=\"urn:w\">5</Wert></s:Envelope>"));
             Assert.Equal("<Antwort id=\"7\">\r\n  <Wert nil=\"true\"></Wert>\r\n</Antwort>".Replace("\r\n", System.Environment.NewLine),
                 XmlHelper.RemoveAllNamespaces("<a:Antwort xmlns:a=\"urn:a\" xmlns:xsi=\"urn:xsi\" id=\"7\"><a:Wert xsi:nil=\"true\" /></a:Antwort>"));
+            // an object written to a file in UTF-8, as plain and as pretty XML, reads back
+            var datei = Path.GetTempFileName();
+            foreach (var schoen in new[] { false, true })
+            {
+                XmlHelper.Serialize(datei, new List<string> { "Müller" }, schoen);
+                using (var f = File.OpenRead(datei))
+                    Assert.Equal("Müller", ((List<string>)new XmlSerializer(typeof(List<string>)).Deserialize(f))[0]);
+            }
         }
 
         [Fact]

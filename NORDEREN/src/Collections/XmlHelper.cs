@@ -224,18 +224,27 @@ namespace NORDEREN.Collections {
         public static string Serialize(string FileName, object Persistee, bool pretty, System.Text.Encoding enc) {
             XmlSerializer xmlSer = new XmlSerializer(Persistee.GetType());
             StringBuilder sb = new StringBuilder();
-            using (StringWriter sw = new StringWriter(sb)) {
+            using (StringWriter sw = new KodierterStringWriter(sb, enc)) {
                 xmlSer.Serialize(sw, Persistee);
             }
             // Pretty printing here always disables the resolver.
             string xml = pretty ? PrettyPrint(sb.ToString(), true) : sb.ToString();
-            // Without a file name the XML is only returned; the file encoding only affects the
-            // written file.
+            // Without a file name the XML is only returned; its declaration names the file
+            // encoding either way.
             if (!string.IsNullOrEmpty(FileName)) File.WriteAllText(FileName, xml, enc);
             return xml;
         }
 
         public static string Serialize(string FileName, object Persistee, bool pretty = true) => Serialize(FileName, Persistee, pretty, System.Text.Encoding.UTF8);
+
+        /// <summary>
+        /// Ein StringWriter, der die Kodierung der Zieldatei meldet, damit die XML-Deklaration sie nennt.
+        /// </summary>
+        private class KodierterStringWriter : StringWriter {
+            private readonly Encoding kodierung;
+            public KodierterStringWriter(StringBuilder sb, Encoding kodierung) : base(sb) { this.kodierung = kodierung; }
+            public override Encoding Encoding => kodierung;
+        }
 
             #region removeNamespace
 
