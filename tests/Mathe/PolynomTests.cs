@@ -52,6 +52,14 @@ namespace Tests.Mathe
                 Assert.Equal(0, bmp.GetPixel(50, 10).A);
                 Assert.Contains(Enumerable.Range(18, 5).SelectMany(x => Enumerable.Range(18, 5).Select(y => bmp.GetPixel(x, y))), c => c.R == 255 && c.A == 255);
             }
+            // a partial repaint whose clip region starts right of the middle
+            using (var bmp = new Bitmap(100, 100))
+            using (var g = Graphics.FromImage(bmp))
+            {
+                g.SetClip(new Rectangle(60, 0, 40, 100));
+                new Polynom(5.0).Draw(g, new RectangleF(0, 0, 10, 10), Pens.Black);
+                Assert.Equal(255, bmp.GetPixel(80, 50).A);
+            }
         }
     }
 }

@@ -154,7 +154,7 @@ namespace NORDEREN.Mathematik
             float wx = View.Width / g.VisibleClipBounds.Width;
             float wy = View.Height / g.VisibleClipBounds.Height;
             PointF p1 = PointF.Empty, p2 = PointF.Empty;
-            for (float i = g.VisibleClipBounds.Left; i < g.VisibleClipBounds.Width; i++)
+            for (float i = g.VisibleClipBounds.Left; i < g.VisibleClipBounds.Right; i++)
             {
                 float x = i * wx + View.Left;
                 float y = (float)this[x];
