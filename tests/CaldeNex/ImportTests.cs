@@ -72,6 +72,18 @@ namespace Tests.CaldeNex
         }
 
         [Fact]
+        public void Stuttgarter_liest_eine_Wertungssumme_aus_Nullen_und_Vorzeichen_als_null()
+        {
+            var v = Vertrag(791000, "ST-791000", "Stein", "Sara");
+            var f = new string[33];
+            (f[0], f[3], f[4], f[12], f[13], f[14], f[16], f[17]) = ("OZ4", "ST-791000", "200101", "10", "Stein", "000000000+", "0000012,34+", "200301");
+            var datei = Datei(string.Join(";", f) + "\r\n");
+            var imp = Einstellen(new Stuttgarter(datei), datei);
+            imp.PrepareProv();
+            Assert.Equal(new[] { (v, 12.34m, 0m) }, imp.dtImport.Rows.Cast<DataRow>().Select(r => (((Vertrag)r["Vertrag"]).ID, r.Get<decimal>("Netto"), r.Get<decimal>("Wertungssumme"))));
+        }
+
+        [Fact]
         public void Fondsabrechnung_erkennt_Depot_nur_mit_passendem_Fonds()
         {
             var v = Vertrag(730000, "DEP-730000", "Fuchs", "Frida", Fonds);

@@ -49,11 +49,11 @@ namespace CaldeNex
             {
                 string pr = r["Netto"].ToString().TrimStart('0');
                 // Last character is the sign, the decimal comma is written, e.g. "0001250,00-" gives
-                // -1250; an empty or zero-only value makes Substring throw.
-                r["Netto"] = Convert.ToDecimal(pr.Substring(0, pr.Length - 1)) * (pr.Right(1) == "-" ? -1 : 1);
+                // -1250 and "00000+" gives 0; an empty value makes Substring throw.
+                r["Netto"] = Convert.ToDecimal("0" + pr.Substring(0, pr.Length - 1)) * (pr.Right(1) == "-" ? -1 : 1);
                 
                 string pr1 = r["Wertungssumme"].ToString().TrimStart('0');
-                r["Wertungssumme"] = Convert.ToDecimal(pr1.Substring(0, pr1.Length - 1)) * (pr1.Right(1) == "-" ? -1 : 1);
+                r["Wertungssumme"] = Convert.ToDecimal("0" + pr1.Substring(0, pr1.Length - 1)) * (pr1.Right(1) == "-" ? -1 : 1);
 
                 r["Faelligkeit"] = GetDatum(r["Faelligkeit"].ToString());
                 r["Beginn"] = GetDatum(r["Beginn"].ToString());
