@@ -104,16 +104,21 @@ namespace Tests.CaldeNex
             var depot = Vertrag(740000, "NF-740000", "Nagel", "Nora", Fonds);
             var name = Vertrag(740010, "ANDERE-1", "Nolte", "Nils", Fonds);
             var praefix = Vertrag(740020, "NF740020-01", "Noack", "Nele", Fonds);
+            // depot and WKN joined, with or without "IF", on a contract whose product names no fund
+            var kombi = Vertrag(740030, "NF740030847402", "Nowak", "Nina");
+            var kombiIF = Vertrag(740040, "NF740040IF847402", "Nies", "Nadja");
             using (var c = Allgemein.Verbindung.ConnectionManager.GetConnection())
                 c.ExecuteNonQuery("UPDATE Vertraege SET Gesellschaften = 17227 WHERE ID = @ID", "@ID", depot);
             var kopf = "Depotnummer;Kunde Nachname;Kunde Vorname;WKN;Transaktionsdatum;Provisionsart;Bewertungsbasis;Provision(Netto) (Euro);Fondsname;ISIN;Eigen/Overhead\r\n";
             var datei = Datei(kopf + "NF-740000;Nagel;Nora;847402;01.05.2020;Abschlussprovision;1.000,00;10,00;Fonds A;DE0008474024;Eigen\r\n" +
                               "NF740010;Nolte;Nils;847402;01.05.2020;Abschlussprovision;1.000,00;20,00;Fonds A;DE0008474024;Eigen\r\n" +
                               "NF740020;Noack;Nele;847402;01.05.2020;Abschlussprovision;1.000,00;30,00;Fonds A;DE0008474024;Eigen\r\n" +
+                              "NF740030;Nowak;Nina;847402;01.05.2020;Abschlussprovision;1.000,00;50,00;Fonds A;DE0008474024;Eigen\r\n" +
+                              "NF740040;Nies;Nadja;847402;01.05.2020;Abschlussprovision;1.000,00;60,00;Fonds A;DE0008474024;Eigen\r\n" +
                               "NF749999;Niemand;Nina;847402;01.05.2020;Abschlussprovision;1.000,00;40,00;Fonds A;DE0008474024;Eigen\r\n");
             var imp = Importieren(Einstellen(new Netfonds(datei), datei));
 
-            Assert.Equal(new[] { 10m, 20m, 30m }, new[] { depot, name, praefix }.Select(id => Eingaenge(id).Rows.Cast<DataRow>().Single().fd("Istbetrag")));
+            Assert.Equal(new[] { 10m, 20m, 30m, 50m, 60m }, new[] { depot, name, praefix, kombi, kombiIF }.Select(id => Eingaenge(id).Rows.Cast<DataRow>().Single().fd("Istbetrag")));
             Assert.Equal(1, imp.GetAnzahlFehler());
         }
 

@@ -110,12 +110,12 @@ namespace CaldeNex
               col => Input.AsEnumerable().Select(row => row[col]).OfType<string>().Max(val => val.Length)
             ).ToList();
 
-            // Width of DepotNrWkn is the sum of the column 0 and column 1 widths; for example 10 +
-            // 6 = 16.
-            l.Add(l[0] + l[1]);
+            // Width of DepotNrWkn is the sum of the depot (column 0) and WKN (column 3) widths; for
+            // example 10 + 6 = 16.
+            l.Add(l[0] + l[3]);
 
-            // Width of DepotNrIFWkn is the same sum plus 2; for example 10 + 6 + 2 = 18.
-            l.Add(l[0] + l[1] + 2);
+            // Width of DepotNrIFWkn is the same sum plus 2 for "IF"; for example 10 + 6 + 2 = 18.
+            l.Add(l[0] + l[3] + 2);
 
             // Placeholder order differs from column order: column 3 sizes Wkn and column 1 sizes
             // Nachname, which matches the mappings below.
@@ -131,7 +131,7 @@ namespace CaldeNex
                 {
                     // Mappings are by ordinal. Destination 0 is the IDENTITY column, so input 0
                     // goes to DepotNr at 1. DepotNrWkn and DepotNrIFWkn get no source column from
-                    // this copy.
+                    // this copy; they are joined from depot and WKN below.
                     sbc.ColumnMappings.Add(0, 1);
                     sbc.ColumnMappings.Add(3, 2);
                     sbc.ColumnMappings.Add(2, 3);
@@ -140,6 +140,7 @@ namespace CaldeNex
                     sbc.DestinationTableName = "##Netfonds_ProvImport_Lookup";
                     sbc.WriteToServer(Input);
                 }
+                conn.ExecuteNonQuery("UPDATE ##Netfonds_ProvImport_Lookup SET DepotNrWkn = DepotNr + Wkn, DepotNrIFWkn = DepotNr + 'IF' + Wkn");
 
                 // The result is kept in dt, which Erkennen filters later. Rows are ordered by
                 // DepotNr and then StatusGruppe.
