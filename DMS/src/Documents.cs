@@ -263,6 +263,7 @@ namespace DMS
                             catch
                             {
                                    tran.Rollback();
+                                   throw;
                             }
                      }
               }

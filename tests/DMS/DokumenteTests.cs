@@ -71,6 +71,15 @@ namespace Tests.DMS
             Assert.Null(Documents.Find(hash));
             Assert.Equal(0, (int)Wert("SELECT COUNT(*) FROM DMS_Relation WHERE Dokument=@ID", "@ID", doc.DocumentID));
             Assert.Equal(0, (int)Wert("SELECT COUNT(*) FROM DMS_Schlagwort WHERE Schlagwort='Loeschen'"));
+
+            // an error while deleting is reported, and the document row stays
+            var fehler = Neu("dms-loeschen", new SchlagworteLoader());
+            var wort = Wort("Loeschfehler");
+            fehler.AddDetailRef(wort);
+            fehler.Save();
+            wort.GetConnection = () => throw new InvalidOperationException("keine Verbindung");
+            Assert.Throws<InvalidOperationException>(() => fehler.Delete());
+            Assert.NotNull(Documents.Find(fehler.Hash));
         }
 
         [Fact]
